@@ -115,7 +115,7 @@ public partial class MainWindow
         {
             // The map is built off the UI thread; session.Options is replaced only after it
             // succeeds, so a failed calculation keeps the options that produced the current map.
-            session.Map = await Task.Run(() => PrimeMap.Create(Study, options, p, ct), ct);
+            session.Map = await Task.Run(() => MapPipeline.Calculate(Study, options, p, ct), ct);
             session.Options = options;
             ClearCalibrationReviewHighlight();
             Plot.Set(Study, session.Map, true);

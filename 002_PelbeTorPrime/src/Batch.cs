@@ -186,6 +186,32 @@ public static partial class PrimeBatchDocuments
         return PelbeTor.Core.ExperimentExpression.Parse(expression);
     }
 
+    /// <summary>Checks the whole document: contract, identities, states, acquisitions, archived sessions and reference lineage.</summary>
+    public static void Validate(PrimeBatchDocument document)
+    {
+        if (document.Schema != PrimeBatchDocument.CurrentSchema || document.SessionHashContract != CurrentSessionHashContract || !Guid.TryParseExact(document.Id, "N", out _))
+            throw new InvalidDataException("Unsupported batch document schema, hash contract or identity.");
+        if (document.Entries.Select(e => e.Id).Distinct(StringComparer.Ordinal).Count() != document.Entries.Count || document.SelectedEntryId is { } selected && document.Entries.All(e => e.Id != selected))
+            throw new InvalidDataException("Batch entry identities are repeated or the selection names no entry.");
+        if (!DocumentStates.Contains(document.State) || !ReportStates.Contains(document.ReportState)) throw new InvalidDataException("Unknown batch state.");
+        foreach (var entry in document.Entries)
+        {
+            if (!Guid.TryParseExact(entry.Id, "N", out _) || !Path.IsPathFullyQualified(entry.Root) || entry.ProcessNumber < 1 || entry.BinPoints is < 1 or > 128 || !EntryStates.Contains(entry.State) || !ReportStates.Contains(entry.ReportState))
+                throw new InvalidDataException("Batch entry " + entry.Sample + " has an invalid identity, root, processing, binning or state.");
+            ParseExperiments(entry.Experiments);
+            if (entry.Session is { } session)
+            {
+                PrimeArchiveValidation.ValidateArchive(session);
+                if (entry.SessionSha256 != SessionHash(session) || entry.SourceStudyFingerprint != session.Study.Fingerprint)
+                    throw new InvalidDataException("Batch entry " + entry.Sample + ": the archived session no longer matches its recorded hash or acquisition.");
+            }
+            if (entry.LocalReferenceSourceArchive is { } link) PrimeTtmsReferenceArchives.ValidateLinks([link]);
+        }
+        PrimeTtmsReferenceArchives.ValidateLinks(document.ReferenceSourceArchives);
+        PrimeReferenceResolutionBatch.Validate(document);
+        PrimeReferenceTransferBatch.ValidateLineage(document);
+    }
+
     public static Task SaveAsync(string path, PrimeBatchDocument document, CancellationToken ct = default)
     {
         // The timestamp is set even if the save then fails validation.

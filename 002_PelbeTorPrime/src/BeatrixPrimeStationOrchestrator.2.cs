@@ -246,7 +246,7 @@ public sealed class BeatrixPrimeStationOrchestrator
 
     private static void ValidateScientificRequest(PrimeStudy study, PrimeMapOptions options, CancellationToken ct)
     {
-        study.Validate(requireFiles: true);
+        study.Validate(true);
         options.Validate();
         Signals.EnsureConventional(study);
         study.VerifyOriginals(ct);

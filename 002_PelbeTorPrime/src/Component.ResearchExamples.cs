@@ -31,7 +31,7 @@ public sealed record ResearchExample(string Id, string Title, string Modality, s
 	/// <summary>
 	/// Whether the dataset must stay local rather than being redistributed.
 	/// </summary>
-	public required bool LocalOnly { get; init; }
+	public bool LocalOnly { get; init; }
 
 	/// <summary>
 	/// Research-reference identifiers describing the method or reconstruction target; metadata only, not files or executable code.

@@ -118,7 +118,7 @@ public sealed record ConditionalDiffusionResult(
     }
     static void RequireLiveMedium(PrimeStudy study)
     {
-        study.Validate(requireOriginals: true);
+        study.Validate(true);
         if (study.Synthetic) throw new InvalidDataException("Una demostración sintética no puede activar una revisión física de originales.");
         foreach (var row in study.Rows) RequireMedium(row.Nucleus, row.Solvent);
         // The archived review was built from unaligned originals, so a study carrying alignment

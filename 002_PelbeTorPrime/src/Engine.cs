@@ -53,6 +53,8 @@ public static class PrimeConvection {
 public sealed class PrimeSession:IJsonOnDeserialized {
  public string Schema {get;set;}="pelbetor.prime.session.v1";
  public PrimeStudy Study {get;set;}=null!;
+ /// <summary>Folder of the acquisition the session was made from.</summary>
+ [JsonIgnore] public DirectoryInfo Root => new(Study.Root);
  public PrimeMap? Map {get;set;}
  public PeakResult? Peak {get;set;}
  public List<PeakResult> Peaks {get;set;}=new();

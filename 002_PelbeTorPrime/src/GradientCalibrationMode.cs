@@ -6,7 +6,7 @@ namespace PelbeTor.Prime;
 public enum GradientCalibrationMode
 {
     /// <summary>Keep the loaded scale, no extra rescaling.</summary>
-    Preserve,
+    NominalData,
     /// <summary>Rescale so the largest loaded amplitude maps to the instrument Gmax.</summary>
     GmaxRescale,
     /// <summary>Rectangular PGSE based calibration.</summary>

@@ -10,10 +10,6 @@ using PelbeTor.Core;
 using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.LinearAlgebra.Double;
 using MathNet.Numerics.LinearAlgebra.Factorization;
-using MnovaFids = PelbeTor.Prime.Mestrenova.MnovaFids;
-using MnovaNmr = PelbeTor.Prime.Mestrenova.MnovaNmr;
-using MnovaProcPar = PelbeTor.Prime.Mestrenova.MnovaProcPar;
-using MnovaStudy = PelbeTor.Prime.Mestrenova.MnovaStudy;
 using Double = System.Double;
 
 namespace PelbeTor.Prime;

@@ -39,7 +39,7 @@ public static class PrimeAutomaticConvection
     {
         // Strict source validation runs before any progress text is reported, so an invalid study
         // fails before the user sees a check start.
-        ct.ThrowIfCancellationRequested(); study.Validate(strictSource: true);
+        ct.ThrowIfCancellationRequested(); study.Validate(true);
         progress?.Report(UiText.Language == "es" ? "Convección · comprobando la selección explícita; no se aplica una corrección…" : "Convection · checking the explicit selection; no correction is applied…");
         // The scope records why the result stays inconclusive: synthetic data first, then fewer
         // than three distinct diffusion times after rounding to six decimals, otherwise the joint

@@ -382,4 +382,3 @@ public static class PrimeBatch
         return outcomes.ToArray();
     }
 }
-public sealed record PrimeBatchOutcome(string Experiments, string Status, string Folder, string Detail);

@@ -101,7 +101,7 @@ public static class PrimeDocx
         if(session.Control?.Active==true)
         {
             var control=session.Control;
-            PrimeArchiveValidation.ValidateArchive(control,s,requireActive:true);
+            PrimeArchiveValidation.ValidateArchive(control,s,true);
             var calibration=control.Result.Calibration;
             body.Add(P($"D final desde medida control para δ {control.AffectedPpm:F4} ±{control.AffectedHalfWidth:F4} ppm: {N(control.Result.FinalD)} ×10⁻⁹ m²/s a {N(calibration.OutputTemperatureK)} K. Control {control.ControlStudy.Name}, δ {control.Result.CenterPpm:F4} ppm."),
                 P($"Calibración del control: fReferencia {N(calibration.ReferenceFactor)}, fTemperatura {N(calibration.TemperatureFactor)}, total {N(calibration.TotalFactor)} una sola vez. {calibration.ReferenceStatus}."),
@@ -247,7 +247,7 @@ public static class PrimeDocx
                 var caption=L("Mapa ","Map ")+(map.Options.Mass.Model=="DOSY"?"DOSY":"ZenteTix")+L(" de la rampa calculada."," for the calculated ramp.");
                 // Image uses the default id "map", which matches the relationship and the
                 // media/map.png entry written further down.
-                body.Add(Image(File.ReadAllBytes(mapPng!),caption:caption),P(caption,"Caption",false));
+                body.Add(Image(File.ReadAllBytes(mapPng!),description:caption),P(caption,"Caption",false));
             }
             else if(zentetix is null&&reportFigures==null)body.Add(P("Figura no incluida en esta exportación. Abra proyecto.json en Prime para visualizar el mapa calculado."));
             body.Add(P("Mapa y proyección corresponden a la misma representación. El modelado gaussiano es descriptivo y conserva la señal positiva no ajustada; no cambia la inversión original. Las bandas no equivalen al número de especies. Los valores Mw son aparentes y requieren una calibración aplicable."));
@@ -494,7 +494,7 @@ public static class PrimeDocx
             PrimeArchiveValidation.ValidateArchive(session);
             session.FinalCorrection?.Verify();
             if(session.Control is {} control)
-                PrimeArchiveValidation.ValidateArchive(control,session.Study,requireActive:true);
+                PrimeArchiveValidation.ValidateArchive(control,session.Study,true);
         }
         // The single-ramp writer is reused to produce the package parts (styles, footer, settings,
         // figure media and relationships) from the first session. Its body is then replaced below.

@@ -20,7 +20,7 @@ public static class PrimeKnowledge
     /// <summary>Análisis integrado de una captura PRIME/IPLU. Sin cita, pregunta ni login.</summary>
     public static RegionScan Scan(PrimeStudy study, bool includeLaboratory = true)
     {
-        study.Validate(requireNiftyDiffusion: false);
+        study.Validate(false);
         // Anchors on the row with the smallest BSi value; with an empty BSi array it falls back to
         // row zero, which still requires at least one row in Rows.
         int anchor = study.BSi.Length is 0 ? 0 : Array.IndexOf(study.BSi, study.BSi.Min());

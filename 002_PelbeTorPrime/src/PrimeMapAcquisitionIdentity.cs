@@ -43,7 +43,7 @@ public static class PrimeMapAcquisitionIdentity
     public static AnalysisProject CreateProject(PrimeStudy study)
     {
         ArgumentNullException.ThrowIfNull(study);
-        study.Validate(verifyFiles: true);
+        study.Validate(true);
         var identity = Capture(study);
         return new AnalysisProject
         {

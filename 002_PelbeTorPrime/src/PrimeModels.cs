@@ -11,7 +11,7 @@ public sealed class PrimeStudy
  public Guid Id{get;set;}=Guid.NewGuid();
  public string Name{get;set;}="Estudio";
  public string Root{get;set;}="";
- public AcquisitionKind Kind{get;set;}=AcquisitionKind.DiffusionInversion;
+ public AcquisitionKind Kind{get;set;}=AcquisitionKind.ConventionalDosy;
  public bool Synthetic{get;set;}
  [System.Text.Json.Serialization.JsonIgnore]
  public string Fingerprint

@@ -55,7 +55,7 @@ public static class PrimeRampMeanReport
     /// A warning is shared only when at least two ramp entries carry it; each session's own
     /// warnings are de-duplicated first, so one ramp cannot count twice.
     /// </summary>
-    internal static (string Message, PrimeSession[] Ramps)[] SharedReportWarnings(IReadOnlyList<PrimeSession> sessions)
+    internal static (string Warning, PrimeSession[] Sessions)[] SharedReportWarnings(IReadOnlyList<PrimeSession> sessions)
         => sessions.SelectMany(s => ReportWarnings(s).Select(w => (Message: w, Ramp: s)))
             .GroupBy(item => item.Message, StringComparer.Ordinal)
             .Where(group => group.Count() > 1)

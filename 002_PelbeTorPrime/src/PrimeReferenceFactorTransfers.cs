@@ -16,7 +16,7 @@ public static class PrimeReferenceFactorTransfers
     public static ReferenceFactorTransferContext CaptureContext(PrimeStudy study, CalibrationSettings? localSettings, CancellationToken ct = default)
     {
         ct.ThrowIfCancellationRequested();
-        study.Validate(replayOriginalFiles: true);
+        study.Validate(true);
         Signals.EnsureConventional(study);
         // Synthetic, aligned or gradient-recalibrated studies change the encoding, so a factor
         // captured from them would not describe the raw acquisition. An empty input list leaves

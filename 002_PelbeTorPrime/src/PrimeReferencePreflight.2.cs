@@ -201,7 +201,7 @@ public static class PrimeReferencePreflight {
       (e.Session is null && e.State == "pending")))) {
       ct.ThrowIfCancellationRequested();
       var study = entry.Session?.Study is { } stored ? PrimeJson.Clone(stored)
-        : PrimeImport.Bruker(entry.Root, entry.Experiments, entry.ProcessNumber, entry.BinPoints, cancellation: ct);
+        : PrimeImport.Bruker(entry.Root, entry.Experiments, entry.ProcessNumber, entry.BinPoints, null, ct);
       PrimeBatchDocuments.ValidateAcquisition(entry, study);
       // Archived distributions and peaks are reused only when their fingerprint matches this
       // study, so regions from another import are not applied.
@@ -216,6 +216,28 @@ public static class PrimeReferencePreflight {
       items.Add(Analyze(study, options, entry.Id, entry.Sample, ownRegions, ct) with {
         ArchivedResult = entry.Session is not null });
     }
+    var sources = ArchivedSources(savedBatchPath, notices, ct);
+    ct.ThrowIfCancellationRequested();
+    return Assemble(items, sources, notices, ct);
+  }
+
+  /// <summary>
+  /// Reviews the open acquisition alone, with the archived local sources of the batch it was saved in.
+  /// </summary>
+  public static PrimeReferencePreflightReport Generate(PrimeMapOptions request, PrimeStudy acquisition,
+    IReadOnlyList<(double ppm, double halfWidth)>? ownRegions, bool hasOriginalPoint, string? savedBatchPath,
+    CancellationToken ct = default) {
+    var item = Analyze(acquisition, request, acquisition.Id.ToString("N"), acquisition.Name, ownRegions, ct);
+    var notices = new List<string>();
+    if (hasOriginalPoint)
+      notices.Add(L("Hay resultados con extracción de punto original; esta revisión no los modifica.",
+        "Some results use an original-point extraction; this review does not change them."));
+    var sources = ArchivedSources(savedBatchPath, notices, ct);
+    ct.ThrowIfCancellationRequested();
+    return Assemble([item], sources, notices, ct);
+  }
+
+  static ReferenceFactorTransferSource[] ArchivedSources(string? savedBatchPath, List<string> notices, CancellationToken ct) {
     var sources = Array.Empty<ReferenceFactorTransferSource>();
     if (!string.IsNullOrWhiteSpace(savedBatchPath) && File.Exists(savedBatchPath)) {
       try { sources = PrimeReferenceFactorTransfers.ReadArchivedBatchSources(savedBatchPath,
@@ -230,8 +252,7 @@ public static class PrimeReferencePreflight {
     if (sources.Length == 0)
       notices.Add(L("No hay una fuente TTMS local archivada verificable en este lote. Una propuesta admisible debe revisarse, confirmarse y archivarse primero; no se usa un origen de otra raíz o procesado.",
         "No verifiable archived local TTMS source is available in this batch. An admissible proposal must first be reviewed, confirmed and archived; another root or processing is not substituted."));
-    ct.ThrowIfCancellationRequested();
-    return Assemble(items, sources, notices, ct);
+    return sources;
   }
 
   /// <summary>

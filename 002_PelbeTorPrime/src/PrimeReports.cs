@@ -152,7 +152,7 @@ public static class PrimeReports
         if (session.Control?.Active == true)
         {
             var c = session.Control;
-            PrimeArchiveValidation.ValidateArchive(c, s, checkRowFingerprints: true);
+            PrimeArchiveValidation.ValidateArchive(c, s, true);
             html.Append($"<h2>D final desde medida control</h2><p>Región afectada δ {c.AffectedPpm:F4} ±{c.AffectedHalfWidth:F4} ppm; control {Encode(c.ControlStudy.Name)}, región {c.Result.CenterPpm:F4} ppm. D final = {c.Result.FinalD:G6} ×10⁻⁹ m²/s a {c.Result.Calibration.OutputTemperatureK:G6} K.</p><p>{Encode(c.Notice)}</p><p>Evidencia: {Encode(c.Evidence)}</p>");
             html.Append(CalibrationTable(c.Result.Calibration));
         }
@@ -427,7 +427,7 @@ public static class PrimeReports
         session.Study.VerifyOriginals();
         session.FinalCorrection?.Verify();
         if (session.Control is { } controlArchive)
-            PrimeArchiveValidation.ValidateArchive(controlArchive, session.Study, checkRowFingerprints: true);
+            PrimeArchiveValidation.ValidateArchive(controlArchive, session.Study, true);
     Directory.CreateDirectory(folder); await PrimeJson.SaveAsync(System.IO.Path.Combine(folder, "proyecto.json"), session, ct);
         await PrimeJson.SaveAsync(
             System.IO.Path.Combine(folder, "scientific-reviews.json"),
@@ -517,7 +517,7 @@ public static class PrimeReports
         ct.ThrowIfCancellationRequested();
         // The Word report gets the same figure inputs as informe.html, so both formats describe
         // the same maps.
-        PrimeDocx.Write(session, System.IO.Path.Combine(folder, "informe.docx"), zentetixMetadata: reportZentetix, zentetixFigurePath: reportZentetix is null ? null : System.IO.Path.Combine(folder, "zentetix.png"), zentetixUnavailableReason: zentetixUnavailable, reportFigures: reportFigures, projectionOptions: reportMapOptions);
+        PrimeDocx.Write(session, System.IO.Path.Combine(folder, "informe.docx"), zentetix: reportZentetix, zentetixPng: reportZentetix is null ? null : System.IO.Path.Combine(folder, "zentetix.png"), zentetixUnavailableReason: zentetixUnavailable, reportFigures: reportFigures, projectionOptions: reportMapOptions);
         foreach (var d in session.Distributions)
         {
             ct.ThrowIfCancellationRequested();
@@ -611,7 +611,7 @@ public static class PrimeReports
         session.Study.VerifyOriginals();
         session.FinalCorrection?.Verify();
         if (session.Control is { } controlArchiveAfterExport)
-            PrimeArchiveValidation.ValidateArchive(controlArchiveAfterExport, session.Study, checkRowFingerprints: true);
+            PrimeArchiveValidation.ValidateArchive(controlArchiveAfterExport, session.Study, true);
         // The manifest lists every staged file except itself. COMPLETED.json does not exist yet,
         // so it is not listed either. Instead it records the manifest's own SHA-256.
         var files = Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Where(f => f != System.IO.Path.Combine(folder, "manifest.json")).Select(f => new InputFile(System.IO.Path.GetRelativePath(folder, f), TraceabilityService.ComputeFileSha256(f))).ToArray();
@@ -659,7 +659,7 @@ public static class PrimeReports
             PrimeArchiveValidation.ValidateArchive(s);
             s.FinalCorrection?.Verify();
             if (s.Control is { } controlArchive)
-                PrimeArchiveValidation.ValidateArchive(controlArchive, s.Study, checkRowFingerprints: true);
+                PrimeArchiveValidation.ValidateArchive(controlArchive, s.Study, true);
             await s.Study.VerifyOriginalsAsync(ct);
         }
         var expectedLanguage = UiText.Language;
@@ -746,7 +746,7 @@ public static class PrimeReports
         {
             s.FinalCorrection?.Verify();
             if (s.Control is { } controlArchiveAfterExport)
-                PrimeArchiveValidation.ValidateArchive(controlArchiveAfterExport, s.Study, checkRowFingerprints: true);
+                PrimeArchiveValidation.ValidateArchive(controlArchiveAfterExport, s.Study, true);
             await s.Study.VerifyOriginalsAsync(ct);
         }
     // The receipt is written into staging first. Commit then uses it as the completion marker.

@@ -32,7 +32,7 @@ public sealed class ConcentrationPreparation
         AcquisitionRow? first = study.Rows.OrderBy(static r => r.Experiment).FirstOrDefault();
         if (first is null) return new();
         string path = Path.Combine(study.Root, first.Experiment.ToString(), "pdata", study.SourceProcessNumber.ToString(), "title");
-        Preparation? observed = TitleWeighings.Parse(first.Title, path);
+        var observed = TitleWeighings.Parse(first.Title, path);
         return new()
         {
             SoluteMg = observed?.SoluteMg,

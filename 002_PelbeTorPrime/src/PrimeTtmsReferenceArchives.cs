@@ -228,7 +228,7 @@ public static class PrimeTtmsReferenceArchives
             ViscosityPaS = a.EffectiveSettings.ViscosityAtAcquisitionPas, IdentityEvidence = a.PrimaryTtms.Evidence,
             SourceRevisionId = PrimeReferenceFactorTransfers.ArtifactRevisionId(h), SourceRevisionKind = "artifact-derived",
             SourceArtifact = new(path, h), Actor = actor
-        }, originalEvidenceVerified: true, ct);
+        }, true, ct);
         SharedReferenceAttenuation.VerifyInputs([new(path, h)], ct);
         return s;
     }

@@ -25,7 +25,7 @@ public static class ProbeLibraryCalibration
 	public static PrimeStudy Apply(PrimeStudy original, CalibrationProfile calibration, string reviewEvidence, CancellationToken ct = default)
 	{
 		ct.ThrowIfCancellationRequested();
-		original.Validate(requireImmutableBinding: false);
+		original.Validate(false);
 		Signals.EnsureConventional(original);
 		string originalFingerprint = original.Fingerprint;
 
@@ -78,7 +78,7 @@ public static class ProbeLibraryCalibration
 		};
 		derived.EncodingEvidence = "Reviewed probe library: b=(g/100)^2 / native measured-acquisition coefficient × 10^9 s/m2. " + profile.ProbeLibrary.Describe() + "\nApplication review: " + reviewEvidence;
 		derived.Warnings = [.. derived.Warnings, "Probe library applied to a derived acquisition revision; prior results retained. Recalculate with this encoding. No internal-reference or temperature factor is applied here."];
-		derived.Validate(requireImmutableBinding: true);
+		derived.Validate(true);
 		ct.ThrowIfCancellationRequested();
 		return derived;
 	}

@@ -42,7 +42,7 @@ public static class RawReferenceExtraction
         // unshifted spectrometer files themselves.
         if (study.Synthetic || study.Alignment is not null || study.AlignmentShiftsPpm is not null || study.Inputs.Length == 0)
             throw new InvalidOperationException("The raw shared-reference protocol requires an unaligned real Bruker acquisition with preserved input hashes.");
-        study.Validate(requireInputs: true);
+        study.Validate(true);
         study.VerifyOriginals(ct);
         ct.ThrowIfCancellationRequested();
         var hashes = SharedReferenceAttenuation.CaptureRawInputs(

@@ -72,7 +72,7 @@ public static class ReferenceDiscovery
                     // stimulated-echo PG experiment.
                     if (study.BSi.Length == study.Rows.Length &&
                         study.BSi.Distinct().Count() >= 6 &&
-                        study.Kind == ExperimentKind.DosyPgStimulatedEcho)
+                        study.Kind == AcquisitionKind.ConventionalDosy)
                     {
                         try
                         {

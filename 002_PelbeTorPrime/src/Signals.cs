@@ -122,7 +122,7 @@ public static class Signals {
 	}
 
 	public static void EnsureConventional(PrimeStudy study) {
-    if (study.Kind != PrimeAcquisitionKind.Conventional)
+    if (study.Kind != AcquisitionKind.ConventionalDosy)
 			throw new InvalidOperationException("Esta adquisición requiere reconstrucción espacial/secuencia revisada. Un kernel monoexponencial convencional no sustituye una reconstrucción SPEN o ultrafast.");
 	}
 
@@ -145,7 +145,7 @@ public static class Signals {
 			for (var k = -radius; k <= radius; k++) {
 				var mr = ids.Average(j => reference[j]); var my = ids.Average(j => y[j + k]);
 				double sr = 0, sy = 0, cross = 0;
-				foreach (var j in ids) { var a = reference[j] - mr, b = y[j + k] - my; sr += a * a; sy += b * b; cross += a * b; }
+				foreach (var j in ids) { double a = reference[j] - mr, b = y[j + k] - my; sr += a * a; sy += b * b; cross += a * b; }
 				// This is the Pearson correlation of the reference window against the shifted
 				// window. The 1e-300 floor avoids dividing by zero on flat data.
 				var value = cross / Math.Sqrt(Math.Max(1e-300, sr * sy));
