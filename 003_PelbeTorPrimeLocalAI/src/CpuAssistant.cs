@@ -47,7 +47,7 @@ public static class CpuAssistant
             };
             var parameters = new ModelParams(settings.Model)
             {
-                ContextSize = 4096, GpuLayerCount = 0, UseMemorymap = true,
+                ContextSize = 4096, GpuLayerCount = 0, LoadMode = LLamaLoadMode.MemoryMap,
                 Threads = Math.Clamp(Environment.ProcessorCount / 2, 1, 4),
                 BatchThreads = Math.Clamp(Environment.ProcessorCount / 2, 1, 4),
                 BatchSize = 256, UBatchSize = 64,
