@@ -497,7 +497,7 @@ public static class PrimeReports
         {
             var prepared = await PrimeZentetixReportFigures.PrepareAsync(session, folder, provider, UiText.Language, progress, ct);
             reportZentetix = prepared.Metadata;
-            zentetixUnavailable = prepared.UnavailableReason;
+            zentetixUnavailable = prepared.Unavailable;
             if (reportZentetix is null)
                 await PrimeJson.SaveAsync(System.IO.Path.Combine(folder, "zentetix_unavailable.json"), new { format="pelbetor.prime.report-zentetix-unavailable.v1", study=session.Study.Fingerprint, reason=zentetixUnavailable }, ct);
         }

@@ -10,7 +10,7 @@ public sealed class RegionComponents
  /// extraction, protocol) change the identity only when set; a distribution without them keeps its
  /// plain content hash.
  /// </summary>
- static string Identity(RegionDistribution d,string? protocol)=>PrimeJson.Hash(new{d.Id,d.StudyFingerprint,d.MeasuredD,d.CalibratedD,d.MassAxis,d.Weights,d.Calibration})is var n&&(d.MomentRelativeThreshold==0?n:PrimeJson.Hash(new{source=n,d.MomentRelativeThreshold}))is var rb&&(d.DistributionContract is null?rb:PrimeJson.Hash(new {source=rb,contract=d.DistributionContract,molecular=d.MolecularDistributionContract,amplituded=d.MassSettings.ResponseBasis})) is var contractIdentity&&(d.OriginalPointExtraction is null?contractIdentity:PrimeJson.Hash(new{source=contractIdentity,original=d.OriginalPointExtraction}))is var original&&(protocol is null?original:PrimeJson.Hash(new{source=original,protocol}));
+ static string Identity(RegionDistribution d,string? protocol){var n=PrimeJson.Hash(new{d.Id,d.StudyFingerprint,d.MeasuredD,d.CalibratedD,d.MassAxis,d.Weights,d.Calibration});var rb=d.MomentRelativeThreshold==0?n:PrimeJson.Hash(new{source=n,d.MomentRelativeThreshold});var contractIdentity=d.DistributionContract is null?rb:PrimeJson.Hash(new {source=rb,contract=d.DistributionContract,molecular=d.MolecularDistributionContract,amplituded=d.MassSettings.ResponseBasis});var original=d.OriginalPointExtraction is null?contractIdentity:PrimeJson.Hash(new{source=contractIdentity,original=d.OriginalPointExtraction});return protocol is null?original:PrimeJson.Hash(new{source=original,protocol});}
  /// <summary>
  /// The hash uses the requested protocol, which Validate later compares against the protocol the
  /// separation reports.
