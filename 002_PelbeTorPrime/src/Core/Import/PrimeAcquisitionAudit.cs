@@ -29,6 +29,16 @@ public sealed record PrimeAcquisitionAuditRecord
 
 public static class PrimeAcquisitionAudit
 {
+    /// <summary>Snapshot of an encoded study: one row per acquisition with its b, copies of the evidence and input hashes.</summary>
     public static PrimeAcquisitionAuditRecord Capture(PrimeStudy study, CancellationToken ct)
-        => throw new NotImplementedException("P3");
+    {
+        ct.ThrowIfCancellationRequested();
+        if (study.BSi.Length != study.Rows.Length) throw new InvalidDataException("The acquisition audit needs one b value per row.");
+        return new()
+        {
+            StudyFingerprint = study.Fingerprint, Synthetic = study.Synthetic, SourceProcessNumber = study.SourceProcessNumber, EncodingEvidence = study.EncodingEvidence,
+            Rows = [.. study.Rows.Select((r, i) => new PrimeAcquisitionAuditRow(r.Experiment, study.BSi[i], r.DeltaSeconds, r.TemperatureK, r.Sequence, r.Nucleus, r.Solvent))],
+            Inputs = [.. study.Inputs.Select(f => f with { })]
+        };
+    }
 }
