@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text.Json.Serialization;
+using PelbeTor.Prime;
 
 namespace PelbeTor.Core;
 
@@ -186,12 +187,53 @@ public sealed record ReferenceManualPointSelectionEvidence
 public static class ReferenceManualPointSelection
 {
     /// <summary>Automatic point choice; <c>Used</c> is index-aligned with the data's experiments.</summary>
-    public static ReferencePointSelectionOutcome Propose(ReferenceAttenuationReviewData data, CancellationToken ct = default) =>
-        throw new NotImplementedException("P7");
+    /// <remarks>
+    /// Walking up in b, a point is used while its window intensity is at least MinimumSnr noise units; the first
+    /// point below that floor and every point of larger b are rejected, so a noise tail never re-enters the fit.
+    /// </remarks>
+    public static ReferencePointSelectionOutcome Propose(ReferenceAttenuationReviewData data, CancellationToken ct = default)
+    {
+        SharedReferenceAttenuation.Check(data);
+        var policy = data.Spec.PointSelection ?? new(); var c = CultureInfo.InvariantCulture;
+        int n = data.Experiments.Length; var used = new bool[n]; var reasons = new string[n];
+        double? floor = null;
+        foreach (var i in Enumerable.Range(0, n).OrderBy(i => data.BSi[i]).ThenBy(i => i))
+        {
+            ct.ThrowIfCancellationRequested();
+            double snr = data.Intensities[i] / data.Noise[i];
+            if (floor is { } b && data.BSi[i] > b) reasons[i] = string.Create(c, $"b > {b:G4} s/m², past the S/N floor");
+            else if (!(snr >= policy.MinimumSnr)) { reasons[i] = string.Create(c, $"S/N {snr:G3} < {policy.MinimumSnr}"); floor ??= data.BSi[i]; }
+            else { used[i] = true; reasons[i] = ""; }
+        }
+        return new() { Policy = policy, Experiments = [.. data.Experiments], Used = used, Reasons = reasons };
+    }
 
     /// <summary>Fits the chosen subset and accepts it by the fit-quality gates.</summary>
-    public static ReferenceManualPointSelectionEvidence Assess(ReferenceAttenuationReviewData data, int[] selectedExperiments, string note, CancellationToken ct = default) =>
-        throw new NotImplementedException("P7");
+    public static ReferenceManualPointSelectionEvidence Assess(ReferenceAttenuationReviewData data, int[] selectedExperiments, string note, CancellationToken ct = default)
+    {
+        SharedReferenceAttenuation.Check(data);
+        ArgumentNullException.ThrowIfNull(selectedExperiments);
+        if (selectedExperiments.Distinct().Count() != selectedExperiments.Length || selectedExperiments.Any(e => !data.Experiments.Contains(e)))
+            throw new ArgumentException("The selected reference points must be distinct experiments of this ramp.");
+        int[] rows = [.. Enumerable.Range(0, data.Experiments.Length).Where(i => selectedExperiments.Contains(data.Experiments[i]))];
+        if (rows.Length < 3) throw new ArgumentException("Select at least three reference points.");
+        ct.ThrowIfCancellationRequested();
+        var (fit, _) = ArchivedFitIntegrity.Replay(data.BSi, data.Intensities, rows);
+        var policy = data.Spec.PointSelection ?? new();
+        int distinct = rows.Select(i => data.BSi[i]).Distinct().Count();
+        return new()
+        {
+            Policy = policy, SelectedExperiments = [.. rows.Select(i => data.Experiments[i])],
+            RejectedExperiments = [.. data.Experiments.Where(e => !selectedExperiments.Contains(e))],
+            MeasuredD = fit.Decay, DStandardError = fit.DecaySE, R2 = fit.R2, DistinctBValues = distinct,
+            Accepted = Passes(policy, fit, distinct), Note = note ?? ""
+        };
+    }
+
+    /// <summary>The fit-quality gates: positive finite D, R², SE/D and the number of distinct b.</summary>
+    internal static bool Passes(ReferencePointSelectionPolicy policy, NativeDecayFit fit, int distinctB) =>
+        double.IsFinite(fit.Decay) && fit.Decay > 0 && double.IsFinite(fit.DecaySE) && fit.DecaySE >= 0 && fit.R2 >= policy.MinimumR2 &&
+        fit.DecaySE / fit.Decay <= policy.MaximumRelativeStandardError && distinctB >= policy.MinimumDistinctB;
 }
 
 /// <summary>Readable summary of an automatic reference point selection.</summary>
@@ -214,8 +256,25 @@ public static class ReferencePointSelectionReporting
 public static class SharedReferenceAttenuation
 {
     /// <summary>Full paths and upper-case SHA-256 of exactly the raw files the extraction reads.</summary>
-    public static IReadOnlyList<ReferenceInputHash> CaptureRawInputs(string root, int[] experiments, int processNumber, CancellationToken ct = default) =>
-        throw new NotImplementedException("P7");
+    /// <remarks>acqus (encoding, timing) and pdata/&lt;p&gt;/procs and 1r (the frame) of each experiment, in experiment order.</remarks>
+    public static IReadOnlyList<ReferenceInputHash> CaptureRawInputs(string root, int[] experiments, int processNumber, CancellationToken ct = default)
+    {
+        if (string.IsNullOrWhiteSpace(root) || experiments is not { Length: > 0 } || experiments.Any(e => e < 1) || processNumber < 1)
+            throw new ArgumentException("A raw reference capture needs a data root, experiments and a positive processing number.");
+        var result = new List<ReferenceInputHash>();
+        string process = processNumber.ToString(CultureInfo.InvariantCulture);
+        foreach (var experiment in experiments)
+        {
+            ct.ThrowIfCancellationRequested();
+            var folder = Path.GetFullPath(Path.Combine(root, experiment.ToString(CultureInfo.InvariantCulture)));
+            foreach (var file in new[] { Path.Combine(folder, "acqus"), Path.Combine(folder, "pdata", process, "procs"), Path.Combine(folder, "pdata", process, "1r") })
+            {
+                if (!File.Exists(file)) throw new FileNotFoundException("A raw reference input is missing: " + file, file);
+                result.Add(new(file, TraceabilityService.ComputeFileSha256(file)));
+            }
+        }
+        return result;
+    }
 
     /// <summary>Rehashes every pinned file; a missing file or a changed hash throws.</summary>
     public static void VerifyInputs(IEnumerable<ReferenceInputHash> inputs, CancellationToken ct = default)
@@ -243,14 +302,83 @@ public static class SharedReferenceAttenuation
     }
 
     /// <summary>Integrates each unbinned frame over the window, applies the spec's selection and fits ln I against b·1e-9.</summary>
+    /// <remarks>
+    /// Rows: the confirmed manual mask, the automatic rule of <see cref="ReferenceManualPointSelection.Propose"/>, or all.
+    /// The fit is <see cref="NativeScience.Fit"/> of the signed window means against b·1e-9 (D in 1e-9 m²/s); a fit that
+    /// fails the window's gates, or a manual mask assessed on other data, throws.
+    /// </remarks>
     public static ReferenceExtractionEvidence Fit(ReferenceExtractionSpec spec, IReadOnlyList<SpectrumData> frames, double[] bSi,
-        IReadOnlyList<ReferenceInputHash> inputs, CancellationToken ct = default) =>
-        throw new NotImplementedException("P7");
+        IReadOnlyList<ReferenceInputHash> inputs, CancellationToken ct = default)
+    {
+        var data = Inspect(spec, frames, bSi, inputs, ct);
+        int n = data.Experiments.Length; var manual = data.Spec.ManualSelection; ReferencePointSelectionOutcome? automatic = null;
+        if (manual is not null && manual.SelectedExperimentIds.Any(e => !data.Experiments.Contains(e)))
+            throw new InvalidDataException("The confirmed manual reference mask names experiments outside this ramp.");
+        if (manual is null && data.Spec.PointSelection is not null) automatic = ReferenceManualPointSelection.Propose(data, ct);
+        int[] rows = [.. Enumerable.Range(0, n).Where(i => manual?.SelectedExperimentIds.Contains(data.Experiments[i]) ?? automatic?.Used[i] ?? true)];
+        if (rows.Length < 3) throw new InvalidOperationException("Fewer than three usable reference points in the window; review the window or its points.");
+        ct.ThrowIfCancellationRequested();
+        var (fit, prediction) = ArchivedFitIntegrity.Replay(data.BSi, data.Intensities, rows);
+        var policy = data.Spec.PointSelection ?? new();
+        int distinct = rows.Select(i => data.BSi[i]).Distinct().Count();
+        if (!ReferenceManualPointSelection.Passes(policy, fit, distinct) || manual is { Evidence.Accepted: false })
+            throw new InvalidOperationException(string.Create(CultureInfo.InvariantCulture,
+                $"Reference fit not accepted: D = {fit.Decay:G6}·10⁻⁹ m²/s, SE/D = {fit.DecaySE / fit.Decay:G3}, R² = {fit.R2:F4}, {distinct} distinct b (gates R² ≥ {policy.MinimumR2}, SE/D ≤ {policy.MaximumRelativeStandardError}, ≥ {policy.MinimumDistinctB} b)."));
+        if (manual is not null && !ArchivedFitIntegrity.Near(manual.Evidence.MeasuredD, fit.Decay, 1e-12, 1e-8))
+            throw new InvalidDataException("The confirmed manual reference mask was assessed on other data; review its points on this ramp again.");
+        return new()
+        {
+            Spec = data.Spec, Experiments = data.Experiments, BSi = data.BSi, Intensities = data.Intensities, Noise = data.Noise,
+            Prediction = prediction, InputHashes = data.InputHashes, MeasuredD = fit.Decay, DStandardError = fit.DecaySE, R2 = fit.R2,
+            PointSelection = automatic, ManualSelection = manual
+        };
+    }
 
     /// <summary>The same window extraction as <see cref="Fit"/>, without selection or fit.</summary>
+    /// <remarks>
+    /// Intensity: mean over the window points (|δ − centre| ≤ half-width) of the frame's 1r × 2^NC_proc, as
+    /// <c>Signals.Extract</c> averages; noise: <c>Signals.Noise</c> of the whole frame over √(window points).
+    /// </remarks>
     public static ReferenceAttenuationReviewData Inspect(ReferenceExtractionSpec spec, IReadOnlyList<SpectrumData> frames, double[] bSi,
-        IReadOnlyList<ReferenceInputHash> inputs, CancellationToken ct = default) =>
-        throw new NotImplementedException("P7");
+        IReadOnlyList<ReferenceInputHash> inputs, CancellationToken ct = default)
+    {
+        ArgumentNullException.ThrowIfNull(spec); ArgumentNullException.ThrowIfNull(frames); ArgumentNullException.ThrowIfNull(bSi); ArgumentNullException.ThrowIfNull(inputs);
+        spec.Validate();
+        if (frames.Count < 3 || bSi.Length != frames.Count || frames.Any(f => f?.Ppm is null || f.Intensity is null))
+            throw new InvalidDataException("A raw reference window needs at least three frames, each with one b value.");
+        var ppm = frames[0].Ppm;
+        if (frames.Any(f => !f.Ppm.AsSpan().SequenceEqual(ppm) || f.Intensity.Length != ppm.Length || !double.IsFinite(f.ProcessedIntensityScale) || f.ProcessedIntensityScale <= 0))
+            throw new InvalidDataException("The reference frames must share one ppm axis and carry a positive intensity scale.");
+        int[] window = [.. Enumerable.Range(0, ppm.Length).Where(j => Math.Abs(ppm[j] - spec.CenterPpm) <= spec.HalfWidthPpm)];
+        if (window.Length < 2) throw new ArgumentException("The reference window holds fewer than 2 spectral points; widen it.");
+        var intensities = new double[frames.Count]; var noise = new double[frames.Count];
+        for (int i = 0; i < frames.Count; i++)
+        {
+            ct.ThrowIfCancellationRequested();
+            var scale = frames[i].ProcessedIntensityScale; var y = frames[i].Intensity.Select(v => v * scale).ToArray();
+            intensities[i] = window.Average(j => y[j]);
+            noise[i] = Signals.Noise(y) / Math.Sqrt(window.Length);
+        }
+        var data = new ReferenceAttenuationReviewData
+        {
+            Spec = PrimeJson.Clone(spec), Experiments = [.. frames.Select(f => f.ExperimentNumber)], BSi = [.. bSi],
+            Intensities = intensities, Noise = noise, InputHashes = [.. inputs]
+        };
+        Check(data);
+        return data;
+    }
+
+    /// <summary>Throws unless the review rows are complete, finite and pinned to original files.</summary>
+    internal static void Check(ReferenceAttenuationReviewData data)
+    {
+        ArgumentNullException.ThrowIfNull(data);
+        int n = data.Experiments?.Length ?? 0;
+        if (data.Spec is null || n < 3 || data.Experiments!.Distinct().Count() != n || data.Experiments!.Any(e => e < 1) ||
+            data.BSi?.Length != n || data.Intensities?.Length != n || data.Noise?.Length != n ||
+            data.BSi.Concat(data.Intensities).Concat(data.Noise).Any(v => !double.IsFinite(v)) || data.BSi.Any(b => b < 0) || data.Noise.Any(v => v <= 0) ||
+            data.InputHashes is not { Length: > 0 } || data.InputHashes.Any(h => h is null || !Path.IsPathFullyQualified(h.Path) || !IsSha256(h.Sha256)))
+            throw new InvalidDataException("Incomplete or non-finite raw reference window data.");
+    }
 
     internal static bool IsSha256(string? value) => value is { Length: 64 } && value.All(Uri.IsHexDigit);
 }
@@ -270,7 +398,40 @@ public static class ArchivedFitIntegrity
     /// Re-derives an archived mono-exponential fit (b scaled by 1e-9) from the used rows and throws
     /// <see cref="InvalidDataException"/> if the prediction, D, its SE or R² differ.
     /// </summary>
+    /// <remarks>
+    /// Protocol 1 is <see cref="NativeScience.Fit"/> on the signed observations of the used rows, as Signals.Fit runs it.
+    /// Tolerances are those of the peak replay (PrimeSupport.2.cs): 1e-8 of the largest |observation| per predicted
+    /// point, 1e-8 relative for D and SE, 1e-8 absolute for R².
+    /// </remarks>
     public static void Check(double[] bSi, double[] observed, double[] prediction, int[] usedRows, double measuredD,
-        double dStandardError, double r2, int rejectedRowCount, int fitProtocolVersion) =>
-        throw new NotImplementedException("P7");
+        double dStandardError, double r2, int rejectedRowCount, int fitProtocolVersion)
+    {
+        if (fitProtocolVersion != 1) throw new InvalidDataException("Unknown archived fit protocol.");
+        int n = bSi?.Length ?? 0;
+        if (n == 0 || observed?.Length != n || prediction?.Length != n || usedRows is null || usedRows.Length < 3 ||
+            usedRows.Distinct().Count() != usedRows.Length || usedRows.Any(i => i < 0 || i >= n) || rejectedRowCount != n - usedRows.Length ||
+            bSi!.Concat(observed).Concat(prediction).Any(v => !double.IsFinite(v)))
+            throw new InvalidDataException("The archived fit rows are incomplete or inconsistent.");
+        var (fit, replayed) = Replay(bSi!, observed!, [.. usedRows.Order()]);
+        double tolerance = Math.Max(1e-25, observed.Max(Math.Abs) * 1e-8);
+        if (replayed.Where((v, i) => Math.Abs(v - prediction[i]) > tolerance).Any() || !Near(measuredD, fit.Decay, 1e-12, 1e-8) ||
+            !Near(dStandardError, fit.DecaySE, 1e-12, 1e-8) || !Near(r2, fit.R2, 1e-8, 0))
+            throw new InvalidDataException("The archived D, its error, R² or prediction do not reproduce from the archived observations.");
+    }
+
+    /// <summary>
+    /// Mono-exponential fit of the used rows (x = b·1e-9) and its curve at every row: the fit's own prediction on used
+    /// rows, A·exp(−D·x) elsewhere with A taken from the used row of smallest b.
+    /// </summary>
+    internal static (NativeDecayFit Fit, double[] Prediction) Replay(double[] bSi, double[] observed, int[] rows)
+    {
+        var x = rows.Select(i => bSi[i] * 1e-9).ToArray();
+        var fit = NativeScience.Fit(x, [.. rows.Select(i => observed[i])], true);
+        if (fit.Prediction?.Length != rows.Length) throw new InvalidDataException("The mono-exponential fit returned an incomplete prediction.");
+        int anchor = Enumerable.Range(0, rows.Length).MinBy(j => x[j]);
+        double amplitude = fit.Prediction[anchor] * Math.Exp(fit.Decay * x[anchor]);
+        var prediction = bSi.Select(b => amplitude * Math.Exp(-fit.Decay * (b * 1e-9))).ToArray();
+        for (int j = 0; j < rows.Length; j++) prediction[rows[j]] = fit.Prediction[j];
+        return (fit, prediction);
+    }
 }

@@ -1,4 +1,5 @@
 using System.Globalization;
+using PelbeTor.Prime;
 
 namespace PelbeTor.Core;
 
@@ -153,13 +154,66 @@ public sealed record ReferenceFactorTransferResolution(double Factor, string Dec
 public static class ReferenceFactorTransfer
 {
     /// <summary>Rebuilds the context from the Bruker acquisition; b values must equal the import's bit for bit.</summary>
+    /// <remarks>b = (g/100)² / c × 1e9 with c from <see cref="NativeCalibration.Resolve"/>, in PrimeImport.Bruker's expression order.</remarks>
     public static ReferenceFactorTransferContext CaptureContext(SampleConfiguration configuration, AnalysisSettings analysis,
-        string sampleIdentity, CancellationToken ct = default) =>
-        throw new NotImplementedException("P7");
+        string sampleIdentity, CancellationToken ct = default)
+    {
+        ArgumentNullException.ThrowIfNull(configuration); ArgumentNullException.ThrowIfNull(analysis);
+        ct.ThrowIfCancellationRequested();
+        if (string.IsNullOrWhiteSpace(configuration.DataRoot)) throw new ArgumentException("The transfer context needs the acquisition root.");
+        var root = Path.GetFullPath(configuration.DataRoot).TrimEnd('\\', '/');
+        var experiments = ExperimentExpression.Parse(configuration.ExperimentExpression);
+        var inputs = SharedReferenceAttenuation.CaptureRawInputs(root, experiments, configuration.ProcessNumber, ct);
+        var discovered = new BrukerSpectrumService().Discover(root, configuration.ProcessNumber, analysis.CustomCalibration is { } profile ? [profile] : null);
+        var rows = experiments.Select(n => discovered.SingleOrDefault(e => e.Number == n) ?? throw new InvalidDataException($"Experiment {n} does not exist.")).ToArray();
+        if (rows.Select(e => e.ObservedNucleus).Distinct().Count() != 1 || rows.Select(e => e.Solvent).Distinct().Count() != 1 ||
+            rows.Any(e => e.TemperatureK is null || e.GradientPercent is null))
+            throw new InvalidDataException("A transfer context needs one ramp: one nucleus and solvent, and TE and GPZ6 on every experiment.");
+        var acquisitions = rows.Select(e => new ReferenceFactorTransferAcquisition(
+            Math.Pow(e.GradientPercent!.Value / 100, 2) / NativeCalibration.Resolve(analysis, e).TeslaPerMeter * 1.0e9,
+            e.TemperatureK!.Value, e.BigDeltaSeconds, e.PulseProgram)).ToArray();
+        ct.ThrowIfCancellationRequested();
+        SharedReferenceAttenuation.VerifyInputs(inputs, ct);
+        var context = new ReferenceFactorTransferContext
+        {
+            DataRoot = root, ProcessNumber = configuration.ProcessNumber, SampleIdentity = sampleIdentity, ExperimentNumbers = experiments,
+            Acquisitions = acquisitions, Nucleus = rows[0].ObservedNucleus, Solvent = InternalReferenceCatalogue.NormalizeSolvent(rows[0].Solvent),
+            InputHashes = [.. inputs], ActiveLocalReferenceLabels = [.. configuration.References.Where(r => r.Enabled).Select(r => r.Label)]
+        };
+        context = context with { ContextSha256 = context.ComputeSha256() };
+        context.Validate();
+        return context;
+    }
 
+    /// <summary>Binds a certified local factor to its context and evidence; the evidence must pass the current selection policy.</summary>
     public static ReferenceFactorTransferSource CaptureSource(ReferenceFactorTransferContext context, ReferenceExtractionEvidence evidence,
-        ReferenceFactorSourceRequest request, bool replayOriginalFiles, CancellationToken ct = default) =>
-        throw new NotImplementedException("P7");
+        ReferenceFactorSourceRequest request, bool replayOriginalFiles, CancellationToken ct = default)
+    {
+        ArgumentNullException.ThrowIfNull(context); ArgumentNullException.ThrowIfNull(evidence); ArgumentNullException.ThrowIfNull(request);
+        ct.ThrowIfCancellationRequested();
+        context.Validate();
+        SelectedRows(evidence);
+        if (replayOriginalFiles)
+        {
+            SharedReferenceAttenuation.VerifyInputs(context.InputHashes, ct);
+            SharedReferenceAttenuation.VerifyInputs(evidence.InputHashes, ct);
+        }
+        var source = new ReferenceFactorTransferSource
+        {
+            Context = PrimeJson.Clone(context), Evidence = PrimeJson.Clone(evidence), Label = request.Label, RadiusAngstrom = request.RadiusAngstrom,
+            ExpectedD = request.ExpectedD, ReferenceFactor = request.ReferenceFactor, ReferenceCI95 = request.ReferenceCI95, ViscosityPaS = request.ViscosityPaS,
+            IdentityEvidence = request.IdentityEvidence, SourceRevisionId = request.SourceRevisionId, SourceRevisionKind = request.SourceRevisionKind,
+            SourceArtifact = request.SourceArtifact, Actor = request.Actor, OriginalFilesReplayed = replayOriginalFiles
+        };
+        source = source with { SourceSha256 = source.ComputeSha256() };
+        source.Validate();
+        return source;
+    }
+
+    /// <summary>Largest source/target difference of mean acquisition temperature listed as admissible; beyond it, incompatible.</summary>
+    public const double MaximumTemperatureDifferenceK = 5;
+    /// <summary>Smaller temperature differences are not listed.</summary>
+    const double ListedTemperatureDifferenceK = 0.1;
 
     /// <summary>Validates the evidence under the current policy and returns the indices of its selected rows.</summary>
     public static int[] SelectedRows(ReferenceExtractionEvidence evidence)
@@ -172,8 +226,41 @@ public static class ReferenceFactorTransfer
     }
 
     /// <summary>Whether the source factor may be applied to the target, and the admissible differences.</summary>
-    public static (bool Compatible, string[] Differences) CheckTarget(ReferenceFactorTransferSource source, ReferenceFactorTransferContext target) =>
-        throw new NotImplementedException("P7");
+    /// <remarks>
+    /// Incompatible: the source's own acquisition, another nucleus, pulse program or (unknown) solvent, active local
+    /// references on the target, or a mean temperature more than <see cref="MaximumTemperatureDifferenceK"/> away; the
+    /// reasons are returned. Admissible and listed: temperature, Δ (d20) and a b range beyond the source's.
+    /// </remarks>
+    public static (bool Compatible, string[] Differences) CheckTarget(ReferenceFactorTransferSource source, ReferenceFactorTransferContext target)
+    {
+        ArgumentNullException.ThrowIfNull(source); ArgumentNullException.ThrowIfNull(target);
+        source.Validate(); target.Validate();
+        var s = source.Context; var c = CultureInfo.InvariantCulture; bool es = UiText.Language == "es";
+        string L(string spanish, string english) => es ? spanish : english;
+        static string Join<T>(IEnumerable<T> values) => string.Join("/", values.Distinct().Order());
+        var blocking = new List<string>();
+        double dT = target.MeanTemperatureK - s.MeanTemperatureK;
+        if (s.DataRoot.Equals(target.DataRoot, StringComparison.OrdinalIgnoreCase) && s.ProcessNumber == target.ProcessNumber && s.ExperimentNumbers.SequenceEqual(target.ExperimentNumbers))
+            blocking.Add(L("el destino es la propia adquisición de origen", "the target is the source acquisition itself"));
+        if (target.Nucleus != s.Nucleus) blocking.Add(L("núcleo", "nucleus") + $" {target.Nucleus} ≠ {s.Nucleus}");
+        if (Join(target.Acquisitions.Select(a => a.PulseProgram)) != Join(s.Acquisitions.Select(a => a.PulseProgram)))
+            blocking.Add(L("secuencia", "pulse program") + $" {Join(target.Acquisitions.Select(a => a.PulseProgram))} ≠ {Join(s.Acquisitions.Select(a => a.PulseProgram))}");
+        if (target.Solvent.Length == 0 || target.Solvent != s.Solvent)
+            blocking.Add(L("disolvente", "solvent") + $" {(target.Solvent.Length == 0 ? "?" : target.Solvent)} ≠ {s.Solvent}");
+        if (target.ActiveLocalReferenceLabels.Length > 0) blocking.Add(L("el destino tiene patrones locales activos", "the target has active local references"));
+        if (!(Math.Abs(dT) <= MaximumTemperatureDifferenceK))
+            blocking.Add(string.Create(c, $"|ΔT| = {Math.Abs(dT):F2} K > {MaximumTemperatureDifferenceK} K"));
+        if (blocking.Count > 0) return (false, [.. blocking]);
+        var differences = new List<string>();
+        if (Math.Abs(dT) > ListedTemperatureDifferenceK)
+            differences.Add(string.Create(c, $"{L("T media", "mean T")} {target.MeanTemperatureK:F2} K {L("frente a", "vs")} {s.MeanTemperatureK:F2} K"));
+        if (Join(target.Acquisitions.Select(a => a.BigDeltaSeconds)) != Join(s.Acquisitions.Select(a => a.BigDeltaSeconds)))
+            differences.Add(string.Create(c, $"Δ (d20) {Join(target.Acquisitions.Select(a => a.BigDeltaSeconds.ToString("G6", c)))} s {L("frente a", "vs")} {Join(s.Acquisitions.Select(a => a.BigDeltaSeconds.ToString("G6", c)))} s"));
+        double targetMax = target.Acquisitions.Max(a => a.BSi), sourceMax = s.Acquisitions.Max(a => a.BSi);
+        if (targetMax > sourceMax)
+            differences.Add(string.Create(c, $"{L("b máxima del destino", "target maximum b")} {targetMax:G4} s/m² > {L("la del origen", "source's")} {sourceMax:G4} s/m²"));
+        return (true, [.. differences]);
+    }
 
     /// <summary>Re-checks that the decision targets this context and returns the certified source factor.</summary>
     public static ReferenceFactorTransferResolution Resolve(ReferenceFactorTransferDecision decision, ReferenceFactorTransferContext context, CancellationToken ct = default)
