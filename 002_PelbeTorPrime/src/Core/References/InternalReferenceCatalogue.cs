@@ -33,7 +33,7 @@ public static class InternalReferenceCatalogue
             "Tetrakis(trimetilsilil)silano, Si[Si(CH3)3]4, CAS 4098-98-0; singlete (CH3)3Si, 36 H",
             "Singlete δH ≈ 0.2 ppm frente a TMS; Rh estimado del volumen de van der Waals (no es una D medida)",
             "¹H en CDCl3. Confirme identidad y sustituya Rh por el valor medido en el laboratorio si lo tiene; TMS (0.00) y siliconas (0.07) caen en la misma ventana.",
-            ["δH: espectros de referencia de TTMS (≈0.2 ppm; 0.17 ppm en estado sólido)", RadiusSource]),
+            ["δH ≈ 0.2 ppm en CDCl3 (espectros de catálogo de TTMS; 0.17 ppm en RMN de sólidos): verifíquelo con el espectro propio", RadiusSource]),
         new("tms", "TMS", ["CDCl3"], [0.00], 0.05, VolumeRadius(4, 12, 1),
             "Tetrametilsilano, Si(CH3)4, CAS 75-76-3",
             "δH = 0 por definición de la escala; propuesto como referencia interna de difusión; Rh estimado del volumen de van der Waals",

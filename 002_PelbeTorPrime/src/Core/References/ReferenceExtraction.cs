@@ -201,7 +201,7 @@ public static class ReferenceManualPointSelection
         {
             ct.ThrowIfCancellationRequested();
             double snr = data.Intensities[i] / data.Noise[i];
-            if (floor is { } b && data.BSi[i] > b) reasons[i] = string.Create(c, $"b > {b:G4} s/m², past the S/N floor");
+            if (floor is { } b && data.BSi[i] > b) reasons[i] = string.Create(c, $"b > {b:G4} s/m² (after S/N < {policy.MinimumSnr})");
             else if (!(snr >= policy.MinimumSnr)) { reasons[i] = string.Create(c, $"S/N {snr:G3} < {policy.MinimumSnr}"); floor ??= data.BSi[i]; }
             else { used[i] = true; reasons[i] = ""; }
         }
