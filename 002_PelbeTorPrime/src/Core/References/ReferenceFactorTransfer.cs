@@ -154,7 +154,7 @@ public sealed record ReferenceFactorTransferResolution(double Factor, string Dec
 public static class ReferenceFactorTransfer
 {
     /// <summary>Rebuilds the context from the Bruker acquisition; b values must equal the import's bit for bit.</summary>
-    /// <remarks>b = (g/100)² / c × 1e9 with c from <see cref="NativeCalibration.Resolve"/>, in PrimeImport.Bruker's expression order.</remarks>
+    /// <remarks>b from <see cref="NativeCalibration.B"/> with c from <see cref="NativeCalibration.Resolve"/>, as PrimeImport.Bruker computes it.</remarks>
     public static ReferenceFactorTransferContext CaptureContext(SampleConfiguration configuration, AnalysisSettings analysis,
         string sampleIdentity, CancellationToken ct = default)
     {
@@ -170,7 +170,7 @@ public static class ReferenceFactorTransfer
             rows.Any(e => e.TemperatureK is null || e.GradientPercent is null))
             throw new InvalidDataException("A transfer context needs one ramp: one nucleus and solvent, and TE and GPZ6 on every experiment.");
         var acquisitions = rows.Select(e => new ReferenceFactorTransferAcquisition(
-            Math.Pow(e.GradientPercent!.Value / 100, 2) / NativeCalibration.Resolve(analysis, e).TeslaPerMeter * 1.0e9,
+            NativeCalibration.B(e.GradientPercent!.Value, NativeCalibration.Resolve(analysis, e).TeslaPerMeter),
             e.TemperatureK!.Value, e.BigDeltaSeconds, e.PulseProgram)).ToArray();
         ct.ThrowIfCancellationRequested();
         SharedReferenceAttenuation.VerifyInputs(inputs, ct);
