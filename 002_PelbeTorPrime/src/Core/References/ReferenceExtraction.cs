@@ -301,7 +301,7 @@ public static class SharedReferenceAttenuation
             .Distinct().OrderBy(i => i.Path, StringComparer.Ordinal).ThenBy(i => i.Sha256, StringComparer.Ordinal).ToArray());
     }
 
-    /// <summary>Integrates each unbinned frame over the window, applies the spec's selection and fits ln I against b·1e-9.</summary>
+    /// <summary>Integrates each unbinned frame over the window, applies the spec's selection and fits I = A·exp(−D·b·1e-9).</summary>
     /// <remarks>
     /// Rows: the confirmed manual mask, the automatic rule of <see cref="ReferenceManualPointSelection.Propose"/>, or all.
     /// The fit is <see cref="NativeScience.Fit"/> of the signed window means against b·1e-9 (D in 1e-9 m²/s); a fit that
