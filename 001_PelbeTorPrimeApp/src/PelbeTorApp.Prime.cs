@@ -20,5 +20,6 @@ internal enum PrimeReferencePreflightAction
     ReviewPoints = 2,
     TransferSuggested = 3,
     TransferArchive = 4,
-    WithoutReference = 5
+    WithoutReference = 5,
+    ChangeTransferSource = 6
 }
