@@ -26,7 +26,7 @@ public partial class PelbeTorApp : Application
             selfCheck = true;
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
             bool capture = e.Args[mode].Contains("capture", StringComparison.OrdinalIgnoreCase);
-            string? folder = capture ? Option(e.Args, e.Args[mode]) : null;
+            string? folder = capture ? Option(e.Args, e.Args[mode].Split('=')[0]) : null;
             // A self-check never reads or writes the user's own assistant preferences.
             if (preferences.Length == 0) preferences = Path.Combine(Path.GetTempPath(), "PelbeTorPrime-check", "assistant.json");
             Shutdown(await PrimeWindow.RunSelfCheckAsync(preferences, folder, capture));
