@@ -22,6 +22,7 @@ public partial class MainWindow
     {
         DesktopUiLocalization.SetSkip(LanguageChoice, true);
         DesktopUiLocalization.SetSkip(Method, true);
+        Status.Text = UiText.TranslateDisplay(Status.Text);
         SelectLanguageItem();
     }
 
@@ -52,6 +53,8 @@ public partial class MainWindow
         referencePreflightButton.Content = BatchL("Revisar referencias", "Review references");
         referencePreflightButton.ToolTip = BatchL("Revisa referencias internas, transferencias y puntos antes de calcular; no calcula ni cambia resultados.", "Reviews internal references, transfers and points before calculating; it neither calculates nor changes results.");
         LabelProjectionButtons();
+        if (session.Study is null) MapHeading.Text = BatchL("Espectro / DOSY", "Spectrum / DOSY");
+        if (selected is null) SelectedLabel.Text = BatchL("Sin selección", "No selection");
         DesktopUiLocalization.Apply(this, UiText.Language);
         ThresholdLabel.Text = BatchL("Umbral visual", "Visual threshold") + " · " + Plot.Threshold.ToString("P1", UiText.Culture);
         RefreshDiffusionAlgorithmLanguage();
@@ -60,8 +63,8 @@ public partial class MainWindow
 
     // ---- Map display (J13, J15) ----
     string CurrentMapAlgorithmLabel => session.Map is not { } map ? "" :
-        map.Options.UseDiffusionInversionLibrary ? "Diffusion-Inversion · Tikhonov" :
-        DiffusionAlgorithmCatalogue.Find(DiffusionAlgorithmCatalogue.SelectionId(map.Options.Solver))?.Label(UiText.Language) ?? map.Options.Solver.Algorithm;
+        (map.Options.UseDiffusionInversionLibrary ? "api" : DiffusionAlgorithmCatalogue.SelectionId(map.Options.Solver)) is var id
+        && DiffusionAlgorithmCatalogue.Find(id) is { } entry ? entry.Label(UiText.Language) : id;
 
     /// <summary>Export needs a study and no running operation; the tool tip says whether map figures will be included.</summary>
     void RefreshFigureExport()
@@ -110,7 +113,7 @@ public partial class MainWindow
     {
         if (session.Flow is { } flow)
             return BatchL("Convección · ", "Convection · ") + string.Join(" | ", flow.Diagnoses.Select(d =>
-                d.Input.Label + ": " + UiText.TranslateDisplay(PrimeConvection.Explain(d, session.FinalCorrection is not null).Split('\n')[0])));
+                d.Input.Label + ": " + UiText.TranslateDisplay(PrimeConvection.Explain(d).Split('\n')[0])));
         return BatchL("Convección: sin diagnóstico en esta sesión (necesita varias rampas reales).", "Convection: not diagnosed in this session (needs several real ramps).");
     }
 
