@@ -251,7 +251,8 @@ public static class DosyProjectionFitter
         return Build(g, raw, axis, massModel, options, protocol, representation, field, bands, status, unresolved);
     }
 
-    /// <summary>One band per prominent lobe (valleys split the lobes; beyond the cap the least prominent maxima are merged and counted unresolved).</summary>
+    /// <summary>One band per prominent lobe, valleys splitting the lobes. Beyond the cap the least prominent maxima are merged into their
+    /// lobe, which becomes a mixture, and counted unresolved.</summary>
     static (string, int) Lateral(ProjectionGrid g, int cap, bool fixedOrder, List<Band> bands, CancellationToken ct)
     {
         var modes = g.Modes(ModeProminence);
@@ -262,25 +263,29 @@ public static class DosyProjectionFitter
             ct.ThrowIfCancellationRequested();
             int lo = k == 0 ? 0 : Valley(g, peaks[k - 1], peaks[k]) + 1, hi = k + 1 == peaks.Length ? g.Bins.Length - 1 : Valley(g, peaks[k], peaks[k + 1]);
             int[] bins = g.Bins[lo..(hi + 1)];
+            int hidden = modes.Count(m => m.Peak >= lo && m.Peak <= hi) - 1;
             if (peaks[k] == 0 || peaks[k] == g.Bins.Length - 1)
             {
                 var curve = Within(g.O, bins);
                 bands.Add(new Band { Kind = "censored-continuous", Curve = curve, LogCenter = g.L[g.Bins[peaks[k]]], SigmaLog = Spread(g, curve) });
                 continue;
             }
-            var one = g.Fit(g.O, [g.Seed(g.O, new double[g.N], bins)!.Value], bins);
-            Term[]? two = g.Seed(g.O, g.Curve(one), bins) is { } second && bins.Length >= 6 ? g.Fit(g.O, [.. one, second], bins) : null;
-            if (two is not null)
+            // Gaussians one at a time inside the lobe: as many as its merged maxima, or a second one when the 1-SE rule prefers it.
+            Term[] terms = [];
+            while (terms.Length < Math.Max(1, hidden + 1) && g.Seed(g.O, g.Curve(terms), bins) is { } seed) terms = g.Fit(g.O, [.. terms, seed], bins);
+            bool mixture = hidden > 0;
+            if (!mixture && bins.Length >= 6 && g.Seed(g.O, g.Curve(terms), bins) is { } second)
             {
-                var (m1, _) = g.BlockError(Shapes(g, one), bins); var (m2, se2) = g.BlockError(Shapes(g, two), bins);
-                if (m1 > m2 + Math.Max(se2, ErrorTolerance) && two.All(t => g.Area(g.Curve([t])) >= MinimumArea * g.Area(g.O)))
-                {
-                    var curve = Within(g.Curve(two), bins); int top = bins.MaxBy(i => curve[i]);
-                    bands.Add(new Band { Kind = "mixture", Curve = curve, LogCenter = g.L[top], SigmaLog = Spread(g, curve) }); unresolved++;
-                    continue;
-                }
+                var two = g.Fit(g.O, [.. terms, second], bins);
+                var (m1, _) = g.BlockError(Shapes(g, terms), bins); var (m2, se2) = g.BlockError(Shapes(g, two), bins);
+                if (m1 > m2 + Math.Max(se2, ErrorTolerance) && two.All(t => g.Area(g.Curve([t])) >= MinimumArea * g.Area(g.O))) { terms = two; mixture = true; unresolved++; }
             }
-            bands.Add(new Band { Kind = Classify(g, one[0].Mu, one[0].Sigma), Curve = Within(g.Curve(one), bins), LogCenter = one[0].Mu, SigmaLog = one[0].Sigma });
+            if (mixture)
+            {
+                var curve = Within(g.Curve(terms), bins); int top = bins.MaxBy(i => curve[i]);
+                bands.Add(new Band { Kind = "mixture", Curve = curve, LogCenter = g.L[top], SigmaLog = Spread(g, curve) });
+            }
+            else bands.Add(new Band { Kind = Classify(g, terms[0].Mu, terms[0].Sigma), Curve = Within(g.Curve(terms), bins), LogCenter = terms[0].Mu, SigmaLog = terms[0].Sigma });
         }
         return (fixedOrder ? "fixed_components" : merged > 0 ? "maximum_components" : "target_reached", unresolved);
     }

@@ -80,7 +80,7 @@ internal sealed class ProjectionGrid
         int lo = best, hi = best;
         while (lo > 0 && r[lo - 1] >= r[best] / 2) lo--;
         while (hi + 1 < r.Length && r[hi + 1] >= r[best] / 2) hi++;
-        double half = (L[bins[hi]] - L[bins[lo]] + W[bins[best]]) / 2;
+        double half = (Math.Abs(L[bins[hi]] - L[bins[lo]]) + W[bins[best]]) / 2;
         return new Term(r[best], L[bins[best]], Math.Clamp(half / Math.Sqrt(2 * Math.Log(2)), SigmaMin * 1.01, SigmaMax * .99));
     }
 
