@@ -132,8 +132,8 @@ public static class DosyFieldFitter
 {
     /// <summary>Stop when the largest residual density falls below this fraction of the map's maximum density.</summary>
     const double StopFraction = .01;
-    /// <summary>Stop when an atom lowers the squared error by less than this fraction of the signal energy.</summary>
-    const double MinimumGain = 1e-4;
+    /// <summary>Stop when an atom lowers the squared error by less than this fraction of the signal energy (1 %).</summary>
+    const double MinimumGain = 1e-2;
     /// <summary>An atom's seed support: contiguous cells above this fraction of the seed's residual.</summary>
     const double SupportFraction = .05;
 
