@@ -273,6 +273,7 @@ public static class DosyProjectionFitter
             // Gaussians one at a time inside the lobe: as many as its merged maxima, or a second one when the 1-SE rule prefers it.
             Term[] terms = [];
             while (terms.Length < Math.Max(1, hidden + 1) && g.Seed(g.O, g.Curve(terms), bins) is { } seed) terms = g.Fit(g.O, [.. terms, seed], bins);
+            if (terms.Length == 0) continue;
             bool mixture = hidden > 0;
             if (!mixture && bins.Length >= 6 && g.Seed(g.O, g.Curve(terms), bins) is { } second)
             {
