@@ -29,7 +29,15 @@ public static class LocalAssistantContract
     };
 
     /// <summary>The whole corpus in one language: research documents DOC_&lt;id&gt; and help documents HELP_&lt;id&gt;.</summary>
-    public static IEnumerable<AssistantDocument> Documents(string language) => throw new NotImplementedException("P10");
+    public static IEnumerable<AssistantDocument> Documents(string language)
+    {
+        bool es = language == "es";
+        foreach (var r in PelbeTor.Prime.ResearchLibrary.References)
+            yield return new("DOC_" + r.Id, r.Title,
+                $"{r.Authors} ({r.Year}){(r.Publication.Length > 0 ? ". " + r.Publication : "")}. " + (es ? "Alcance en PelbeTor Prime: " + r.Scope : "Scope in PelbeTor Prime (catalogue text): " + UiText.TranslateDisplay(r.Scope, "en")),
+                r.HasDoi ? r.Url : es ? "Sin DOI · aportación local" : "No DOI · local contribution");
+        foreach (var t in AssistantHelp.Topics) yield return t.Document(language);
+    }
 
     /// <summary>Parses a selection and accepts it only if every id is distinct and among the input's evidence, and the status is known.</summary>
     public static AssistantSelection Validate(string json, AssistantInput input)
