@@ -48,7 +48,7 @@ public static class Engine
         var app = builder.Build();
         app.MapPost("/", async (HttpRequest http) =>
         {
-            try { return Results.Json(Solve(await JsonSerializer.DeserializeAsync<Request>(http.Body) ?? throw new InvalidDataException("empty request"))); }
+            try { return Results.Text(JsonSerializer.Serialize(Solve(await JsonSerializer.DeserializeAsync<Request>(http.Body) ?? throw new InvalidDataException("empty request"))), "application/json"); }
             catch (Exception e) when (e is InvalidDataException or JsonException) { return Results.BadRequest(e.Message); }
         });
         await app.StartAsync();
