@@ -105,7 +105,7 @@ internal static class AssistantHelp
 
     /// <summary>The query's words of three or more letters, folded, without common words.</summary>
     public static string[] Words(string query) =>
-        [.. System.Text.RegularExpressions.Regex.Split(Fold(query), @"[^\p{L}\p{N}Δ]+").Where(w => w.Length >= 3 && !Stop.Contains(w)).Distinct()];
+        [.. System.Text.RegularExpressions.Regex.Split(Fold(query), @"[^\p{L}\p{N}]+").Where(w => w.Length >= 3 && !Stop.Contains(w)).Distinct()];
 
     /// <summary>Number of keys that start a word of the query (a key with a space must appear as written).</summary>
     public static int Score(HelpTopic topic, string query, string[] words)
