@@ -84,7 +84,7 @@ public sealed class P10EngineTests
         finally { Directory.Delete(root, true); }
     }
 
-    [Fact(Skip = "MapPipeline.Calculate needs P5 (maps)")]
+    [Fact(Skip = "MapPipeline.Calculate needs P4, P5 and P6 (1-D inversion, map engines, field and projection)")]
     public async Task StationPlansAndRunsTheDemoIntoAWriteOnceAuditStore()
     {
         var output = Directory.CreateTempSubdirectory("p10-station-").FullName;
@@ -95,17 +95,44 @@ public sealed class P10EngineTests
             var plan = await station.PrepareAsync(study, options, output);
             Assert.True(plan.CanExecute, string.Join("; ", plan.ValidationIssues));
             Assert.False(Directory.Exists(plan.AuditDirectory));
-            var run = await station.ExecuteAsync(plan, study, options);
-            Assert.Equal("completed-software-run", run.Status);
-            foreach (var name in new[] { "plan.json", "study_snapshot.json", "options_snapshot.json", "original_inputs.json", "engine_dependencies.json", "analysis_outputs.json", "execution_receipt.json", "analysis/session.prime.json" })
-                Assert.Equal(TraceabilityService.ComputeFileSha256(Path.Combine(plan.AuditDirectory, name)), File.ReadAllText(Path.Combine(plan.AuditDirectory, name + ".sha256")).Trim());
-            // Each audit line links to the hash of the record before it.
-            var lines = File.ReadAllLines(Path.Combine(plan.AuditDirectory, "audit.jsonl")).Select(l => JsonDocument.Parse(l).RootElement).ToArray();
-            Assert.Equal(2, lines.Length);
-            Assert.Equal(lines[0].GetProperty("recordHash").GetString(), lines[1].GetProperty("record").GetProperty("previousSha256").GetString());
-            Assert.Equal(lines[1].GetProperty("recordHash").GetString(), BeatrixStationOrchestrator.CanonicalJsonHash(lines[1].GetProperty("record").GetRawText()));
+            Assert.Equal("completed-software-run", (await station.ExecuteAsync(plan, study, options)).Status);
+            CheckStore(plan, "completed-software-run", "", "analysis_outputs.json", "analysis/session.prime.json");
+        }
+        finally { Directory.Delete(output, true); }
+    }
+
+    [Fact]
+    public async Task AFailedEngineRunStillClosesTheAuditChainAndWritesItsReceipt()
+    {
+        var output = Directory.CreateTempSubdirectory("p10-station-").FullName;
+        try
+        {
+            var study = PrimeImport.Demo(); var options = new PrimeMapOptions();
+            var station = new BeatrixPrimeStationOrchestrator((_, _, _, _) => throw new InvalidOperationException("stand-in engine stopped"), (_, _, _) => { });
+            var plan = await station.PrepareAsync(study, options, output);
+            Assert.True(plan.CanExecute, string.Join("; ", plan.ValidationIssues));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => station.ExecuteAsync(plan, study, options));
+            CheckStore(plan, "failed", "stand-in engine stopped");
+            Assert.False(Directory.Exists(plan.OutputDirectory));
             await Assert.ThrowsAsync<IOException>(() => station.ExecuteAsync(plan, study, options));
         }
         finally { Directory.Delete(output, true); }
+    }
+
+    /// <summary>Every evidence file matches its sidecar; each audit line links to the hash of the one before; the receipt closes the chain.</summary>
+    static void CheckStore(BeatrixPrimeStationPlan plan, string status, string error, params string[] more)
+    {
+        foreach (var name in new[] { "plan.json", "study_snapshot.json", "options_snapshot.json", "original_inputs.json", "engine_dependencies.json", "execution_receipt.json" }.Concat(more))
+            Assert.Equal(TraceabilityService.ComputeFileSha256(Path.Combine(plan.AuditDirectory, name)), File.ReadAllText(Path.Combine(plan.AuditDirectory, name + ".sha256")).Trim());
+        Assert.True(File.Exists(Path.Combine(plan.AuditDirectory, "execution.lock")));
+        var lines = File.ReadAllLines(Path.Combine(plan.AuditDirectory, "audit.jsonl")).Select(l => JsonDocument.Parse(l).RootElement).ToArray();
+        Assert.Equal(["execution.started", "execution.finished"], lines.Select(l => l.GetProperty("record").GetProperty("action").GetString()));
+        Assert.Equal("", lines[0].GetProperty("record").GetProperty("previousSha256").GetString());
+        Assert.Equal(lines[0].GetProperty("recordHash").GetString(), lines[1].GetProperty("record").GetProperty("previousSha256").GetString());
+        Assert.All(lines, l => Assert.Equal(l.GetProperty("recordHash").GetString(), BeatrixStationOrchestrator.CanonicalJsonHash(l.GetProperty("record").GetRawText())));
+        var receipt = JsonDocument.Parse(File.ReadAllText(Path.Combine(plan.AuditDirectory, "execution_receipt.json"))).RootElement;
+        Assert.Equal((status, error, lines[1].GetProperty("recordHash").GetString()), (receipt.GetProperty("status").GetString(), receipt.GetProperty("error").GetString(), receipt.GetProperty("auditHead").GetString()));
+        using var engine = JsonDocument.Parse(File.ReadAllText(Path.Combine(plan.AuditDirectory, "engine_dependencies.json")));
+        Assert.Equal(plan.EngineAssemblySha256, BeatrixStationOrchestrator.CanonicalJsonHash(engine.RootElement.GetRawText()));
     }
 }
