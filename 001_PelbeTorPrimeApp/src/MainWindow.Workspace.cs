@@ -60,10 +60,12 @@ public partial class MainWindow
     async Task<bool> CaptureRecoveryAsync(string reason)
     {
         if (recovery is not { } journal || recoveryApplying) return false;
+        int revision = recoveryRevision;
         await recoveryGate.WaitAsync();
         try
         {
-            if (session.Study is null && batchDocument is null) return true;
+            // An autosave that waited while the study was replaced is dropped: the replacement captures its own state.
+            if (session.Study is null && batchDocument is null || reason == "autosave" && revision != recoveryRevision) return true;
             var snapshot = new PrimeWorkingSnapshot { Session = session, Editor = CaptureWorkingEditor(), SelectedPpm = selected };
             if (batchDocument is { } batch)
             {

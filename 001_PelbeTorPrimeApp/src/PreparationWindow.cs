@@ -250,10 +250,11 @@ internal sealed class PreparationWindow : Window
         var m = PrimeJson.Clone(options.Mass);
         m.Model = Chosen(massModel)!;
         double? solute = Forms.OptionalNumber(soluteMg), total = Forms.OptionalNumber(totalMg);
-        // Weighings read from the title stay bound to it only while the boxes still hold its values; edited ones are manual input.
-        if (titleWeighings is { } read && read.SoluteMg == solute && read.TotalMg == total) m.Weighings = PrimeJson.Clone(read);
-        else if (solute is not null || total is not null) m.Weighings = new ConcentrationPreparation { SoluteMg = solute, TotalMg = total, Origin = "manual-weighings" };
-        if (m.Weighings is { } w) m.ConcentrationMassRatio = w.Ratio ?? 0;
+        // Weighings read from the title stay bound to it only while the boxes still hold its values; edited ones are manual
+        // input. Untouched weighings (and a directly entered C) are kept as they were.
+        ConcentrationPreparation? weighings = titleWeighings is { } read && read.SoluteMg == solute && read.TotalMg == total ? PrimeJson.Clone(read)
+            : (solute, total) != (m.Weighings?.SoluteMg, m.Weighings?.TotalMg) ? new ConcentrationPreparation { SoluteMg = solute, TotalMg = total, Origin = "manual-weighings" } : null;
+        if (weighings is not null) { m.Weighings = weighings; m.ConcentrationMassRatio = weighings.Ratio ?? 0; }
         m.ResponseBasis = Chosen(responseBasis);
         m.ViscosityConvention = reviewedMedium.IsChecked == true ? "reviewed-medium" : null;
         m.CustomSlope = Dialogs.Number(slope.Text); m.CustomIntercept = Dialogs.Number(intercept.Text);
