@@ -1,0 +1,155 @@
+using PelbeTor.Core;
+using PelbeTor.Prime;
+using Xunit;
+
+namespace PelbeTor.Prime.Tests;
+
+public sealed class P4Tests
+{
+    static readonly double[] B = [.. Enumerable.Range(0, 16).Select(i => 2e7 + 1e10 * Math.Pow(i / 15.0, 2))];
+
+    /// <summary>A ramp of 16 b values: a single exponential (D = 1) at 7 ppm and a 60:40 mixture (D = 0.3 and 2) at 3 ppm, seeded noise.</summary>
+    internal static PrimeStudy Study()
+    {
+        var random = new Random(7);
+        double[] ppm = [.. Enumerable.Range(0, 2048).Select(i => 10 - i * 10.0 / 2048)];
+        double Line(double x, double centre) => 1 / (1 + Math.Pow((x - centre) / .01, 2));
+        return new PrimeStudy
+        {
+            Name = "síntesis", Root = Path.GetTempPath(), Synthetic = true, Ppm = ppm, BSi = B, EncodingEvidence = "synthetic ramp written by the test",
+            Rows = [.. B.Select((_, i) => new AcquisitionRow(10 + i, 298.15, 5 + 5 * i, .1, "ledbpgp2s", "1H", "CDCl3", "test"))],
+            Spectra = [.. B.Select(b => ppm.Select(x => 1000 * Math.Exp(-b * 1e-9) * Line(x, 7) + 1000 * (.6 * Math.Exp(-b * 1e-9 * .3) + .4 * Math.Exp(-b * 1e-9 * 2)) * Line(x, 3) + random.NextDouble() - .5).ToArray())]
+        };
+    }
+
+    [Fact]
+    public void LinearLogFitsReproduceUnderArchiveValidation()
+    {
+        var study = Study();
+        var y = Signals.Extract(study, 7, .02);
+        int[] experiments = [.. study.Rows.Select(r => r.Experiment)];
+        var ols = LinearAttenuationResult.Calculate(study, 7, .02, new CalibrationSettings(), LogAttenuation.Fit(B, y, experiments, new HashSet<int> { 12, 13, 14, 15 }));
+        static void Near(LogFitStatistics? s) { Assert.InRange(s!.SlopeStandardError, 0, .01); Assert.InRange(s.MeasuredD, .98, 1.02); }
+        Near(ols.Data.Selected);
+        Assert.Equal(12, ols.Data.Selected!.Count);
+        ols.ValidateArchive(study);
+        var evidence = PeakLogNoise.Measure(study, 7, .02, y, 5);
+        Assert.All(evidence.Observations!, o => Assert.True(o.Windows >= PeakLogNoise.MinimumWindows && o.Sigma > 0));
+        var snr = LinearAttenuationResult.Calculate(study, 7, .02, new CalibrationSettings(), PeakLogNoise.Select(B, y, experiments, evidence, new HashSet<int> { 0 }));
+        Assert.Equal(("snr-manual", "manual"), (snr.Data.Mode, snr.Data.Points[0].Reason));
+        // The weakest rows fall below S/N 5 and carry the gate's reason; the fit keeps the rest.
+        Assert.Contains(snr.Data.Points, p => !p.Included && p.Reason.StartsWith("S/R"));
+        Near(snr.Data.Selected);
+        snr.ValidateArchive(study);
+        // An altered point or statistic is refused.
+        snr.Data.Points[3].Included = false;
+        Assert.Throws<InvalidDataException>(() => snr.ValidateArchive(study));
+        ols.Data.Selected.Slope *= 1.001;
+        Assert.Throws<InvalidDataException>(() => ols.ValidateArchive(study));
+    }
+
+    [Fact]
+    public void LogFitNeedsSupportAndDistinctLevels()
+    {
+        double[] b = [0, 1e9, 2e9, 3e9, double.NaN];
+        var fit = LogAttenuation.Fit(b, [1, .5, -1, .125, 1], [1, 2, 3, 4, 5], new HashSet<int>());
+        Assert.Equal(["", "", "I ≤ 0: ln no definido", "", "b no finito o negativo"], fit.Points.Select(p => p.Reason));
+        Assert.Equal(Math.Log(2) * 2 / 3 * 1.5, fit.Baseline!.MeasuredD, 10);
+        Assert.Null(LogAttenuation.Fit(b, [1, .5, -1, .125, 1], [1, 2, 3, 4, 5], new HashSet<int> { 0 }).Selected);
+        Assert.Null(LogAttenuation.Fit([0, 0, 1e9, 1e9], [1, 1, .5, .5], [1, 2, 3, 4], new HashSet<int>()).Baseline);
+    }
+
+    [Fact]
+    public void TwoComponentDecayGivesTwoPopulations()
+    {
+        var study = Study();
+        var y = Signals.Extract(study, 3, .02);
+        double scale = y.Max(Math.Abs);
+        foreach (var (method, mode) in new[] { ("train", "manual"), ("tikhonov", "lcurve") })
+        {
+            var settings = DistributionAnalysis.Defaults(); settings.InversionMethod = method; settings.AlphaMode = mode;
+            if (method == "tikhonov") settings.GridSize = 48;
+            var axis = InversionSettings.Axis(settings, 1);
+            var result = NativeInversion.Solve(axis, [.. B.Select(b => b * 1e-9)], [[.. y.Select(v => v / scale)]], 1, settings, default, B);
+            var fit = result.Fits.Single();
+            Assert.True(fit.Converged, fit.ExitReason);
+            Assert.Equal(mode == "manual" ? 0 : NativeInversion.AlphaGrid.Length, result.Search.Single().Length);
+            var weights = fit.Distribution.Select(v => v * scale).ToArray();
+            var region = new RegionDistribution { StudyFingerprint = study.Fingerprint, MeasuredD = axis, CalibratedD = axis, Weights = weights, Calibration = Calibration.Apply(study, new CalibrationSettings()) };
+            var components = RegionComponents.Calculate(region, 6, default);
+            var eligible = components.Separation!.Components.Where(c => c.Eligible).ToArray();
+            Assert.Equal(2, eligible.Length);
+            double[] peaks = [.. eligible.Select(c => SignalDistributionMoments.Calculate(axis, c.Assigned, .01).Peak)];
+            Assert.InRange(peaks[0], .27, .33); Assert.InRange(peaks[1], 1.8, 2.2);
+            Assert.InRange(eligible[0].Assigned.Sum() / weights.Sum(), .55, .65);
+        }
+    }
+
+    [Fact]
+    public void ComponentsConserveEveryBinAndCountUnresolvedModes()
+    {
+        double[] d = [.. Enumerable.Range(0, 60).Select(i => .1 * Math.Pow(100, i / 59.0))];
+        double G(int i, double c, double a) => a * Math.Exp(-Math.Pow(i - c, 2) / 8);
+        // Three well separated modes, the last cut by the grid edge; then a cap of two merges the shallowest valley.
+        double[] w = [.. Enumerable.Range(0, 60).Select(i => G(i, 12, 1) + G(i, 32, .5) + G(i, 59, .3))];
+        var three = NativeComponents.Separate(w, d, 6, default, NativeComponents.Protocol);
+        Assert.Equal((3, 0), (three.Components.Length, three.Unresolved));
+        Assert.Equal([false, false, true], three.Components.Select(c => c.Boundary));
+        var two = NativeComponents.Separate(w, d, 2, default, NativeComponents.Protocol);
+        Assert.Equal((2, 1), (two.Components.Length, two.Unresolved));
+        foreach (var s in new[] { three, two })
+            for (int i = 0; i < w.Length; i++) Assert.Equal(w[i], s.Components.Sum(c => c.Assigned[i]), 12);
+        // A shoulder (valley above 80 % of the lower peak) is one mode; the legacy protocol flags no censoring.
+        double[] shoulder = [.. Enumerable.Range(0, 60).Select(i => G(i, 28, 1) + G(i, 33, .9))];
+        Assert.Single(NativeComponents.Separate(shoulder, d, 6, default, null).Components);
+        Assert.Throws<ArgumentException>(() => NativeComponents.Separate(w, d, 6, default, "other"));
+    }
+
+    [Fact]
+    public void DistributionContractsMapAndMomentsFollowTheResponseBasis()
+    {
+        var measure = DistributionMeasure.FromIntegrated([1, 2, 4], [1, 2, 1], "D", "1e-9 m2/s", "u", "mass", 0, "log10");
+        Assert.Equal([1 / Math.Sqrt(2), Math.Sqrt(2), Math.Sqrt(8)], measure.LowerEdges.Select(v => v!.Value), new Tolerance());
+        Assert.Equal((2.0, 2.25, 1.0, 1.0), (measure.Moments().Peak!.Value, measure.Moments().Mean!.Value, measure.Moments().DomainAmplitudeFraction!.Value, measure.Moments(.6).MomentAmplitudeFraction!.Value / .5));
+        // M = 1000 / D (decreasing), with the last bin outside the mapping domain.
+        var mass = DistributionMeasureAdapters.TransformMapped(measure, v => [.. v.Select(x => x > 3.5 ? double.NaN : 1000 / x)], "M", "Da", default);
+        Assert.Equal((measure.Revision, "descending", (double?)null), (mass.SourceRevision, mass.Orientation, mass.Centers[2]));
+        Assert.True(mass.LowerEdges[0] < mass.UpperEdges[0]);
+        var m = mass.Moments();
+        Assert.Equal((.75, 600), (m.DomainAmplitudeFraction!.Value, m.Mn!.Value), new Tolerance());
+        Assert.Equal(2000.0 / 3, m.Mw!.Value, 9);
+        var number = DistributionMeasureAdapters.TransformMapped(DistributionMeasure.FromIntegrated([1, 2, 4], [1, 2, 1], "D", "1e-9 m2/s", "u", "number", 0, "log10"), v => [.. v.Select(x => 1000 / x)], "M", "Da", default);
+        Assert.Equal(1000 * (1 + 1 + .25) / 4, number.Moments().Mn!.Value, 9);
+        Assert.Null(DistributionMeasure.FromIntegrated([1, 2], [1, 1], "M", "Da", "u", "unknown", 0, "linear").Moments().Pdi);
+    }
+
+    sealed class Tolerance : IEqualityComparer<double>, IEqualityComparer<(double, double)>
+    {
+        public bool Equals(double a, double b) => Math.Abs(a - b) < 1e-9 * Math.Max(1, Math.Abs(a));
+        public int GetHashCode(double v) => 0;
+        public bool Equals((double, double) a, (double, double) b) => Equals(a.Item1, b.Item1) && Equals(a.Item2, b.Item2);
+        public int GetHashCode((double, double) v) => 0;
+    }
+
+    static ResearchKernel Kernel(double[][] observations) => new()
+    {
+        ExpertReviewed = true, SequenceSource = "supplied test sequence v1", CoherencePathway = "p = 0 → −1 → +1", WhiteningEvidence = "noise-free test data",
+        DataSourceSha256 = new string('a', 64), AxisUnits = "1e-9 m2/s", Axis = [.5, 1, 2, 4],
+        Kernel = [.. Enumerable.Range(0, 8).Select(i => new[] { .5, 1, 2, 4 }.Select(d => Math.Exp(-i * .4 * d)).ToArray())], Observations = observations
+    };
+
+    [Fact]
+    public void ResearchKernelRecoversAKnownNonNegativeSolutionAndRefusesAnUnreviewedOne()
+    {
+        double[][] x = [[1, 0], [0, .5], [0, .5], [0, 0]];
+        var kernel = Kernel([]);
+        kernel.Observations = [.. kernel.Kernel.Select(row => new[] { 0, 1 }.Select(c => row.Select((k, j) => k * x[j][c]).Sum()).ToArray())];
+        var result = System.Text.Json.JsonSerializer.SerializeToElement(kernel.Solve(default));
+        var distributions = result.GetProperty("Distributions");
+        for (int c = 0; c < 2; c++) for (int j = 0; j < 4; j++) Assert.Equal(x[j][c], distributions[c][j].GetDouble(), 1);
+        Assert.True(result.GetProperty("Converged").GetBoolean());
+        kernel.ExpertReviewed = false;
+        Assert.Throws<InvalidDataException>(() => kernel.Solve(default));
+        Assert.Throws<ArgumentException>(() => DiffusionInversion.LinearEngines.Fit(new double[3, 2], new double[2, 1], new("flint_fista", 0, 10, 0, 0, 0, 0, 0, null, true, 1, 0)));
+    }
+}
