@@ -86,6 +86,19 @@ public sealed class P4Tests
     }
 
     [Fact]
+    public void TikhonovBridgeInvertsEachColumnOnItsOwnScale()
+    {
+        var study = Study();
+        double[] d = [.. Enumerable.Range(0, 64).Select(i => .05e-9 * Math.Pow(100, i / 63.0))];
+        double[][] spectra = [.. study.BSi.Select((_, r) => new[] { 3.0, 7.0 }.Select(ppm => Signals.Extract(study, ppm, .02)[r]).ToArray())];
+        var fit = InversionLibrary.Fit(study.BSi, d, spectra, 1e-3, 700, default);
+        Assert.Equal("converged", fit.Status);
+        Assert.InRange(d[fit.Weights.Column(1).MaximumIndex()], .85e-9, 1.15e-9);
+        Assert.InRange(fit.Weights.Column(1).Sum() / spectra[0][1], 1, 1.04);
+        Assert.Throws<ArgumentException>(() => InversionLibrary.Fit(study.BSi, d[1..], spectra, 1e-3, 700, default));
+    }
+
+    [Fact]
     public void ComponentsConserveEveryBinAndCountUnresolvedModes()
     {
         double[] d = [.. Enumerable.Range(0, 60).Select(i => .1 * Math.Pow(100, i / 59.0))];
