@@ -6,36 +6,49 @@ namespace PelbeTor.Prime.Tests;
 
 public sealed class P4Tests
 {
-    static readonly double[] B = [.. Enumerable.Range(0, 16).Select(i => 2e7 + 1e10 * Math.Pow(i / 15.0, 2))];
+    /// <summary>A Bruker ramp (TBO b, 16 gradients): single exponentials D = 4 at 7 ppm (strong) and 5 ppm (weak), and a 60:40 mixture of D = 2 and 15 at 3 ppm.</summary>
+    internal static PrimeStudy Study() => PrimeImport.Bruker(BrukerRamp.Write(BrukerRamp.TempRoot(), noise: 1e-3,
+        peaks: [new(7, 4), new(5, 4, .1), new(3, 2, .6), new(3, 15, .4)]), "10:25", 1, 1, null, CancellationToken.None);
 
-    /// <summary>A ramp of 16 b values: a single exponential (D = 1) at 7 ppm and a 60:40 mixture (D = 0.3 and 2) at 3 ppm, seeded noise.</summary>
-    internal static PrimeStudy Study()
+    [Fact]
+    public void PeakFitReturnsTheKnownDiffusionWithinItsStatedError()
     {
-        var random = new Random(7);
-        double[] ppm = [.. Enumerable.Range(0, 2048).Select(i => 10 - i * 10.0 / 2048)];
-        double Line(double x, double centre) => 1 / (1 + Math.Pow((x - centre) / .01, 2));
-        return new PrimeStudy
-        {
-            Name = "síntesis", Root = Path.GetTempPath(), Synthetic = true, Ppm = ppm, BSi = B, EncodingEvidence = "synthetic ramp written by the test",
-            Rows = [.. B.Select((_, i) => new AcquisitionRow(10 + i, 298.15, 5 + 5 * i, .1, "ledbpgp2s", "1H", "CDCl3", "test"))],
-            Spectra = [.. B.Select(b => ppm.Select(x => 1000 * Math.Exp(-b * 1e-9) * Line(x, 7) + 1000 * (.6 * Math.Exp(-b * 1e-9 * .3) + .4 * Math.Exp(-b * 1e-9 * 2)) * Line(x, 3) + random.NextDouble() - .5).ToArray())]
-        };
+        var study = Study();
+        var peak = PrimeAutomaticConvection.CalculatePeak(study, 7, .02, new CalibrationSettings());
+        Assert.InRange(peak.MeasuredD, 4 - 3 * peak.DStandardError - 1e-3, 4 + 3 * peak.DStandardError + 1e-3);
+        Assert.Equal("monoexponential", peak.ConvectionAssessment!.ResultKind);
+        peak.ValidateArchive(study);
+    }
+
+    [Fact]
+    public void RegionDistributionFindsBothPopulations()
+    {
+        var study = Study();
+        var settings = DistributionAnalysis.Defaults(); settings.MinimumDiffusion = .2; settings.MaximumDiffusion = 50;
+        var region = PrimeAutomaticConvection.CalculateDistribution(study, 3, .02, settings, new CalibrationSettings(), new MassSettings(), null, default);
+        Assert.True(region.Converged, region.Status);
+        var populations = region.Components.Summaries(region).Where(c => c.SignalFraction > .05).ToArray();
+        Assert.Equal(2, populations.Length);
+        Assert.InRange(populations[0].Diffusion.Peak, 1.8, 2.2); Assert.InRange(populations[1].Diffusion.Peak, 13.5, 16.5);
+        Assert.InRange(populations[0].SignalFraction, .55, .65);
+        Assert.Equal("computed", region.DistributionContract.Moments().Status);
+        region.ValidateArchive(study);
     }
 
     [Fact]
     public void LinearLogFitsReproduceUnderArchiveValidation()
     {
         var study = Study();
-        var y = Signals.Extract(study, 7, .02);
+        var y = Signals.Extract(study, 5, .02);
         int[] experiments = [.. study.Rows.Select(r => r.Experiment)];
-        var ols = LinearAttenuationResult.Calculate(study, 7, .02, new CalibrationSettings(), LogAttenuation.Fit(B, y, experiments, new HashSet<int> { 12, 13, 14, 15 }));
-        static void Near(LogFitStatistics? s) { Assert.InRange(s!.SlopeStandardError, 0, .01); Assert.InRange(s.MeasuredD, .98, 1.02); }
+        var ols = LinearAttenuationResult.Calculate(study, 5, .02, new CalibrationSettings(), LogAttenuation.Fit(study.BSi, y, experiments, new HashSet<int> { 12, 13, 14, 15 }));
+        static void Near(LogFitStatistics? s) { Assert.InRange(s!.SlopeStandardError, 0, .05); Assert.InRange(s.MeasuredD, 3.88, 4.12); }
         Near(ols.Data.Selected);
         Assert.Equal(12, ols.Data.Selected!.Count);
         ols.ValidateArchive(study);
-        var evidence = PeakLogNoise.Measure(study, 7, .02, y, 5);
+        var evidence = PeakLogNoise.Measure(study, 5, .02, y, 40);
         Assert.All(evidence.Observations!, o => Assert.True(o.Windows >= PeakLogNoise.MinimumWindows && o.Sigma > 0));
-        var snr = LinearAttenuationResult.Calculate(study, 7, .02, new CalibrationSettings(), PeakLogNoise.Select(B, y, experiments, evidence, new HashSet<int> { 0 }));
+        var snr = LinearAttenuationResult.Calculate(study, 5, .02, new CalibrationSettings(), PeakLogNoise.Select(study.BSi, y, experiments, evidence, new HashSet<int> { 0 }));
         Assert.Equal(("snr-manual", "manual"), (snr.Data.Mode, snr.Data.Points[0].Reason));
         // The weakest rows fall below S/N 5 and carry the gate's reason; the fit keeps the rest.
         Assert.Contains(snr.Data.Points, p => !p.Included && p.Reason.StartsWith("S/R"));
@@ -67,10 +80,10 @@ public sealed class P4Tests
         double scale = y.Max(Math.Abs);
         foreach (var (method, mode) in new[] { ("train", "manual"), ("tikhonov", "lcurve") })
         {
-            var settings = DistributionAnalysis.Defaults(); settings.InversionMethod = method; settings.AlphaMode = mode;
+            var settings = DistributionAnalysis.Defaults(); settings.InversionMethod = method; settings.AlphaMode = mode; settings.MinimumDiffusion = .2; settings.MaximumDiffusion = 50;
             if (method == "tikhonov") settings.GridSize = 48;
             var axis = InversionSettings.Axis(settings, 1);
-            var result = NativeInversion.Solve(axis, [.. B.Select(b => b * 1e-9)], [[.. y.Select(v => v / scale)]], 1, settings, default, B);
+            var result = NativeInversion.Solve(axis, [.. study.BSi.Select(b => b * 1e-9)], [[.. y.Select(v => v / scale)]], 1, settings, default, study.BSi);
             var fit = result.Fits.Single();
             Assert.True(fit.Converged, fit.ExitReason);
             Assert.Equal(mode == "manual" ? 0 : NativeInversion.AlphaGrid.Length, result.Search.Single().Length);
@@ -80,7 +93,7 @@ public sealed class P4Tests
             var eligible = components.Separation!.Components.Where(c => c.Eligible).ToArray();
             Assert.Equal(2, eligible.Length);
             double[] peaks = [.. eligible.Select(c => SignalDistributionMoments.Calculate(axis, c.Assigned, .01).Peak)];
-            Assert.InRange(peaks[0], .27, .33); Assert.InRange(peaks[1], 1.8, 2.2);
+            Assert.InRange(peaks[0], 1.8, 2.2); Assert.InRange(peaks[1], 13.5, 16.5);
             Assert.InRange(eligible[0].Assigned.Sum() / weights.Sum(), .55, .65);
         }
     }
@@ -89,11 +102,11 @@ public sealed class P4Tests
     public void TikhonovBridgeInvertsEachColumnOnItsOwnScale()
     {
         var study = Study();
-        double[] d = [.. Enumerable.Range(0, 64).Select(i => .05e-9 * Math.Pow(100, i / 63.0))];
+        double[] d = [.. Enumerable.Range(0, 64).Select(i => .2e-9 * Math.Pow(250, i / 63.0))];
         double[][] spectra = [.. study.BSi.Select((_, r) => new[] { 3.0, 7.0 }.Select(ppm => Signals.Extract(study, ppm, .02)[r]).ToArray())];
         var fit = InversionLibrary.Fit(study.BSi, d, spectra, 1e-3, 700, default);
         Assert.Equal("converged", fit.Status);
-        Assert.InRange(d[fit.Weights.Column(1).MaximumIndex()], .85e-9, 1.15e-9);
+        Assert.InRange(d[fit.Weights.Column(1).MaximumIndex()], 3.5e-9, 4.5e-9);
         Assert.InRange(fit.Weights.Column(1).Sum() / spectra[0][1], 1, 1.04);
         Assert.Throws<ArgumentException>(() => InversionLibrary.Fit(study.BSi, d[1..], spectra, 1e-3, 700, default));
     }
