@@ -96,8 +96,53 @@ public sealed record ForwardNoiseModel
 /// <summary>Residual and support review of a fit against its forward model; replayed exactly on validation.</summary>
 public static class ForwardModelDiagnostics
 {
+    public const string Protocol = "forward-residual-support-v1";
+    /// <summary>Review thresholds: |lag-1| above 0.5, runs more than 2 SD below expectation, edge share above 2 %, residual/σ RMS above 2, K·w off the prediction by 1e-8.</summary>
+    public const double MaximumLagOne = .5, RunsZ = 2, EdgeFraction = .02, MaximumNormalizedRms = 2, ReplayTolerance = 1e-8;
+
     public static ResidualSupportReview Analyze(ForwardObservationModel model, double[] weights, double[] prediction, bool converged, CancellationToken ct)
-        => throw new NotImplementedException("P5");
+    {
+        model.Validate();
+        int rows = model.RowGroups.Length;
+        if (weights.Length != model.MeasuredDSi.Length || prediction.Length != rows) throw new ArgumentException("Weights or prediction do not match the forward model.");
+        var kernel = model.Regrid(model.MeasuredDSi, ct).KernelRows;
+        string N(double v) => v.ToString("G4", CultureInfo.InvariantCulture);
+        var findings = new List<string>();
+        double scale = Math.Max(prediction.Select(Math.Abs).DefaultIfEmpty(0).Max(), 1e-300);
+        double replay = kernel.Select((k, r) => Math.Abs(k.Zip(weights, (a, w) => a * w).Sum() - prediction[r])).Max() / scale;
+        if (replay > ReplayTolerance) findings.Add($"prediction differs from K·w by {N(replay)} (relative)");
+        if (!converged) findings.Add("solver did not converge");
+        // Residuals in increasing b (stable order) for the serial tests.
+        var order = Enumerable.Range(0, rows).OrderBy(r => model.BDisplaySi[r]).ToArray();
+        var observed = model.Observed;
+        var residual = observed is null ? new double[rows] : order.Select(r => observed[r] - prediction[r]).ToArray();
+        if (observed is null) findings.Add("no observations: residual tests not run");
+        double relative = observed is null ? 0 : Math.Sqrt(residual.Sum(v => v * v) / Math.Max(observed.Sum(v => v * v), 1e-300));
+        double mean = residual.Average(), denominator = residual.Sum(v => (v - mean) * (v - mean));
+        double lag = denominator > 0 ? residual.Zip(residual.Skip(1), (a, b) => (a - mean) * (b - mean)).Sum() / denominator : 0;
+        var signs = residual.Where(v => v != 0).Select(Math.Sign).ToArray();
+        int runs = signs.Length == 0 ? 0 : 1 + signs.Zip(signs.Skip(1)).Count(p => p.First != p.Second);
+        double plus = signs.Count(v => v > 0), minus = signs.Length - plus, n = signs.Length;
+        double expected = n > 0 ? 1 + 2 * plus * minus / n : 0, variance = n > 1 ? 2 * plus * minus * (2 * plus * minus - n) / (n * n * (n - 1)) : 0;
+        if (Math.Abs(lag) > MaximumLagOne) findings.Add($"lag-1 residual correlation {N(lag)}");
+        if (variance > 0 && (runs - expected) / Math.Sqrt(variance) < -RunsZ) findings.Add($"{runs} residual sign runs, {N(expected)} expected");
+        double? z = null; string noise = "unknown";
+        if (observed is not null && model.Noise is { Kind: not "unknown", Sigma: { } sigma } && sigma > 0)
+        {
+            z = Math.Sqrt(residual.Average(v => v * v)) / sigma;
+            noise = z <= MaximumNormalizedRms ? "compatible" : "excess";
+            if (noise == "excess") findings.Add($"residual/σ RMS {N(z.Value)} above {N(MaximumNormalizedRms)}");
+        }
+        var edge = DistributionSupportReviewService.Evaluate(model.MeasuredDSi, weights);
+        if (edge.LowerEdgeFraction > EdgeFraction) findings.Add($"{N(edge.LowerEdgeFraction)} of the amplitude at the lower D edge");
+        if (edge.UpperEdgeFraction > EdgeFraction) findings.Add($"{N(edge.UpperEdgeFraction)} of the amplitude at the upper D edge");
+        return new ResidualSupportReview
+        {
+            Protocol = Protocol, InputSha256 = PrimeJson.Hash(new { model, weights, prediction, converged }), Converged = converged, Rows = rows,
+            RelativeResidual = relative, NormalizedResidualRms = z, NoiseStatus = noise, LagOneCorrelation = lag, Runs = runs, ExpectedRuns = expected,
+            LowerEdgeFraction = edge.LowerEdgeFraction, UpperEdgeFraction = edge.UpperEdgeFraction, Findings = [.. findings]
+        };
+    }
 
     /// <summary>Recomputes the review and requires it to be identical to the stored one.</summary>
     public static void Validate(ForwardObservationModel model, double[] weights, double[] prediction, bool converged, ResidualSupportReview review)

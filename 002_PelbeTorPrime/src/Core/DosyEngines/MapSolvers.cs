@@ -2,6 +2,7 @@ using System.Runtime.InteropServices;
 using MathNet.Numerics;
 using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.Providers.LinearAlgebra;
+using PelbeTor.Prime;
 
 namespace PelbeTor.Core;
 
@@ -16,8 +17,9 @@ public static class DosyNativeRunner
 {
     static readonly Lazy<string> runtime = new(() =>
     {
-        // The managed provider keeps the arithmetic identical on every machine (archived maps are replayed by hash).
+        // The managed provider on one thread keeps the arithmetic identical on every machine (archived maps are replayed by hash).
         Control.UseManaged();
+        Control.UseSingleThread();
         return $"{RuntimeInformation.FrameworkDescription}; {RuntimeInformation.ProcessArchitecture}; MathNet {LinearAlgebraControl.Provider}";
     });
 
@@ -28,38 +30,210 @@ public static class DosyNativeRunner
 public static class DosyNativeTrain
 {
     public static DosyNativeFit Solve(Matrix<double> y, double[] bSi, double[] dSi, DosyOptions solver, IProgress<string>? progress, CancellationToken ct)
-        => throw new NotImplementedException("P5");
+    {
+        // "shared-signed-maxabs-v1": one scale for every column; any other protocol scales each column by its own max-abs.
+        bool shared = solver.TrainProtocol == "shared-signed-maxabs-v1";
+        progress?.Report($"TRAIn · {y.ColumnCount} columnas");
+        var fit = DosyMath.InvertColumns(y, bSi, dSi, DosyMath.TrainSettings(dSi, solver), shared, null, ct);
+        return fit with { Diagnostics = new { Method = "train-per-bin", solver.TrainProtocol, Columns = fit.Diagnostics } };
+    }
 }
 
 /// <summary>"mf-nnls256": joint matrix factorisation Y ≈ K·A·S over the selected columns (A ≥ 0), seeded restarts.</summary>
 public static class DosyNativeMf
 {
     public static DosyNativeFit Solve(Matrix<double> y, double[] bSi, double[] dSi, DosyOptions solver, IProgress<string>? progress, CancellationToken ct)
-        => throw new NotImplementedException("P5");
+    {
+        var (ys, scale) = DosyMath.Normalise(y);
+        var r = MfCore.Fit(DosyMath.Kernel(bSi, dSi), ys, solver.Rank, solver.Starts, solver.MaxIterations, solver.LambdaS, solver.MfProtocol != DiffusionAlgorithmCatalogue.LegacyMfProtocol,
+            solver.FastNnls, null, progress, ct);
+        return new DosyNativeFit(r.A * r.S * scale, r.Converged ? "converged" : "max_iterations",
+            new { Method = "mf-nnls", solver.MfProtocol, solver.Rank, solver.Starts, BestStart = r.Start, r.Iterations, RelativeMisfit = Math.Sqrt(r.Misfit), Scale = scale, solver.LambdaS, Compressed = solver.FastNnls });
+    }
 }
 
 /// <summary>"train-mf-historical": historical TRAIn-MF protocol on the MF core.</summary>
 public static class DosyNativeHistorical
 {
     public static DosyNativeFit Solve(Matrix<double> y, double[] bSi, double[] dSi, DosyOptions solver, IProgress<string>? progress, CancellationToken ct)
-        => throw new NotImplementedException("P5");
+    {
+        var (ys, scale) = DosyMath.Normalise(y);
+        var r = MfCore.Fit(DosyMath.Kernel(bSi, dSi), ys, solver.Rank, solver.Starts, MfCore.TrainRounds, solver.LambdaS, solver.MfProtocol != DiffusionAlgorithmCatalogue.LegacyMfProtocol,
+            true, MfCore.TrainStep(bSi, dSi, DosyMath.TrainSettings(dSi, solver)), progress, ct);
+        return new DosyNativeFit(r.A * r.S * scale, r.Converged ? "converged" : "round_limit",
+            new { Method = "train-mf-historical", solver.MfProtocol, solver.Rank, solver.Starts, BestStart = r.Start, Rounds = r.Iterations, RelativeMisfit = Math.Sqrt(r.Misfit), Scale = scale, solver.TermFac, solver.MaxIterations });
+    }
 }
 
 /// <summary>"silt-dosy" / "silt-original": joint inversion of at least two columns.</summary>
+/// <remarks>
+/// Sparse inverse Laplace transform of all columns at once by FISTA (Beck &amp; Teboulle 2009) with function-value restart,
+/// on the shared signed max-abs scaled block, W ≥ 0 in each column's orientation. "silt-original" penalises λ·ΣW (ℓ1, as ITAMeD);
+/// "silt-dosy" penalises λ·Σ_g‖W[g,:]‖₂ (joint row sparsity: columns share their D support). λ = LambdaS·λmax, λmax being the
+/// smallest penalty whose solution is zero.
+/// </remarks>
 public static class DosyNativeSilt
 {
+    public const double Tolerance = 1e-6;
+
     public static DosyNativeFit Solve(Matrix<double> y, double[] bSi, double[] dSi, DosyOptions solver, IProgress<string>? progress, CancellationToken ct)
-        => throw new NotImplementedException("P5");
+    {
+        if (y.ColumnCount < 2) throw new InvalidOperationException("SILT necesita al menos dos columnas. / SILT needs at least two columns.");
+        bool joint = solver.Algorithm == "silt-dosy";
+        var (ys, scale) = DosyMath.Normalise(y);
+        var sign = DosyMath.Orientations(ys);
+        var target = ys * Matrix<double>.Build.DenseOfDiagonalArray(sign);
+        var k = DosyMath.Kernel(bSi, dSi); var kt = k.Transpose();
+        double lipschitz = Math.Pow(k.L2Norm(), 2), g0Max = 0;
+        var g0 = kt * target;
+        for (int g = 0; g < g0.RowCount; g++) g0Max = Math.Max(g0Max, joint ? g0.Row(g).Map(v => Math.Max(v, 0)).L2Norm() : g0.Row(g).Maximum());
+        double lambda = solver.LambdaS * g0Max;
+        double Penalty(Matrix<double> w) => lambda * (joint ? Enumerable.Range(0, w.RowCount).Sum(g => w.Row(g).L2Norm()) : w.Enumerate().Sum());
+        double Objective(Matrix<double> w) => .5 * Math.Pow((k * w - target).FrobeniusNorm(), 2) + Penalty(w);
+        var x = Matrix<double>.Build.Dense(dSi.Length, ys.ColumnCount); var z = x.Clone();
+        double t = 1, f = Objective(x); int iteration = 0, restarts = 0; bool converged = false;
+        progress?.Report($"{solver.Algorithm} · FISTA · {ys.ColumnCount} columnas");
+        for (; iteration < solver.MaxIterations && !converged; iteration++)
+        {
+            ct.ThrowIfCancellationRequested();
+            var v = z - kt * (k * z - target) / lipschitz;
+            var next = v.Map(e => Math.Max(e, 0));
+            if (joint)
+                for (int g = 0; g < next.RowCount; g++)
+                {
+                    double n = next.Row(g).L2Norm(), shrink = n > 0 ? Math.Max(0, 1 - lambda / (lipschitz * n)) : 0;
+                    next.SetRow(g, next.Row(g) * shrink);
+                }
+            else next.MapInplace(e => Math.Max(e - lambda / lipschitz, 0));
+            double fn = Objective(next);
+            if (fn > f) { t = 1; z = x; restarts++; continue; }
+            double tn = (1 + Math.Sqrt(1 + 4 * t * t)) / 2, change = (next - x).FrobeniusNorm();
+            converged = change <= Tolerance * Math.Max(next.FrobeniusNorm(), 1e-300);
+            z = next + (next - x) * ((t - 1) / tn);
+            x = next; t = tn; f = fn;
+        }
+        var weights = x * Matrix<double>.Build.DenseOfDiagonalArray(sign) * scale;
+        return new DosyNativeFit(weights, converged ? "converged" : "max_iterations",
+            new { Method = solver.Algorithm, Penalty = joint ? "group-l21" : "l1", Lambda = lambda, solver.LambdaS, Iterations = iteration, Restarts = restarts, Objective = f, Scale = scale });
+    }
 }
 
 /// <summary>"rai-s" / "dome-s": discrete multi-exponential support fit of a block of limited-attenuation columns.</summary>
+/// <remarks>
+/// Up to Rank rates shared by the block, fitted by variable projection (Golub &amp; Pereyra 1973) with Levenberg–Marquardt on ln D;
+/// amplitudes per column are signed least squares ("rai-s") or non-negative in each column's orientation ("dome-s", Lawson–Hanson).
+/// The order is the lowest BIC (Schwarz 1978). A column is accepted when the search is stationary, its relative residual is at
+/// most <see cref="MaximumRelativeResidual"/>, its prediction keeps the column's sign at the lowest b, and no rate it uses lies
+/// outside the axis with a negative amplitude (positive ones are refused by the caller).
+/// </remarks>
 public static class DosyNativeSupport
 {
     /// <summary>Fit on the map axis; Accepted per column; Rates in m²/s shared by the block; Amplitudes[rate][column].</summary>
     public sealed record Output(DosyNativeFit Fit, bool[] Accepted, double[] Rates, double[][] Amplitudes);
 
+    public const double MaximumRelativeResidual = .1;
+
     public static Output Solve(Matrix<double> y, double[] bSi, double[] ppm, double[] dSi, DosyOptions solver, IProgress<string>? progress, CancellationToken ct)
-        => throw new NotImplementedException("P5");
+    {
+        if (!solver.IsSupport) throw new ArgumentException("Support solver needs rai-s or dome-s.");
+        bool nonNegative = solver.Algorithm == "dome-s";
+        var (ys, scale) = DosyMath.Normalise(y);
+        var sign = DosyMath.Orientations(ys);
+        int rows = ys.RowCount, cols = ys.ColumnCount;
+        double lo = Math.Log(dSi[0] / 10), hi = Math.Log(dSi[^1] * 10);
+        Matrix<double> Amplitudes(double[] theta)
+        {
+            var e = Matrix<double>.Build.Dense(rows, theta.Length, (i, t) => Math.Exp(-bSi[i] * Math.Exp(theta[t])));
+            if (!nonNegative) return e.Solve(ys);
+            var a = Matrix<double>.Build.Dense(theta.Length, cols);
+            for (int c = 0; c < cols; c++) a.SetColumn(c, Vector<double>.Build.DenseOfArray(Nnls.Solve(e, ys.Column(c) * sign[c])) * sign[c]);
+            return a;
+        }
+        double[] Residual(double[] theta)
+        {
+            var e = Matrix<double>.Build.Dense(rows, theta.Length, (i, t) => Math.Exp(-bSi[i] * Math.Exp(theta[t])));
+            return (ys - e * Amplitudes(theta)).Enumerate().ToArray();
+        }
+        double Rss(double[] theta) => Residual(theta).Sum(v => v * v);
+        var grid = dSi.Select(d => Math.Log(d)).ToArray();
+        double[] theta = [], best = [];
+        double bestBic = double.PositiveInfinity; bool stationary = false; var orders = new List<object>();
+        int n = rows * cols;
+        for (int order = 1; order <= Math.Min(solver.Rank, 3); order++)
+        {
+            ct.ThrowIfCancellationRequested();
+            var start = theta;
+            // New rate: the grid value that best extends the previous order.
+            theta = [.. start, grid.Where(g => start.All(p => Math.Abs(p - g) > 1e-9)).MinBy(g => Rss([.. start, g]))];
+            var (fitted, ok) = LevenbergMarquardt(Residual, theta, lo, hi, solver.MaxIterations, ct);
+            theta = fitted;
+            double rss = Rss(theta), bic = n * Math.Log(Math.Max(rss, 1e-300) / n) + (order + order * cols) * Math.Log(n);
+            orders.Add(new { Order = order, Rss = rss, Bic = bic, Stationary = ok });
+            if (bic < bestBic) { bestBic = bic; best = theta.ToArray(); stationary = ok; }
+        }
+        Array.Sort(best);
+        var amp = Amplitudes(best) * scale;
+        var rates = best.Select(v => Math.Exp(v)).ToArray();
+        var weights = Matrix<double>.Build.Dense(dSi.Length, cols);
+        var accepted = new bool[cols]; var relative = new double[cols];
+        for (int c = 0; c < cols; c++)
+        {
+            double norm = 0, err = 0, first = 0; int firstRow = Enumerable.Range(0, rows).MinBy(i => bSi[i]);
+            for (int i = 0; i < rows; i++)
+            {
+                double p = 0;
+                for (int t = 0; t < rates.Length; t++) p += amp[t, c] * Math.Exp(-bSi[i] * rates[t]);
+                if (i == firstRow) first = p;
+                err += Math.Pow(y[i, c] - p, 2); norm += y[i, c] * y[i, c];
+            }
+            relative[c] = Math.Sqrt(err / Math.Max(norm, 1e-300));
+            bool inside(double r) => r >= dSi[0] && r <= dSi[^1];
+            accepted[c] = stationary && relative[c] <= MaximumRelativeResidual && first * sign[c] > 0 && rates.Where((r, t) => amp[t, c] < 0).All(inside);
+            for (int t = 0; t < rates.Length; t++)
+                if (inside(rates[t])) weights[DosyMath.Nearest(dSi, rates[t]), c] += amp[t, c];
+        }
+        progress?.Report($"{solver.Algorithm} · {rates.Length} tasas · {accepted.Count(a => a)}/{cols} columnas aceptadas");
+        var fit = new DosyNativeFit(weights, stationary ? "converged" : "support_not_stationary",
+            new { Method = solver.Algorithm, Ppm = ppm, RatesSi = rates, Orders = orders, RelativeResidual = relative, Accepted = accepted });
+        return new Output(fit, accepted, rates, Enumerable.Range(0, rates.Length).Select(t => amp.Row(t).ToArray()).ToArray());
+    }
+
+    /// <summary>Bounded Levenberg–Marquardt with a central-difference Jacobian; true when a step stops changing the parameters.</summary>
+    static (double[] Theta, bool Stationary) LevenbergMarquardt(Func<double[], double[]> residual, double[] theta, double lo, double hi, int maxIterations, CancellationToken ct)
+    {
+        var x = theta.Select(v => Math.Clamp(v, lo, hi)).ToArray(); var r = residual(x); double f = r.Sum(v => v * v), mu = 1e-3;
+        for (int it = 0; it < maxIterations; it++)
+        {
+            ct.ThrowIfCancellationRequested();
+            var j = Matrix<double>.Build.Dense(r.Length, x.Length);
+            for (int p = 0; p < x.Length; p++)
+            {
+                double h = 1e-6 * Math.Max(1, Math.Abs(x[p]));
+                var up = x.ToArray(); up[p] += h; var down = x.ToArray(); down[p] -= h;
+                var ru = residual(up); var rd = residual(down);
+                for (int i = 0; i < r.Length; i++) j[i, p] = (ru[i] - rd[i]) / (2 * h);
+            }
+            var jtj = j.TransposeThisAndMultiply(j); var g = j.TransposeThisAndMultiply(Vector<double>.Build.DenseOfArray(r));
+            bool improved = false;
+            while (mu < 1e12)
+            {
+                var damped = jtj + Matrix<double>.Build.DenseOfDiagonalVector(jtj.Diagonal().Map(d => mu * Math.Max(d, 1e-12)));
+                var step = damped.Solve(-g);
+                var trial = x.Select((v, p) => Math.Clamp(v + step[p], lo, hi)).ToArray();
+                var rt = residual(trial); double ft = rt.Sum(v => v * v);
+                if (ft < f)
+                {
+                    bool small = trial.Zip(x, (a, b) => Math.Abs(a - b)).Max() < 1e-8 || f - ft <= 1e-12 * f;
+                    x = trial; r = rt; f = ft; mu = Math.Max(mu / 10, 1e-12); improved = true;
+                    if (small) return (x, true);
+                    break;
+                }
+                mu *= 10;
+            }
+            if (!improved) return (x, true);
+        }
+        return (x, false);
+    }
 }
 
 /// <summary>Explicit grid recipe (DosyOptions.ApiGridSettings) run per column through NativeInversion ("shared-signed-grid-map-v1").</summary>
@@ -67,7 +241,169 @@ public static class DosyGridApiAdapter
 {
     /// <param name="kernelRows">Forward-model kernel on dSi (rows × bins), or null for exp(−b·D).</param>
     public static DosyNativeFit Solve(Matrix<double> y, double[] bSi, double[] dSi, DosyOptions solver, IProgress<string>? progress, CancellationToken ct, double[][]? kernelRows)
-        => throw new NotImplementedException("P5");
+    {
+        var settings = PrimeJson.Clone(solver.ApiGridSettings ?? throw new ArgumentException("The grid route needs ApiGridSettings."));
+        // The recipe runs on the map axis it is given (the automatic planner may have widened it).
+        settings.MinimumDiffusion = dSi[0] * 1e9; settings.MaximumDiffusion = dSi[^1] * 1e9; settings.GridSize = dSi.Length;
+        progress?.Report($"Rejilla explícita · {settings.InversionMethod} · {y.ColumnCount} columnas");
+        var fit = DosyMath.InvertColumns(y, bSi, dSi, settings, true, kernelRows, ct);
+        return fit with { Status = fit.Status == "converged" ? "converged" : "grid_requires_review", Diagnostics = new { Method = "grid:" + settings.InversionMethod, Settings = settings, Columns = fit.Diagnostics } };
+    }
+}
+
+/// <summary>Numerics shared by the map solvers.</summary>
+internal static class DosyMath
+{
+    public static Matrix<double> Kernel(double[] bSi, double[] dSi) => Matrix<double>.Build.Dense(bSi.Length, dSi.Length, (i, g) => Math.Exp(-bSi[i] * dSi[g]));
+
+    /// <summary>Y divided by its largest absolute value (the shared signed max-abs scale).</summary>
+    public static (Matrix<double> Y, double Scale) Normalise(Matrix<double> y)
+    {
+        double scale = y.Enumerate().Max(Math.Abs);
+        if (!double.IsFinite(scale) || scale <= 0) throw new InvalidOperationException("Las columnas seleccionadas no contienen señal finita no nula. / The selected columns hold no finite non-zero signal.");
+        return (y / scale, scale);
+    }
+
+    /// <summary>Sign of each column's largest-magnitude point (+1 for an all-zero column).</summary>
+    public static double[] Orientations(Matrix<double> y) =>
+        Enumerable.Range(0, y.ColumnCount).Select(c => y.Column(c).Enumerate().MaxBy(Math.Abs) < 0 ? -1.0 : 1.0).ToArray();
+
+    public static int Nearest(double[] axis, double value) => Enumerable.Range(0, axis.Length).MinBy(g => Math.Abs(Math.Log(axis[g] / value)));
+
+    /// <summary>TRAIn recipe on this axis from the map solver's settings.</summary>
+    public static AnalysisSettings TrainSettings(double[] dSi, DosyOptions o)
+    {
+        var s = DistributionAnalysis.Defaults();
+        s.MinimumDiffusion = dSi[0] * 1e9; s.MaximumDiffusion = dSi[^1] * 1e9; s.GridSize = dSi.Length;
+        s.GridSpacing = o.TrainGridSpacing; s.MaxIterations = o.MaxIterations; s.TrainTerminationFactor = o.TermFac;
+        return s;
+    }
+
+    /// <summary>
+    /// One NativeInversion per column on its orientation-corrected, max-abs scaled signal (shared scale or per column),
+    /// rescaled back with its sign: the weights keep the column's phase.
+    /// </summary>
+    public static DosyNativeFit InvertColumns(Matrix<double> y, double[] bSi, double[] dSi, AnalysisSettings settings, bool shared, double[][]? kernelRows, CancellationToken ct)
+    {
+        var (_, all) = Normalise(y);
+        var sign = Orientations(y);
+        var scales = Enumerable.Range(0, y.ColumnCount).Select(c => shared ? all : Math.Max(y.Column(c).AbsoluteMaximum(), 1e-300)).ToArray();
+        var signals = Enumerable.Range(0, y.ColumnCount).Select(c => y.Column(c).Select(v => v * sign[c] / scales[c]).ToArray()).ToArray();
+        var result = NativeInversion.Solve(dSi.Select(d => d * 1e9).ToArray(), bSi.Select(b => b * 1e-9).ToArray(), signals, 1, settings, ct, bSi, kernelRows);
+        var w = Matrix<double>.Build.Dense(dSi.Length, y.ColumnCount);
+        for (int c = 0; c < y.ColumnCount; c++) w.SetColumn(c, result.Fits[c].Distribution.Select(v => v * sign[c] * scales[c]).ToArray());
+        bool converged = result.Fits.All(f => f.Converged);
+        return new DosyNativeFit(w, converged ? "converged" : "train_requires_review",
+            result.Fits.Select((f, c) => new { Column = c, Sign = sign[c], Scale = scales[c], f.Converged, f.ExitReason, f.Iterations, Alpha = double.IsFinite(f.Alpha) ? f.Alpha : (double?)null }).ToArray());
+    }
+}
+
+/// <summary>
+/// Alternating factorisation Y ≈ K·A·S (A ≥ 0, D bins × rank, columns normalised to unit sum; S rank × columns, signed or ≥ 0 with a
+/// ridge LambdaS on S). The A step is Lawson–Hanson NNLS on the Kronecker system, compressed onto the row space of S when
+/// <c>compress</c> (same minimiser), or a supplied per-component inversion (TRAIn-MF). Start 0 is deterministic, further starts use
+/// <see cref="Random"/> with fixed seeds; the start with the lowest misfit wins.
+/// </summary>
+internal static class MfCore
+{
+    /// <summary>Alternation rounds of the TRAIn-MF protocols (each round runs one TRAIn per component).</summary>
+    public const int TrainRounds = 40;
+    public const double Tolerance = 1e-8;
+
+    /// <param name="Misfit">‖Y − K·A·S‖²/‖Y‖².</param>
+    public sealed record Result(Matrix<double> A, Matrix<double> S, double Misfit, int Iterations, bool Converged, int Start);
+
+    public static Result Fit(Matrix<double> k, Matrix<double> y, int rank, int starts, int maxIterations, double lambdaS, bool signed, bool compress,
+        Func<Matrix<double>, CancellationToken, Matrix<double>>? aStep, IProgress<string>? progress, CancellationToken ct)
+    {
+        Result? best = null;
+        for (int start = 0; start < starts; start++)
+        {
+            progress?.Report($"MF · rango {rank} · inicio {start + 1}/{starts}");
+            var r = Run(k, y, rank, Initial(k.ColumnCount, rank, start), maxIterations, lambdaS, signed, compress, aStep, ct) with { Start = start };
+            if (best is null || r.Misfit < best.Misfit) best = r;
+        }
+        return best!;
+    }
+
+    static Matrix<double> Initial(int bins, int rank, int start)
+    {
+        var random = start == 0 ? null : new Random(start);
+        var a = Matrix<double>.Build.Dense(bins, rank, (g, p) => random?.NextDouble() ?? Math.Exp(-.5 * Math.Pow((g - (p + .5) * bins / rank) / (bins / (2.0 * rank)), 2)));
+        return a.NormalizeColumns(1);
+    }
+
+    static Result Run(Matrix<double> k, Matrix<double> y, int rank, Matrix<double> a, int maxIterations, double lambdaS, bool signed, bool compress,
+        Func<Matrix<double>, CancellationToken, Matrix<double>>? aStep, CancellationToken ct)
+    {
+        double norm = Math.Max(Math.Pow(y.FrobeniusNorm(), 2), 1e-300), previous = double.PositiveInfinity, misfit = 1;
+        var s = Matrix<double>.Build.Dense(rank, y.ColumnCount);
+        int iteration = 0; bool converged = false;
+        for (; iteration < maxIterations && !converged; iteration++)
+        {
+            ct.ThrowIfCancellationRequested();
+            s = SpectraStep(k * a, y, lambdaS, signed);
+            a = aStep is null ? DistributionStep(k, y, s, compress) : aStep(Components(y, s), ct);
+            // Each distribution is normalised to unit sum; its scale moves into S.
+            for (int p = 0; p < rank; p++)
+            {
+                double sum = a.Column(p).Sum();
+                if (sum > 0) { a.SetColumn(p, a.Column(p) / sum); s.SetRow(p, s.Row(p) * sum); }
+            }
+            misfit = Math.Pow((y - k * a * s).FrobeniusNorm(), 2) / norm;
+            converged = Math.Abs(previous - misfit) <= Tolerance * Math.Max(misfit, 1e-12);
+            previous = misfit;
+        }
+        return new Result(a, s, misfit, iteration, converged, 0);
+    }
+
+    /// <summary>S = argmin ‖Y − B·S‖² + λ‖S‖², λ = LambdaS · tr(BᵀB)/rank; columns by NNLS when S must be non-negative.</summary>
+    static Matrix<double> SpectraStep(Matrix<double> b, Matrix<double> y, double lambdaS, bool signed)
+    {
+        var btb = b.TransposeThisAndMultiply(b);
+        double lambda = Math.Max(lambdaS * btb.Trace() / b.ColumnCount, 1e-14 * Math.Max(btb.Trace(), 1e-300));
+        if (signed) return (btb + Matrix<double>.Build.DenseIdentity(b.ColumnCount) * lambda).Solve(b.TransposeThisAndMultiply(y));
+        var augmented = b.Stack(Matrix<double>.Build.DenseIdentity(b.ColumnCount) * Math.Sqrt(lambda));
+        var s = Matrix<double>.Build.Dense(b.ColumnCount, y.ColumnCount);
+        for (int c = 0; c < y.ColumnCount; c++)
+            s.SetColumn(c, Nnls.Solve(augmented, Vector<double>.Build.DenseOfEnumerable(y.Column(c).Concat(new double[b.ColumnCount]))));
+        return s;
+    }
+
+    /// <summary>A = argmin ‖Y − K·A·S‖² with A ≥ 0, as NNLS on vec(A); compressed to ‖Y·V − K·A·U·Σ‖² with S = U·Σ·Vᵀ.</summary>
+    static Matrix<double> DistributionStep(Matrix<double> k, Matrix<double> y, Matrix<double> s, bool compress)
+    {
+        Matrix<double> z = y, t = s;
+        if (compress)
+        {
+            var svd = s.Svd(true); int q = Math.Min(s.RowCount, s.ColumnCount);
+            var v = svd.VT.SubMatrix(0, q, 0, s.ColumnCount).Transpose();
+            z = y * v; t = svd.U.SubMatrix(0, s.RowCount, 0, q) * Matrix<double>.Build.DenseOfDiagonalVector(svd.S.SubVector(0, q));
+        }
+        int rows = k.RowCount, bins = k.ColumnCount, rank = s.RowCount, q2 = t.ColumnCount;
+        var m = Matrix<double>.Build.Dense(rows * q2, bins * rank, (row, col) => t[col / bins, row / rows] * k[row % rows, col % bins]);
+        var x = Nnls.Solve(m, Vector<double>.Build.DenseOfEnumerable(Enumerable.Range(0, q2).SelectMany(c => z.Column(c))));
+        return Matrix<double>.Build.Dense(bins, rank, (g, p) => x[p * bins + g]);
+    }
+
+    /// <summary>Least-squares component decays C = Y·Sᵀ(S·Sᵀ)⁻¹ (rows × rank), the input of a per-component A step.</summary>
+    static Matrix<double> Components(Matrix<double> y, Matrix<double> s)
+    {
+        var sst = s.TransposeAndMultiply(s);
+        sst += Matrix<double>.Build.DenseIdentity(s.RowCount) * 1e-12 * Math.Max(sst.Trace(), 1e-300);
+        return sst.Solve(s * y.Transpose()).Transpose();
+    }
+
+    /// <summary>TRAIn-MF A step: each component decay inverted by TRAIn in its own orientation (its sign stays in S through the next S step).</summary>
+    public static Func<Matrix<double>, CancellationToken, Matrix<double>> TrainStep(double[] bSi, double[] dSi, AnalysisSettings settings) => (c, ct) =>
+    {
+        var a = Matrix<double>.Build.Dense(dSi.Length, c.ColumnCount);
+        var live = Enumerable.Range(0, c.ColumnCount).Where(p => c.Column(p).AbsoluteMaximum() > 0).ToArray();
+        if (live.Length == 0) return a;
+        var fit = DosyMath.InvertColumns(Matrix<double>.Build.DenseOfColumnVectors(live.Select(c.Column)), bSi, dSi, settings, false, null, ct);
+        for (int i = 0; i < live.Length; i++) a.SetColumn(live[i], fit.Weights.Column(i).Map(Math.Abs));
+        return a;
+    };
 }
 
 /// <summary>One candidate of a regularisation-parameter search (NativeInversion.Solve result, RegionDistribution.AlphaSearch).</summary>

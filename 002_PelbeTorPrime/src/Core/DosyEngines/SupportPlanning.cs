@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text.Json.Serialization;
+using PelbeTor.Prime;
 
 namespace PelbeTor.Core;
 
@@ -44,12 +45,48 @@ public sealed class SupportPreflightAudit
 /// <summary>Gate before inversion: exploratory scalar D estimates must be supported by the requested D axis.</summary>
 public static class InversionSupportPreflight
 {
+    public const string Protocol = "measured-support-preflight-v1";
+    /// <summary>Gate of a usable exploratory D (the same as the 1-D region's, DistributionAnalysis).</summary>
+    public const double MinimumRSquared = .8, MaximumRelativeResidual = .25, MaximumRelativePrecision = .5;
+
+    /// <summary>Blocks when a usable exploratory D, or the D range a bound proposal asks for, lies outside [minimumD, maximumD].</summary>
     public static SupportPreflightAudit Review(InversionSupportPolicy policy, double minimumD, double maximumD, SupportPreflightEstimate[] estimates, CancellationToken ct)
-        => throw new NotImplementedException("P5");
+    {
+        ct.ThrowIfCancellationRequested();
+        if (policy is null || estimates is null || !(minimumD > 0 && maximumD > minimumD && double.IsFinite(maximumD))) throw new ArgumentException("Support review needs a policy, estimates and a positive D axis.");
+        string N(double v) => v.ToString("G4", CultureInfo.InvariantCulture);
+        var findings = new List<string>();
+        foreach (var e in estimates)
+        {
+            if (e is null || e.Status is not ("usable" or "unassessed") || (e.Status == "usable") != e.D.HasValue || e.D is { } bad && !double.IsFinite(bad))
+                throw new ArgumentException("An exploratory estimate is usable exactly when it carries a finite D.");
+            if (e.D is { } d && (d < minimumD || d > maximumD))
+                findings.Add($"δ {e.Ppm.ToString("F4", CultureInfo.InvariantCulture)} ppm: D {N(d)} ×10⁻⁹ m²/s outside {N(minimumD)}–{N(maximumD)}");
+        }
+        if (policy.Proposal is { Status: "widen" } p && (p.SuggestedMinimumD < minimumD || p.SuggestedMaximumD > maximumD))
+            findings.Add($"reviewed proposal asks for {N(p.SuggestedMinimumD ?? minimumD)}–{N(p.SuggestedMaximumD ?? maximumD)} ×10⁻⁹ m²/s");
+        return new SupportPreflightAudit { Protocol = Protocol, MinimumD = minimumD, MaximumD = maximumD, Estimates = estimates.ToArray(), BlockingFindings = [.. findings] };
+    }
 
     /// <summary>Builds the estimates from the screened columns of a map and reviews them against its axis.</summary>
     public static SupportPreflightAudit FromScreening(DosyMapResult map, DosyAttenuationReport quality, CancellationToken ct)
-        => throw new NotImplementedException("P5");
+    {
+        var rows = Enumerable.Range(0, map.BValuesSi.Length).ToArray();
+        var estimates = quality.Columns.Where(c => c.Route == "continuous").Select(c =>
+        {
+            ct.ThrowIfCancellationRequested();
+            var y = map.Spectra.Select(r => r[c.Index]).ToArray();
+            var line = StejskalTanner.Fit(map.BValuesSi, y);
+            double? relative = line is { } l ? Math.Sqrt(y.Select((v, i) => Math.Pow(v - l.Predict(map.BValuesSi[i]), 2)).Sum() / Math.Max(y.Sum(v => v * v), 1e-300)) : null;
+            double? precision = line is { D: > 0 } lp ? lp.StandardError / lp.D : null;
+            bool usable = line?.RSquared >= MinimumRSquared && relative <= MaximumRelativeResidual && precision <= MaximumRelativePrecision;
+            return new SupportPreflightEstimate(c.Index, c.Ppm, usable ? line!.Value.D : null, usable ? "usable" : "unassessed",
+                "Stejskal–Tanner ln|I| on b of the screened column: R²≥0.8, relative residual≤0.25 and relative precision proxy≤0.5 required; not a distribution or noise-compatibility approval.",
+                rows, PrimeJson.Hash(new { map.BValuesSi, y }))
+            { ExploratoryRSquared = line?.RSquared, ExploratoryRelativeResidual = relative, ExploratoryRelativePrecisionProxy = precision };
+        }).ToArray();
+        return Review(map.Options.SupportPolicy ?? new InversionSupportPolicy(), map.MeasuredD[0], map.MeasuredD[^1], estimates, ct);
+    }
 
     public static void Require(SupportPreflightAudit audit)
     {
@@ -122,7 +159,23 @@ public sealed class DistributionSupportReview
 
 public static class DistributionSupportReviewService
 {
-    public static DistributionSupportReview Evaluate(double[] measuredD, double[] weights) => throw new NotImplementedException("P5");
+    /// <summary>Outer bins per end (the 1-D region's EdgeFraction uses the same 3).</summary>
+    public const int DefaultEdgeBins = 3;
+
+    public static DistributionSupportReview Evaluate(double[] measuredD, double[] weights) => Evaluate(measuredD, weights, DefaultEdgeBins);
+
+    /// <summary>Share of Σ|w| in the outer edgeBins bins of each end; bound by hash to the axis and weights.</summary>
+    internal static DistributionSupportReview Evaluate(double[] measuredD, double[] weights, int edgeBins)
+    {
+        if (measuredD.Length != weights.Length || measuredD.Length < 2) throw new ArgumentException("Support review: the axis and the weights do not pair up.");
+        int e = Math.Clamp(edgeBins, 1, measuredD.Length / 2);
+        double total = weights.Sum(Math.Abs);
+        return new DistributionSupportReview
+        {
+            InputSha256 = PrimeJson.Hash(new { MeasuredD = measuredD, Weights = weights }), EdgeBins = e,
+            LowerEdgeFraction = total > 0 ? weights.Take(e).Sum(Math.Abs) / total : 0, UpperEdgeFraction = total > 0 ? weights.TakeLast(e).Sum(Math.Abs) / total : 0
+        };
+    }
 }
 
 /// <summary>One inversion pass observed by the planner.</summary>
@@ -175,7 +228,17 @@ public sealed class AdaptiveDiffusionSupportReview
     }
 
     /// <summary>Binds the receipt to the final map (axis and weights) it produced.</summary>
-    public void BindMap(DosyMapResult map) => throw new NotImplementedException("P5");
+    public void BindMap(DosyMapResult map)
+    {
+        if (map.MeasuredD.Length != EffectiveBins || map.MeasuredD[0] != EffectiveMinimumD || map.MeasuredD[^1] != EffectiveMaximumD)
+            throw new InvalidOperationException("The automatic support receipt does not describe this map's D axis.");
+        int bins = map.MeasuredD.Length;
+        var projection = Enumerable.Range(0, bins).Select(g => Enumerable.Range(0, map.Ppm.Length).Sum(j => Math.Abs(map.Weights[j * bins + g]))).ToArray();
+        var edge = DistributionSupportReviewService.Evaluate(map.MeasuredD, projection, Options.EdgeBins);
+        // The last pass must describe the stored map; discrete columns added after the joint fit get their own binding pass.
+        if (Iterations.Length == 0 || Iterations[^1].Edge.InputSha256 != edge.InputSha256)
+            Iterations = [.. Iterations, new AdaptiveDiffusionSupportIteration { Round = Iterations.Length, MinimumD = map.MeasuredD[0], MaximumD = map.MeasuredD[^1], Bins = bins, SolverStatus = map.SolverStatus, Edge = edge }];
+    }
 }
 
 /// <summary>Automatic D-support planning: linear seed, then widening while the inversion piles amplitude at an edge.</summary>
@@ -199,23 +262,93 @@ public static class AdaptiveDiffusionSupportPlanner
     /// <param name="signed">The signals are signed and unnormalised.</param>
     public static AdaptiveDiffusionSupportReview StartSignals(double[] bSi, double[][] signals, double[] ppm, double minimumD, double maximumD, int bins,
         AdaptiveDiffusionSupportOptions options, string acquisitionFingerprint, int analytes, CancellationToken ct, bool signed)
-        => throw new NotImplementedException("P5");
+    {
+        if (analytes < 1 || analytes != signals.Length) throw new ArgumentException("One signal per marked analyte is required.");
+        return Begin(analytes == 1 ? "single-marked-analyte" : "marked-analytes", acquisitionFingerprint, options, minimumD, maximumD, bins,
+            SampleDiffusionLinearDiagnostic.Suggest(bSi, signals, minimumD, maximumD, ppm, ct));
+    }
 
     /// <summary>Records one 1-D pass; true when the effective axis was widened and the inversion must run again.</summary>
     public static bool Observe(AdaptiveDiffusionSupportReview review, double[] axis, double[] distribution, string status, CancellationToken ct)
-        => throw new NotImplementedException("P5");
+    {
+        ct.ThrowIfCancellationRequested();
+        return Record(review, axis, distribution, status);
+    }
 
     /// <param name="seed">Optional reviewed linear proposal.</param>
     /// <param name="references">Reference windows left out of the linear seed.</param>
     public static AdaptiveDiffusionSupportReview Start(DosyMapResult map, DosyAttenuationReport quality, SampleDiffusionSupportProposal? seed, CancellationToken ct, DosyExclusion[] references)
-        => throw new NotImplementedException("P5");
+    {
+        var o = map.Options;
+        RequireCompatible(o);
+        var columns = quality.Columns.Where(c => c.Route == "continuous" && !map.Excluded[c.Index] && !references.Any(r => c.Ppm >= r.MinimumPpm && c.Ppm <= r.MaximumPpm)).Select(c => c.Index).ToArray();
+        var signals = columns.Select(j => map.Spectra.Select(r => r[j]).ToArray()).ToArray();
+        var ppm = columns.Select(j => map.Ppm[j]).ToArray();
+        seed?.VerifyInputs(map.BValuesSi, signals, ppm);
+        var linear = seed ?? SampleDiffusionLinearDiagnostic.Suggest(map.BValuesSi, signals, o.MinimumD, o.MaximumD, ppm, ct);
+        return Begin("map", map.InputManifestSha256, o.AutomaticSupport!, o.MinimumD, o.MaximumD, o.Bins, linear);
+    }
 
     /// <summary>Rewrites map.MeasuredD, Options.MinimumD/MaximumD/Bins and resizes Weights to the effective axis.</summary>
-    public static void Apply(DosyMapResult map, AdaptiveDiffusionSupportReview review, CancellationToken ct) => throw new NotImplementedException("P5");
+    public static void Apply(DosyMapResult map, AdaptiveDiffusionSupportReview review, CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        map.Options.MinimumD = review.EffectiveMinimumD; map.Options.MaximumD = review.EffectiveMaximumD; map.Options.Bins = review.EffectiveBins;
+        map.Options.Validate();
+        map.MeasuredD = map.Options.DiffusionAxis();
+        map.Weights = new double[map.Ppm.Length * map.MeasuredD.Length];
+        if (map.ForwardModel is { } forward) map.ForwardModel = forward with { MeasuredDSi = map.MeasuredD.Select(d => d * 1e-9).ToArray() };
+    }
 
     /// <summary>Records one map pass; weight(k, i) is bin i of fitted column k. True when the axis was widened.</summary>
     public static bool ObserveMap(AdaptiveDiffusionSupportReview review, DosyMapResult map, int[] columns, Func<int, int, double> weight, string status, CancellationToken ct)
-        => throw new NotImplementedException("P5");
+    {
+        ct.ThrowIfCancellationRequested();
+        // The pass is judged on the ppm-integrated magnitude of the fitted columns.
+        var projection = Enumerable.Range(0, map.MeasuredD.Length).Select(i => Enumerable.Range(0, columns.Length).Sum(k => Math.Abs(weight(k, i)))).ToArray();
+        return Record(review, map.MeasuredD, projection, status);
+    }
+
+    static AdaptiveDiffusionSupportReview Begin(string scope, string fingerprint, AdaptiveDiffusionSupportOptions options, double minimumD, double maximumD, int bins, SampleDiffusionSupportProposal linear)
+    {
+        options.Validate();
+        var review = new AdaptiveDiffusionSupportReview
+        {
+            Scope = scope, AcquisitionFingerprint = fingerprint, Options = PrimeJson.Clone(options), RequestedMinimumD = minimumD, RequestedMaximumD = maximumD,
+            RequestedBins = bins, EffectiveMinimumD = minimumD, EffectiveMaximumD = maximumD, EffectiveBins = bins, LinearReview = linear, Status = "planned"
+        };
+        // The linear seed may only widen the requested axis, within the hard limits.
+        if (linear.Status == "widen")
+            Widen(review, Math.Max(options.LowestD, Math.Min(minimumD, linear.SuggestedMinimumD ?? minimumD)), Math.Min(options.HighestD, Math.Max(maximumD, linear.SuggestedMaximumD ?? maximumD)));
+        return review;
+    }
+
+    /// <summary>Sets the effective axis, keeping the requested bins per decade (never fewer than requested, at most MaximumBins).</summary>
+    static void Widen(AdaptiveDiffusionSupportReview review, double minimumD, double maximumD)
+    {
+        review.EffectiveMinimumD = minimumD; review.EffectiveMaximumD = maximumD;
+        double perDecade = review.RequestedBins / Math.Log10(review.RequestedMaximumD / review.RequestedMinimumD);
+        review.EffectiveBins = minimumD == review.RequestedMinimumD && maximumD == review.RequestedMaximumD ? review.RequestedBins
+            : Math.Min(review.Options.MaximumBins, Math.Max(review.RequestedBins, (int)Math.Ceiling(perDecade * Math.Log10(maximumD / minimumD))));
+    }
+
+    static bool Record(AdaptiveDiffusionSupportReview review, double[] axis, double[] weights, string status)
+    {
+        var o = review.Options;
+        var edge = DistributionSupportReviewService.Evaluate(axis, weights, o.EdgeBins);
+        bool low = edge.LowerEdgeFraction > o.EdgeFraction, high = edge.UpperEdgeFraction > o.EdgeFraction, widened = false;
+        if (!low && !high) review.Status = "stable";
+        else if (review.Iterations.Count(i => i.Widened) >= o.MaximumRounds) review.Status = "round_limit";
+        else
+        {
+            double min = low ? Math.Max(o.LowestD, review.EffectiveMinimumD / o.WideningFactor) : review.EffectiveMinimumD;
+            double max = high ? Math.Min(o.HighestD, review.EffectiveMaximumD * o.WideningFactor) : review.EffectiveMaximumD;
+            widened = min < review.EffectiveMinimumD || max > review.EffectiveMaximumD;
+            if (widened) { Widen(review, min, max); review.Status = "planned"; } else review.Status = "bound_limit";
+        }
+        review.Iterations = [.. review.Iterations, new AdaptiveDiffusionSupportIteration { Round = review.Iterations.Length, MinimumD = axis[0], MaximumD = axis[^1], Bins = axis.Length, SolverStatus = status, Edge = edge, Widened = widened }];
+        return widened;
+    }
 }
 
 /// <summary>Signed unnormalised signal of one region, as reviewed by the linear diagnostic.</summary>
@@ -259,6 +392,61 @@ public sealed class SampleDiffusionSupportProposal
 /// <summary>Multi-region log-linear (Stejskal–Tanner) diagnostic on unnormalised signed signals.</summary>
 public static class SampleDiffusionLinearDiagnostic
 {
+    public const string Protocol = "stejskal-tanner-multisignal-v1";
+    /// <summary>Smallest R² of a usable log-linear D; a distribution around a scalar D is covered when the axis reaches a factor Margin (half a decade) beyond it.</summary>
+    public const double MinimumRSquared = .8, Margin = 3.1622776601683795;
+
     public static SampleDiffusionSupportProposal Suggest(double[] bSi, double[][] signals, double minimumD, double maximumD, double[] ppm, CancellationToken ct = default)
-        => throw new NotImplementedException("P5");
+    {
+        if (signals.Length != ppm.Length || signals.Any(s => s.Length != bSi.Length)) throw new ArgumentException("Signals, ppm and b values do not pair up.");
+        if (!(minimumD > 0 && maximumD > minimumD && double.IsFinite(maximumD))) throw new ArgumentException("The requested D range must be positive and increasing.");
+        var reviewed = signals.Select((y, i) =>
+        {
+            ct.ThrowIfCancellationRequested();
+            var line = StejskalTanner.Fit(bSi, y);
+            bool usable = line is { D: > 0 } l && l.RSquared >= MinimumRSquared;
+            return new SampleDiffusionSignal
+            {
+                Ppm = ppm[i], BSi = bSi.ToArray(), SignedSignal = y.ToArray(), LinearD = usable ? line!.Value.D : null, RSquared = line?.RSquared,
+                Status = line is null ? "too_few_points" : line.Value.D <= 0 ? "no_decay" : usable ? "usable" : "poor_fit"
+            };
+        }).ToArray();
+        var proposal = new SampleDiffusionSupportProposal { Protocol = Protocol, RequestedMinimumD = minimumD, RequestedMaximumD = maximumD, Signals = reviewed };
+        var ds = reviewed.Where(s => s.LinearD is not null).Select(s => s.LinearD!.Value).ToArray();
+        if (ds.Length == 0)
+        {
+            proposal.Status = "unassessed";
+            proposal.Notice = "Ninguna señal da una D lineal utilizable; el rango no se evalúa. / No signal gives a usable linear D; the range is not assessed.";
+            return proposal;
+        }
+        proposal.SuggestedMinimumD = Math.Min(minimumD, ds.Min() / Margin);
+        proposal.SuggestedMaximumD = Math.Max(maximumD, ds.Max() * Margin);
+        proposal.Status = proposal.SuggestedMinimumD < minimumD || proposal.SuggestedMaximumD > maximumD ? "widen" : "covered";
+        string N(double? v) => v!.Value.ToString("G4", CultureInfo.InvariantCulture);
+        proposal.Notice = $"{ds.Length}/{reviewed.Length} señales con D lineal {N(ds.Min())}–{N(ds.Max())} ×10⁻⁹ m²/s; rango propuesto {N(proposal.SuggestedMinimumD)}–{N(proposal.SuggestedMaximumD)}. Diagnóstico de soporte, no especies. / "
+            + $"{ds.Length}/{reviewed.Length} signals with linear D {N(ds.Min())}–{N(ds.Max())} ×10⁻⁹ m²/s; proposed range {N(proposal.SuggestedMinimumD)}–{N(proposal.SuggestedMaximumD)}. A support diagnostic, not species.";
+        return proposal;
+    }
+}
+
+/// <summary>Stejskal–Tanner line: OLS of ln|I| on b over the points with the sign of the largest |I|.</summary>
+internal static class StejskalTanner
+{
+    /// <param name="D">−slope in 1e-9 m²/s.</param><param name="StandardError">Of D, 1e-9 m²/s.</param>
+    public readonly record struct Line(double D, double StandardError, double RSquared, double Amplitude, int Count)
+    {
+        public double Predict(double bSi) => Amplitude * Math.Exp(-bSi * 1e-9 * D);
+    }
+
+    /// <summary>Null with fewer than 3 points or 3 distinct b values.</summary>
+    public static Line? Fit(double[] bSi, double[] y)
+    {
+        double sign = y.MaxBy(Math.Abs) < 0 ? -1 : 1;
+        var points = Enumerable.Range(0, y.Length).Where(i => y[i] * sign > 0 && double.IsFinite(y[i]) && double.IsFinite(bSi[i])).ToArray();
+        if (points.Length < 3 || points.Select(i => bSi[i]).Distinct().Count() < 3) return null;
+        var x = points.Select(i => bSi[i] * 1e-9).ToArray(); var l = points.Select(i => Math.Log(y[i] * sign)).ToArray();
+        double mx = x.Average(), ml = l.Average(), sxx = x.Sum(v => (v - mx) * (v - mx)), sxy = x.Zip(l, (a, b) => (a - mx) * (b - ml)).Sum(), syy = l.Sum(v => (v - ml) * (v - ml));
+        double slope = sxy / sxx, ss = x.Zip(l, (a, b) => Math.Pow(b - ml - slope * (a - mx), 2)).Sum();
+        return new Line(-slope, Math.Sqrt(ss / Math.Max(points.Length - 2, 1) / sxx), syy > 0 ? 1 - ss / syy : 0, sign * Math.Exp(ml - slope * mx), points.Length);
+    }
 }
