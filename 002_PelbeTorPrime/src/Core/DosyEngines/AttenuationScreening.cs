@@ -74,7 +74,7 @@ public static class DosyAttenuationScreen
         var useful = Enumerable.Range(0, a.Length).Where(k => a[k] >= UsefulSnr).ToArray();
         if (useful.Length < MinimumUsefulLevels) return ("discrete_candidate", "few_points");
         if (useful.Zip(useful.Skip(1)).Count(p => p.Second == p.First + 1 && a[p.First] - a[p.Second] >= TransitionSnr) < MinimumTransitions) return ("discrete_candidate", "few_transitions");
-        if (1 - a[^1] / a[0] < MinimumDecay) return ("discrete_candidate", "little_decay");
+        if (1 - a[^1] / leading < MinimumDecay) return ("discrete_candidate", "little_decay");
         var fit = StejskalTanner.Fit(useful.Select(k => b[k]).ToArray(), useful.Select(k => a[k]).ToArray());
         if (fit is not { } f || f.D <= 0 || f.StandardError / f.D > MaximumRelativeSe) return ("omitted", "low_precision");
         return ("continuous", "");

@@ -67,10 +67,10 @@ public static class DosyNativeHistorical
 
 /// <summary>"silt-dosy" / "silt-original": joint inversion of at least two columns.</summary>
 /// <remarks>
-/// Sparse inverse Laplace transform of all columns at once by FISTA (Beck &amp; Teboulle 2009) with function-value restart,
-/// on the shared signed max-abs scaled block, W ≥ 0 in each column's orientation. "silt-original" penalises λ·ΣW (ℓ1, as ITAMeD);
-/// "silt-dosy" penalises λ·Σ_g‖W[g,:]‖₂ (joint row sparsity: columns share their D support). λ = LambdaS·λmax, λmax being the
-/// smallest penalty whose solution is zero.
+/// Sparse inverse Laplace transform (ℓ1 penalty as ITAMeD, Urbańczyk et al. 2013) of the whole block in one FISTA run (Beck &amp; Teboulle
+/// 2009) with function-value restart, on the shared signed max-abs scaled block with W ≥ 0 in each column's orientation:
+/// min ½‖K·W − Y‖² + Σ_k λ_k·Σ_g W[g,k]. "silt-original" uses one λ for the block, LambdaS·max(KᵀY); "silt-dosy" scales λ_k by each
+/// column's own max(Kᵀy_k), so weak columns are not penalised harder than strong ones.
 /// </remarks>
 public static class DosyNativeSilt
 {
@@ -79,32 +79,22 @@ public static class DosyNativeSilt
     public static DosyNativeFit Solve(Matrix<double> y, double[] bSi, double[] dSi, DosyOptions solver, IProgress<string>? progress, CancellationToken ct)
     {
         if (y.ColumnCount < 2) throw new InvalidOperationException("SILT necesita al menos dos columnas. / SILT needs at least two columns.");
-        bool joint = solver.Algorithm == "silt-dosy";
         var (ys, scale) = DosyMath.Normalise(y);
         var sign = DosyMath.Orientations(ys);
         var target = ys * Matrix<double>.Build.DenseOfDiagonalArray(sign);
         var k = DosyMath.Kernel(bSi, dSi); var kt = k.Transpose();
-        double lipschitz = Math.Pow(k.L2Norm(), 2), g0Max = 0;
+        double lipschitz = Math.Pow(k.L2Norm(), 2);
         var g0 = kt * target;
-        for (int g = 0; g < g0.RowCount; g++) g0Max = Math.Max(g0Max, joint ? g0.Row(g).Map(v => Math.Max(v, 0)).L2Norm() : g0.Row(g).Maximum());
-        double lambda = solver.LambdaS * g0Max;
-        double Penalty(Matrix<double> w) => lambda * (joint ? Enumerable.Range(0, w.RowCount).Sum(g => w.Row(g).L2Norm()) : w.Enumerate().Sum());
-        double Objective(Matrix<double> w) => .5 * Math.Pow((k * w - target).FrobeniusNorm(), 2) + Penalty(w);
+        var lambda = Enumerable.Range(0, ys.ColumnCount).Select(c => solver.LambdaS * Math.Max(0, solver.Algorithm == "silt-dosy" ? g0.Column(c).Maximum() : g0.Enumerate().Max())).ToArray();
+        double Objective(Matrix<double> w) => .5 * Math.Pow((k * w - target).FrobeniusNorm(), 2) + Enumerable.Range(0, w.ColumnCount).Sum(c => lambda[c] * w.Column(c).Sum());
         var x = Matrix<double>.Build.Dense(dSi.Length, ys.ColumnCount); var z = x.Clone();
         double t = 1, f = Objective(x); int iteration = 0, restarts = 0; bool converged = false;
         progress?.Report($"{solver.Algorithm} · FISTA · {ys.ColumnCount} columnas");
         for (; iteration < solver.MaxIterations && !converged; iteration++)
         {
             ct.ThrowIfCancellationRequested();
-            var v = z - kt * (k * z - target) / lipschitz;
-            var next = v.Map(e => Math.Max(e, 0));
-            if (joint)
-                for (int g = 0; g < next.RowCount; g++)
-                {
-                    double n = next.Row(g).L2Norm(), shrink = n > 0 ? Math.Max(0, 1 - lambda / (lipschitz * n)) : 0;
-                    next.SetRow(g, next.Row(g) * shrink);
-                }
-            else next.MapInplace(e => Math.Max(e - lambda / lipschitz, 0));
+            var next = z - kt * (k * z - target) / lipschitz;
+            next.MapIndexedInplace((g, c, v) => Math.Max(v - lambda[c] / lipschitz, 0));
             double fn = Objective(next);
             if (fn > f) { t = 1; z = x; restarts++; continue; }
             double tn = (1 + Math.Sqrt(1 + 4 * t * t)) / 2, change = (next - x).FrobeniusNorm();
@@ -114,7 +104,7 @@ public static class DosyNativeSilt
         }
         var weights = x * Matrix<double>.Build.DenseOfDiagonalArray(sign) * scale;
         return new DosyNativeFit(weights, converged ? "converged" : "max_iterations",
-            new { Method = solver.Algorithm, Penalty = joint ? "group-l21" : "l1", Lambda = lambda, solver.LambdaS, Iterations = iteration, Restarts = restarts, Objective = f, Scale = scale });
+            new { Method = solver.Algorithm, Penalty = "l1", Lambda = lambda, solver.LambdaS, Iterations = iteration, Restarts = restarts, Objective = f, Scale = scale });
     }
 }
 
