@@ -58,10 +58,10 @@ public static class DosyNativeHistorical
     public static DosyNativeFit Solve(Matrix<double> y, double[] bSi, double[] dSi, DosyOptions solver, IProgress<string>? progress, CancellationToken ct)
     {
         var (ys, scale) = DosyMath.Normalise(y);
-        var r = MfCore.Fit(DosyMath.Kernel(bSi, dSi), ys, solver.Rank, solver.Starts, MfCore.TrainRounds, solver.LambdaS, solver.MfProtocol != DiffusionAlgorithmCatalogue.LegacyMfProtocol,
-            true, MfCore.TrainStep(bSi, dSi, DosyMath.TrainSettings(dSi, solver)), progress, ct);
-        return new DosyNativeFit(r.A * r.S * scale, r.Converged ? "converged" : "round_limit",
-            new { Method = "train-mf-historical", solver.MfProtocol, solver.Rank, solver.Starts, BestStart = r.Start, Rounds = r.Iterations, RelativeMisfit = Math.Sqrt(r.Misfit), Scale = scale, solver.TermFac, solver.MaxIterations });
+        var r = MfCore.Fit(DosyMath.Kernel(bSi, dSi), ys, solver.Rank, solver.Starts, solver.MaxIterations, solver.LambdaS, solver.MfProtocol != DiffusionAlgorithmCatalogue.LegacyMfProtocol,
+            true, MfCore.TrainStep(DosyMath.TrainSettings(dSi, solver)), progress, ct);
+        return new DosyNativeFit(r.A * r.S * scale, r.Converged ? "converged" : "max_iterations",
+            new { Method = "train-mf-historical", solver.MfProtocol, solver.Rank, solver.Starts, BestStart = r.Start, r.Iterations, RelativeMisfit = Math.Sqrt(r.Misfit), Scale = scale, solver.TermFac, solver.MaxIterations });
     }
 }
 
@@ -290,50 +290,58 @@ internal static class DosyMath
 
 /// <summary>
 /// Alternating factorisation Y ≈ K·A·S (A ≥ 0, D bins × rank, columns normalised to unit sum; S rank × columns, signed or ≥ 0 with a
-/// ridge LambdaS on S). The A step is Lawson–Hanson NNLS on the Kronecker system, compressed onto the row space of S when
-/// <c>compress</c> (same minimiser), or a supplied per-component inversion (TRAIn-MF). Start 0 is deterministic, further starts use
-/// <see cref="Random"/> with fixed seeds; the start with the lowest misfit wins.
+/// ridge LambdaS on S). The A step solves the Kronecker system vec(K·A·S) = (Sᵀ⊗K)·vec(A), compressed onto the row space of S when
+/// <c>compress</c> (same minimiser), by Lawson–Hanson NNLS until the misfit settles; a supplied solver (TRAIn for TRAIn-MF) then
+/// re-solves the distributions once and S follows. Start 0 is deterministic (SVD of Y), further starts use <see cref="Random"/> with
+/// fixed seeds; the start with the lowest misfit wins.
 /// </summary>
 internal static class MfCore
 {
-    /// <summary>Alternation rounds of the TRAIn-MF protocols (each round runs one TRAIn per component).</summary>
-    public const int TrainRounds = 40;
     public const double Tolerance = 1e-8;
 
     /// <param name="Misfit">‖Y − K·A·S‖²/‖Y‖².</param>
     public sealed record Result(Matrix<double> A, Matrix<double> S, double Misfit, int Iterations, bool Converged, int Start);
 
     public static Result Fit(Matrix<double> k, Matrix<double> y, int rank, int starts, int maxIterations, double lambdaS, bool signed, bool compress,
-        Func<Matrix<double>, CancellationToken, Matrix<double>>? aStep, IProgress<string>? progress, CancellationToken ct)
+        Func<Matrix<double>, Vector<double>, CancellationToken, double[]>? aStep, IProgress<string>? progress, CancellationToken ct)
     {
         Result? best = null;
         for (int start = 0; start < starts; start++)
         {
             progress?.Report($"MF · rango {rank} · inicio {start + 1}/{starts}");
-            var r = Run(k, y, rank, Initial(k.ColumnCount, rank, start), maxIterations, lambdaS, signed, compress, aStep, ct) with { Start = start };
+            var r = Run(k, y, rank, Initial(k, y, rank, start, compress, ct), maxIterations, lambdaS, signed, compress, aStep, ct) with { Start = start };
             if (best is null || r.Misfit < best.Misfit) best = r;
         }
         return best!;
     }
 
-    static Matrix<double> Initial(int bins, int rank, int start)
+    /// <summary>Start 0: the A step against the leading rank rows of Σ·Vᵀ of Y (a deterministic data-driven start); others: seeded uniform A.</summary>
+    static Matrix<double> Initial(Matrix<double> k, Matrix<double> y, int rank, int start, bool compress, CancellationToken ct)
     {
-        var random = start == 0 ? null : new Random(start);
-        var a = Matrix<double>.Build.Dense(bins, rank, (g, p) => random?.NextDouble() ?? Math.Exp(-.5 * Math.Pow((g - (p + .5) * bins / rank) / (bins / (2.0 * rank)), 2)));
+        Matrix<double> a;
+        if (start == 0)
+        {
+            var svd = y.Svd(true); int q = Math.Min(rank, Math.Min(y.RowCount, y.ColumnCount));
+            var s = Matrix<double>.Build.Dense(rank, y.ColumnCount, (p, c) => p < q ? svd.S[p] * svd.VT[p, c] : 0);
+            a = DistributionStep(k, y, s, compress, null, ct);
+            // Components the start leaves empty get a flat distribution.
+            for (int p = 0; p < rank; p++) if (!(a.Column(p).Sum() > 0)) a.SetColumn(p, Vector<double>.Build.Dense(k.ColumnCount, 1));
+        }
+        else { var random = new Random(start); a = Matrix<double>.Build.Dense(k.ColumnCount, rank, (_, _) => random.NextDouble()); }
         return a.NormalizeColumns(1);
     }
 
     static Result Run(Matrix<double> k, Matrix<double> y, int rank, Matrix<double> a, int maxIterations, double lambdaS, bool signed, bool compress,
-        Func<Matrix<double>, CancellationToken, Matrix<double>>? aStep, CancellationToken ct)
+        Func<Matrix<double>, Vector<double>, CancellationToken, double[]>? aStep, CancellationToken ct)
     {
         double norm = Math.Max(Math.Pow(y.FrobeniusNorm(), 2), 1e-300), previous = double.PositiveInfinity, misfit = 1;
         var s = Matrix<double>.Build.Dense(rank, y.ColumnCount);
         int iteration = 0; bool converged = false;
-        for (; iteration < maxIterations && !converged; iteration++)
+        void Step(Func<Matrix<double>, Vector<double>, CancellationToken, double[]>? solve)
         {
             ct.ThrowIfCancellationRequested();
             s = SpectraStep(k * a, y, lambdaS, signed);
-            a = aStep is null ? DistributionStep(k, y, s, compress) : aStep(Components(y, s), ct);
+            a = DistributionStep(k, y, s, compress, solve, ct);
             // Each distribution is normalised to unit sum; its scale moves into S.
             for (int p = 0; p < rank; p++)
             {
@@ -341,17 +349,23 @@ internal static class MfCore
                 if (sum > 0) { a.SetColumn(p, a.Column(p) / sum); s.SetRow(p, s.Row(p) * sum); }
             }
             misfit = Math.Pow((y - k * a * s).FrobeniusNorm(), 2) / norm;
+        }
+        for (; iteration < maxIterations && !converged; iteration++)
+        {
+            Step(null);
             converged = Math.Abs(previous - misfit) <= Tolerance * Math.Max(misfit, 1e-12);
             previous = misfit;
         }
+        // TRAIn-MF: the converged factorisation's distributions are re-solved once by the regularising step, then S follows them.
+        if (aStep is not null) { Step(aStep); s = SpectraStep(k * a, y, lambdaS, signed); misfit = Math.Pow((y - k * a * s).FrobeniusNorm(), 2) / norm; }
         return new Result(a, s, misfit, iteration, converged, 0);
     }
 
-    /// <summary>S = argmin ‖Y − B·S‖² + λ‖S‖², λ = LambdaS · tr(BᵀB)/rank; columns by NNLS when S must be non-negative.</summary>
+    /// <summary>S = argmin ‖Y − B·S‖² + λ‖S‖² on the max-abs scaled block, λ = LambdaS (as the α of the Tikhonov bridge); columns by NNLS when S must be non-negative.</summary>
     static Matrix<double> SpectraStep(Matrix<double> b, Matrix<double> y, double lambdaS, bool signed)
     {
         var btb = b.TransposeThisAndMultiply(b);
-        double lambda = Math.Max(lambdaS * btb.Trace() / b.ColumnCount, 1e-14 * Math.Max(btb.Trace(), 1e-300));
+        double lambda = Math.Max(lambdaS, 1e-14 * Math.Max(btb.Trace(), 1e-300));
         if (signed) return (btb + Matrix<double>.Build.DenseIdentity(b.ColumnCount) * lambda).Solve(b.TransposeThisAndMultiply(y));
         var augmented = b.Stack(Matrix<double>.Build.DenseIdentity(b.ColumnCount) * Math.Sqrt(lambda));
         var s = Matrix<double>.Build.Dense(b.ColumnCount, y.ColumnCount);
@@ -361,7 +375,7 @@ internal static class MfCore
     }
 
     /// <summary>A = argmin ‖Y − K·A·S‖² with A ≥ 0, as NNLS on vec(A); compressed to ‖Y·V − K·A·U·Σ‖² with S = U·Σ·Vᵀ.</summary>
-    static Matrix<double> DistributionStep(Matrix<double> k, Matrix<double> y, Matrix<double> s, bool compress)
+    static Matrix<double> DistributionStep(Matrix<double> k, Matrix<double> y, Matrix<double> s, bool compress, Func<Matrix<double>, Vector<double>, CancellationToken, double[]>? solve, CancellationToken ct)
     {
         Matrix<double> z = y, t = s;
         if (compress)
@@ -372,27 +386,20 @@ internal static class MfCore
         }
         int rows = k.RowCount, bins = k.ColumnCount, rank = s.RowCount, q2 = t.ColumnCount;
         var m = Matrix<double>.Build.Dense(rows * q2, bins * rank, (row, col) => t[col / bins, row / rows] * k[row % rows, col % bins]);
-        var x = Nnls.Solve(m, Vector<double>.Build.DenseOfEnumerable(Enumerable.Range(0, q2).SelectMany(c => z.Column(c))));
+        var target = Vector<double>.Build.DenseOfEnumerable(Enumerable.Range(0, q2).SelectMany(c => z.Column(c)));
+        var x = solve is null ? Nnls.Solve(m, target) : solve(m, target, ct);
         return Matrix<double>.Build.Dense(bins, rank, (g, p) => x[p * bins + g]);
     }
 
-    /// <summary>Least-squares component decays C = Y·Sᵀ(S·Sᵀ)⁻¹ (rows × rank), the input of a per-component A step.</summary>
-    static Matrix<double> Components(Matrix<double> y, Matrix<double> s)
+    /// <summary>TRAIn-MF A step: TRAIn (NativeInversion, the map's recipe) on the Kronecker system given as its kernel rows.</summary>
+    public static Func<Matrix<double>, Vector<double>, CancellationToken, double[]> TrainStep(AnalysisSettings settings) => (m, target, ct) =>
     {
-        var sst = s.TransposeAndMultiply(s);
-        sst += Matrix<double>.Build.DenseIdentity(s.RowCount) * 1e-12 * Math.Max(sst.Trace(), 1e-300);
-        return sst.Solve(s * y.Transpose()).Transpose();
-    }
-
-    /// <summary>TRAIn-MF A step: each component decay inverted by TRAIn in its own orientation (its sign stays in S through the next S step).</summary>
-    public static Func<Matrix<double>, CancellationToken, Matrix<double>> TrainStep(double[] bSi, double[] dSi, AnalysisSettings settings) => (c, ct) =>
-    {
-        var a = Matrix<double>.Build.Dense(dSi.Length, c.ColumnCount);
-        var live = Enumerable.Range(0, c.ColumnCount).Where(p => c.Column(p).AbsoluteMaximum() > 0).ToArray();
-        if (live.Length == 0) return a;
-        var fit = DosyMath.InvertColumns(Matrix<double>.Build.DenseOfColumnVectors(live.Select(c.Column)), bSi, dSi, settings, false, null, ct);
-        for (int i = 0; i < live.Length; i++) a.SetColumn(live[i], fit.Weights.Column(i).Map(Math.Abs));
-        return a;
+        double scale = target.AbsoluteMaximum();
+        if (!(scale > 0)) return new double[m.ColumnCount];
+        var rows = Enumerable.Range(0, m.RowCount).Select(i => m.Row(i).ToArray()).ToArray();
+        // With kernel rows the axis and b only label the fit; the operator is the Kronecker system.
+        var fit = NativeInversion.Solve(Enumerable.Repeat(1.0, m.ColumnCount).ToArray(), new double[m.RowCount], [(target / scale).ToArray()], 1, settings, ct, new double[m.RowCount], rows).Fits[0];
+        return [.. fit.Distribution.Select(v => v * scale)];
     };
 }
 

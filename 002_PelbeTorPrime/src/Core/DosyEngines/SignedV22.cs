@@ -86,7 +86,7 @@ public sealed class DosySignedV22Fit
 
 /// <summary>Holder of the signed v2.2 solver; its assembly is hashed as the engine of signed maps.</summary>
 /// <remarks>
-/// Signed TRAIn-MF (MF core with a TRAIn step per component, S signed). Candidate shared ranks 1..Rank are each fitted on the training
+/// Signed TRAIn-MF (MF core with its final TRAIn distribution step, S signed). Candidate shared ranks 1..Rank are each fitted on the training
 /// rows and scored by the RMS prediction error of the validation rows (final Y units); the lowest error wins (ties: lower rank), then
 /// the chosen rank is refitted on every row. Default validation rows: every third row in b order from the second, never the last.
 /// </remarks>
@@ -108,8 +108,8 @@ public static class TrainMfV22Solver
         var (ys, scale) = DosyMath.Normalise(y);
         var k = DosyMath.Kernel(bSi, dSi); var settings = DosyMath.TrainSettings(dSi, o);
         Matrix<double> Rows(Matrix<double> m, int[] r) => Matrix<double>.Build.DenseOfRowVectors(r.Select(m.Row));
-        MfCore.Result Fit(int[] r, int rank) => MfCore.Fit(Rows(k, r), Rows(ys, r), rank, o.Starts, MfCore.TrainRounds, o.LambdaS, true, true,
-            MfCore.TrainStep(r.Select(i => bSi[i]).ToArray(), dSi, settings), progress, ct);
+        MfCore.Result Fit(int[] r, int rank) => MfCore.Fit(Rows(k, r), Rows(ys, r), rank, o.Starts, o.MaxIterations, o.LambdaS, true, true,
+            MfCore.TrainStep(settings), progress, ct);
         var ranks = Enumerable.Range(1, o.Rank).ToArray();
         var errors = ranks.Select(rank =>
         {
@@ -139,10 +139,10 @@ public static class TrainMfV22Solver
             if (chi < LowChiSquare) reasons.Add($"Reduced χ² {N(chi.Value)} < {N(LowChiSquare)}: σ may be overstated.");
         }
         if (selected == o.Rank && o.Rank < 16) reasons.Add($"Selected rank {selected} is the largest candidate; larger ranks were not tested.");
-        if (!final.Converged) reasons.Add($"TRAIn-MF did not settle within {MfCore.TrainRounds} rounds.");
+        if (!final.Converged) reasons.Add($"The factorisation did not settle within {o.MaxIterations} iterations.");
         return (weights, new DosySignedV22Fit
         {
-            Status = final.Converged ? "converged" : "round_limit", SelectedRank = selected, CandidateRanks = ranks, ValidationError = errors, ValidationRows = validation,
+            Status = final.Converged ? "converged" : "max_iterations", SelectedRank = selected, CandidateRanks = ranks, ValidationError = errors, ValidationRows = validation,
             Sigma = o.MfV22.Sigma, SigmaSource = o.MfV22SigmaSource, NoiseModel = o.MfV22NoiseModel, RelativeResidual = relative, ReducedChiSquare = chi, ReviewReasons = [.. reasons]
         });
     }
