@@ -309,20 +309,20 @@ internal static class MfCore
         for (int start = 0; start < starts; start++)
         {
             progress?.Report($"MF · rango {rank} · inicio {start + 1}/{starts}");
-            var r = Run(k, y, rank, Initial(k, y, rank, start, compress, ct), maxIterations, lambdaS, signed, compress, aStep, ct) with { Start = start };
+            var r = Run(k, y, rank, Initial(k, y, rank, start, signed, compress, ct), maxIterations, lambdaS, signed, compress, aStep, ct) with { Start = start };
             if (best is null || r.Misfit < best.Misfit) best = r;
         }
         return best!;
     }
 
-    /// <summary>Start 0: the A step against the leading rank rows of Σ·Vᵀ of Y (a deterministic data-driven start); others: seeded uniform A.</summary>
-    static Matrix<double> Initial(Matrix<double> k, Matrix<double> y, int rank, int start, bool compress, CancellationToken ct)
+    /// <summary>Start 0: the A step against the leading rank rows of Σ·Vᵀ of Y (their magnitudes when S is non-negative); others: seeded uniform A.</summary>
+    static Matrix<double> Initial(Matrix<double> k, Matrix<double> y, int rank, int start, bool signed, bool compress, CancellationToken ct)
     {
         Matrix<double> a;
         if (start == 0)
         {
             var svd = y.Svd(true); int q = Math.Min(rank, Math.Min(y.RowCount, y.ColumnCount));
-            var s = Matrix<double>.Build.Dense(rank, y.ColumnCount, (p, c) => p < q ? svd.S[p] * svd.VT[p, c] : 0);
+            var s = Matrix<double>.Build.Dense(rank, y.ColumnCount, (p, c) => p >= q ? 0 : signed ? svd.S[p] * svd.VT[p, c] : svd.S[p] * Math.Abs(svd.VT[p, c]));
             a = DistributionStep(k, y, s, compress, null, ct);
             // Components the start leaves empty get a flat distribution.
             for (int p = 0; p < rank; p++) if (!(a.Column(p).Sum() > 0)) a.SetColumn(p, Vector<double>.Build.Dense(k.ColumnCount, 1));
