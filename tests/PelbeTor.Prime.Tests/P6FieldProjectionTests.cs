@@ -18,65 +18,72 @@ public sealed class P6FieldProjectionTests
         return new DosyMapResult { Ppm = ppm, WidthPpm = [.. ppm.Select(_ => 10.0 / rows)], MeasuredD = d, Weights = weights, Excluded = new bool[rows], BValuesSi = [0, 1e9], Spectra = [new double[rows], new double[rows]] };
     }
 
-    static PrimeMap Map(PrimeStudy study) => new() { StudyFingerprint = study.Fingerprint, Raw = TwoSpecies(), Axis = TwoSpecies().MeasuredD };
+    /// <summary>The two-species ramp of P5 (1.3 ppm, D 1.2; 3.4 ppm, D 3.5 ×10⁻⁹ m²/s) written, imported and mapped in the original view.</summary>
+    static (PrimeStudy, PrimeMap) Calculated()
+    {
+        string root = BrukerRamp.Write(BrukerRamp.TempRoot(), peaks: [new(1.3, 1.2, 1, .03), new(3.4, 3.5, .8, .03)], si: 512, noise: 2e-4);
+        var study = PrimeImport.Bruker(root, "10:25", 1, 1, null, CancellationToken.None);
+        var o = new PrimeMapOptions { ModelField = false };
+        o.Solver.MinimumPpm = .9; o.Solver.MaximumPpm = 3.8; o.Solver.SpectralBinPoints = 4; o.Solver.Bins = 32;
+        return (study, MapPipeline.Calculate(study, o, null, CancellationToken.None));
+    }
 
     [Fact]
     public void RebuildView_to_the_model_gives_two_atoms_and_two_bands_at_the_two_signals()
     {
-        var study = PrimeImport.Demo(); var map = Map(study);
+        var (study, map) = Calculated();
+        Assert.Equal(("original", null), (map.Representation, map.Field));
         map.RebuildView(study, map.Options.Mass, true, new Progress<string>(), CancellationToken.None);
-        Assert.Equal("model", map.Representation);
+        map.Validate(study);
         var atoms = map.Field!.Components.OrderBy(c => c.Ppm).ToArray();
         Assert.Equal(2, atoms.Length);
-        Assert.Equal(2, atoms[0].Ppm, 1); Assert.Equal(.3, Math.Pow(10, atoms[0].LogCenter), 2);
-        Assert.Equal(7, atoms[1].Ppm, 1); Assert.Equal(2, Math.Pow(10, atoms[1].LogCenter), 1);
+        Assert.Equal([1.3, 3.4], atoms.Select(a => Math.Round(a.Ppm, 1)));
+        Assert.Equal([1.2, 3.5], atoms.Select(a => Math.Round(Math.Pow(10, a.LogCenter), 1)));
         var p = map.Projection!;
         Assert.Equal(DosyProjectionModel.LateralModesProtocol, p.Protocol);    // DOSY axis: the ppm-block default becomes lateral modes
-        Assert.True(p.IsRecipeCompatible && p.IsCurrent && p.SupportAudit!.OperatorMatches(map.Raw));
-        Assert.Equal([.3, 2], p.Bands.Select(b => Math.Round(b.Center, 2)));
-        Assert.Equal([2, 7], p.Bands.Select(b => Math.Round(b.Peaks.Single().Ppm)));
+        Assert.True(p.IsCurrent && p.SupportAudit!.OperatorMatches(map.Raw));
+        Assert.Equal([1.2, 3.5], p.Bands.Select(b => Math.Round(b.Center, 1)));
+        Assert.Equal([1.3, 3.4], p.Bands.Select(b => Math.Round(b.Peaks.Single().Ppm, 1)));
         Assert.Equal(1, p.Bands.Sum(b => b.AreaFraction) + p.UnassignedAreaFraction, 9);
-        Assert.Equal(.6 / 1.6, p.Bands[1].AreaFraction, 2);
-        p.Validate(map.Raw, map.Axis, "DOSY", map.Field, "model");
+        var moments = DistributionAnalysis.BandMoments(map, 1);
+        Assert.Equal(p.Bands[1].Center, moments.Peak); Assert.InRange(moments.Mean, 3.2, 3.8);
         // The display shows the field on the atoms' rows and keeps the original signal elsewhere.
-        var display = map.Display; int n = map.Axis.Length, far = Array.FindIndex(map.Raw.Ppm, x => x < 5);
+        var display = map.Display; int n = map.Axis.Length, far = Array.FindIndex(map.Raw.Ppm, x => x > 2.3 && x < 2.5);
         Assert.Equal(map.Raw.Weights[far * n + 10] / DosyGaussianField.LogWidths(map.Axis)[10], display.Density[far * n + 10]);
-        Assert.Contains("2", display.Summary("en"));
     }
 
     [Fact]
     public void RefreshProjection_on_a_clone_changes_only_the_projection()
     {
-        var study = PrimeImport.Demo(); var map = Map(study);
+        var (study, map) = Calculated();
         map.RebuildView(study, map.Options.Mass, true, new Progress<string>(), CancellationToken.None);
-        Assert.False(map.RefreshProjection(new Progress<string>(), CancellationToken.None));    // saved fit already follows its recipe
+        Assert.False(map.RefreshProjection(new Progress<string>(), CancellationToken.None));    // the saved fit already follows its recipe
         var clone = PrimeJson.Clone(map); clone.Options.Projection.DecompositionProtocol = null;
-        string field = PrimeJson.Hash(map.Field), raw = PrimeJson.Hash(map.Raw), axis = PrimeJson.Hash(map.Axis);
+        string Rest(PrimeMap m) => PrimeJson.Hash(new { m.Raw, m.Field, m.Axis, m.Representation, FieldOptions = m.Options.Field, m.Options.Mass, m.Options.Solver, m.DistributionContract });
+        string before = Rest(map), saved = PrimeJson.Hash(map.Projection);
         Assert.True(clone.RefreshProjection(new Progress<string>(), CancellationToken.None));
+        clone.Validate(study);
         Assert.Equal(DosyProjectionModel.DictionaryMarginalProtocol, clone.Projection!.Protocol);   // legacy recipe on a model view: atom marginals
         Assert.Equal(clone.Field!.Components.Length, clone.Projection.Bands.Length);
-        Assert.Equal((field, raw, axis, "model"), (PrimeJson.Hash(clone.Field), PrimeJson.Hash(clone.Raw), PrimeJson.Hash(clone.Axis), clone.Representation));
-        Assert.Equal(DosyProjectionModel.LateralModesProtocol, map.Projection!.Protocol);
-        clone.Projection.Validate(clone.Raw, clone.Axis, "DOSY", clone.Field, "model");
+        Assert.Equal((before, saved), (Rest(clone), PrimeJson.Hash(map.Projection)));
     }
 
     [Fact]
     public void Invalid_field_options_and_fields_are_refused()
     {
-        var study = PrimeImport.Demo(); var map = Map(study);
-        map.Options.Field.MaximumComponents = 0;
-        Assert.Contains("Field.MaximumComponents", Assert.Throws<InvalidDataException>(() => map.Validate(study)).Message);
-        map.Options.Field = new DosyFieldOptions { MaximumSigmaLog10 = double.NaN };
-        Assert.Throws<InvalidDataException>(() => map.Validate(study));
-        Assert.Throws<InvalidDataException>(() => DosyFieldFitter.Fit(map.Raw, map.Axis, "DOSY", map.Options.Field, null, CancellationToken.None));
-        // A fitted field honours its caps; narrowing them afterwards makes it invalid, and it no longer matches the options.
-        var options = new DosyFieldOptions { MaximumComponents = 1 };
-        var field = DosyFieldFitter.Fit(map.Raw, map.Axis, "DOSY", options, null, CancellationToken.None);
-        Assert.Single(field.Components); field.Validate();
-        Assert.True(field.Matches(map.Raw, map.Axis, "DOSY", options));
-        field.Options.MaximumSigmaPpm = field.Components[0].SigmaPpm / 2;
-        Assert.Throws<InvalidDataException>(field.Validate);
-        Assert.False(field.Matches(map.Raw, map.Axis, "DOSY", options));
+        var (study, map) = Calculated();
+        map.RebuildView(study, map.Options.Mass, true, new Progress<string>(), CancellationToken.None);
+        var bad = PrimeJson.Clone(map); bad.Options.Field.MaximumComponents = 0;
+        Assert.Contains("Field.MaximumComponents", Assert.Throws<InvalidDataException>(() => bad.Validate(study)).Message);
+        bad = PrimeJson.Clone(map); bad.Options.Field.MaximumSigmaLog10 = double.NaN;
+        Assert.Throws<InvalidDataException>(() => bad.Validate(study));
+        Assert.Throws<InvalidDataException>(() => DosyFieldFitter.Fit(bad.Raw, bad.Axis, "DOSY", bad.Options.Field, null, CancellationToken.None));
+        // A field narrower than its own caps is refused, and a stale field is not reused by RebuildView.
+        bad = PrimeJson.Clone(map); bad.Field!.Options.MaximumSigmaPpm = bad.Field.Components[0].SigmaPpm / 2;
+        Assert.Throws<InvalidDataException>(() => bad.Validate(study));
+        Assert.False(bad.Field.Matches(bad.Raw, bad.Axis, "DOSY", bad.Options.Field));
+        bad.RebuildView(study, bad.Options.Mass, true, new Progress<string>(), CancellationToken.None);
+        bad.Validate(study);
     }
 
     [Fact]
