@@ -27,10 +27,11 @@ public sealed class P4Tests
         var settings = DistributionAnalysis.Defaults(); settings.MinimumDiffusion = .2; settings.MaximumDiffusion = 50;
         var region = PrimeAutomaticConvection.CalculateDistribution(study, 3, .02, settings, new CalibrationSettings(), new MassSettings(), null, default);
         Assert.True(region.Converged, region.Status);
-        var populations = region.Components.Summaries(region).Where(c => c.SignalFraction > .05).ToArray();
+        var populations = region.Components.Separation!.Components.Where(c => c.Eligible).ToArray();
         Assert.Equal(2, populations.Length);
-        Assert.InRange(populations[0].Diffusion.Peak, 1.8, 2.2); Assert.InRange(populations[1].Diffusion.Peak, 13.5, 16.5);
-        Assert.InRange(populations[0].SignalFraction, .55, .65);
+        double[] peaks = [.. populations.Select(c => DistributionAnalysis.Moments(region.CalibratedD, c.Assigned, region.Calibration, false, region.MomentRelativeThreshold).Peak)];
+        Assert.InRange(peaks[0], 1.8, 2.2); Assert.InRange(peaks[1], 13.5, 16.5);
+        Assert.InRange(populations[0].Assigned.Sum() / region.Weights.Sum(), .55, .65);
         Assert.Equal("computed", region.DistributionContract.Moments().Status);
         region.ValidateArchive(study);
     }
