@@ -84,7 +84,7 @@ public sealed class P10EngineTests
         finally { Directory.Delete(root, true); }
     }
 
-    [Fact(Skip = "MapPipeline.Calculate needs P4, P5 and P6 (1-D inversion, map engines, field and projection)")]
+    [Fact]
     public async Task StationPlansAndRunsTheDemoIntoAWriteOnceAuditStore()
     {
         var output = Directory.CreateTempSubdirectory("p10-station-").FullName;
