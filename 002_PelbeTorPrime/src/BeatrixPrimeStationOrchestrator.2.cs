@@ -10,7 +10,7 @@ namespace PelbeTor.Prime;
 /// in-memory study, UI options, scientific engine hash, and original-file integrity.
 /// Execution writes a new session and append-only evidence without changing originals.
 /// </summary>
-public sealed class BeatrixPrimeStationOrchestrator
+public sealed partial class BeatrixPrimeStationOrchestrator
 {
     private readonly Func<PrimeStudy, PrimeMapOptions, IProgress<string>?, CancellationToken, PrimeMap> calculate;
     private readonly Action<PrimeStudy, PrimeMapOptions, CancellationToken> validate;

@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace PelbeTor.Prime;
 
 /// <summary>Immutable plan captured after a qualified Beatrix run is held for review. It lets scientists execute a hydrogen stage later while Alice remains closed.</summary>
-public sealed class BeatrixPrimeStationPlan
+public sealed partial class BeatrixPrimeStationPlan
 {
     /// <summary>The sole reviewed sequence. Every field is detached immutable input; no global session or Alice mutator is retained.</summary>
     public IReadOnlyList<string> Steps { get; } = Array.AsReadOnly(new[] {

@@ -53,8 +53,10 @@ public static class PrimeConvection {
 public sealed class PrimeSession:IJsonOnDeserialized {
  public string Schema {get;set;}="pelbetor.prime.session.v1";
  public PrimeStudy Study {get;set;}=null!;
- /// <summary>Folder of the acquisition the session was made from.</summary>
- [JsonIgnore] public DirectoryInfo Root => new(Study.Root);
+ /// <summary>The session's own working folder, kept apart from the original acquisition (outputs written beside originals are refused):
+ /// Documents/PelbeTor Prime Results/&lt;study name&gt; &lt;first 12 characters of its fingerprint&gt;. It serves a demo with no acquisition folder too.</summary>
+ [JsonIgnore] public DirectoryInfo Root => new(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "PelbeTor Prime Results",
+  string.Concat(Study.Name.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)).Trim() + " " + Study.Fingerprint[..12]));
  public PrimeMap? Map {get;set;}
  public PeakResult? Peak {get;set;}
  public List<PeakResult> Peaks {get;set;}=new();
