@@ -127,5 +127,12 @@ public static class DesktopUiLocalization
         ["DOSY convencional"] = "Conventional DOSY", ["Difusión ultrarrápida"] = "Ultrafast diffusion", ["DOSY ultrarrápido experimental"] = "Experimental ultrafast DOSY",
         ["Señal local · TRAIn / comparar"] = "Local signal · TRAIn / compare", ["TRAIn coherente · señal y mapa"] = "Coherent TRAIn · signal and map",
         ["Inspeccionar componentes de la proyección"] = "Inspect projection components", ["Análisis de componentes"] = "Component analysis",
+        ["Parámetros de la rejilla…"] = "Grid parameters…", ["Revisión con el asistente…"] = "Assistant review…", ["Vista previa del soporte D…"] = "D support preview…",
+        ["Ampliar el eje D automáticamente"] = "Widen the D axis automatically", ["Promedio de todas las rampas…"] = "All-ramps average…",
+        ["Calibración del mapa por familia…"] = "Family map calibration…", ["Revisar carpeta Bruker (1D / 2D 2rr)…"] = "Review Bruker folder (1D / 2D 2rr)…",
+        ["Preguntar a Beatrix…"] = "Ask Beatrix…", ["Preferencias del asistente…"] = "Assistant preferences…",
+        ["TRAIn-MF firmado v2.2 · parámetros"] = "Signed TRAIn-MF v2.2 · settings", ["Rango máximo"] = "Maximum rank", ["σ independiente (vacío: sin σ)"] = "Independent σ (empty: none)",
+        ["Fuente de σ"] = "σ source", ["Modelo de ruido"] = "Noise model", ["Filas de validación (índices, p. ej. 2,7,12)"] = "Validation rows (indices, e.g. 2,7,12)",
+        ["σ revisada de forma independiente"] = "σ reviewed independently",
     };
 }

@@ -83,7 +83,7 @@ public partial class MainWindow : Window
 
     private void auk()
     {
-        BeatrixPrimeStationOrchestrator orchestrator = new();
+        BeatrixPrimeStationOrchestrator orchestrator = new(() => (Study, ReadOptions(true)));
         var host = new BeatrixStationUiHost
         {
             IsBusy = aul,

@@ -3,7 +3,7 @@ using PelbeTor.Core;
 namespace PelbeTor.Prime;
 public static class Signals {
 	public static SelectedMaximum LocalMaximum(PrimeStudy study, double ppm, double searchRadius) {
-		study.Validate();
+		study.Validate(false);
 		// The range check expects Ppm in descending order, with Ppm[0] as the largest shift.
 		if (!double.IsFinite(ppm + searchRadius) || searchRadius <= 0 || ppm<study.Ppm[^1] || ppm> study.Ppm[0])
 			throw new ArgumentException("Seleccione una posición del espectro y un entorno positivo.");
@@ -38,7 +38,7 @@ public static class Signals {
 	public static double Noise(double[] y) => Math.Max(1e-15, Median(y.Zip(y.Skip(1), (a, b) => Math.Abs(b - a))) / 0.9538725524);
 
 	public static DetectedPeak[] Detect(PrimeStudy study, double minimumSnr = 8, double broadFwhm = .08) {
-		study.Validate();
+		study.Validate(false);
 		var experiment = study.BSi.Length == study.Rows.Length
 				? Array.IndexOf(study.BSi, study.BSi.Min())
 				: 0;

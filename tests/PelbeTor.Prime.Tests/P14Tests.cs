@@ -3,7 +3,7 @@ using Xunit;
 
 namespace PelbeTor.Prime.Tests;
 
-public sealed class P14StationTests
+public sealed class P14Tests
 {
     [Fact]
     public async Task RoutingTheDemoGivesANoGoWithItsReasonForABlockedPlanAndForAFailedRun()
@@ -28,6 +28,19 @@ public sealed class P14StationTests
             await Assert.ThrowsAsync<InvalidOperationException>(() => failing.RouteAsync("map the demo", study.Rows[1..], new DirectoryInfo(output), null, CancellationToken.None));
         }
         finally { Directory.Delete(output, true); }
+    }
+
+    [Fact]
+    public void TheDemoDriftIsAuditedAndAlignedIntoADerivedCopyAndMaximaNeedNoEncoding()
+    {
+        var demo = PrimeImport.Demo();
+        var audit = SpectralAlignment.Analyze(demo);
+        Assert.True(audit.Proposed > 0);
+        var aligned = SpectralAlignment.Apply(demo, audit, [.. audit.Regions.Where(r => r.Estimates.Any(e => e.CanApply)).Select(r => r.Id)], true, "before and after compared", CancellationToken.None);
+        Assert.Equal(demo.Fingerprint, aligned.DerivedFrom);
+        var unencoded = PrimeJson.Clone(demo); unencoded.BSi = [];
+        Assert.Equal(Signals.Detect(demo).Select(p => p.Ppm), Signals.Detect(unencoded).Select(p => p.Ppm));
+        Assert.Equal(Signals.LocalMaximum(demo, 7.15, .05).Ppm, Signals.LocalMaximum(unencoded, 7.15, .05).Ppm);
     }
 
     static RampMapSource Ramp(string id, string key, double[] axis, params double[] weights) => new()
