@@ -134,5 +134,6 @@ public static class DesktopUiLocalization
         ["TRAIn-MF firmado v2.2 · parámetros"] = "Signed TRAIn-MF v2.2 · settings", ["Rango máximo"] = "Maximum rank", ["σ independiente (vacío: sin σ)"] = "Independent σ (empty: none)",
         ["Fuente de σ"] = "σ source", ["Modelo de ruido"] = "Noise model", ["Filas de validación (índices, p. ej. 2,7,12)"] = "Validation rows (indices, e.g. 2,7,12)",
         ["σ revisada de forma independiente"] = "σ reviewed independently",
+        ["Calibración de la biblioteca de sondas…"] = "Probe-library calibration…",
     };
 }

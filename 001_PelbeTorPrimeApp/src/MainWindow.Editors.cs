@@ -11,7 +11,7 @@ namespace PelbeTor.Prime.App;
 /// <summary>Solver editors (J10), visual threshold, result scope and Bruker folder review (J34), all-ramps average (J27) and family calibration (J28).</summary>
 public partial class MainWindow
 {
-    readonly Button familyMapButton = new() { Name = "FamilyMapCalibration" }, bruker2rrButton = new() { Name = "ReviewBrukerFolder" };
+    readonly Button familyMapButton = new() { Name = "FamilyMapCalibration" }, bruker2rrButton = new() { Name = "ReviewBrukerFolder" }, probeLibraryButton = new() { Name = "ApplyProbeLibrary" };
     readonly TextBlock resultScope = new() { FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 0, 2) };
 
     static void Tool(Button button) { button.Margin = new Thickness(0, 4, 4, 0); button.Padding = new Thickness(6, 2, 6, 2); }
@@ -238,13 +238,34 @@ public partial class MainWindow
             + (s.Synthetic ? BatchL(" · sintético", " · synthetic") : "") + (s.Alignment is null ? "" : BatchL(" · copia alineada", " · aligned copy")) + " · " + map;
     }
 
+    /// <summary>The acquisition tools under the technique: the Bruker folder review and the probe-library calibration.</summary>
     void InitializeBruker2rr()
     {
         bruker2rrButton.Content = "Revisar carpeta Bruker (1D / 2D 2rr)…";
-        ExplorerPanel.Children.Insert(ExplorerPanel.Children.IndexOf(Technique) + 1, bruker2rrButton);
-        bruker2rrButton.Margin = new Thickness(0, 0, 0, 6);
+        probeLibraryButton.Content = "Calibración de la biblioteca de sondas…";
+        int at = ExplorerPanel.Children.IndexOf(Technique) + 1;
+        ExplorerPanel.Children.Insert(at, probeLibraryButton); ExplorerPanel.Children.Insert(at, bruker2rrButton);
+        bruker2rrButton.Margin = new Thickness(0, 0, 0, 2); probeLibraryButton.Margin = new Thickness(0, 0, 0, 6);
         bruker2rrButton.Click += (_, _) => Safe(ReviewBrukerFolder);
-        DesktopUiLocalization.Apply(bruker2rrButton, UiText.Language);
+        probeLibraryButton.Click += async (_, _) => await ApplyProbeLibraryAsync();
+        DesktopUiLocalization.Apply(bruker2rrButton, UiText.Language); DesktopUiLocalization.Apply(probeLibraryButton, UiText.Language);
+    }
+
+    /// <summary>Applies a reviewed profile of the synchronised probe library: a derived acquisition revision with its b axis recalculated, which becomes the open study.</summary>
+    async Task ApplyProbeLibraryAsync()
+    {
+        if (busy || session.Study is not { } study) return;
+        var library = ProbeLibraryRuntime.Shared;
+        if (library.Profiles.Count == 0) { Dialogs.Message(this, library.Status, BatchL("Biblioteca de sondas", "Probe library")); return; }
+        var f = Dialogs.Fields(this, BatchL("Biblioteca de sondas", "Probe library"), library.Status + "\n" + string.Join("\n", library.Profiles.Select((p, i) =>
+                $"{i + 1} · {p.Name} · {p.ProbeHeader} · {p.PulseProgram} · {p.GradientShape} · {p.Nucleus} · Gmax {p.GmaxTeslaPerMeter:G4} T/m")),
+            ("profile", BatchL("Perfil (número)", "Profile (number)"), "1"),
+            ("evidence", BatchL("Revisión de la aplicación (≥ 20 caracteres: sonda, secuencia y tiempos comprobados)", "Application review (≥ 20 characters: probe, sequence and timings checked)"), ""));
+        if (f is null || !int.TryParse(f["profile"], out int k) || k < 1 || k > library.Profiles.Count) return;
+        var profile = library.Profiles[k - 1];
+        if (!await ConfirmRecoveryReplacementAsync()) return;
+        await Work(BatchL("Aplicando la biblioteca de sondas a una revisión derivada…", "Applying the probe library to a derived revision…"), async (ct, _) =>
+            SetStudy(await Task.Run(() => ProbeLibraryCalibration.Apply(study, profile, f["evidence"], ct), ct)));
     }
 
     /// <summary>Lists each experiment of a folder as importable 1D or refused 2D (ser, acqu2s, 2rr), and the complete ramps of the 1D ones; reads only.</summary>
