@@ -6,6 +6,26 @@ namespace PelbeTor.Prime.Tests;
 public sealed class P14Tests
 {
     [Fact]
+    public async Task RoutingTheDemoRunsTheStationAndOffersItsSessionToTheWorkspace()
+    {
+        var output = Directory.CreateTempSubdirectory("p14-route-").FullName;
+        try
+        {
+            var study = PrimeImport.Demo(); var options = new PrimeMapOptions();
+            var routed = await new BeatrixPrimeStationOrchestrator(() => (study, options)).RouteAsync("map the demo", study.Rows, new DirectoryInfo(output), null, CancellationToken.None);
+            Assert.True(routed.Approval.AdvisoryComplete, routed.Approval.Reason);
+            Assert.Equal(BeatrixPrimeStationOrchestrator.ContextHash(study, options), routed.Context!.Sha256);
+            Assert.Equal(Path.Combine(routed.AuditDirectory, "execution_receipt.json"), routed.StationPacket);
+            string file = Path.Combine(routed.OutputDirectory, "session.prime.json");
+            Assert.Equal("map:" + file, routed.NextModules[0]);
+            var offered = await PrimeJson.ReadAsync<PrimeSession>(file);
+            PrimeArchiveValidation.ValidateArchive(offered);
+            Assert.Equal((study.Fingerprint, routed.Embedding!.Map!.Raw.SolverStatus), (offered.Study.Fingerprint, offered.Map!.Raw.SolverStatus));
+        }
+        finally { Directory.Delete(output, true); }
+    }
+
+    [Fact]
     public async Task RoutingTheDemoGivesANoGoWithItsReasonForABlockedPlanAndForAFailedRun()
     {
         var output = Directory.CreateTempSubdirectory("p14-route-").FullName;
