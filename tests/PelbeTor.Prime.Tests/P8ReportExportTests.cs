@@ -1,0 +1,115 @@
+using System.IO.Compression;
+using System.Xml.Linq;
+using PelbeTor.Core;
+using PelbeTor.Prime;
+using Xunit;
+
+namespace PelbeTor.Prime.Tests;
+
+public sealed class P8DemoSession
+{
+    public PrimeSession Session { get; }
+    public P8DemoSession()
+    {
+        var study = PrimeImport.Demo();
+        var options = new PrimeMapOptions();
+        Session = new PrimeSession { Study = study, Options = PrimeJson.Clone(options), Map = MapPipeline.Calculate(study, options, null, default) };
+    }
+}
+
+public sealed class P8ReportExportTests(P8DemoSession demo) : IClassFixture<P8DemoSession>
+{
+    static string Temp() => Path.Combine(Path.GetTempPath(), "p8-" + Guid.NewGuid().ToString("N"));
+    static XNamespace W => "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
+    static XDocument Part(ZipArchive zip, string name) { using var s = zip.GetEntry(name)!.Open(); return XDocument.Load(s); }
+
+    /// <summary>A renderer that leaves the figure folder as ReportMapFigures documents it.</summary>
+    sealed class TestMapProvider : IPrimeRampMeanReportFigureProvider
+    {
+        public async Task<ReportMapPreparation> PrepareAsync(IReadOnlyList<PrimeSession> sessions, string folder, ReportMapOptions options, IProgress<string>? progress, CancellationToken ct)
+        {
+            Directory.CreateDirectory(folder);
+            var study = sessions[0].Study;
+            string key = PrimeRampMeanReport.SampleKey(study);
+            string[] ids = [.. sessions.Select(s => PrimeRampMeanReport.RampId(s.Study))];
+            var metadata = new ReportMapFigureMetadata { Mode = options.Mode, SampleKey = key, SampleLabel = study.Name, Language = UiText.Language, SourceIds = ids };
+            using var logo = typeof(PrimeReportDocument).Assembly.GetManifestResourceStream(PrimeReportDocument.LogoResource)!;
+            var png = new byte[logo.Length]; logo.ReadExactly(png);
+            await File.WriteAllBytesAsync(Path.Combine(folder, "map.png"), png, ct);
+            await PrimeJson.SaveAsync(Path.Combine(folder, ReportMapFigures.MetadataFile), metadata, ct);
+            foreach (var language in new[] { "es", "en" })
+                await PrimeJson.SaveAsync(Path.Combine(folder, ReportMapFigures.ExplanationFile(language)), new ReportMapFigureExplanation("Umbral visual 2 %.", ["Soporte de prueba"]), ct);
+            await PrimeJson.SaveAsync(Path.Combine(folder, "sources.json"), sessions.Select(s => new RampMapSource
+            {
+                Id = PrimeRampMeanReport.RampId(s.Study), Label = s.Study.Name, Map = s.Map!.Raw, SourceFingerprint = FamilyMapCalibration.SourceFingerprint(s.Map.Raw),
+                Axis = MassAxis.Calculate(s.Map.Raw, s.Study, s.Map.Calibration, PrimeRampMeanReport.MassForMode(s, options.Mode))
+            }).ToArray(), ct);
+            return new ReportMapPreparation(new ReportMapFigure(metadata, folder, png), null, key, study.Name, ids);
+        }
+    }
+
+    [Fact]
+    public async Task RampExportWritesEveryFileOnceAndTheArchiveDetectsEdits()
+    {
+        var root = Temp();
+        try
+        {
+            var folder = Path.Combine(root, "report");
+            await PrimeReports.ExportAsync(demo.Session, folder, default);
+            foreach (var name in "proyecto.json resultados.json informe.docx informe.html manifest.json COMPLETED.json".Split(' '))
+                Assert.True(File.Exists(Path.Combine(folder, name)), name);
+            Assert.Single(Directory.GetDirectories(root));
+            var map = demo.Session.Map!;
+            var html = File.ReadAllText(Path.Combine(folder, "informe.html"));
+            Assert.Contains(map.Raw.Options.Algorithm, html);
+            Assert.Contains($"residuo relativo {map.Raw.RelativeResidual:P2}", html);
+            using (var zip = ZipFile.OpenRead(Path.Combine(folder, "informe.docx")))
+            {
+                var body = Part(zip, "word/document.xml").Root!.Element(W + "body")!;
+                var tables = body.Elements(W + "tbl").Select(t => string.Concat(t.Descendants(W + "t").Select(x => x.Value))).ToArray();
+                Assert.Contains(tables, t => t.Contains("fReferencia") && t.Contains(map.Calibration.TotalFactor.ToString("G6", UiText.Culture)));
+                Assert.Contains(body.Descendants(W + "t"), t => t.Value.Contains(map.Raw.Options.Algorithm));
+                Assert.NotNull(zip.GetEntry("word/styles.xml"));
+                Assert.NotNull(zip.GetEntry("word/media/prime-logo.png"));
+            }
+            var manifest = await PrimeJson.ReadAsync<InputFile[]>(Path.Combine(folder, "manifest.json"));
+            Assert.All(manifest, f => Assert.Equal(f.Sha256, TraceabilityService.ComputeFileSha256(Path.Combine(folder, f.Path))));
+            await Assert.ThrowsAsync<IOException>(() => PrimeReports.ExportAsync(demo.Session, folder, default));
+
+            var project = await PrimeJson.ReadAsync<PrimeSession>(Path.Combine(folder, "proyecto.json"));
+            PrimeArchiveValidation.ValidateArchive(project);
+            project.Map!.Axis[3] *= 1.01;
+            Assert.Throws<InvalidDataException>(() => PrimeArchiveValidation.ValidateArchive(project));
+        }
+        finally { if (Directory.Exists(root)) Directory.Delete(root, true); }
+    }
+
+    [Fact]
+    public void QualityFlagsTheMapResidualForReview()
+    {
+        var finding = Assert.Single(PrimeQuality.Inspect(demo.Session), f => f.Subject == "Convergencia del mapa");
+        Assert.Equal("REVISAR", finding.Level);
+        Assert.Contains(demo.Session.Map!.Raw.RelativeResidual.ToString("P2", UiText.Culture), finding.Evidence);
+    }
+
+    [Fact]
+    public async Task BatchExportEmbedsTheVerifiedSampleMap()
+    {
+        var root = Temp();
+        try
+        {
+            var folder = Path.Combine(root, "informe_lote");
+            await PrimeReports.ExportBatchAsync([demo.Session], folder, default, new ReportMapOptions(), new TestMapProvider());
+            Assert.Contains("report_maps/000/map.png", File.ReadAllText(Path.Combine(folder, "informe.html")));
+            Assert.True(File.Exists(Path.Combine(folder, "report_maps", "000", "map.png")));
+            using var zip = ZipFile.OpenRead(Path.Combine(folder, "informe.docx"));
+            Assert.NotNull(zip.GetEntry("word/media/reportmap_0.png"));
+            var document = Part(zip, "word/document.xml");
+            Assert.Contains(document.Descendants(W + "bookmarkStart"), b => (string?)b.Attribute(W + "name") == "ReportFigure0001");
+            Assert.Contains("Análisis de difusión del lote", string.Concat(document.Descendants(W + "t").Select(t => t.Value)));
+            var receipt = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, "COMPLETED.json"))).RootElement;
+            Assert.Equal("pelbetor.prime.batch-report.v1", receipt.GetProperty("format").GetString());
+        }
+        finally { if (Directory.Exists(root)) Directory.Delete(root, true); }
+    }
+}
