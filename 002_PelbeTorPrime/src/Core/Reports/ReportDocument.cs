@@ -198,7 +198,9 @@ public static class ArchivedComponentCharts
             new XElement(C + "numFmt", new XAttribute("formatCode", "General"), new XAttribute("sourceLinked", 0)), V("tickLblPos", "low"),
             V("crossAx", cross), V("crosses", "autoZero"), V("crossBetween", "midCat"));
         var series = marker.Elements(Pc + "series").Select((s, i) => new XElement(C + "ser", V("idx", i), V("order", i),
-            new XElement(C + "tx", new XElement(C + "v", (string?)s.Attribute("name"))), new XElement(C + "marker", V("symbol", "none")),
+            new XElement(C + "tx", new XElement(C + "v", (string?)s.Attribute("name"))),
+            new XElement(C + "spPr", new XElement(A + "ln", new XAttribute("w", 19050), new XElement(A + "solidFill", new XElement(A + "srgbClr", new XAttribute("val", i == 0 ? "1F4E79" : "C55A11"))))),
+            new XElement(C + "marker", V("symbol", "none")),
             new XElement(C + "xVal", Literal(Split((string?)s.Attribute("x")))), new XElement(C + "yVal", Literal(Split((string?)s.Attribute("y")))), V("smooth", 0)));
         return new XElement(C + "chartSpace", new XAttribute(XNamespace.Xmlns + "c", C), new XAttribute(XNamespace.Xmlns + "a", A), new XAttribute(XNamespace.Xmlns + "r", R),
             V("roundedCorners", 0), new XElement(C + "chart", Title((string?)marker.Attribute("title") ?? ""), V("autoTitleDeleted", 0),
