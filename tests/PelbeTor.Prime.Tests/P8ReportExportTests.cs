@@ -12,7 +12,8 @@ public sealed class P8DemoSession
     public P8DemoSession()
     {
         var study = PrimeImport.Demo();
-        var options = new PrimeMapOptions();
+        // An original molecular map, so the ZenteTix figure can bind to it.
+        var options = new PrimeMapOptions { ModelField = false, Mass = new MassSettings { Model = "ps", ApplicabilityReviewed = true, Evidence = "Curva PS revisada para esta prueba." } };
         Session = new PrimeSession { Study = study, Options = PrimeJson.Clone(options), Map = MapPipeline.Calculate(study, options, null, default) };
     }
 }
@@ -48,6 +49,27 @@ public sealed class P8ReportExportTests(P8DemoSession demo) : IClassFixture<P8De
         }
     }
 
+    /// <summary>A ZenteTix renderer that reuses the saved map and leaves a blank 2400 × 1 PNG.</summary>
+    sealed class TestZentetixProvider : IPrimeZentetixReportFigureProvider
+    {
+        static byte[] Chunk(string type, byte[] data)
+        {
+            byte[] body = [.. System.Text.Encoding.ASCII.GetBytes(type), .. data];
+            uint crc = 0xFFFFFFFF;
+            foreach (var b in body) { crc ^= b; for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xEDB88320 ^ (crc >> 1) : crc >> 1; }
+            byte[] Be(uint v) => [(byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v];
+            return [.. Be((uint)data.Length), .. body, .. Be(~crc)];
+        }
+        public async Task<PrimeZentetixReportPreparation> PrepareAsync(PrimeSession session, string folder, IProgress<string>? progress, CancellationToken ct)
+        {
+            using var pixels = new MemoryStream();
+            using (var z = new ZLibStream(pixels, CompressionLevel.Optimal)) z.Write(new byte[1 + 2400 * 3]);
+            var path = Path.Combine(folder, "zentetix.png");
+            await File.WriteAllBytesAsync(path, [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, .. Chunk("IHDR", [0, 0, 9, 0x60, 0, 0, 0, 1, 8, 2, 0, 0, 0]), .. Chunk("IDAT", pixels.ToArray()), .. Chunk("IEND", [])], ct);
+            return new PrimeZentetixReportPreparation(session.Map!, path, null, "reused-map");
+        }
+    }
+
     [Fact]
     public async Task RampExportWritesEveryFileOnceAndTheArchiveDetectsEdits()
     {
@@ -55,14 +77,15 @@ public sealed class P8ReportExportTests(P8DemoSession demo) : IClassFixture<P8De
         try
         {
             var folder = Path.Combine(root, "report");
-            await PrimeReports.ExportAsync(demo.Session, folder, default);
-            foreach (var name in "proyecto.json resultados.json informe.docx informe.html manifest.json COMPLETED.json".Split(' '))
+            await PrimeReports.ExportAsync(demo.Session, folder, default, new TestZentetixProvider());
+            foreach (var name in "proyecto.json resultados.json informe.docx informe.html manifest.json COMPLETED.json zentetix_report.json".Split(' '))
                 Assert.True(File.Exists(Path.Combine(folder, name)), name);
             Assert.Single(Directory.GetDirectories(root));
             var map = demo.Session.Map!;
             var html = File.ReadAllText(Path.Combine(folder, "informe.html"));
             Assert.Contains(map.Raw.Options.Algorithm, html);
             Assert.Contains($"residuo relativo {map.Raw.RelativeResidual:P2}", html);
+            Assert.Contains("<img src='zentetix.png'", html);
             using (var zip = ZipFile.OpenRead(Path.Combine(folder, "informe.docx")))
             {
                 var body = Part(zip, "word/document.xml").Root!.Element(W + "body")!;
@@ -71,6 +94,7 @@ public sealed class P8ReportExportTests(P8DemoSession demo) : IClassFixture<P8De
                 Assert.Contains(body.Descendants(W + "t"), t => t.Value.Contains(map.Raw.Options.Algorithm));
                 Assert.NotNull(zip.GetEntry("word/styles.xml"));
                 Assert.NotNull(zip.GetEntry("word/media/prime-logo.png"));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(folder, "zentetix.png")), new BinaryReader(zip.GetEntry("word/media/zentetix.png")!.Open()).ReadBytes(1 << 20));
             }
             var manifest = await PrimeJson.ReadAsync<InputFile[]>(Path.Combine(folder, "manifest.json"));
             Assert.All(manifest, f => Assert.Equal(f.Sha256, TraceabilityService.ComputeFileSha256(Path.Combine(folder, f.Path))));
