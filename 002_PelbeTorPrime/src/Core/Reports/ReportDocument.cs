@@ -190,7 +190,8 @@ public static class ArchivedComponentCharts
     {
         XElement V(string name, object value) => new(C + name, new XAttribute("val", value));
         XElement Title(string text) => new(C + "title", new XElement(C + "tx", new XElement(C + "rich", new XElement(A + "bodyPr"),
-            new XElement(A + "p", new XElement(A + "r", new XElement(A + "t", text))))), V("overlay", 0));
+            new XElement(A + "p", new XElement(A + "pPr", new XElement(A + "defRPr", new XAttribute("sz", 1000), new XAttribute("b", 1))),
+                new XElement(A + "r", new XElement(A + "rPr", new XAttribute("lang", "es-ES"), new XAttribute("sz", 1000), new XAttribute("b", 1)), new XElement(A + "t", text))))), V("overlay", 0));
         XElement Literal(double[] values) => new(C + "numLit", new XElement(C + "formatCode", "General"), V("ptCount", values.Length),
             values.Select((v, i) => new XElement(C + "pt", new XAttribute("idx", i), new XElement(C + "v", v.ToString("R", CultureInfo.InvariantCulture)))));
         XElement Axis(int id, int cross, string position, string title, bool log) => new(C + "valAx", V("axId", id),
