@@ -164,4 +164,47 @@ public sealed class P8ReportBlockTests
         }
         finally { Directory.Delete(folder, true); }
     }
+
+    /// <summary>A renderer that serves a captured (frozen) average; it can alter the archive after hashing it.</summary>
+    sealed class FrozenAverageProvider(bool tamper) : IPrimeRampMeanReportFigureProvider
+    {
+        public async Task<ReportMapPreparation> PrepareAsync(IReadOnlyList<PrimeSession> sessions, string folder, ReportMapOptions options, IProgress<string>? progress, CancellationToken ct)
+        {
+            Directory.CreateDirectory(folder);
+            var study = sessions[0].Study;
+            string id = PrimeRampMeanReport.RampId(study), key = PrimeRampMeanReport.SampleKey(study);
+            var average = new Average2D { Weights = [1], SourceSnapshots = [new RampMapSource { Id = id, Map = new DosyMapResult { InputManifestSha256 = study.Fingerprint },
+                AxisRecipe = new() { ["acquisitionSchema"] = PrimeCapturedAverageReportBinding.AcquisitionSchema, ["acquisitionRoot"] = study.Root,
+                    ["acquisitionProcessNumber"] = "1", ["acquisitionExperiments"] = id, ["studyFingerprint"] = study.Fingerprint } }] };
+            var averagePath = Path.Combine(folder, ReportMapFigures.AverageFile);
+            await PrimeJson.SaveAsync(averagePath, average, ct);
+            var metadata = new ReportMapFigureMetadata { Mode = options.Mode, SampleKey = key, SampleLabel = study.Name, Language = UiText.Language, SourceIds = [id],
+                CapturedAverageSha256 = TraceabilityService.ComputeFileSha256(averagePath) };
+            if (tamper) { average.Weights = [2]; await PrimeJson.SaveAsync(averagePath, average, ct); }
+            await File.WriteAllBytesAsync(Path.Combine(folder, ReportMapFigures.PngFileName(metadata)), Logo(), ct);
+            await PrimeJson.SaveAsync(Path.Combine(folder, ReportMapFigures.MetadataFile), metadata, ct);
+            return new ReportMapPreparation(new ReportMapFigure(metadata, folder, Logo()), null, key, study.Name, [id]);
+        }
+    }
+
+    [Fact]
+    public async Task FrozenAverageFigureIsBoundToItsCapturedArchive()
+    {
+        var root = BrukerRamp.Write(BrukerRamp.TempRoot());
+        try
+        {
+            var study = PrimeImport.Bruker(root, "10:25", 1, 1, null, default);
+            PrimeSession[] ramp = [new() { Study = study, Options = new PrimeMapOptions() }];
+            var options = new ReportMapOptions { Source = "frozen-average" };
+            var prepared = await PrimeRampMeanReport.PrepareAsync(ramp, Path.Combine(root, "maps", "000"), options, new FrozenAverageProvider(false), null, default);
+            Assert.NotNull(prepared.Figure!.Metadata.CapturedAverageSha256);
+            Assert.Equal(PrimeRampMeanReport.RampId(study), Assert.Single((await ReportMapCapturedAverage.ReadAverageAsync(prepared.Figure.Folder, default)).SourceSnapshots).Id);
+            var changed = await Assert.ThrowsAsync<InvalidDataException>(() => PrimeRampMeanReport.PrepareAsync(ramp, Path.Combine(root, "maps", "001"), options, new FrozenAverageProvider(true), null, default));
+            Assert.Contains("captured average", changed.Message);
+            var missing = await PrimeRampMeanReport.PrepareAsync(ramp, Path.Combine(root, "maps", "002"), options, null, null, default);
+            Assert.Null(missing.Figure);
+            Assert.Contains("renderer", missing.UnavailableReason);
+        }
+        finally { Directory.Delete(root, true); }
+    }
 }
