@@ -1,4 +1,8 @@
+using System.Buffers.Binary;
 using System.Globalization;
+using System.Text.Json;
+using MathNet.Numerics.Distributions;
+using MathNet.Numerics.LinearAlgebra;
 using PelbeTor.Prime;
 
 namespace PelbeTor.Core;
@@ -125,19 +129,200 @@ public static class ConvectionDataService
             throw new InvalidDataException("Flow encoding does not give one finite b and Δ per selected experiment.");
     }
 
+    /// <summary>
+    /// Complex intensity of every enabled peak in every selected experiment: the mean over ±HalfWidth of the processed
+    /// pair pdata/&lt;p&gt;/1r + i·1i (same phase correction for all experiments), times 2^NC_proc. b comes from the given
+    /// encoding or, without one, from the acquisition through <see cref="NativeCalibration"/> as at import.
+    /// </summary>
     public static FlowStudy Read(FlowInput input, IProgress<string>? progress, CancellationToken ct)
-        => throw new NotImplementedException("P9");
+    {
+        ArgumentNullException.ThrowIfNull(input);
+        if (!double.IsFinite(input.HalfWidth) || input.HalfWidth <= 0 || input.Samples is not { Length: > 0 }) throw new InvalidDataException("A flow input needs ramps and a positive extraction half-width.");
+        var given = input.Encoding?.Points ?? [];
+        if (given.Length > 0) ValidateEncoding(input);
+        var service = new BrukerSpectrumService();
+        var files = new List<FlowFile>(); var points = new List<FlowEncodingPoint>(); var acquired = new List<NumericExperimentInfo>();
+        var signals = new List<(string Label, double Ppm, List<FlowObservation> Observations)>();
+        foreach (var sample in input.Samples)
+        {
+            string root = string.IsNullOrWhiteSpace(sample.DataRoot) ? input.DataRoot : sample.DataRoot;
+            var peaks = (sample.Peaks ?? []).Where(p => p.Enabled).ToArray();
+            if (peaks.Length == 0) throw new InvalidDataException("Every ramp of a flow input needs an enabled signal.");
+            var discovered = service.Discover(root, sample.ProcessNumber);
+            foreach (int n in ExperimentExpression.Parse(sample.ExperimentExpression))
+            {
+                ct.ThrowIfCancellationRequested(); progress?.Report($"Convección · señal compleja exp. {n}");
+                var e = discovered.SingleOrDefault(x => x.Number == n) ?? throw new InvalidDataException($"No existe el experimento {n}.");
+                string pdata = Path.Combine(e.Directory, "pdata", sample.ProcessNumber.ToString(CultureInfo.InvariantCulture));
+                string[] paths = [.. new[] { Path.Combine(e.Directory, "acqus"), Path.Combine(pdata, "procs"), Path.Combine(pdata, "1r"), Path.Combine(pdata, "1i") }.Select(Path.GetFullPath)];
+                if (!File.Exists(paths[3])) throw new FileNotFoundException("Complex flow analysis needs the imaginary part pdata/<p>/1i next to 1r; reprocess keeping it.", paths[3]);
+                var hashed = paths.Select(f => new FlowFile(f, TraceabilityService.ComputeFileSha256(f))).ToArray();
+                var spectrum = service.Load(root, n, sample.ProcessNumber);
+                double[] imaginary = ReadProcessed(paths[1], paths[3]);
+                if (imaginary.Length != spectrum.Intensity.Length) throw new InvalidDataException($"1r and 1i of experiment {n} differ in size.");
+                if (hashed.Any(f => TraceabilityService.ComputeFileSha256(f.Path) != f.Sha256)) throw new IOException("La adquisición cambió durante su lectura.");
+                files.AddRange(hashed); acquired.Add(e);
+                var point = given.Length > 0 ? given.Single(p => p.Experiment == n)
+                    : new FlowEncodingPoint(n, Math.Pow((e.GradientPercent ?? throw new InvalidDataException($"Experiment {n} has no gradient (GPZ6).")) / 100, 2)
+                        / NativeCalibration.Resolve(input.Settings, e).TeslaPerMeter * 1.0e9, e.BigDeltaSeconds);
+                points.Add(point);
+                foreach (var peak in peaks)
+                {
+                    int[] ids = [.. Enumerable.Range(0, spectrum.Ppm.Length).Where(j => Math.Abs(spectrum.Ppm[j] - peak.Ppm) <= input.HalfWidth)];
+                    if (ids.Length < 2) throw new InvalidDataException($"The region of {peak.Label} holds fewer than 2 points in experiment {n}.");
+                    var observation = new FlowObservation(n, point.DeltaSeconds, point.BSecondsPerM2,
+                        ids.Average(j => spectrum.Intensity[j]) * spectrum.ProcessedIntensityScale, ids.Average(j => imaginary[j]) * spectrum.ProcessedIntensityScale);
+                    int index = signals.FindIndex(s => s.Label == peak.Label);
+                    if (index < 0) signals.Add((peak.Label, peak.Ppm, [observation])); else signals[index].Observations.Add(observation);
+                }
+            }
+        }
+        string[] nuclei = [.. acquired.Select(a => a.ObservedNucleus).Distinct()], solvents = [.. acquired.Select(a => a.Solvent).Distinct()];
+        if (nuclei.Length != 1 || solvents.Length != 1) throw new InvalidDataException("Every ramp of a flow diagnosis must share nucleus and solvent.");
+        var request = input with { Encoding = new FlowEncoding { Points = [.. points] } };
+        ValidateEncoding(request);
+        return new FlowStudy(request, nuclei[0], solvents[0], Key(request),
+            [.. signals.Select(s => new FlowSignal(s.Label, s.Ppm, false, [.. s.Observations]))], [.. files],
+            [given.Length > 0 ? "Explicit b and Δ list of the flow input used instead of the acquired gradients." : "b from the acquired gradients and the resolved probe calibration.",
+             "Complex intensities come from the processed 1r/1i pair; one phase correction applies to every experiment."]);
+    }
+
+    /// <summary>Processed points of a pdata file with the data type, byte order and size of its procs (DTYPP 0 int32, 2 float64; BYTORDP 0 little-endian).</summary>
+    static double[] ReadProcessed(string procs, string path)
+    {
+        var p = File.ReadLines(procs).Where(l => l.StartsWith("##$", StringComparison.Ordinal) && l.Contains('='))
+            .Select(l => (Key: l[3..l.IndexOf('=')].Trim().ToUpperInvariant(), Value: l[(l.IndexOf('=') + 1)..].Trim())).DistinctBy(x => x.Key).ToDictionary(x => x.Key, x => x.Value);
+        int Int(string key) => p.TryGetValue(key, out var v) && int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i) ? i : throw new InvalidDataException($"procs lacks {key}.");
+        int size = Int("SI"), type = p.ContainsKey("DTYPP") ? Int("DTYPP") : 0; bool big = p.ContainsKey("BYTORDP") && Int("BYTORDP") == 1;
+        if (type is not (0 or 2)) throw new InvalidDataException("Unsupported processed data type DTYPP=" + type);
+        byte[] bytes = File.ReadAllBytes(path); int width = type == 0 ? 4 : 8;
+        if (size < 1 || bytes.Length != size * width) throw new InvalidDataException($"{path} does not hold SI={size} points.");
+        double At(int i) { var b = bytes.AsSpan(i * width, width); return type == 0
+            ? big ? BinaryPrimitives.ReadInt32BigEndian(b) : BinaryPrimitives.ReadInt32LittleEndian(b)
+            : big ? BinaryPrimitives.ReadDoubleBigEndian(b) : BinaryPrimitives.ReadDoubleLittleEndian(b); }
+        return [.. Enumerable.Range(0, size).Select(At)];
+    }
 }
 
 /// <summary>Pure diffusion versus diffusion plus flow across diffusion times, per signal.</summary>
+/// <remarks>
+/// Stimulated-echo attenuation with flow (Price 2009, ch. 2 and 10; Jerschow &amp; Müller 1997): a velocity spread adds
+/// exp(−q²Δ²⟨v²⟩/2), so the apparent D grows as D + ⟨v²⟩Δ/2, and a net drift ū adds the phase qΔū. With q² ≈ b/Δ these are
+/// exp(−b·Δ·W), W = ⟨v²⟩/2, and the phase ū·√(bΔ). Both are tested, nested, against pure diffusion by weighted least squares
+/// (ln|S| and unwrapped phase, weights |S|², one free amplitude and phase per Δ) and an F test.
+/// </remarks>
 public static class ConvectionDiagnostics
 {
+    /// <summary>p below this supports a flow term; above <see cref="NoEffectP"/> for both terms reads as no detectable convection.</summary>
+    public const double SupportP = 1e-3, NoEffectP = 0.05;
+    const int MinimumDiffusionTimes = 3, MinimumPointsPerTime = 4;
+
     public static FlowDiagnosis Analyze(FlowSignal signal, bool allowInversionReview, CancellationToken ct)
-        => throw new NotImplementedException("P9");
+    {
+        ArgumentNullException.ThrowIfNull(signal);
+        var c = CultureInfo.InvariantCulture;
+        FlowDiagnosis Inconclusive(string reason) => new(signal, new FlowDetection("inconclusive", reason), false, [reason]);
+        var obs = (signal.Observations ?? []).Where(o => double.IsFinite(o.Real) && double.IsFinite(o.Imaginary) && double.IsFinite(o.BSecondsPerM2) && o.DeltaSeconds > 0 && (o.Real != 0 || o.Imaginary != 0)).ToArray();
+        if (obs.Length == 0) return Inconclusive("No finite non-zero complex observations were extracted.");
+        var ramps = obs.GroupBy(o => Math.Round(o.DeltaSeconds, 6)).OrderBy(g => g.Key).Select(g => g.OrderBy(o => o.BSecondsPerM2).ToArray()).ToArray();
+        if (ramps.Length < MinimumDiffusionTimes) return Inconclusive($"Fewer than {MinimumDiffusionTimes} diffusion times; Δ-dependence cannot be tested.");
+        if (ramps.Any(r => r.Length < MinimumPointsPerTime || r.Select(o => o.BSecondsPerM2).Distinct().Count() < 3)) return Inconclusive($"Every diffusion time needs at least {MinimumPointsPerTime} observations over 3 distinct b values.");
+        ct.ThrowIfCancellationRequested();
+        var rows = ramps.SelectMany((r, k) => r.Select(o => (Ramp: k, O: o))).ToArray();
+        int n = rows.Length, m = ramps.Length;
+        double top = rows.Max(r => r.O.Real * r.O.Real + r.O.Imaginary * r.O.Imaginary);
+        double[] w = [.. rows.Select(r => (r.O.Real * r.O.Real + r.O.Imaginary * r.O.Imaginary) / top)];
+        double[] lnMag = [.. rows.Select(r => 0.5 * Math.Log(r.O.Real * r.O.Real + r.O.Imaginary * r.O.Imaginary))];
+        var phase = new double[n];
+        for (int i = 0, k = 0; k < m; k++)
+            for (int j = 0; j < ramps[k].Length; j++, i++)
+            {
+                double a = Math.Atan2(ramps[k][j].Imaginary, ramps[k][j].Real);
+                phase[i] = j == 0 ? a : phase[i - 1] + Math.IEEERemainder(a - phase[i - 1], 2 * Math.PI);
+            }
+        double[] Indicator(int k) => [.. rows.Select(r => r.Ramp == k ? 1d : 0d)];
+        var ramp = Enumerable.Range(0, m).Select(Indicator).ToArray();
+        double[] x = [.. rows.Select(r => -r.O.BSecondsPerM2 * 1e-9)], xDelta = [.. rows.Select(r => -r.O.BSecondsPerM2 * r.O.DeltaSeconds * 1e-9)];
+        double[] root = [.. rows.Select(r => Math.Sqrt(r.O.BSecondsPerM2 * r.O.DeltaSeconds) * 1e-6)];
+        var (pure, rssPure) = Fit([.. ramp, x], lnMag, w);
+        var (flow, rssFlow) = Fit([.. ramp, x, xDelta], lnMag, w);
+        var (_, rssPhase0) = Fit(ramp, phase, w);
+        var (drift, rssPhase1) = Fit([.. ramp, root], phase, w);
+        double pSpread = P(rssPure, rssFlow, n - m - 2), pDrift = P(rssPhase0, rssPhase1, n - m - 1);
+        double d = pure[m], spread = flow[m + 1], velocity = drift[m];
+        string apparent = string.Join(", ", ramps.Select(r => { var (b, _) = Fit([[.. r.Select(_ => 1d)], [.. r.Select(o => -o.BSecondsPerM2 * 1e-9)]], [.. r.Select(o => Math.Log(Math.Sqrt(o.Real * o.Real + o.Imaginary * o.Imaginary)))], [.. r.Select(o => (o.Real * o.Real + o.Imaginary * o.Imaginary) / top)]); return b[1].ToString("G4", c) + $" at Δ {r[0].DeltaSeconds * 1e3:G4} ms"; }));
+        var reasons = new List<string>
+        {
+            $"Apparent D (1e-9 m²/s): {apparent}.",
+            $"Δ-dependent term ⟨v²⟩/2 = {spread:G3}e-9 m²/s² (F test p = {pSpread:G3}); phase drift ū = {velocity:G3} µm/s (F test p = {pDrift:G3}); D of pure diffusion {d:G4}e-9 m²/s."
+        };
+        string evidence = string.Join(" ", reasons);
+        if (!(d > 0)) return Inconclusive("No diffusion decay over the b range. " + evidence);
+        bool spreadFound = pSpread < SupportP && spread > 0, driftFound = pDrift < SupportP;
+        if (pSpread < SupportP && spread < 0 && !driftFound)
+            return new(signal, new FlowDetection("inconclusive", evidence), false, [.. reasons, "Apparent D falls with Δ: restricted diffusion, exchange or relaxation weighting, not flow."]);
+        if (spreadFound || driftFound)
+        {
+            reasons.Add((spreadFound ? "Apparent D rises with Δ" + (driftFound ? " and the phase" : "") : "The phase") + (driftFound ? " follows √(bΔ)" : "") + ": diffusion plus flow describes the signal better than pure diffusion.");
+            bool review = allowInversionReview && !signal.IsReference && flow[m] > 0;
+            if (!review) reasons.Add(signal.IsReference ? "A reference signal is not corrected." : allowInversionReview ? "The flow-corrected D is not positive." : "Inversion review was not requested for this check.");
+            return new(signal, new FlowDetection("convection_supported", evidence), review, [.. reasons]);
+        }
+        if (pSpread > NoEffectP && pDrift > NoEffectP)
+            return new(signal, new FlowDetection("no_detectable_convection", evidence), false, [.. reasons, "Pure diffusion describes every diffusion time; no correction is needed."]);
+        return new(signal, new FlowDetection("inconclusive", evidence), false, [.. reasons, $"Flow terms fall between p = {SupportP.ToString(c)} and {NoEffectP.ToString(c)}: neither supported nor excluded."]);
+    }
+
+    static (double[] Beta, double Rss) Fit(double[][] columns, double[] y, double[] w)
+    {
+        var a = Matrix<double>.Build.Dense(y.Length, columns.Length, (i, j) => Math.Sqrt(w[i]) * columns[j][i]);
+        var b = Vector<double>.Build.Dense(y.Length, i => Math.Sqrt(w[i]) * y[i]);
+        var beta = a.QR().Solve(b);
+        return ([.. beta], (a * beta - b).L2Norm() is var r ? r * r : 0);
+    }
+
+    /// <summary>p of one added parameter: F = (RSS₀ − RSS₁) / (RSS₁ / dof).</summary>
+    static double P(double rss0, double rss1, int dof)
+    {
+        if (dof < 1) return 1;
+        double gain = Math.Max(0, rss0 - rss1);
+        if (gain <= 1e-14 * rss0 || rss0 <= 1e-300) return 1;
+        if (rss1 <= 1e-300) return 0;
+        return 1 - FisherSnedecor.CDF(1, dof, gain / (rss1 / dof));
+    }
 }
 
 /// <summary>Checks of an archived conditional physical inversion folder.</summary>
 public static class ConvectionInversionService
 {
-    public static void VerifyRevision(string folder) => throw new NotImplementedException("P9");
+    static readonly string[] Required = ["flow_review.json", "calibracion_difusion.csv", "distribuciones.csv"];
+
+    /// <summary>
+    /// As a Prime export: COMPLETED.json records the SHA-256 of manifest.json, which lists every other file of the folder
+    /// (relative path and SHA-256), the review, calibration and distribution files included; all must still match.
+    /// </summary>
+    public static void VerifyRevision(string folder)
+    {
+        string root = Path.GetFullPath(folder ?? throw new ArgumentNullException(nameof(folder)));
+        string manifest = Path.Combine(root, "manifest.json"), completed = Path.Combine(root, "COMPLETED.json");
+        if (!File.Exists(manifest) || !File.Exists(completed)) throw new InvalidDataException("The physical revision is incomplete: manifest.json or COMPLETED.json is missing.");
+        using (var receipt = JsonDocument.Parse(File.ReadAllBytes(completed)))
+        {
+            var recorded = receipt.RootElement.EnumerateObject().SingleOrDefault(p => p.Name.Equals("manifestSha256", StringComparison.OrdinalIgnoreCase));
+            if (recorded.Value.ValueKind != JsonValueKind.String || !string.Equals(recorded.Value.GetString(), TraceabilityService.ComputeFileSha256(manifest), StringComparison.OrdinalIgnoreCase))
+                throw new InvalidDataException("The revision manifest has changed.");
+        }
+        var listed = JsonSerializer.Deserialize<FlowFile[]>(File.ReadAllBytes(manifest), PrimeJson.Options) ?? throw new InvalidDataException("Empty revision manifest.");
+        var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var f in listed)
+        {
+            string path = Path.GetFullPath(Path.Combine(root, f?.Path ?? throw new InvalidDataException("Empty revision manifest entry.")));
+            if (Path.IsPathFullyQualified(f.Path) || !path.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !paths.Add(path)
+                || path == manifest || path == completed || !File.Exists(path) || !string.Equals(TraceabilityService.ComputeFileSha256(path), f.Sha256, StringComparison.OrdinalIgnoreCase))
+                throw new InvalidDataException("Revision file missing, repeated, outside the folder or changed: " + f.Path);
+        }
+        if (Required.Any(r => !paths.Contains(Path.Combine(root, r)))
+            || Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories).Any(p => p != manifest && p != completed && !paths.Contains(p)))
+            throw new InvalidDataException("The revision folder and its manifest list different files.");
+    }
 }

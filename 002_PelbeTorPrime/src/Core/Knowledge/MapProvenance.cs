@@ -33,6 +33,35 @@ public sealed class Average2D
     /// <summary>Weight of each source snapshot, in the order of <see cref="SourceSnapshots"/>.</summary>
     public double[] Weights { get; set; } = [];
     public RampMapSource[] SourceSnapshots { get; set; } = [];
+
+    /// <summary>Equal-weight mean of compatible ramp maps (same compatibility key, ppm bins and output axis); nothing is resampled.</summary>
+    public static Average2D From(IReadOnlyList<RampMapSource> sources)
+    {
+        if (sources is not { Count: >= 2 } || sources.Any(s => s?.Map is null)) throw new InvalidDataException("An inter-ramp average needs at least two captured ramp maps.");
+        var first = sources[0];
+        if (sources.Select(s => s.Id).Distinct(StringComparer.Ordinal).Count() != sources.Count) throw new InvalidDataException("A ramp enters the average only once.");
+        foreach (var s in sources)
+        {
+            s.Map.Validate();
+            if (s.CompatibilityKey != first.CompatibilityKey || s.AxisMode != first.AxisMode || s.SourceFingerprint != FamilyMapCalibration.SourceFingerprint(s.Map))
+                throw new InvalidDataException("Ramp maps with another acquisition scale, calibration or changed inversion cannot be averaged.");
+            if (!s.Map.Ppm.SequenceEqual(first.Map.Ppm) || s.Axis.Length != first.Axis.Length || s.Map.MeasuredD.Length != s.Axis.Length
+                || s.Axis.Where((x, i) => double.IsNaN(x) ? !double.IsNaN(first.Axis[i]) : !(Math.Abs(x / first.Axis[i] - 1) <= 1e-10)).Any())
+                throw new InvalidDataException("Ramp maps must share ppm bins and the output axis; no axis is resampled.");
+        }
+        int bins = first.Map.Ppm.Length, n = first.Axis.Length; double weight = 1d / sources.Count;
+        var grid = new double[bins][];
+        for (int bin = 0; bin < bins; bin++)
+        {
+            grid[bin] = new double[n];
+            foreach (var s in sources) for (int g = 0; g < n; g++) grid[bin][g] += weight * s.Map.Weights[bin * n + g];
+        }
+        return new Average2D
+        {
+            CompatibilityKey = first.CompatibilityKey, AxisMode = first.AxisMode, Ppm = [.. first.Map.Ppm], Axis = [.. first.Axis], Grid = grid,
+            Weights = [.. sources.Select(_ => weight)], SourceSnapshots = [.. sources.Select(PrimeJson.Clone)]
+        };
+    }
 }
 
 /// <summary>A reviewed family calibration of the global map axis (log10 M = Intercept + Slope·log10 D), kept apart from the map.</summary>
@@ -82,7 +111,17 @@ public static class FamilyMapCalibration
     }
 
     /// <summary>Deterministic hash of the accepted inversion and correction of a map.</summary>
-    public static string SourceFingerprint(DosyMapResult map) => throw new NotImplementedException("P9");
+    /// <remarks>Leaves out run time, solver log text and review reports, which a recomputation or a report view may rewrite.</remarks>
+    public static string SourceFingerprint(DosyMapResult map)
+    {
+        ArgumentNullException.ThrowIfNull(map);
+        return PrimeJson.Hash(new
+        {
+            map.InputManifestSha256, map.Options, map.Ppm, map.WidthPpm, map.BValuesSi, map.MeasuredD, map.Excluded, map.Weights, map.SourceSpectralBinPoints,
+            map.SolverStatus, map.RelativeResidual, map.SignedV22Fit, map.ForwardModel,
+            Correction = new { map.ReferenceFactor, map.TemperatureFactor, map.OutputTemperatureK, Calibration = map.Calibration.OrderBy(p => p.Key, StringComparer.Ordinal).ToArray(), map.ReferenceExtractions }
+        });
+    }
 
     static bool IsHash(string? s) => s is { Length: 64 } && s.All(Uri.IsHexDigit);
 }
