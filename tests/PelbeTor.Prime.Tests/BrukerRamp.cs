@@ -9,7 +9,7 @@ public sealed record BrukerPeak(double Ppm, double D, double Amplitude = 1, doub
 
 /// <summary>Writes a Bruker 1D DOSY ramp as TopSpin leaves it: &lt;n&gt;/acqus, pdata/&lt;p&gt;/procs, 1r (int32 little-endian by default,
 /// stored = round(value / 2^NC_proc)) and title. Each experiment's peaks decay as exp(−b·D), with b from the shared TBO calibration
-/// unless bOf is given.</summary>
+/// unless bOf is given. With complexDecay, each line is multiplied by complexDecay(b, peak) instead and pdata/&lt;p&gt;/1i holds the imaginary part.</summary>
 public static class BrukerRamp
 {
     public static readonly BrukerPeak[] DefaultPeaks = [new(0, 1.0), new(1.3, .5, .8, .02), new(7.2, 2.0, .6, .02)];
@@ -27,7 +27,8 @@ public static class BrukerRamp
         double bigDelta = .1, double p30Microseconds = 1000, double d16 = 2e-4, double temperatureK = 298, string solvent = "CDCl3", string nucleus = "1H",
         string title = DefaultTitle, string probe = TboProbe, string pulseProgram = "stebpgp1s1d", string shape = "SMSQ10.100",
         int si = 2048, double offsetPpm = 10, double sweepPpm = 12, double sf = 400.13, int ncProc = 3, int process = 1,
-        double noise = 0, double rg = 101, int ns = 16, bool bigEndian = false, bool float64 = false, Func<double, double>? bOf = null)
+        double noise = 0, double rg = 101, int ns = 16, bool bigEndian = false, bool float64 = false, Func<double, double>? bOf = null,
+        Func<double, BrukerPeak, System.Numerics.Complex>? complexDecay = null)
     {
         gradients ??= Gradients(); peaks ??= DefaultPeaks; bOf ??= TboB;
         var c = CultureInfo.InvariantCulture;
@@ -69,16 +70,23 @@ public static class BrukerRamp
             File.WriteAllText(Path.Combine(pdata, "title"), title);
             var random = new Random(first + k);
             double b = bOf(gradients[k]), scale = Math.Pow(2, ncProc), step = sweepPpm * sf / sf / si;
-            var bytes = new byte[si * (float64 ? 8 : 4)];
-            for (int i = 0; i < si; i++)
+            var decay = peaks.Select(p => complexDecay?.Invoke(b, p) ?? 0).ToArray();
+            var imaginaryNoise = new Random(-(first + k));
+            foreach (var (name, part) in complexDecay is null ? [("1r", 0)] : new[] { ("1r", 0), ("1i", 1) })
             {
-                double x = offsetPpm - i * step;
-                double v = (peaks.Sum(p => p.Amplitude * 1e6 * Math.Exp(-.5 * Math.Pow((x - p.Ppm) / p.Width, 2) - b * p.D * 1e-9)) + noise * 1e6 * (2 * random.NextDouble() - 1)) / scale;
-                if (float64) { if (bigEndian) BinaryPrimitives.WriteDoubleBigEndian(bytes.AsSpan(i * 8), v); else BinaryPrimitives.WriteDoubleLittleEndian(bytes.AsSpan(i * 8), v); }
-                else if (bigEndian) BinaryPrimitives.WriteInt32BigEndian(bytes.AsSpan(i * 4), (int)Math.Round(v));
-                else BinaryPrimitives.WriteInt32LittleEndian(bytes.AsSpan(i * 4), (int)Math.Round(v));
+                var bytes = new byte[si * (float64 ? 8 : 4)];
+                for (int i = 0; i < si; i++)
+                {
+                    double x = offsetPpm - i * step;
+                    double v = (peaks.Select((p, j) => complexDecay is null ? p.Amplitude * 1e6 * Math.Exp(-.5 * Math.Pow((x - p.Ppm) / p.Width, 2) - b * p.D * 1e-9)
+                        : p.Amplitude * 1e6 * Math.Exp(-.5 * Math.Pow((x - p.Ppm) / p.Width, 2)) * (part == 0 ? decay[j].Real : decay[j].Imaginary)).Sum()
+                        + noise * 1e6 * (2 * (part == 0 ? random : imaginaryNoise).NextDouble() - 1)) / scale;
+                    if (float64) { if (bigEndian) BinaryPrimitives.WriteDoubleBigEndian(bytes.AsSpan(i * 8), v); else BinaryPrimitives.WriteDoubleLittleEndian(bytes.AsSpan(i * 8), v); }
+                    else if (bigEndian) BinaryPrimitives.WriteInt32BigEndian(bytes.AsSpan(i * 4), (int)Math.Round(v));
+                    else BinaryPrimitives.WriteInt32LittleEndian(bytes.AsSpan(i * 4), (int)Math.Round(v));
+                }
+                File.WriteAllBytes(Path.Combine(pdata, name), bytes);
             }
-            File.WriteAllBytes(Path.Combine(pdata, "1r"), bytes);
         }
         return root;
     }

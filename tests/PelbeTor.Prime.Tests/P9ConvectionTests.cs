@@ -16,6 +16,32 @@ public sealed class P9ConvectionTests
         Assert.Contains("INCONCLUSIVE", FlowConclusion.From(assessment.Diagnoses[0]).Text("en"));
     }
 
+    [Fact]
+    public void JointDiagnosisOfThreeRampsFindsTheFlowTermAndNotThePureDiffusion()
+    {
+        string root = BrukerRamp.TempRoot();
+        try
+        {
+            // 3.6 ppm: D = 2, ⟨v²⟩/2 = 1e-9 m²/s² and drift 20 µm/s; 1.3 ppm: pure diffusion, D = 1 (1e-9 m²/s).
+            BrukerPeak[] peaks = [new(3.6, 2, 1, .01), new(1.3, 1, 1, .01)];
+            foreach (var (first, delta) in new[] { (10, .05), (20, .1), (30, .2) })
+                BrukerRamp.Write(root, first, BrukerRamp.Gradients(8), peaks, delta, noise: .002, complexDecay: (b, p) => p.Ppm == 3.6
+                    ? System.Numerics.Complex.FromPolarCoordinates(Math.Exp(-b * p.D * 1e-9 - b * delta * 1e-9), .2 + 2e-5 * Math.Sqrt(b * delta))
+                    : System.Numerics.Complex.FromPolarCoordinates(Math.Exp(-b * p.D * 1e-9), .2));
+            var study = new PrimeStudy { Root = root };
+            var flow = PrimeConvection.Analyze(PrimeConvection.Prepare(study, 3.6, .04), null, default);
+            var pure = PrimeConvection.Analyze(PrimeConvection.Prepare(study, 1.3, .04), null, default);
+            Assert.Equal(("convection_supported", true), (flow.Diagnoses.Single().Detection!.State, flow.Diagnoses[0].CanReviewInversion));
+            Assert.Equal("no_detectable_convection", pure.Diagnoses.Single().Detection!.State);
+            Assert.Equal(24, flow.Study.Signals.Single().Observations.Length);
+            Assert.Equal(96, flow.Study.Files.Length);
+            Assert.Equal(BrukerRamp.TboB(95), flow.Study.Request.Encoding.Points.Max(p => p.BSecondsPerM2));
+            Assert.Equal(ConvectionDataService.Key(flow.Study.Request), flow.Study.ConfigurationKey);
+            Assert.Contains("CONVECCIÓN DETECTADA", PrimeConvection.Explain(flow.Diagnoses[0]));
+        }
+        finally { Directory.Delete(root, true); }
+    }
+
     static FlowSignal Signal(double[] deltas, double spread)
     {
         int e = 1;

@@ -163,8 +163,8 @@ public static class ConvectionDataService
                 if (hashed.Any(f => TraceabilityService.ComputeFileSha256(f.Path) != f.Sha256)) throw new IOException("La adquisición cambió durante su lectura.");
                 files.AddRange(hashed); acquired.Add(e);
                 var point = given.Length > 0 ? given.Single(p => p.Experiment == n)
-                    : new FlowEncodingPoint(n, Math.Pow((e.GradientPercent ?? throw new InvalidDataException($"Experiment {n} has no gradient (GPZ6).")) / 100, 2)
-                        / NativeCalibration.Resolve(input.Settings, e).TeslaPerMeter * 1.0e9, e.BigDeltaSeconds);
+                    : new FlowEncodingPoint(n, NativeCalibration.B(e.GradientPercent ?? throw new InvalidDataException($"Experiment {n} has no gradient (GPZ6)."),
+                        NativeCalibration.Resolve(input.Settings, e).TeslaPerMeter), e.BigDeltaSeconds);
                 points.Add(point);
                 foreach (var peak in peaks)
                 {
