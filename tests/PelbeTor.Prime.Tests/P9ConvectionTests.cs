@@ -38,6 +38,8 @@ public sealed class P9ConvectionTests
             Assert.Equal(BrukerRamp.TboB(95), flow.Study.Request.Encoding.Points.Max(p => p.BSecondsPerM2));
             Assert.Equal(ConvectionDataService.Key(flow.Study.Request), flow.Study.ConfigurationKey);
             Assert.Contains("CONVECCIÓN DETECTADA", PrimeConvection.Explain(flow.Diagnoses[0]));
+            File.Delete(Path.Combine(root, "21", "pdata", "1", "1i"));
+            Assert.Throws<FileNotFoundException>(() => PrimeConvection.Analyze(PrimeConvection.Prepare(study, 1.3, .04), null, default));
         }
         finally { Directory.Delete(root, true); }
     }

@@ -187,20 +187,18 @@ public static class ConvectionDataService
              "Complex intensities come from the processed 1r/1i pair; one phase correction applies to every experiment."]);
     }
 
-    /// <summary>Processed points of a pdata file with the data type, byte order and size of its procs (DTYPP 0 int32, 2 float64; BYTORDP 0 little-endian).</summary>
+    /// <summary>Points of a processed pdata file read as the import reads 1r: SI, DTYPP (0 int32, 2 float64) and BYTORDP of its procs.</summary>
     static double[] ReadProcessed(string procs, string path)
     {
-        var p = File.ReadLines(procs).Where(l => l.StartsWith("##$", StringComparison.Ordinal) && l.Contains('='))
-            .Select(l => (Key: l[3..l.IndexOf('=')].Trim().ToUpperInvariant(), Value: l[(l.IndexOf('=') + 1)..].Trim())).DistinctBy(x => x.Key).ToDictionary(x => x.Key, x => x.Value);
-        int Int(string key) => p.TryGetValue(key, out var v) && int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i) ? i : throw new InvalidDataException($"procs lacks {key}.");
-        int size = Int("SI"), type = p.ContainsKey("DTYPP") ? Int("DTYPP") : 0; bool big = p.ContainsKey("BYTORDP") && Int("BYTORDP") == 1;
-        if (type is not (0 or 2)) throw new InvalidDataException("Unsupported processed data type DTYPP=" + type);
-        byte[] bytes = File.ReadAllBytes(path); int width = type == 0 ? 4 : 8;
-        if (size < 1 || bytes.Length != size * width) throw new InvalidDataException($"{path} does not hold SI={size} points.");
+        var p = Jcamp.Read(procs);
+        int si = (int)(Jcamp.Number(p, "SI") ?? 0), type = (int)(Jcamp.Number(p, "DTYPP") ?? 0), width = type == 0 ? 4 : 8;
+        bool big = (Jcamp.Number(p, "BYTORDP") ?? 0) == 1;
+        byte[] bytes = File.ReadAllBytes(path);
+        if (si < 2 || type is not (0 or 2) || bytes.Length < si * width) throw new InvalidDataException($"{path} does not hold the SI={si} points of DTYPP={type} its procs describe.");
         double At(int i) { var b = bytes.AsSpan(i * width, width); return type == 0
             ? big ? BinaryPrimitives.ReadInt32BigEndian(b) : BinaryPrimitives.ReadInt32LittleEndian(b)
             : big ? BinaryPrimitives.ReadDoubleBigEndian(b) : BinaryPrimitives.ReadDoubleLittleEndian(b); }
-        return [.. Enumerable.Range(0, size).Select(At)];
+        return [.. Enumerable.Range(0, si).Select(At)];
     }
 }
 
