@@ -38,6 +38,19 @@ public sealed class P9ConvectionTests
             Assert.Equal(BrukerRamp.TboB(95), flow.Study.Request.Encoding.Points.Max(p => p.BSecondsPerM2));
             Assert.Equal(ConvectionDataService.Key(flow.Study.Request), flow.Study.ConfigurationKey);
             Assert.Contains("CONVECCIÓN DETECTADA", PrimeConvection.Explain(flow.Diagnoses[0]));
+            // A conditional inversion folder as the external review leaves it, bound to the flow signal and one ramp.
+            var ramp = PrimeImport.Bruker(root, "10:17", 1, 1, null, default);
+            string folder = Directory.CreateDirectory(Path.Combine(root, "revision")).FullName;
+            var request = new FlowInversionRequest(flow.Diagnoses[0].Input.Label, "gaussian-velocity");
+            File.WriteAllText(Path.Combine(folder, "flow_review.json"), System.Text.Json.JsonSerializer.Serialize(new { Audit = flow, Request = request }, PrimeJson.Options));
+            File.WriteAllText(Path.Combine(folder, "calibracion_difusion.csv"), "InternalStandardFactor,TemperatureFactor,OutputTemperatureK,TotalCorrectionFactor\n1.02,0.98,293,0.9996\n");
+            File.WriteAllText(Path.Combine(folder, "distribuciones.csv"), "ObservedDiffusion_1e9m2s,TotalDistribution\n1.5,1\n2,3\n2.5,1\n");
+            var manifest = Directory.GetFiles(folder).Select(f => new FlowFile(Path.GetFileName(f), TraceabilityService.ComputeFileSha256(f))).ToArray();
+            File.WriteAllText(Path.Combine(folder, "manifest.json"), System.Text.Json.JsonSerializer.Serialize(manifest, PrimeJson.Options));
+            File.WriteAllText(Path.Combine(folder, "COMPLETED.json"), $"{{\"manifestSha256\":\"{TraceabilityService.ComputeFileSha256(Path.Combine(folder, "manifest.json"))}\"}}");
+            var result = ConditionalDiffusionResult.FromRevision(ramp, flow, request, folder);
+            Assert.Equal(2.0, result.MeanD, 12);
+            result.ValidateForStudy(ramp);
             File.Delete(Path.Combine(root, "21", "pdata", "1", "1i"));
             Assert.Throws<FileNotFoundException>(() => PrimeConvection.Analyze(PrimeConvection.Prepare(study, 1.3, .04), null, default));
         }
