@@ -6,7 +6,7 @@ namespace PelbeTor.Prime.Tests;
 
 public sealed class P9MapTests
 {
-    [Fact(Skip = "MapPipeline.Calculate needs P4, P5 and P6; passes with those branches merged")]
+    [Fact]
     public async Task BatchMapsOfTwoWrittenRampsAverageWithBothSourcesRecorded()
     {
         string root = BrukerRamp.TempRoot();
