@@ -163,7 +163,7 @@ public partial class MainWindow
             var mean = RampMapAverage.Calculate(sources);
             string key = PrimeRampMeanReport.SampleKey(study);
             folder = Path.Combine(resultsRoot, "Promedios de rampas", $"{key[..12]} {DateTime.UtcNow:yyyyMMdd-HHmmss}");
-            await Task.Run(async () => { Directory.CreateDirectory(folder); await PrimeJson.SaveAsync(Path.Combine(folder, "average.json"), mean, ct); }, ct);
+            await Task.Run(async () => { Directory.CreateDirectory(folder); await PrimeJson.SaveAsync(Path.Combine(folder, ReportMapFigures.AverageFile), mean, ct); }, ct);
             session.CapturedAverageReports[key] = folder;
             average = mean;
         }, false);

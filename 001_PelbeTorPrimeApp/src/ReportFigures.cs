@@ -73,7 +73,8 @@ internal sealed class PlotReportFigures(Dispatcher dispatcher) : IPrimeZentetixR
             figure.Field = null; figure.Projection = null; figure.ProjectionPopulationReviews = null;
         }
         Directory.CreateDirectory(folder);
-        string png = Path.Combine(folder, "map.png");
+        var metadata = new ReportMapFigureMetadata { Mode = options.Mode, SampleKey = key, SampleLabel = label, Language = language, SourceIds = ids };
+        string png = Path.Combine(folder, ReportMapFigures.PngFileName(metadata));
         await RenderAsync(first, figure, png, ct);
         var sources = sessions.Select((s, i) => new RampMapSource
         {
@@ -82,8 +83,7 @@ internal sealed class PlotReportFigures(Dispatcher dispatcher) : IPrimeZentetixR
             AxisRecipe = new(StringComparer.Ordinal) { ["host"] = "PelbeTor Prime", ["mode"] = options.Mode, ["studyFingerprint"] = s.Study.Fingerprint }
         }).ToArray();
         await PrimeJson.SaveAsync(Path.Combine(folder, "sources.json"), sources, ct);
-        var metadata = new ReportMapFigureMetadata { Mode = options.Mode, SampleKey = key, SampleLabel = label, Language = language, SourceIds = ids };
-        await PrimeJson.SaveAsync(Path.Combine(folder, "figure.json"), metadata, ct);
+        await PrimeJson.SaveAsync(Path.Combine(folder, ReportMapFigures.MetadataFile), metadata, ct);
         foreach (string lang in new[] { "es", "en" })
         {
             bool es = lang == "es";
@@ -91,7 +91,7 @@ internal sealed class PlotReportFigures(Dispatcher dispatcher) : IPrimeZentetixR
                 ? (es ? "Mapa guardado de la rampa, sin recalcular." : "Saved map of the ramp, not recalculated.")
                 : (es ? $"Media aritmética de {views.Count} rampas sobre las mismas columnas δ y el mismo eje; cada rampa conserva su inversión y sus factores." : $"Arithmetic mean of {views.Count} ramps on the same δ columns and axis; each ramp keeps its inversion and factors.");
             var provenance = sessions.Select(s => PrimeRampMeanReport.RampDisplayLabel(s.Study, lang) + " · SHA-256 " + s.Study.Fingerprint).ToArray();
-            await PrimeJson.SaveAsync(Path.Combine(folder, $"explanation-{lang}.json"), new ReportMapFigureExplanation(caption, provenance), ct);
+            await PrimeJson.SaveAsync(Path.Combine(folder, ReportMapFigures.ExplanationFile(lang)), new ReportMapFigureExplanation(caption, provenance), ct);
         }
         return new(new ReportMapFigure(metadata, folder, await File.ReadAllBytesAsync(png, ct)), null, key, label, ids);
     }

@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using System.Text.RegularExpressions;
 using PelbeTor.Core;
 using Xunit;
 
@@ -44,19 +45,37 @@ public sealed class P11Tests
         foreach (var item in items) item.Options = Options();
         var plan = PrimeBatchDocuments.Create("two ramps", items.Select(i => new PrimeBatchRequest(root, 1, 1, i)));
         string folder = Path.Combine(BrukerRamp.TempRoot(), "lote");
-        var done = await PrimeBatch.RunAsync(plan, folder, null, CancellationToken.None);
-        Assert.Equal("completed", done.State);
-        Assert.All(done.Entries, e => Assert.Equal(("completed", "converged"), (e.State, e.Session!.Map!.Raw.SolverStatus)));
+        var done = await PrimeBatch.RunAsync(plan, folder, null, CancellationToken.None, reportMapOptions: new ReportMapOptions { IncludeSavedProjectionComponents = true });
+        Assert.Equal(("completed", "completed"), (done.State, done.ReportState));
+        Assert.All(done.Entries, e => Assert.Equal(("completed", "completed", "converged"), (e.State, e.ReportState, e.Session!.Map!.Raw.SolverStatus)));
+        Assert.All(new[] { "rampa_001/report", "rampa_002/report", "informe_lote" }, report => Assert.True(File.Exists(Path.Combine(folder, report, "COMPLETED.json")), report));
+        Assert.Equal(2, Regex.Matches(File.ReadAllText(Path.Combine(folder, "informe_lote", "informe.html")), "data-report-section='saved-projection'").Count);
         var saved = await PrimeBatchDocuments.OpenAsync(Path.Combine(folder, "batch.prime.json"));
         Assert.Equal(done.Entries.Select(e => e.SessionSha256), saved.Entries.Select(e => e.SessionSha256));
+        var sessions = new List<PrimeSession>();
         for (int i = 0; i < 2; i++)
         {
-            var session = await PrimeJson.ReadAsync<PrimeSession>(Path.Combine(folder, $"rampa_{i + 1:D3}", "session.prime.json"));
-            session.ValidateArchive();
-            Assert.Equal(items[i].Experiments, string.Join(',', session.Study.Rows.Select(r => r.Experiment)));
+            sessions.Add(await PrimeJson.ReadAsync<PrimeSession>(Path.Combine(folder, $"rampa_{i + 1:D3}", "session.prime.json")));
+            sessions[i].ValidateArchive();
+            Assert.Equal(items[i].Experiments, string.Join(',', sessions[i].Study.Rows.Select(r => r.Experiment)));
         }
+        var view = PrimeArchivedResults.Create(sessions, "en");
+        Assert.Equal([(1, "10–25 (16 experiments)"), (1, "30–45 (16 experiments)")], view.Coverage.Select(c => (c.Maps, c.Ramp)));
         await Assert.ThrowsAsync<InvalidOperationException>(() => PrimeBatch.RunAsync(done, folder, null, CancellationToken.None));
         await Assert.ThrowsAsync<IOException>(() => PrimeBatch.RunAsync(PrimeBatchDocuments.Create("again", [new(root, 1, 1, items[0])]), folder, null, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task OlderBatchRunWritesItsPlanOutcomesAndReports()
+    {
+        string root = Ramp(), folder = Path.Combine(BrukerRamp.TempRoot(), "lote");
+        var item = Assert.Single(PrimeBatch.Discover(root)); item.Options = Options();
+        var outcome = Assert.Single(await PrimeBatch.Run(root, 1, 1, [item], folder, null, CancellationToken.None, reportMapOptions: new ReportMapOptions()));
+        Assert.Equal(("completado", Path.Combine(folder, "rampa_001")), (outcome.Status, outcome.Folder));
+        Assert.All(new[] { "plan.json", "lote.json", "rampa_001/COMPLETED.json", "informe_lote/COMPLETED.json" }, f => Assert.True(File.Exists(Path.Combine(folder, f)), f));
+        Assert.Equal("completado", (await PrimeJson.ReadAsync<PrimeBatchOutcome[]>(Path.Combine(folder, "lote.json")))[0].Status);
+        await Assert.ThrowsAsync<IOException>(() => PrimeBatch.Run(root, 1, 1, [item], folder, null, CancellationToken.None));
+        await Assert.ThrowsAsync<ArgumentException>(() => PrimeBatch.Run(root, 1, 1, [item, item], BrukerRamp.TempRoot(), null, CancellationToken.None));
     }
 
     [Fact]
