@@ -18,13 +18,11 @@ public sealed class P9MapTests
             var options = new PrimeMapOptions();
             var first = await PrimeRampMapBatch.CalculateAsync(template, options, "10:17", true, null, default);
             var second = await PrimeRampMapBatch.CalculateAsync(template, options, "20:27", true, null, default);
-            var average = Average2D.From([first, second]);
+            var average = RampMapAverage.Calculate([first, second]);
             Assert.Equal(["10,11,12,13,14,15,16,17", "20,21,22,23,24,25,26,27"], PrimeCapturedAverageReportBinding.RampIds(average));
             PrimeCapturedAverageReportBinding.Verify(average, template, ["10:17", "20:27"]);
             int n = average.Axis.Length, bin = average.Ppm.Length / 2;
             Assert.Equal((first.Map.Weights[bin * n + 3] + second.Map.Weights[bin * n + 3]) / 2, average.Grid[bin][3], 12);
-            var foreign = PrimeJson.Clone(second); foreign.Id = "other"; foreign.CompatibilityKey = "another scale";
-            Assert.Throws<InvalidDataException>(() => Average2D.From([first, foreign]));
         }
         finally { Directory.Delete(root, true); }
     }

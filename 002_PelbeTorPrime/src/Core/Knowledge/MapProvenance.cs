@@ -33,35 +33,6 @@ public sealed class Average2D
     /// <summary>Weight of each source snapshot, in the order of <see cref="SourceSnapshots"/>.</summary>
     public double[] Weights { get; set; } = [];
     public RampMapSource[] SourceSnapshots { get; set; } = [];
-
-    /// <summary>Equal-weight mean of compatible ramp maps (same compatibility key, ppm bins and output axis); nothing is resampled.</summary>
-    public static Average2D From(IReadOnlyList<RampMapSource> sources)
-    {
-        if (sources is not { Count: >= 2 } || sources.Any(s => s?.Map is null)) throw new InvalidDataException("An inter-ramp average needs at least two captured ramp maps.");
-        var first = sources[0];
-        if (sources.Select(s => s.Id).Distinct(StringComparer.Ordinal).Count() != sources.Count) throw new InvalidDataException("A ramp enters the average only once.");
-        foreach (var s in sources)
-        {
-            s.Map.Validate();
-            if (s.CompatibilityKey != first.CompatibilityKey || s.AxisMode != first.AxisMode || s.SourceFingerprint != FamilyMapCalibration.SourceFingerprint(s.Map))
-                throw new InvalidDataException("Ramp maps with another acquisition scale, calibration or changed inversion cannot be averaged.");
-            if (!s.Map.Ppm.SequenceEqual(first.Map.Ppm) || s.Axis.Length != first.Axis.Length || s.Map.MeasuredD.Length != s.Axis.Length
-                || s.Axis.Where((x, i) => double.IsNaN(x) ? !double.IsNaN(first.Axis[i]) : !(Math.Abs(x / first.Axis[i] - 1) <= 1e-10)).Any())
-                throw new InvalidDataException("Ramp maps must share ppm bins and the output axis; no axis is resampled.");
-        }
-        int bins = first.Map.Ppm.Length, n = first.Axis.Length; double weight = 1d / sources.Count;
-        var grid = new double[bins][];
-        for (int bin = 0; bin < bins; bin++)
-        {
-            grid[bin] = new double[n];
-            foreach (var s in sources) for (int g = 0; g < n; g++) grid[bin][g] += weight * s.Map.Weights[bin * n + g];
-        }
-        return new Average2D
-        {
-            CompatibilityKey = first.CompatibilityKey, AxisMode = first.AxisMode, Ppm = [.. first.Map.Ppm], Axis = [.. first.Axis], Grid = grid,
-            Weights = [.. sources.Select(_ => weight)], SourceSnapshots = [.. sources.Select(PrimeJson.Clone)]
-        };
-    }
 }
 
 /// <summary>A reviewed family calibration of the global map axis (log10 M = Intercept + Slope·log10 D), kept apart from the map.</summary>
