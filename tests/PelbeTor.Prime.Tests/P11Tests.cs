@@ -63,6 +63,12 @@ public sealed class P11Tests
         Assert.Equal([(1, "10–25 (16 experiments)"), (1, "30–45 (16 experiments)")], view.Coverage.Select(c => (c.Maps, c.Ramp)));
         await Assert.ThrowsAsync<InvalidOperationException>(() => PrimeBatch.RunAsync(done, folder, null, CancellationToken.None));
         await Assert.ThrowsAsync<IOException>(() => PrimeBatch.RunAsync(PrimeBatchDocuments.Create("again", [new(root, 1, 1, items[0])]), folder, null, CancellationToken.None));
+        // A run that died mid-ramp reopens as interrupted and needs a new reviewed revision.
+        saved.Entries[1].State = "running"; string crashed = Path.Combine(root, "crashed.prime-batch.json");
+        await PrimeBatchDocuments.SaveAsync(crashed, saved);
+        var reopened = await PrimeBatchDocuments.OpenAsync(crashed);
+        Assert.Equal("interrupted", reopened.Entries[1].State);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => PrimeBatch.RunAsync(reopened, BrukerRamp.TempRoot(), null, CancellationToken.None));
     }
 
     [Fact]
@@ -116,6 +122,54 @@ public sealed class P11Tests
         await PrimeBatchDocuments.SaveAsync(Path.Combine(root, "revision.prime-batch.json"), revision);
         plan.Name = "edited, not saved";
         Assert.Throws<InvalidOperationException>(() => PrimeReferenceResolutionBatch.WithoutReferences(plan, parent, [plan.Entries[0].Id], "No internal standard was added.", "tester", true));
+    }
+
+    [Fact]
+    public async Task LocalTtmsArchiveForksAPendingEntryAndIsTransferredFromTheSavedBatch()
+    {
+        string root = BrukerRamp.Write(BrukerRamp.TempRoot(), noise: .002); BrukerRamp.Write(root, 30, peaks: [new(1.3, .5, .8, .02)], noise: .002);
+        var study = PrimeImport.Bruker(root, "10:25", 1, 1, null, default);
+        var settings = new CalibrationSettings { UseInternalReferences = true, ViscosityReviewed = true, ViscosityAtAcquisitionPas = 5.4e-4, ViscosityAtTargetPas = 5.4e-4, ViscosityEvidence = "CDCl3 viscosity measured at 298 K in the lab" };
+        var draft = ReferenceEditing.FromCatalogue(study, "ttms-lab", 0, .03);
+        draft.Reviewed = true; draft.Extraction = new() { CenterPpm = 0, HalfWidthPpm = .03, PointSelection = new() };
+        settings.References = [ReferenceEditing.Review(study, draft, settings)];
+        var archive = PrimeTtmsReferenceArchives.Prepare(study, settings, settings.References[0], "tester", "Local TTMS of ramp A, reviewed.", true);
+        var pin = await PrimeTtmsReferenceArchives.SaveNewAsync(Path.Combine(BrukerRamp.TempRoot(), "ttms.json"), archive);
+        var batch = PrimeBatchDocuments.Create("plan", PrimeBatch.Discover(root).Select(i => new PrimeBatchRequest(root, 1, 1, i)));
+        string parent = Path.Combine(root, "plan.prime-batch.json");
+        await PrimeBatchDocuments.SaveAsync(parent, batch);
+
+        var local = PrimeLocalReferenceArchiveBinding.ForkPending(batch, parent, batch.Entries[0].Id, pin, "tester", "Local TTMS archive reviewed for ramp A.", true);
+        Assert.Equal((pin, true), (local.Entries[0].LocalReferenceSourceArchive, local.Entries[0].Options.Calibration.UseInternalReferences));
+        Assert.NotEqual(batch.Id, local.Id);
+
+        batch.ReferenceSourceArchives = [pin];
+        await PrimeBatchDocuments.SaveAsync(parent, batch);
+        var source = Assert.Single(PrimeReferenceFactorTransfers.ReadArchivedBatchSources(parent, "tester"));
+        Assert.Equal(archive.Calibration!.ReferenceFactor, source.ReferenceFactor);
+        var context = PrimeReferenceFactorTransfers.CaptureContext(PrimeImport.Bruker(root, "30:45", 1, 1, null, default));
+        var decision = new ReferenceFactorTransferDecision { Source = source, Target = context, Differences = ReferenceFactorTransfer.CheckTarget(source, context).Differences,
+            Actor = "tester", Reason = "Same probe and medium, no TTMS in this sample.", DecidedUtc = DateTimeOffset.UtcNow };
+        decision = decision with { DecisionSha256 = ScientificReliability.Hash(decision with { DecisionSha256 = "" }) };
+        var transfer = PrimeReferenceTransferBatch.Fork(batch, parent, new Dictionary<string, ReferenceFactorTransferDecision> { [batch.Entries[1].Id] = decision });
+        Assert.Equal(batch.Entries[1].Id, transfer.Entries[1].ReferenceTransferParent!.EntryId);
+        Assert.Equal(source.ReferenceFactor, transfer.Entries[1].Options.Calibration.ReferenceFactorTransfer.Source.ReferenceFactor);
+        await PrimeBatchDocuments.SaveAsync(Path.Combine(root, "transfer.prime-batch.json"), transfer);
+        await Assert.ThrowsAsync<IOException>(() => PrimeBatchDocuments.SaveAsync(parent, transfer));
+    }
+
+    [Fact]
+    public void SessionIsRecalculatedUnderNewOptionsAndAPresetCarriesOnlyTheAlgorithm()
+    {
+        var session = Session();
+        session.Peak = PrimeAutomaticConvection.CalculatePeak(session.Study, 1.3, .05, session.Options.Calibration, null, default);
+        var options = Options(); options.Solver.Bins = 32; options.Calibration.CorrectTemperature = true;
+        var next = Preparation.Recalculate(session, options, new InstrumentSettings(), null, default);
+        Assert.Equal(32, next.Map!.Raw.MeasuredD.Length);
+        Assert.Equal(session.Peak.MeasuredD, next.Peak!.MeasuredD);
+        Assert.Equal(293 / 298.0, next.Peak.Calibration.TotalFactor, 6);
+        var applied = AlgorithmPreset.Capture("24 bins", session.Options).Apply(new PrimeMapOptions());
+        Assert.Equal((24, new PrimeMapOptions().Solver.MinimumPpm, false), (applied.Solver.Bins, applied.Solver.MinimumPpm, applied.ModelField));
     }
 
     [Fact]
