@@ -22,7 +22,7 @@ public static class PrimeTtmsReferenceArchives
     /// Relative comparison within 1e-10; zero, negative, NaN or infinite values never count as
     /// near.
     /// </summary>
-    private static bool Near(double a, double b) =>
+    internal static bool Near(double a, double b) =>
         double.IsFinite(a) && double.IsFinite(b) && a > 0 && b > 0 && Math.Abs(a / b - 1) < 1e-10;
 
     public static PrimeTtmsReferenceArchive Prepare(PrimeStudy study, CalibrationSettings original, ReferenceRegion primaryTtms,

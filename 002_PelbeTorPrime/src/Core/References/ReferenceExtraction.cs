@@ -387,8 +387,7 @@ public static class SharedReferenceAttenuation
 public static class ArchivedFitIntegrity
 {
     /// <summary>Relative agreement within 1e-10 of two positive finite numbers.</summary>
-    public static bool Near(double a, double b) =>
-        double.IsFinite(a) && double.IsFinite(b) && a > 0 && b > 0 && Math.Abs(a / b - 1) < 1e-10;
+    public static bool Near(double a, double b) => PrimeTtmsReferenceArchives.Near(a, b);
 
     /// <summary>|a−b| ≤ absolute + relative·max(|a|,|b|), both finite.</summary>
     public static bool Near(double a, double b, double absolute, double relative) =>
