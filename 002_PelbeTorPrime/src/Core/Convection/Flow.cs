@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using System.Globalization;
 using System.Text.Json;
 using MathNet.Numerics.Distributions;
@@ -158,7 +157,7 @@ public static class ConvectionDataService
                 if (!File.Exists(paths[3])) throw new FileNotFoundException("Complex flow analysis needs the imaginary part pdata/<p>/1i next to 1r; reprocess keeping it.", paths[3]);
                 var hashed = paths.Select(f => new FlowFile(f, TraceabilityService.ComputeFileSha256(f))).ToArray();
                 var spectrum = service.Load(root, n, sample.ProcessNumber);
-                double[] imaginary = ReadProcessed(paths[1], paths[3]);
+                double[] imaginary = service.Load(root, n, sample.ProcessNumber, "1i").Intensity;
                 if (imaginary.Length != spectrum.Intensity.Length) throw new InvalidDataException($"1r and 1i of experiment {n} differ in size.");
                 if (hashed.Any(f => TraceabilityService.ComputeFileSha256(f.Path) != f.Sha256)) throw new IOException("La adquisición cambió durante su lectura.");
                 files.AddRange(hashed); acquired.Add(e);
@@ -185,20 +184,6 @@ public static class ConvectionDataService
             [.. signals.Select(s => new FlowSignal(s.Label, s.Ppm, false, [.. s.Observations]))], [.. files],
             [given.Length > 0 ? "Explicit b and Δ list of the flow input used instead of the acquired gradients." : "b from the acquired gradients and the resolved probe calibration.",
              "Complex intensities come from the processed 1r/1i pair; one phase correction applies to every experiment."]);
-    }
-
-    /// <summary>Points of a processed pdata file read as the import reads 1r: SI, DTYPP (0 int32, 2 float64) and BYTORDP of its procs.</summary>
-    static double[] ReadProcessed(string procs, string path)
-    {
-        var p = Jcamp.Read(procs);
-        int si = (int)(Jcamp.Number(p, "SI") ?? 0), type = (int)(Jcamp.Number(p, "DTYPP") ?? 0), width = type == 0 ? 4 : 8;
-        bool big = (Jcamp.Number(p, "BYTORDP") ?? 0) == 1;
-        byte[] bytes = File.ReadAllBytes(path);
-        if (si < 2 || type is not (0 or 2) || bytes.Length < si * width) throw new InvalidDataException($"{path} does not hold the SI={si} points of DTYPP={type} its procs describe.");
-        double At(int i) { var b = bytes.AsSpan(i * width, width); return type == 0
-            ? big ? BinaryPrimitives.ReadInt32BigEndian(b) : BinaryPrimitives.ReadInt32LittleEndian(b)
-            : big ? BinaryPrimitives.ReadDoubleBigEndian(b) : BinaryPrimitives.ReadDoubleLittleEndian(b); }
-        return [.. Enumerable.Range(0, si).Select(At)];
     }
 }
 

@@ -78,8 +78,8 @@ public sealed class BrukerSpectrumService
         };
     }
 
-    /// <summary>The processed 1r spectrum of one experiment, with the ppm axis OFFSET − i·SW_p/SF/SI.</summary>
-    public SpectrumData Load(string root, int experiment, int process)
+    /// <summary>The processed 1r spectrum (or another processed file such as 1i) of one experiment, with the ppm axis OFFSET − i·SW_p/SF/SI.</summary>
+    public SpectrumData Load(string root, int experiment, int process, string data = "1r")
     {
         string pdata = Path.Combine(Path.GetFullPath(root), experiment.ToString(CultureInfo.InvariantCulture), "pdata", process.ToString(CultureInfo.InvariantCulture));
         var p = Jcamp.Read(Path.Combine(pdata, "procs"));
@@ -89,10 +89,10 @@ public sealed class BrukerSpectrumService
         bool big = (Jcamp.Number(p, "BYTORDP") ?? 0) == 1;
         if (si < 2 || dtype is not (0 or 2) || !double.IsFinite(offset) || !(swp > 0) || !(sf > 0))
             throw new InvalidDataException($"procs de exp. {experiment}: SI, DTYPP, OFFSET, SW_p o SF no válidos.");
-        string path = Path.Combine(pdata, "1r");
+        string path = Path.Combine(pdata, data);
         byte[] bytes = File.ReadAllBytes(path);
         int size = dtype == 0 ? 4 : 8;
-        if (bytes.Length < si * size) throw new InvalidDataException($"1r de exp. {experiment} tiene {bytes.Length} bytes; SI={si} requiere {si * size}.");
+        if (bytes.Length < si * size) throw new InvalidDataException($"{data} de exp. {experiment} tiene {bytes.Length} bytes; SI={si} requiere {si * size}.");
         var values = new double[si];
         for (int i = 0; i < si; i++)
         {
