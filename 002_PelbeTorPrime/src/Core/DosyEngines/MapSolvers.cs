@@ -131,18 +131,19 @@ public static class DosyNativeSupport
         var sign = DosyMath.Orientations(ys);
         int rows = ys.RowCount, cols = ys.ColumnCount;
         double lo = Math.Log(dSi[0] / 10), hi = Math.Log(dSi[^1] * 10);
-        Matrix<double> Amplitudes(double[] theta)
+        // Decays exp(−b·D) of the log-rates θ; built once per evaluation and shared by amplitudes and residual.
+        Matrix<double> Basis(double[] theta) => DosyMath.Kernel(bSi, [.. theta.Select(Math.Exp)]);
+        Matrix<double> Amplitudes(Matrix<double> e)
         {
-            var e = Matrix<double>.Build.Dense(rows, theta.Length, (i, t) => Math.Exp(-bSi[i] * Math.Exp(theta[t])));
             if (!nonNegative) return e.Solve(ys);
-            var a = Matrix<double>.Build.Dense(theta.Length, cols);
+            var a = Matrix<double>.Build.Dense(e.ColumnCount, cols);
             for (int c = 0; c < cols; c++) a.SetColumn(c, Vector<double>.Build.DenseOfArray(Nnls.Solve(e, ys.Column(c) * sign[c])) * sign[c]);
             return a;
         }
         double[] Residual(double[] theta)
         {
-            var e = Matrix<double>.Build.Dense(rows, theta.Length, (i, t) => Math.Exp(-bSi[i] * Math.Exp(theta[t])));
-            return (ys - e * Amplitudes(theta)).Enumerate().ToArray();
+            var e = Basis(theta);
+            return (ys - e * Amplitudes(e)).Enumerate().ToArray();
         }
         double Rss(double[] theta) => Residual(theta).Sum(v => v * v);
         var grid = dSi.Select(d => Math.Log(d)).ToArray();
@@ -162,13 +163,14 @@ public static class DosyNativeSupport
             if (bic < bestBic) { bestBic = bic; best = theta.ToArray(); stationary = ok; }
         }
         Array.Sort(best);
-        var amp = Amplitudes(best) * scale;
+        var amp = Amplitudes(Basis(best)) * scale;
         var rates = best.Select(v => Math.Exp(v)).ToArray();
         var weights = Matrix<double>.Build.Dense(dSi.Length, cols);
         var accepted = new bool[cols]; var relative = new double[cols];
+        int firstRow = Enumerable.Range(0, rows).MinBy(i => bSi[i]);
         for (int c = 0; c < cols; c++)
         {
-            double norm = 0, err = 0, first = 0; int firstRow = Enumerable.Range(0, rows).MinBy(i => bSi[i]);
+            double norm = 0, err = 0, first = 0;
             for (int i = 0; i < rows; i++)
             {
                 double p = 0;
