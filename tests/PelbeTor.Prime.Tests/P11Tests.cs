@@ -150,7 +150,7 @@ public sealed class P11Tests
         var context = PrimeReferenceFactorTransfers.CaptureContext(PrimeImport.Bruker(root, "30:45", 1, 1, null, default));
         var decision = new ReferenceFactorTransferDecision { Source = source, Target = context, Differences = ReferenceFactorTransfer.CheckTarget(source, context).Differences,
             Actor = "tester", Reason = "Same probe and medium, no TTMS in this sample.", DecidedUtc = DateTimeOffset.UtcNow };
-        decision = decision with { DecisionSha256 = ScientificReliability.Hash(decision with { DecisionSha256 = "" }) };
+        decision = decision.Sealed();
         var transfer = PrimeReferenceTransferBatch.Fork(batch, parent, new Dictionary<string, ReferenceFactorTransferDecision> { [batch.Entries[1].Id] = decision });
         Assert.Equal(batch.Entries[1].Id, transfer.Entries[1].ReferenceTransferParent!.EntryId);
         Assert.Equal(source.ReferenceFactor, transfer.Entries[1].Options.Calibration.ReferenceFactorTransfer.Source.ReferenceFactor);

@@ -26,7 +26,7 @@ public class P7ReferenceTests
     {
         var d = new ReferenceFactorTransferDecision { Source = source, Target = target, Differences = differences, Actor = "tester",
             Reason = "Same probe and medium, no TTMS in this sample.", DecidedUtc = DateTimeOffset.UtcNow };
-        return d with { DecisionSha256 = ScientificReliability.Hash(d with { DecisionSha256 = "" }) };
+        return d.Sealed();
     }
 
     [Fact]

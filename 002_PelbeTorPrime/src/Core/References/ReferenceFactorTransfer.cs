@@ -124,6 +124,9 @@ public sealed record ReferenceFactorTransferDecision
 
     internal string ComputeSha256() => ScientificReliability.Hash(this with { DecisionSha256 = "" });
 
+    /// <summary>This decision with its seal: the hash of the decision with an empty seal, as ValidateArchive checks it.</summary>
+    public ReferenceFactorTransferDecision Sealed() => this with { DecisionSha256 = ComputeSha256() };
+
     /// <summary>Archive self-consistency plus the current source policy and target compatibility.</summary>
     public void Validate()
     {
