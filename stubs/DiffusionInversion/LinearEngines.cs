@@ -30,8 +30,12 @@ public static class LinearEngines
     /// <remarks>
     /// "flint_fista": FISTA (Beck &amp; Teboulle 2009) on ½‖KX − Y/Scale‖² + ½·Alpha·‖LX‖² with L the difference operator of
     /// RegularizationOrder (0–2), projected onto X ≥ 0 when NonNegative; step 1/Lipschitz from the largest eigenvalue of KᵀK + Alpha·LᵀL.
-    /// The momentum restarts (at most Restarts times) when the objective rises; after MinimumIterations it stops when the relative
-    /// projected-gradient (KKT) residual ≤ Tolerance or the relative step ≤ StepTolerance. Deterministic: Seed draws nothing.
+    /// The momentum restarts (at most Restarts times) when the objective rises; at MinimumIterations it stops when the relative
+    /// projected-gradient (KKT) residual ≤ Tolerance or the relative step ≤ StepTolerance. FISTA on a near-flat exp(−b·D) kernel is
+    /// ill-conditioned (thousands of iterations), so from there on each iteration is one step of the primal active-set method for
+    /// this convex quadratic (Nocedal &amp; Wright, Numerical Optimization, 2006, §16.5) per column, from FISTA's support: the exact
+    /// minimiser on the free set, cut back where a coefficient would turn negative (it leaves the set), else the coordinate with the
+    /// most negative gradient joins; it has converged when no gradient outside the set is below −Tolerance·‖Kᵀy‖. Deterministic: Seed draws nothing.
     /// </remarks>
     public static LinearFitResult Fit(double[,] k, double[,] y, LinearOptions options)
     {
@@ -56,9 +60,45 @@ public static class LinearEngines
         var x = options.InitialCoefficients is { } initial ? Project(Matrix<double>.Build.DenseOfArray(initial) / options.Scale) : Matrix<double>.Build.Dense(n, columns);
         if (!(lipschitz > 0)) return new LinearFitResult((x * options.Scale).ToArray(), true, 0, Objective(x));
         var z = x; double t = 1, objective = Objective(x); int restarts = 0, iteration = 0; bool converged = false;
+        bool[,]? free = null; var finished = new bool[columns];
+        bool ActiveSetStep(int c)
+        {
+            int[] set = Enumerable.Range(0, n).Where(i => free![i, c]).ToArray();
+            var face = new double[n];
+            if (set.Length > 0)
+            {
+                var solved = Matrix<double>.Build.Dense(set.Length, set.Length, (a, b) => hessian[set[a], set[b]]).Svd().Solve(Vector<double>.Build.Dense(set.Length, a => kty[set[a], c]));
+                for (int a = 0; a < set.Length; a++) face[set[a]] = solved[a];
+            }
+            int[] blocked = options.NonNegative ? set.Where(i => face[i] <= 0).ToArray() : [];
+            if (blocked.Length > 0)
+            {
+                int leaving = blocked.MinBy(i => x[i, c] / (x[i, c] - face[i]));
+                double s = x[leaving, c] / (x[leaving, c] - face[leaving]);
+                for (int i = 0; i < n; i++) x[i, c] = Math.Max(0, x[i, c] + s * (face[i] - x[i, c]));
+                x[leaving, c] = 0;
+                for (int i = 0; i < n; i++) free![i, c] = x[i, c] > 0;
+                return false;
+            }
+            for (int i = 0; i < n; i++) x[i, c] = face[i];
+            var gradient = hessian * x.Column(c) - kty.Column(c);
+            int entering = -1;
+            for (int i = 0; i < n; i++) if (!free![i, c] && (entering < 0 || gradient[i] < gradient[entering])) entering = i;
+            if (entering < 0 || gradient[entering] >= -options.Tolerance * kty.FrobeniusNorm()) return true;
+            free![entering, c] = true;
+            return false;
+        }
         while (iteration < options.MaxIterations)
         {
             iteration++;
+            if (iteration > Math.Max(1, options.MinimumIterations))
+            {
+                if (free is null) { free = new bool[n, columns]; for (int i = 0; i < n; i++) for (int c = 0; c < columns; c++) free[i, c] = !options.NonNegative || x[i, c] > 0; }
+                for (int c = 0; c < columns; c++) if (!finished[c]) finished[c] = ActiveSetStep(c);
+                objective = Objective(x);
+                if (finished.All(f => f)) { converged = true; break; }
+                continue;
+            }
             var next = Project(z - Gradient(z) / lipschitz);
             double value = Objective(next), step = (next - x).FrobeniusNorm() / Math.Max(1, next.FrobeniusNorm());
             if (value > objective && restarts < options.Restarts) { restarts++; t = 1; z = x; continue; }

@@ -158,23 +158,28 @@ public sealed class P4Tests
         public int GetHashCode((double, double) v) => 0;
     }
 
+    // b = 2·i²/361 (10⁹ s/m²), 40 D from 0.1 to 10 on a log grid (10⁻⁹ m²/s): a near-flat exp(−b·D) kernel.
     static ResearchKernel Kernel(double[][] observations) => new()
     {
         ExpertReviewed = true, SequenceSource = "supplied test sequence v1", CoherencePathway = "p = 0 → −1 → +1", WhiteningEvidence = "noise-free test data",
-        DataSourceSha256 = new string('a', 64), AxisUnits = "1e-9 m2/s", Axis = [.5, 1, 2, 4],
-        Kernel = [.. Enumerable.Range(0, 8).Select(i => new[] { .5, 1, 2, 4 }.Select(d => Math.Exp(-i * .4 * d)).ToArray())], Observations = observations
+        DataSourceSha256 = new string('a', 64), AxisUnits = "1e-9 m2/s", Axis = [.. Enumerable.Range(0, 40).Select(j => .1 * Math.Pow(100, j / 39.0))],
+        Kernel = [.. Enumerable.Range(0, 20).Select(i => Enumerable.Range(0, 40).Select(j => Math.Exp(-2.0 * i * i / 361 * .1 * Math.Pow(100, j / 39.0))).ToArray())], Observations = observations
     };
 
     [Fact]
     public void ResearchKernelRecoversAKnownNonNegativeSolutionAndRefusesAnUnreviewedOne()
     {
-        double[][] x = [[1, 0], [0, .5], [0, .5], [0, 0]];
         var kernel = Kernel([]);
-        kernel.Observations = [.. kernel.Kernel.Select(row => new[] { 0, 1 }.Select(c => row.Select((k, j) => k * x[j][c]).Sum()).ToArray())];
+        kernel.Observations = [.. kernel.Kernel.Select(row => new[] { row[10] + .5 * row[28], .5 * row[10] })];
         var result = System.Text.Json.JsonSerializer.SerializeToElement(kernel.Solve(default));
-        var distributions = result.GetProperty("Distributions");
-        for (int c = 0; c < 2; c++) for (int j = 0; j < 4; j++) Assert.Equal(x[j][c], distributions[c][j].GetDouble(), 1);
+        double[][] distributions = [.. result.GetProperty("Distributions").EnumerateArray().Select(c => c.EnumerateArray().Select(v => v.GetDouble()).ToArray())];
         Assert.True(result.GetProperty("Converged").GetBoolean());
+        // Modes at D ≈ 0.326 (bin 10) and 2.73 (bin 28) with masses 1.0 and 0.5; column 1 holds 0.5 at the first only.
+        Assert.Equal(10, Array.IndexOf(distributions[0], distributions[0][..20].Max()));
+        Assert.Equal(28, Array.IndexOf(distributions[0], distributions[0][20..].Max()));
+        Assert.Equal(1, distributions[0][..20].Sum(), 1);
+        Assert.Equal(.5, distributions[0][20..].Sum(), 1);
+        Assert.Equal(.5, distributions[1].Sum(), 1);
         kernel.ExpertReviewed = false;
         Assert.Throws<InvalidDataException>(() => kernel.Solve(default));
         Assert.Throws<ArgumentException>(() => DiffusionInversion.LinearEngines.Fit(new double[3, 2], new double[2, 1], new("flint_fista", 0, 10, 0, 0, 0, 0, 0, null, true, 1, 0)));
