@@ -183,6 +183,21 @@ public partial class MainWindow
             ResultText.Text=$"δ {r.CenterPpm:F4} ± {r.HalfWidthPpm:F4} ppm\nD medida {r.MeasuredD:G6}; D final {r.FinalD:G6} ± {r.FinalStandardError:G3} ×10⁻⁹ m²/s (error de ajuste); R²={r.R2:F6}\n{r.Calibration.ReferenceStatus}\n{r.Note}\n\n{r.ConvectionAssessment?.Text(UiText.Language)}";
         }, true);
     }
+    /// <summary>Convection diagnosis (J35) of the selected signal over the ramps of the acquisition with at least three Δ; the audit is kept in the session.</summary>
+    private async void Convection_Click(object sender, RoutedEventArgs e)
+    {
+        if (busy) return;
+        await Work(BatchL("Diagnosticando convección…", "Diagnosing convection…"), async (ct, p) =>
+        {
+            if (selected is not double ppm) throw new InvalidOperationException("Pulse una señal primero.");
+            double width = Dialogs.Number(HalfWidth.Text);
+            var audit = await PrimeOperation.ReadyToCommitAsync(Task.Run(() => PrimeConvection.Analyze(PrimeConvection.Prepare(Study, ppm, width), p, ct), ct), ct);
+            session.Flow = audit;
+            physicalInput = audit.Study.Request;
+            MarkRecoveryDirty();
+            FlowInfo.Text = FlowContext();
+        }, false);
+    }
     private void Drift_Click(object sender, RoutedEventArgs e) => Alignment_Click(sender, e);
     private void Align_Click(object sender, RoutedEventArgs e) => Alignment_Click(sender, e);
     private async Task RebuildView()

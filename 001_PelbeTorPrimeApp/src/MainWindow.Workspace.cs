@@ -82,6 +82,7 @@ public partial class MainWindow
                 else snapshot.BatchUnavailableReason = "batch-scope-not-saved";
             }
             await journal.AppendAsync(snapshot, reason);
+            RefreshUndoRedo();
             return true;
         }
         catch (Exception failure)
