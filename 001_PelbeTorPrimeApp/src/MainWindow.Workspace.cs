@@ -309,8 +309,9 @@ public partial class MainWindow
 
     // ---- Same-revision report export (J6) ----
     /// <summary>
-    /// Exports the session once (native/, through PrimeReports with the map figure drawn by this studio) and derives a
-    /// full report and a summary of that same revision beside it; nothing is overwritten.
+    /// Exports the session once (native/, the archived-results report of PrimeReports.ExportBatchAsync, whose headings
+    /// the summary is cut at, with the map figure drawn by this studio: the captured all-ramps average of the sample
+    /// when there is one) and derives a full report and a summary of that same revision beside it; nothing is overwritten.
     /// </summary>
     async Task ExportSameRevisionReportsAsync()
     {
@@ -327,8 +328,17 @@ public partial class MainWindow
             string native = Path.Combine(output, "native"), language = UiText.Language;
             var map = session.Map;
             var mapOptions = new ReportMapOptions { Mode = map is null ? "none" : map.Options.Mass.Model == "DOSY" ? "DOSY" : "ZenteTix" };
-            await PrimeReports.ExportAsync(session, native, ct, progress: p, reportMapOptions: mapOptions, rampMeanProvider: new PlotReportFigures(Dispatcher));
-            string manifest = TraceabilityService.ComputeFileSha256(Path.Combine(native, "manifest.json"));
+            string[]? rampIds = null;
+            if (session.CapturedAverageReports.TryGetValue(PrimeRampMeanReport.SampleKey(study), out string? captured))
+            {
+                // The captured average covers every ramp of its acquisition; the library binds it to them and to this ramp.
+                var average = await ReportMapCapturedAverage.ReadAverageAsync(captured, ct);
+                mapOptions = new ReportMapOptions { Mode = average.AxisMode == "DOSY" ? "DOSY" : "ZenteTix", Source = "frozen-average" };
+                rampIds = PrimeCapturedAverageReportBinding.RampIds(average);
+            }
+            await PrimeReports.ExportBatchAsync([session], native, ct, mapOptions, new PlotReportFigures(Dispatcher), p, reportRampIds: rampIds);
+            // ExportBatchAsync writes no manifest.json; its COMPLETED.json receipt lists every file with its SHA-256.
+            string manifest = TraceabilityService.ComputeFileSha256(Path.Combine(native, "COMPLETED.json"));
             string revision = DateTimeOffset.UtcNow.ToString("yyyyMMdd'T'HHmmss'Z'") + " · " + manifest[..12];
             bool es = language == "es";
             await Task.Run(() => FrozenPrimeReportDocument.Create(native, output, es ? "informe_completo.docx" : "full_report.docx", es ? "resumen.docx" : "summary.docx",

@@ -39,7 +39,8 @@ internal sealed class PlotReportFigures(Dispatcher dispatcher) : IPrimeZentetixR
     /// <summary>
     /// One sample's report map: each ramp's saved map on the mode's axis (PrimeRampMeanReport.MassForMode), and their
     /// mean when every ramp shares the same δ columns and axis. Writes map.png, figure.json, explanation-es/en.json and
-    /// sources.json (the ramp snapshots), the folder layout ReportMapFigures reads.
+    /// sources.json (the ramp snapshots), the folder layout ReportMapFigures reads. With Source "frozen-average" it draws
+    /// the sample's captured average (PrimeSession.CapturedAverageReports) as frozen, with average.json beside it.
     /// </summary>
     public async Task<ReportMapPreparation> PrepareAsync(IReadOnlyList<PrimeSession> sessions, string folder, ReportMapOptions options, IProgress<string>? progress, CancellationToken ct)
     {
@@ -47,8 +48,8 @@ internal sealed class PlotReportFigures(Dispatcher dispatcher) : IPrimeZentetixR
         string key = PrimeRampMeanReport.SampleKey(first), label = first.Name, language = UiText.Language;
         string[] ids = [.. sessions.Select(s => PrimeRampMeanReport.RampId(s.Study))];
         ReportMapPreparation Unavailable(string reason) => new(null, reason, key, label, ids);
-        if (options.Source != "live")
-            return Unavailable(L("Este estudio dibuja sólo los mapas guardados de las rampas; el promedio capturado no se vuelve a dibujar.", "This studio draws only the ramps' saved maps; a captured average is not redrawn."));
+        if (options.Source == "frozen-average")
+            return await PrepareCapturedAsync(sessions[0], key, folder, options, ct);
         if (sessions.Any(s => s.Map is null))
             return Unavailable(L("Alguna rampa no tiene mapa calculado; no se presenta una media parcial.", "A ramp has no calculated map; no partial mean is presented."));
         var views = new List<PrimeMap>();
@@ -91,6 +92,35 @@ internal sealed class PlotReportFigures(Dispatcher dispatcher) : IPrimeZentetixR
                 ? (es ? "Mapa guardado de la rampa, sin recalcular." : "Saved map of the ramp, not recalculated.")
                 : (es ? $"Media aritmética de {views.Count} rampas sobre las mismas columnas δ y el mismo eje; cada rampa conserva su inversión y sus factores." : $"Arithmetic mean of {views.Count} ramps on the same δ columns and axis; each ramp keeps its inversion and factors.");
             var provenance = sessions.Select(s => PrimeRampMeanReport.RampDisplayLabel(s.Study, lang) + " · SHA-256 " + s.Study.Fingerprint).ToArray();
+            await PrimeJson.SaveAsync(Path.Combine(folder, ReportMapFigures.ExplanationFile(lang)), new ReportMapFigureExplanation(caption, provenance), ct);
+        }
+        return new(new ReportMapFigure(metadata, folder, await File.ReadAllBytesAsync(png, ct)), null, key, label, ids);
+    }
+
+    /// <summary>
+    /// The captured average as frozen: its mean grid on its own δ columns and axis, nothing recalculated. The copy of
+    /// average.json in the folder is the one the figure's SHA-256 names and the library binds to the requested ramps.
+    /// </summary>
+    async Task<ReportMapPreparation> PrepareCapturedAsync(PrimeSession session, string key, string folder, ReportMapOptions options, CancellationToken ct)
+    {
+        string label = session.Study.Name, language = UiText.Language, file = Path.Combine(folder, ReportMapFigures.AverageFile);
+        Directory.CreateDirectory(folder);
+        File.Copy(Path.Combine(session.CapturedAverageReports[key], ReportMapFigures.AverageFile), file);
+        var average = await ReportMapCapturedAverage.ReadAverageAsync(folder, ct);
+        string[] ids = PrimeCapturedAverageReportBinding.RampIds(average);
+        var figure = new PrimeMap { StudyFingerprint = session.Study.Fingerprint, Raw = average.SourceSnapshots[0].Map, Axis = average.Axis };
+        figure.Raw.Weights = [.. average.Grid.SelectMany(row => row)];
+        figure.Options.Mass.Model = average.AxisMode;
+        var metadata = new ReportMapFigureMetadata { Mode = options.Mode, SampleKey = key, SampleLabel = label, Language = language, SourceIds = ids, CapturedAverageSha256 = TraceabilityService.ComputeFileSha256(file) };
+        string png = Path.Combine(folder, ReportMapFigures.PngFileName(metadata));
+        await RenderAsync(session.Study, figure, png, ct);
+        await PrimeJson.SaveAsync(Path.Combine(folder, ReportMapFigures.MetadataFile), metadata, ct);
+        foreach (string lang in new[] { "es", "en" })
+        {
+            string caption = lang == "es"
+                ? $"Promedio capturado de {ids.Length} rampas (peso 1/n cada una), tal como se congeló; no se recalcula ni se remuestrea."
+                : $"Captured average of {ids.Length} ramps (weight 1/n each), as frozen; nothing is recalculated or resampled.";
+            string[] provenance = [.. average.SourceSnapshots.Select(s => "exp. " + s.Id + " · SHA-256 " + s.Map.InputManifestSha256)];
             await PrimeJson.SaveAsync(Path.Combine(folder, ReportMapFigures.ExplanationFile(lang)), new ReportMapFigureExplanation(caption, provenance), ct);
         }
         return new(new ReportMapFigure(metadata, folder, await File.ReadAllBytesAsync(png, ct)), null, key, label, ids);

@@ -646,7 +646,7 @@ public static class PrimeReports
     public static async Task ExportBatchAsync(IReadOnlyList<PrimeSession> sessions, string folder,
     CancellationToken ct, ReportMapOptions reportMapOptions,
     IPrimeRampMeanReportFigureProvider provider, IProgress<string>? progress = null,
-    IReadOnlyList<string>? missingSelectedRamps = null)
+    IReadOnlyList<string>? missingSelectedRamps = null, IReadOnlyList<string>? reportRampIds = null)
     {
         ct.ThrowIfCancellationRequested();
         reportMapOptions.Validate();
@@ -678,8 +678,9 @@ public static class PrimeReports
                 : "Selected ramps are missing; no partial mean is presented. ")
                 + string.Join("; ", missingSelectedRamps), group.Key, group.First().Study.Name,
                 [.. group.Select(s => PrimeRampMeanReport.RampId(s.Study))])
+            // reportRampIds names every ramp of a captured average (Source "frozen-average") of one sample.
             : await PrimeRampMeanReport.PrepareAsync([.. group], Path.Combine(transaction.StageFolder,
-                "report_maps", figures.Count.ToString("D3")), reportMapOptions, provider, progress, ct));
+                "report_maps", figures.Count.ToString("D3")), reportMapOptions, provider, progress, ct, reportRampIds));
     }
         var title = UiText.Language == "es" ? "Análisis de difusión del lote" : "Batch diffusion analysis";
         var html = new StringBuilder($"<!doctype html><html lang='{UiText.Language}'><meta charset='utf-8'><title>{EncodeText(title)}</title><style>{ReportCss}</style>{PrimeReportDocument.HtmlHeader()}<h1>{EncodeText(title)}</h1><p data-emitter='true'>{EncodeText(PrimeReportAppIdentity.Label(expectedLanguage))}</p><p>{L("Este informe compara las rampas completadas y presenta un mapa descriptivo para cada muestra. Cada rampa conserva su inversión y sus factores de corrección. Las preparaciones diferentes se mantienen separadas.", "This report compares completed ramps and presents a descriptive map for each sample. Each ramp retains its inversion and correction factors. Different preparations remain separate.")}</p><table><tr><th>{(UiText.Language=="es"?"Muestra":"Sample")}</th><th>{(UiText.Language=="es"?"Rampa":"Ramp")}</th><th>Solver</th></tr>");
