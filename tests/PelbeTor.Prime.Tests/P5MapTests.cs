@@ -66,6 +66,21 @@ public sealed class P5MapTests
         Assert.Equal(options.Solver.IsSupport ? "discrete" : "continuous", map.Raw.Attenuation!.Columns.First(c => c.Included).Route);
     }
 
+    /// <summary>Three species in their own columns at the default rank 3: the factorisation puts every one at its D, with TRAIn's residual.</summary>
+    [Theory]
+    [InlineData("train-mf-signed-signed-v2")]
+    [InlineData("mf-nnls256")]
+    public void FactorisationPutsThreeSpeciesAtTheirD(string id)
+    {
+        BrukerPeak[] species = [new(1.3, 1.2), new(3.4, 3.5), new(6.5, .7)];
+        var study = PrimeImport.Bruker(BrukerRamp.Write(BrukerRamp.TempRoot(), gradients: BrukerRamp.Gradients(16, 2, 95), peaks: species, si: 1024, noise: 5e-4), "10:25", 1, 1, null, CancellationToken.None);
+        var entry = DiffusionAlgorithmCatalogue.Find(id)!;
+        PrimeMapOptions Axis(string algorithm, string? protocol) => Options(algorithm, o => { o.MfProtocol = protocol ?? o.MfProtocol; o.MaximumPpm = 6.8; o.MinimumD = .1; o.MaximumD = 20; o.Bins = 64; o.MaxIterations = 200; });
+        var map = MapPipeline.Calculate(study, Axis(entry.Algorithm!, entry.MfProtocol), null, CancellationToken.None).Raw;
+        Assert.All(species, s => Assert.InRange(PeakD(map, s.Ppm), s.D / 1.1, s.D * 1.1));
+        Assert.InRange(map.RelativeResidual, 0, 1.5 * MapPipeline.Calculate(study, Axis("train-per-bin", null), null, CancellationToken.None).Raw.RelativeResidual);
+    }
+
     [Fact]
     public async Task SignedV22FitsTheMaskedColumnsAndExportsItsFolder()
     {

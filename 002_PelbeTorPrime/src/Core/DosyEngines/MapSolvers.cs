@@ -292,10 +292,11 @@ internal static class DosyMath
 
 /// <summary>
 /// Alternating factorisation Y ≈ K·A·S (A ≥ 0, D bins × rank, columns normalised to unit sum; S rank × columns, signed or ≥ 0 with a
-/// ridge LambdaS on S). The A step solves the Kronecker system vec(K·A·S) = (Sᵀ⊗K)·vec(A), compressed onto the row space of S when
+/// ridge LambdaS on each change of S). The A step solves the Kronecker system vec(K·A·S) = (Sᵀ⊗K)·vec(A), compressed onto the row space of S when
 /// <c>compress</c> (same minimiser), by Lawson–Hanson NNLS until the misfit settles; a supplied solver (TRAIn for TRAIn-MF) then
-/// re-solves the distributions once and S follows. Start 0 is deterministic (SVD of Y), further starts use <see cref="Random"/> with
-/// fixed seeds; the start with the lowest misfit wins.
+/// re-solves the distributions once and S follows. Start 0 is deterministic (columns of Y chosen by successive projections), further
+/// starts use <see cref="Random"/> with fixed seeds; the start with the lowest misfit + λ‖S‖²/‖Y‖² wins (mixtures of the components
+/// fit as well as the components themselves, with larger spectra).
 /// </summary>
 internal static class MfCore
 {
@@ -308,24 +309,35 @@ internal static class MfCore
         Func<Matrix<double>, Vector<double>, CancellationToken, double[]>? aStep, IProgress<string>? progress, CancellationToken ct)
     {
         Result? best = null;
+        double Objective(Result r) => r.Misfit + lambdaS * Math.Pow(r.S.FrobeniusNorm() / y.FrobeniusNorm(), 2);
         for (int start = 0; start < starts; start++)
         {
             progress?.Report($"MF · rango {rank} · inicio {start + 1}/{starts}");
-            var r = Run(k, y, rank, Initial(k, y, rank, start, signed, compress, ct), maxIterations, lambdaS, signed, compress, aStep, ct) with { Start = start };
-            if (best is null || r.Misfit < best.Misfit) best = r;
+            var r = Run(k, y, rank, Initial(k, y, rank, start), maxIterations, lambdaS, signed, compress, aStep, ct) with { Start = start };
+            if (best is null || Objective(r) < Objective(best)) best = r;
         }
         return best!;
     }
 
-    /// <summary>Start 0: the A step against the leading rank rows of Σ·Vᵀ of Y (their magnitudes when S is non-negative); others: seeded uniform A.</summary>
-    static Matrix<double> Initial(Matrix<double> k, Matrix<double> y, int rank, int start, bool signed, bool compress, CancellationToken ct)
+    /// <summary>
+    /// Start 0: successive projections (Araújo et al. 2001; Gillis &amp; Vavasis 2014), the rank columns of Y each furthest from the span of
+    /// those chosen before, each inverted alone (NNLS in its orientation) as one distribution; others: seeded uniform A.
+    /// </summary>
+    static Matrix<double> Initial(Matrix<double> k, Matrix<double> y, int rank, int start)
     {
         Matrix<double> a;
         if (start == 0)
         {
-            var svd = y.Svd(true); int q = Math.Min(rank, Math.Min(y.RowCount, y.ColumnCount));
-            var s = Matrix<double>.Build.Dense(rank, y.ColumnCount, (p, c) => p >= q ? 0 : signed ? svd.S[p] * svd.VT[p, c] : svd.S[p] * Math.Abs(svd.VT[p, c]));
-            a = DistributionStep(k, y, s, compress, null, ct);
+            var sign = DosyMath.Orientations(y); var r = y.Clone();
+            a = Matrix<double>.Build.Dense(k.ColumnCount, rank);
+            for (int p = 0; p < Math.Min(rank, y.ColumnCount); p++)
+            {
+                int j = Enumerable.Range(0, y.ColumnCount).MaxBy(c => r.Column(c).L2Norm());
+                if (!(r.Column(j).L2Norm() > 0)) break;
+                var u = r.Column(j).Normalize(2);
+                r -= u.OuterProduct(u * r);
+                a.SetColumn(p, Nnls.Solve(k, y.Column(j) * sign[j]));
+            }
             // Components the start leaves empty get a flat distribution.
             for (int p = 0; p < rank; p++) if (!(a.Column(p).Sum() > 0)) a.SetColumn(p, Vector<double>.Build.Dense(k.ColumnCount, 1));
         }
@@ -342,7 +354,7 @@ internal static class MfCore
         void Step(Func<Matrix<double>, Vector<double>, CancellationToken, double[]>? solve)
         {
             ct.ThrowIfCancellationRequested();
-            s = SpectraStep(k * a, y, lambdaS, signed);
+            s = SpectraStep(k * a, y, s, lambdaS, signed);
             a = DistributionStep(k, y, s, compress, solve, ct);
             // Each distribution is normalised to unit sum; its scale moves into S.
             for (int p = 0; p < rank; p++)
@@ -359,20 +371,24 @@ internal static class MfCore
             previous = misfit;
         }
         // TRAIn-MF: the converged factorisation's distributions are re-solved once by the regularising step, then S follows them.
-        if (aStep is not null) { Step(aStep); s = SpectraStep(k * a, y, lambdaS, signed); misfit = Math.Pow((y - k * a * s).FrobeniusNorm(), 2) / norm; }
+        if (aStep is not null) { Step(aStep); s = SpectraStep(k * a, y, s, lambdaS, signed); misfit = Math.Pow((y - k * a * s).FrobeniusNorm(), 2) / norm; }
         return new Result(a, s, misfit, iteration, converged, 0);
     }
 
-    /// <summary>S = argmin ‖Y − B·S‖² + λ‖S‖² on the max-abs scaled block, λ = LambdaS (as the α of the Tikhonov bridge); columns by NNLS when S must be non-negative.</summary>
-    static Matrix<double> SpectraStep(Matrix<double> b, Matrix<double> y, double lambdaS, bool signed)
+    /// <summary>
+    /// S = argmin ‖Y − B·S‖² + λ‖S − S₀‖² on the max-abs scaled block, S₀ the previous S (regularised ALS, Navasca, De Lathauwer &amp;
+    /// Kindermann 2008: the ridge damps each step but vanishes at a fixed point), λ = LambdaS (as the α of the Tikhonov bridge); columns
+    /// by NNLS when S must be non-negative.
+    /// </summary>
+    static Matrix<double> SpectraStep(Matrix<double> b, Matrix<double> y, Matrix<double> s0, double lambdaS, bool signed)
     {
         var btb = b.TransposeThisAndMultiply(b);
         double lambda = Math.Max(lambdaS, 1e-14 * Math.Max(btb.Trace(), 1e-300));
-        if (signed) return (btb + Matrix<double>.Build.DenseIdentity(b.ColumnCount) * lambda).Solve(b.TransposeThisAndMultiply(y));
+        if (signed) return (btb + Matrix<double>.Build.DenseIdentity(b.ColumnCount) * lambda).Solve(b.TransposeThisAndMultiply(y) + s0 * lambda);
         var augmented = b.Stack(Matrix<double>.Build.DenseIdentity(b.ColumnCount) * Math.Sqrt(lambda));
         var s = Matrix<double>.Build.Dense(b.ColumnCount, y.ColumnCount);
         for (int c = 0; c < y.ColumnCount; c++)
-            s.SetColumn(c, Nnls.Solve(augmented, Vector<double>.Build.DenseOfEnumerable(y.Column(c).Concat(new double[b.ColumnCount]))));
+            s.SetColumn(c, Nnls.Solve(augmented, Vector<double>.Build.DenseOfEnumerable(y.Column(c).Concat(s0.Column(c) * Math.Sqrt(lambda)))));
         return s;
     }
 
