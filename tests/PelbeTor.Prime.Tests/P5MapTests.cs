@@ -66,9 +66,14 @@ public sealed class P5MapTests
         Assert.Equal(options.Solver.IsSupport ? "discrete" : "continuous", map.Raw.Attenuation!.Columns.First(c => c.Included).Route);
     }
 
-    /// <summary>Three species in their own columns at the default rank 3: the factorisation puts every one at its D, with TRAIn's residual.</summary>
+    /// <summary>
+    /// Three species in their own columns at the default rank 3: the factorisation puts every one at its D, with TRAIn's residual
+    /// (v2.2 screens no column, so its residual also holds the noise-only columns).
+    /// </summary>
     [Theory]
     [InlineData("train-mf-signed-signed-v2")]
+    [InlineData("train-mf-signed-signed-v2.2")]
+    [InlineData("train-mf-historical")]
     [InlineData("mf-nnls256")]
     public void FactorisationPutsThreeSpeciesAtTheirD(string id)
     {
@@ -78,7 +83,8 @@ public sealed class P5MapTests
         PrimeMapOptions Axis(string algorithm, string? protocol) => Options(algorithm, o => { o.MfProtocol = protocol ?? o.MfProtocol; o.MaximumPpm = 6.8; o.MinimumD = .1; o.MaximumD = 20; o.Bins = 64; o.MaxIterations = 200; });
         var map = MapPipeline.Calculate(study, Axis(entry.Algorithm!, entry.MfProtocol), null, CancellationToken.None).Raw;
         Assert.All(species, s => Assert.InRange(PeakD(map, s.Ppm), s.D / 1.1, s.D * 1.1));
-        Assert.InRange(map.RelativeResidual, 0, 1.5 * MapPipeline.Calculate(study, Axis("train-per-bin", null), null, CancellationToken.None).Raw.RelativeResidual);
+        if (entry.MfProtocol != DiffusionAlgorithmCatalogue.SignedV22MfProtocol)
+            Assert.InRange(map.RelativeResidual, 0, 1.5 * MapPipeline.Calculate(study, Axis("train-per-bin", null), null, CancellationToken.None).Raw.RelativeResidual);
     }
 
     [Fact]

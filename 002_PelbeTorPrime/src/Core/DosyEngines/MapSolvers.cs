@@ -376,19 +376,38 @@ internal static class MfCore
     }
 
     /// <summary>
-    /// S = argmin ‖Y − B·S‖² + λ‖S − S₀‖² on the max-abs scaled block, S₀ the previous S (regularised ALS, Navasca, De Lathauwer &amp;
-    /// Kindermann 2008: the ridge damps each step but vanishes at a fixed point), λ = LambdaS (as the α of the Tikhonov bridge); columns
-    /// by NNLS when S must be non-negative.
+    /// S column by column: the components are chosen by forward selection with BIC (Schwarz 1978), a further one only when it lowers
+    /// n·ln(RSS) + k·ln(n) (n rows); each subset is fitted as argmin ‖y − B·s‖² + λ‖s − s₀‖² on the max-abs scaled block, s₀ the previous S
+    /// (regularised ALS, Navasca, De Lathauwer &amp; Kindermann 2008: the ridge damps each step but vanishes at a fixed point), λ = LambdaS
+    /// (as the α of the Tikhonov bridge), by NNLS when S must be non-negative. Exponentials of near D are nearly collinear, so without the
+    /// selection a column of one species takes noise-fitting shares of the others and the shared distributions drift off its D.
     /// </summary>
     static Matrix<double> SpectraStep(Matrix<double> b, Matrix<double> y, Matrix<double> s0, double lambdaS, bool signed)
     {
-        var btb = b.TransposeThisAndMultiply(b);
-        double lambda = Math.Max(lambdaS, 1e-14 * Math.Max(btb.Trace(), 1e-300));
-        if (signed) return (btb + Matrix<double>.Build.DenseIdentity(b.ColumnCount) * lambda).Solve(b.TransposeThisAndMultiply(y) + s0 * lambda);
-        var augmented = b.Stack(Matrix<double>.Build.DenseIdentity(b.ColumnCount) * Math.Sqrt(lambda));
-        var s = Matrix<double>.Build.Dense(b.ColumnCount, y.ColumnCount);
+        int n = y.RowCount, rank = b.ColumnCount;
+        double lambda = Math.Max(lambdaS, 1e-14 * Math.Max(b.TransposeThisAndMultiply(b).Trace(), 1e-300));
+        var s = Matrix<double>.Build.Dense(rank, y.ColumnCount);
         for (int c = 0; c < y.ColumnCount; c++)
-            s.SetColumn(c, Nnls.Solve(augmented, Vector<double>.Build.DenseOfEnumerable(y.Column(c).Concat(s0.Column(c) * Math.Sqrt(lambda)))));
+        {
+            var column = y.Column(c);
+            (double Rss, double[] Coefficients) Fit(List<int> set)
+            {
+                var bs = Matrix<double>.Build.DenseOfColumnVectors(set.Select(b.Column));
+                var start = Vector<double>.Build.DenseOfEnumerable(set.Select(p => s0[p, c]));
+                double[] coefficients = signed
+                    ? (bs.TransposeThisAndMultiply(bs) + Matrix<double>.Build.DenseIdentity(set.Count) * lambda).Solve(bs.TransposeThisAndMultiply(column) + start * lambda).ToArray()
+                    : Nnls.Solve(bs.Stack(Matrix<double>.Build.DenseIdentity(set.Count) * Math.Sqrt(lambda)), Vector<double>.Build.DenseOfEnumerable(column.Concat(start * Math.Sqrt(lambda))));
+                return (Math.Pow((column - bs * Vector<double>.Build.DenseOfArray(coefficients)).L2Norm(), 2), coefficients);
+            }
+            var chosen = new List<int>(); (double Rss, double[] Coefficients) best = (double.PositiveInfinity, []);
+            while (chosen.Count < rank)
+            {
+                var trial = Enumerable.Range(0, rank).Where(p => !chosen.Contains(p)).Select(p => (p, fit: Fit([.. chosen, p]))).MinBy(t => t.fit.Rss);
+                if (chosen.Count > 0 && !(n * Math.Log(trial.fit.Rss / best.Rss) + Math.Log(n) < 0)) break;
+                chosen.Add(trial.p); best = trial.fit;
+            }
+            for (int i = 0; i < chosen.Count; i++) s[chosen[i], c] = best.Coefficients[i];
+        }
         return s;
     }
 
