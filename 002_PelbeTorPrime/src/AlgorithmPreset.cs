@@ -44,9 +44,10 @@ public sealed class AlgorithmPreset:IJsonOnDeserialized
    // applied.
    if(Schema!="pelbetor.prime.algorithm-preset.v1"||string.IsNullOrWhiteSpace(Name)) throw new System.IO.InvalidDataException("No es un ajuste de algoritmo Prime compatible.");
    var o=PrimeJson.Clone(current);
-   // Engine is forced to native. Region, exclusions, reference separation and all sigma and noise
-   // state come from the current options, while the remaining MfV22 settings come from the preset.
-   var s=PrimeJson.Clone(Solver)with{Engine="native",PythonExecutable="",MinimumPpm=current.Solver.MinimumPpm,MaximumPpm=current.Solver.MaximumPpm,Exclusions=PrimeJson.Clone(current.Solver.Exclusions),SeparateReferenceRegions=current.Solver.SeparateReferenceRegions,Attenuation=null,MfV22=PrimeJson.Clone(Solver.MfV22)with{Sigma=current.Solver.MfV22.Sigma,ValidationRows=current.Solver.MfV22.ValidationRows?.ToArray()},MfV22SignalMask=current.Solver.MfV22SignalMask?.ToArray(),MfV22SigmaSource=current.Solver.MfV22SigmaSource,MfV22SigmaIndependentReviewed=current.Solver.MfV22SigmaIndependentReviewed,MfV22NoiseModel=current.Solver.MfV22NoiseModel};
+   // Engine is forced to native. Region, exclusions, reference separation, attenuation and all
+   // sigma and noise state come from the current options, while the remaining MfV22 settings come
+   // from the preset.
+   var s=PrimeJson.Clone(Solver)with{Engine="native",PythonExecutable="",MinimumPpm=current.Solver.MinimumPpm,MaximumPpm=current.Solver.MaximumPpm,Exclusions=PrimeJson.Clone(current.Solver.Exclusions),SeparateReferenceRegions=current.Solver.SeparateReferenceRegions,Attenuation=PrimeJson.Clone(current.Solver.Attenuation),MfV22=PrimeJson.Clone(Solver.MfV22)with{Sigma=current.Solver.MfV22.Sigma,ValidationRows=current.Solver.MfV22.ValidationRows?.ToArray()},MfV22SignalMask=current.Solver.MfV22SignalMask?.ToArray(),MfV22SigmaSource=current.Solver.MfV22SigmaSource,MfV22SigmaIndependentReviewed=current.Solver.MfV22SigmaIndependentReviewed,MfV22NoiseModel=current.Solver.MfV22NoiseModel};
    o.Solver=s;o.Screening=PrimeJson.Clone(Screening);o.Field=PrimeJson.Clone(Field);o.Projection=PrimeJson.Clone(Projection);o.ModelField=ModelField;o.UseDiffusionInversionLibrary=UseDiffusionInversionLibrary;
    // Each block is validated after assembly, so an inconsistent preset throws here instead of
    // reaching the solver.

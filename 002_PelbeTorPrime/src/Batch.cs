@@ -216,13 +216,13 @@ public static partial class PrimeBatchDocuments
     {
         // The timestamp is set even if the save then fails validation.
         document.UpdatedUtc = DateTimeOffset.UtcNow;
+        // Validation and writing use a clone taken here, before the background run starts, so
+        // edits made by the caller after this call cannot change what is checked and saved.
+        // UpdatedUtc is set on the caller's object before the clone is taken.
+        var incoming = PrimeJson.Clone(document);
         return Task.Run(async () =>
         {
             ct.ThrowIfCancellationRequested();
-            // Validation and writing use a clone, so edits made by the caller during the
-            // background run cannot change what is checked and saved. UpdatedUtc is set on the
-            // caller's object before the clone is taken.
-            var incoming = PrimeJson.Clone(document);
             Validate(incoming);
             if (incoming.ReferenceFreeRevision is { } revision)
             {

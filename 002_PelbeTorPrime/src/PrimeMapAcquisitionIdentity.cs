@@ -61,9 +61,9 @@ public static class PrimeMapAcquisitionIdentity
     /// complete molecular preset are deliberately excluded: they are studies on this same acquisition.</summary>
     public static void Attach(DosyMapResult map, PrimeStudy study)
     {
-        // Overwrites any stored identity, then immediately checks it against the map's project
-        // sample.
-        map.Calibration[Key] = JsonSerializer.Serialize(Capture(study), PrimeJson.Options);
+        // Stores the identity only when none is recorded, then checks the recorded one against this
+        // study and the map's project sample.
+        map.Calibration.TryAdd(Key, JsonSerializer.Serialize(Capture(study), PrimeJson.Options));
         ValidateRecorded(map, study);
     }
 

@@ -56,10 +56,10 @@ public sealed record PrimeZentetixReportMetadata
     {
         var es = language == "es";
         var experiments = string.Join(", ", Experiments);
-        // The fixed sentence claims full range, original representation and a 2 % threshold no
-        // matter what FullRange, Representation or VisualRelativeThreshold hold.
+        // Representation, range and visual threshold are stated from Representation, FullRange and
+        // VisualRelativeThreshold, so the caption describes the map it accompanies.
         return $"{(es ? $"Experimentos de esta rampa: {experiments}. Modelo molecular {MolecularModel}. " : $"Experiments in this ramp: {experiments}. Molecular model {MolecularModel}. ")}" +
-            $"{(es ? "Mapa global en masa aparente derivado del eje D completo; factores aplicados una sola vez. Representación original, rango completo, umbral visual 2 %. No es la distribución de una única señal. " : "Global apparent-mass map derived from the complete D axis; factors applied once. Original representation, full range, 2% visual threshold. This is not a single-signal distribution. ")}" +
+            $"{(es ? $"Mapa global en masa aparente derivado del eje D completo; factores aplicados una sola vez. Representación {(Representation == "original" ? "original" : "modelada")}, {(FullRange ? "rango completo" : "rango parcial")}, umbral visual {VisualRelativeThreshold * 100:G4} %. No es la distribución de una única señal. " : $"Global apparent-mass map derived from the complete D axis; factors applied once. {(Representation == "original" ? "Original" : "Model")} representation, {(FullRange ? "full range" : "partial range")}, {VisualRelativeThreshold * 100:G4}% visual threshold. This is not a single-signal distribution. ")}" +
             $"{(es ? $"Origen {SourceKind}; estado del solver {SolverStatus}. " : $"Source {SourceKind}; solver status {SolverStatus}. ")}" +
             $"fRef={ReferenceFactor:G9}; fT={TemperatureFactor:G9}; T={OutputTemperatureK:G9} K. " +
             $"{(es ? "Calibración revisada: " : "Reviewed calibration: ")}{MolecularEvidence}\n" +

@@ -100,8 +100,9 @@ public sealed class P11Tests
         var batch = PrimeBatchDocuments.FromSessions("archived", [opened]);
         Assert.Equal(("completed", "10,11,12,13,14,15,16,17,18,19,20,21,22,23,24,25", 100.0), (batch.Entries[0].State, batch.Entries[0].Experiments, batch.Entries[0].DeltaMs));
         string batchPath = Path.ChangeExtension(path, ".prime-batch.json");
-        await PrimeBatchDocuments.SaveAsync(batchPath, batch);
-        Assert.Equal(batch.Entries[0].SessionSha256, (await PrimeBatchDocuments.OpenAsync(batchPath)).Entries[0].SessionSha256);
+        var saving = PrimeBatchDocuments.SaveAsync(batchPath, batch); batch.Name = "renamed while saving";    // the save keeps the document as it was when called
+        await saving; var reopened = await PrimeBatchDocuments.OpenAsync(batchPath);
+        Assert.Equal((batch.Entries[0].SessionSha256, "archived"), (reopened.Entries[0].SessionSha256, reopened.Name));
         batch.Entries[0].Session = null; batch.Entries[0].SessionSha256 = "";
         await Assert.ThrowsAsync<IOException>(() => PrimeBatchDocuments.SaveAsync(batchPath, batch));
     }

@@ -34,8 +34,11 @@ public sealed class P5MapTests
     [Fact]
     public void DefaultMapPutsEachSignalAtItsD()
     {
-        var map = MapPipeline.Calculate(Study(), Options(), null, CancellationToken.None);
+        var study = Study();
+        var map = MapPipeline.Calculate(study, Options(), null, CancellationToken.None);
         Assert.Equal("converged", map.Raw.SolverStatus);
+        // A new import of the same folder is another acquisition: its identity does not replace the recorded one.
+        Assert.Throws<InvalidDataException>(() => PrimeMapAcquisitionIdentity.Attach(map.Raw, PrimeImport.Bruker(study.Root, "10:25", 1, 1, null, CancellationToken.None)));
         Assert.InRange(map.Raw.RelativeResidual, 1e-6, .01);
         AssertSpecies(map.Raw, 1.25);
         Assert.Equal(6, map.Raw.Attenuation!.Columns.Count(c => c.Route == "continuous"));

@@ -86,6 +86,8 @@ public sealed class P8ReportExportTests(P8DemoSession demo) : IClassFixture<P8De
             Assert.Contains(map.Raw.Options.Algorithm, html);
             Assert.Contains($"residuo relativo {map.Raw.RelativeResidual:P2}", html);
             Assert.Contains("<img src='zentetix.png'", html);
+            var zentetix = await PrimeJson.ReadAsync<PrimeZentetixReportMetadata>(Path.Combine(folder, "zentetix_report.json"));
+            Assert.Contains("Model representation, partial range, 5% visual threshold.", (zentetix with { Representation = "model", FullRange = false, VisualRelativeThreshold = .05 }).Caption("en"));
             using (var zip = ZipFile.OpenRead(Path.Combine(folder, "informe.docx")))
             {
                 var body = Part(zip, "word/document.xml").Root!.Element(W + "body")!;
