@@ -110,9 +110,9 @@ public partial class MainWindow : Window
                 // incomplete.
                 if (!routed.Approval.AdvisoryComplete || routed.Context is null || (routed.Embedding is null && routed.StationPacket is not null))
                 {
-                    // On refusal Undo and Redo are simply re-enabled, unlike the success path,
-                    // which enables them only when their stacks hold entries.
-                    busy = false; CancelButton.IsEnabled = false; Run.IsEnabled = Batch.IsEnabled = Undo.IsEnabled = Redo.IsEnabled = true;
+                    // On refusal, as on the success path, Undo and Redo are enabled only when their
+                    // stacks hold entries.
+                    busy = false; CancelButton.IsEnabled = false; Run.IsEnabled = Batch.IsEnabled = true; RefreshUndoRedo();
                     return "Beatrix made no workspace change. Target release " + routed.Approval.TargetVersion + (routed.Approval.AdvisoryComplete ? "" : " advisory NO-GO: " + routed.Approval.Reason) + ".";
                 }
                 // The routed context is stored only on a cache miss, so an entry already held for

@@ -791,10 +791,10 @@ public sealed class ScientificPlot : FrameworkElement
             // Log-diffusion zoom anchored at the cursor.
             double centre = logHigh - (p.Y - MapRect.Top) / MapRect.Height * (logHigh - logLow);
             double low = centre + (logLow - centre) * factor, high = centre + (logHigh - centre) * factor;
-            // Below 0.005 decades the log zoom is refused, which also stops the event from being
-            // marked handled.
-            if (high - low < .005) return false;
-            logLow = low; logHigh = high;
+            // Below 0.005 decades the log zoom is ignored; in the side panel, where nothing else
+            // zooms, the event is then not marked handled.
+            if (high - low >= .005) { logLow = low; logHigh = high; }
+            else if (inProjection) return false;
         }
         RebuildBitmap();
         InvalidateVisual();
