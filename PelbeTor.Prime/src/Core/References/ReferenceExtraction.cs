@@ -399,7 +399,7 @@ public static class ArchivedFitIntegrity
     /// </summary>
     /// <remarks>
     /// Protocol 1 is <see cref="NativeScience.Fit"/> on the signed observations of the used rows, as Signals.Fit runs it.
-    /// Tolerances are those of the peak replay (PrimeSupport.2.cs): 1e-8 of the largest |observation| per predicted
+    /// Tolerances are those of the peak replay (PeakResult.cs): 1e-8 of the largest |observation| per predicted
     /// point, 1e-8 relative for D and SE, 1e-8 absolute for R².
     /// </remarks>
     public static void Check(double[] bSi, double[] observed, double[] prediction, int[] usedRows, double measuredD,
