@@ -6,7 +6,7 @@ using Xunit;
 
 namespace PelbeTor.Prime.Tests;
 
-public sealed class P8ReportBlockTests
+public sealed class ReportBlockTests
 {
     static readonly XNamespace W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
     static string Temp() => Path.Combine(Path.GetTempPath(), "p8-" + Guid.NewGuid().ToString("N"));

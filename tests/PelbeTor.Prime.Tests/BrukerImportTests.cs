@@ -3,7 +3,7 @@ using Xunit;
 
 namespace PelbeTor.Prime.Tests;
 
-public class P3ImportTests
+public class BrukerImportTests
 {
     [Fact]
     public void Bruker_import_returns_the_rows_b_values_and_spectra_written()
@@ -26,7 +26,7 @@ public class P3ImportTests
     }
 }
 
-public class P3RampTests
+public class RampDetectionTests
 {
     static NumericExperimentInfo E(int n, double? g, double rg = 101, double delta = .1) => new() { Number = n, GradientPercent = g, ReceiverGain = rg, BigDeltaSeconds = delta, PulseProgram = "stebpgp1s1d" };
 
@@ -64,7 +64,7 @@ public class P3RampTests
     }
 }
 
-public class P3RefusalTests
+public class ImportRefusalTests
 {
     [Fact]
     public void Import_refuses_a_missing_1r_a_2D_experiment_and_a_mixed_ramp()
@@ -96,7 +96,7 @@ public class P3RefusalTests
     }
 }
 
-public class P3CalibrationTests
+public class CalibrationTests
 {
     const string Probe = "5 mm BBO BB-1H/D Z-GRD", Review = "Probe library entry reviewed against the acquired sequence and shape.";
 

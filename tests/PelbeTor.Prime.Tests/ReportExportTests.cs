@@ -6,10 +6,10 @@ using Xunit;
 
 namespace PelbeTor.Prime.Tests;
 
-public sealed class P8DemoSession
+public sealed class DemoSession
 {
     public PrimeSession Session { get; }
-    public P8DemoSession()
+    public DemoSession()
     {
         var study = PrimeImport.Demo();
         // An original molecular map, so the ZenteTix figure can bind to it.
@@ -18,7 +18,7 @@ public sealed class P8DemoSession
     }
 }
 
-public sealed class P8ReportExportTests(P8DemoSession demo) : IClassFixture<P8DemoSession>
+public sealed class ReportExportTests(DemoSession demo) : IClassFixture<DemoSession>
 {
     static string Temp() => Path.Combine(Path.GetTempPath(), "p8-" + Guid.NewGuid().ToString("N"));
     static XNamespace W => "http://schemas.openxmlformats.org/wordprocessingml/2006/main";

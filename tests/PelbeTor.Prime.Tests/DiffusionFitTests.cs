@@ -4,7 +4,7 @@ using Xunit;
 
 namespace PelbeTor.Prime.Tests;
 
-public sealed class P4Tests
+public sealed class DiffusionFitTests
 {
     /// <summary>A Bruker ramp (TBO b, 16 gradients): single exponentials D = 4 at 7 ppm (strong) and 5 ppm (weak), and a 60:40 mixture of D = 2 and 15 at 3 ppm.</summary>
     internal static PrimeStudy Study() => PrimeImport.Bruker(BrukerRamp.Write(BrukerRamp.TempRoot(), noise: 1e-3,

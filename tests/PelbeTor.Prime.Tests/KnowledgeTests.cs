@@ -4,7 +4,7 @@ using Xunit;
 
 namespace PelbeTor.Prime.Tests;
 
-public sealed class P9KnowledgeTests
+public sealed class KnowledgeTests
 {
     [Fact]
     public void ScanOfTheDemoListsTheGroupsOfAPeakAndNoneOutsideTheCatalogue()

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace PelbeTor.Prime.Tests;
 
-public sealed class P5MapTests
+public sealed class MapTests
 {
     /// <summary>Two species: 1.3 ppm with D 1.2 and 3.4 ppm with D 3.5 ×10⁻⁹ m²/s, written as a Bruker ramp and imported.</summary>
     static readonly BrukerPeak[] Species = [new(1.3, 1.2, 1, .03), new(3.4, 3.5, .8, .03)];

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace PelbeTor.Prime.Tests;
 
-public sealed class P14Tests
+public sealed class StationDriftAndAverageTests
 {
     [Fact]
     public async Task RoutingTheDemoRunsTheStationAndOffersItsSessionToTheWorkspace()

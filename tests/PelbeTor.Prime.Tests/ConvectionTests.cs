@@ -4,7 +4,7 @@ using Xunit;
 
 namespace PelbeTor.Prime.Tests;
 
-public sealed class P9ConvectionTests
+public sealed class ConvectionTests
 {
     [Fact]
     public void AutomaticAssessmentOfTheDemoIsInconclusiveWithItsScope()

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace PelbeTor.Prime.Tests;
 
-public sealed class P6FieldProjectionTests
+public sealed class FieldProjectionTests
 {
     /// <summary>A ppm × D map with two Gaussian spots: (2 ppm, D 0.3) and (7 ppm, D 2), weights per bin as a solver stores them.</summary>
     static DosyMapResult TwoSpecies(int rows = 200, int n = 64)

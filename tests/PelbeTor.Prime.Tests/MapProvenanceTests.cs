@@ -4,7 +4,7 @@ using Xunit;
 
 namespace PelbeTor.Prime.Tests;
 
-public sealed class P9MapTests
+public sealed class MapProvenanceTests
 {
     [Fact]
     public async Task BatchMapsOfTwoWrittenRampsAverageWithBothSourcesRecorded()

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace PelbeTor.Prime.Tests;
 
-public sealed class P10AssistantTests
+public sealed class AssistantTests
 {
     static readonly CancellationToken None = CancellationToken.None;
 

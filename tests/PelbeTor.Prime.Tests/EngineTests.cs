@@ -4,7 +4,7 @@ using Xunit;
 
 namespace PelbeTor.Prime.Tests;
 
-public sealed class P10EngineTests
+public sealed class EngineTests
 {
     /// <summary>Two components at D[6] and D[14] for the first ppm, one at D[10] for the second.</summary>
     static InversionRequest Request()

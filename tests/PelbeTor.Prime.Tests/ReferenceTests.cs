@@ -3,7 +3,7 @@ using Xunit;
 
 namespace PelbeTor.Prime.Tests;
 
-public class P7ReferenceTests
+public class ReferenceTests
 {
     const double Eta = 5.4e-4;
     static readonly BrukerPeak[] NoTtms = [new(1.3, .5, .8, .02)];

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace PelbeTor.Prime.Tests;
 
-public sealed class P11Tests
+public sealed class WorkflowTests
 {
     static readonly BrukerPeak[] Species = [new(1.3, 1.2, 1, .03), new(3.4, 3.5, .8, .03)];
     const string Note = "Reviewed by the test before and after.";

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace PelbeTor.Prime.Tests;
 
-public class P13RecoveryJournalTests
+public class RecoveryJournalTests
 {
     public sealed record State(string Text);
 

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace PelbeTor.Prime.Tests;
 
-public sealed class P16SameRevisionExportTests
+public sealed class SameRevisionExportTests
 {
     /// <summary>The app's J6 join: native/ from ExportBatchAsync for the open session, then the full report and the summary cut at its headings.</summary>
     [Fact]
