@@ -18,7 +18,7 @@ public sealed class FieldProjectionTests
         return new DosyMapResult { Ppm = ppm, WidthPpm = [.. ppm.Select(_ => 10.0 / rows)], MeasuredD = d, Weights = weights, Excluded = new bool[rows], BValuesSi = [0, 1e9], Spectra = [new double[rows], new double[rows]] };
     }
 
-    /// <summary>The two-species ramp of P5 (1.3 ppm, D 1.2; 3.4 ppm, D 3.5 ×10⁻⁹ m²/s) written, imported and mapped in the original view.</summary>
+    /// <summary>The two-species ramp of MapTests (1.3 ppm, D 1.2; 3.4 ppm, D 3.5 ×10⁻⁹ m²/s) written, imported and mapped in the original view.</summary>
     static (PrimeStudy, PrimeMap) Calculated()
     {
         string root = BrukerRamp.Write(BrukerRamp.TempRoot(), peaks: [new(1.3, 1.2, 1, .03), new(3.4, 3.5, .8, .03)], si: 512, noise: 2e-4);

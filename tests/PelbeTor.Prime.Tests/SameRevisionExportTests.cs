@@ -6,7 +6,7 @@ namespace PelbeTor.Prime.Tests;
 
 public sealed class SameRevisionExportTests
 {
-    /// <summary>The app's J6 join: native/ from ExportBatchAsync for the open session, then the full report and the summary cut at its headings.</summary>
+    /// <summary>The app's join: native/ from ExportBatchAsync for the open session, then the full report and the summary cut at its headings.</summary>
     [Fact]
     public async Task SameRevisionExportOfTheOpenSessionGivesTheFullReportAndTheSummary()
     {
