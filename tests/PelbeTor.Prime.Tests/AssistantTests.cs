@@ -39,7 +39,7 @@ public sealed class AssistantTests
     [Fact]
     public async Task WithoutModelTheEvidenceAssistantGivesTheDocumentaryGuidanceAndItsReason()
     {
-        var missing = Path.Combine(Path.GetTempPath(), "p10-no-model-" + Guid.NewGuid().ToString("N"));
+        var missing = Path.Combine(Path.GetTempPath(), "no-model-" + Guid.NewGuid().ToString("N"));
         var result = await EvidenceAssistant.AskAsync(Beatrix.Context(PrimeImport.Demo(), null, null, null), "¿Cómo se leen las bandas de la proyección?", "es", false, None, missing);
         Assert.False(result.Availability.Ready);
         Assert.Null(result.Inference);
@@ -82,7 +82,7 @@ public sealed class AssistantTests
     [Fact]
     public async Task LocalModelsRefuseMissingFilesAndWrongHashesAndTheEvidenceAssistantFallsBack()
     {
-        var dir = Directory.CreateTempSubdirectory("p10-gguf-").FullName;
+        var dir = Directory.CreateTempSubdirectory("gguf-").FullName;
         try
         {
             var context = Beatrix.Context(PrimeImport.Demo(), null, null, null);

@@ -17,7 +17,7 @@ public sealed class EngineTests
     [Fact]
     public async Task StandInEngineInvertsAsAFileToolAndOverLoopbackAndUnapprovedToolsAreRefused()
     {
-        var jobs = Directory.CreateTempSubdirectory("p10-jobs-").FullName;
+        var jobs = Directory.CreateTempSubdirectory("jobs-").FullName;
         try
         {
             var request = Request();
@@ -58,7 +58,7 @@ public sealed class EngineTests
     [Fact]
     public async Task RawManifestKeepsTheChosenProcessingAndLinksAreRefused()
     {
-        var root = Directory.CreateTempSubdirectory("p10-raw-").FullName;
+        var root = Directory.CreateTempSubdirectory("raw-").FullName;
         try
         {
             BrukerRamp.Write(root, first: 10, gradients: BrukerRamp.Gradients(3));
@@ -87,7 +87,7 @@ public sealed class EngineTests
     [Fact]
     public async Task StationPlansAndRunsTheDemoIntoAWriteOnceAuditStore()
     {
-        var output = Directory.CreateTempSubdirectory("p10-station-").FullName;
+        var output = Directory.CreateTempSubdirectory("station-").FullName;
         try
         {
             var study = PrimeImport.Demo(); var options = new PrimeMapOptions();
@@ -104,7 +104,7 @@ public sealed class EngineTests
     [Fact]
     public async Task AFailedEngineRunStillClosesTheAuditChainAndWritesItsReceipt()
     {
-        var output = Directory.CreateTempSubdirectory("p10-station-").FullName;
+        var output = Directory.CreateTempSubdirectory("station-").FullName;
         try
         {
             var study = PrimeImport.Demo(); var options = new PrimeMapOptions();

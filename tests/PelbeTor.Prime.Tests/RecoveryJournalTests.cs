@@ -9,7 +9,7 @@ public class RecoveryJournalTests
 
     static async Task InRoot(Func<string, Task> test)
     {
-        string root = Path.Combine(Path.GetTempPath(), "p13-journal-" + Guid.NewGuid().ToString("N"));
+        string root = Path.Combine(Path.GetTempPath(), "journal-" + Guid.NewGuid().ToString("N"));
         try { await test(root); } finally { if (Directory.Exists(root)) Directory.Delete(root, true); }
     }
 

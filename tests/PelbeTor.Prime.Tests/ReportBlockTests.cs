@@ -9,7 +9,7 @@ namespace PelbeTor.Prime.Tests;
 public sealed class ReportBlockTests
 {
     static readonly XNamespace W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
-    static string Temp() => Path.Combine(Path.GetTempPath(), "p8-" + Guid.NewGuid().ToString("N"));
+    static string Temp() => Path.Combine(Path.GetTempPath(), "report-" + Guid.NewGuid().ToString("N"));
     static byte[] Logo() { using var s = typeof(PrimeReportDocument).Assembly.GetManifestResourceStream(PrimeReportDocument.LogoResource)!; using var m = new MemoryStream(); s.CopyTo(m); return m.ToArray(); }
 
     [Fact]

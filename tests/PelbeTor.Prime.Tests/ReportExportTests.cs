@@ -20,7 +20,7 @@ public sealed class DemoSession
 
 public sealed class ReportExportTests(DemoSession demo) : IClassFixture<DemoSession>
 {
-    static string Temp() => Path.Combine(Path.GetTempPath(), "p8-" + Guid.NewGuid().ToString("N"));
+    static string Temp() => Path.Combine(Path.GetTempPath(), "report-" + Guid.NewGuid().ToString("N"));
     static XNamespace W => "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
     static XDocument Part(ZipArchive zip, string name) { using var s = zip.GetEntry(name)!.Open(); return XDocument.Load(s); }
 

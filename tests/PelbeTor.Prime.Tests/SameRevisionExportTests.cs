@@ -10,7 +10,7 @@ public sealed class SameRevisionExportTests
     [Fact]
     public async Task SameRevisionExportOfTheOpenSessionGivesTheFullReportAndTheSummary()
     {
-        string output = Path.Combine(Path.GetTempPath(), "p16-" + Guid.NewGuid().ToString("N")), native = Path.Combine(output, "native");
+        string output = Path.Combine(Path.GetTempPath(), "same-revision-" + Guid.NewGuid().ToString("N")), native = Path.Combine(output, "native");
         try
         {
             await PrimeReports.ExportBatchAsync([new PrimeSession { Study = PrimeImport.Demo() }], native, default, new ReportMapOptions { Mode = "none" }, null!);

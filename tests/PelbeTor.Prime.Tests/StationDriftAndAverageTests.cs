@@ -8,7 +8,7 @@ public sealed class StationDriftAndAverageTests
     [Fact]
     public async Task RoutingTheDemoRunsTheStationAndOffersItsSessionToTheWorkspace()
     {
-        var output = Directory.CreateTempSubdirectory("p14-route-").FullName;
+        var output = Directory.CreateTempSubdirectory("route-").FullName;
         try
         {
             var study = PrimeImport.Demo(); var options = new PrimeMapOptions();
@@ -28,7 +28,7 @@ public sealed class StationDriftAndAverageTests
     [Fact]
     public async Task RoutingTheDemoGivesANoGoWithItsReasonForABlockedPlanAndForAFailedRun()
     {
-        var output = Directory.CreateTempSubdirectory("p14-route-").FullName;
+        var output = Directory.CreateTempSubdirectory("route-").FullName;
         try
         {
             var study = PrimeImport.Demo(); var options = new PrimeMapOptions();
