@@ -97,18 +97,18 @@ public static class PrimeReferenceResolutionBatch
     }
     internal static void Validate(PrimeBatchDocument document)
     {
-        static bool Hash(string s) => s.Length == 64 && s.All(Uri.IsHexDigit);
+        static bool IsHash(string s) => s.Length == 64 && s.All(Uri.IsHexDigit);
         PrimeReferenceFreeRevision? r = document.ReferenceFreeRevision;
         if (r is null) return;
         // Provenance must point to a different batch id in "N" GUID format, carry two hex SHA-256
         // values and a UTC time, and list distinct new entry ids.
-        if (!Guid.TryParseExact(r.ParentBatchId, "N", out _) || r.ParentBatchId == document.Id || !Path.IsPathFullyQualified(r.ParentFile.Path) || !Hash(r.ParentFile.Sha256) || !Hash(r.ParentSnapshotSha256) || r.ConfirmedUtc == default || r.ConfirmedUtc.Offset != TimeSpan.Zero || !r.Acknowledged || r.Reason.Trim().Length < 15 || string.IsNullOrWhiteSpace(r.Actor) || r.Targets.Length == 0 || r.Targets.Select(t => t.NewEntryId).Distinct().Count() != r.Targets.Length) throw new InvalidDataException("Incomplete explicit reference-free revision provenance.");
+        if (!Guid.TryParseExact(r.ParentBatchId, "N", out _) || r.ParentBatchId == document.Id || !Path.IsPathFullyQualified(r.ParentFile.Path) || !IsHash(r.ParentFile.Sha256) || !IsHash(r.ParentSnapshotSha256) || r.ConfirmedUtc == default || r.ConfirmedUtc.Offset != TimeSpan.Zero || !r.Acknowledged || r.Reason.Trim().Length < 15 || string.IsNullOrWhiteSpace(r.Actor) || r.Targets.Length == 0 || r.Targets.Select(t => t.NewEntryId).Distinct().Count() != r.Targets.Length) throw new InvalidDataException("Incomplete explicit reference-free revision provenance.");
         foreach (PrimeReferenceFreeTarget target in r.Targets)
         {
             PrimeBatchEntry entry = document.Entries.SingleOrDefault(e => e.Id == target.NewEntryId) ?? throw new InvalidDataException("Reference-free destination is missing.");
             // An empty previous session hash is allowed because the source entry may never have
             // had a session; otherwise it must be a valid hash.
-            if (!Guid.TryParseExact(target.PreviousEntryId, "N", out _) || target.PreviousEntryId == target.NewEntryId || target.PreviousSessionSha256.Length != 0 && !Hash(target.PreviousSessionSha256) || entry.Options.Calibration.UseInternalReferences || entry.Options.Calibration.ReferenceFactorTransfer is not null) throw new InvalidDataException("Reference-free destination lost its explicit mode or parent identity.");
+            if (!Guid.TryParseExact(target.PreviousEntryId, "N", out _) || target.PreviousEntryId == target.NewEntryId || target.PreviousSessionSha256.Length != 0 && !IsHash(target.PreviousSessionSha256) || entry.Options.Calibration.UseInternalReferences || entry.Options.Calibration.ReferenceFactorTransfer is not null) throw new InvalidDataException("Reference-free destination lost its explicit mode or parent identity.");
         }
     }
 }

@@ -79,20 +79,20 @@ public static class PrimeReferenceTransferBatch
         // The parent id must be a different 32-digit hex GUID, so a batch cannot be recorded as
         // its own transfer parent.
         if (lineage.ParentBatchId == document.Id || !Guid.TryParseExact(lineage.ParentBatchId, "N", out _) || !Path.IsPathFullyQualified(lineage.ParentFile.Path) ||
-            !Sha(lineage.ParentFile.Sha256) || !Sha(lineage.ParentSnapshotSha256) || lineage.CreatedUtc == default || lineage.DecisionSha256.Length == 0 || lineage.DecisionSha256.Any(s => !Sha(s))) throw new InvalidDataException("Transfer batch lineage is incomplete or not a separate revision.");
+            !IsHash(lineage.ParentFile.Sha256) || !IsHash(lineage.ParentSnapshotSha256) || lineage.CreatedUtc == default || lineage.DecisionSha256.Length == 0 || lineage.DecisionSha256.Any(s => !IsHash(s))) throw new InvalidDataException("Transfer batch lineage is incomplete or not a separate revision.");
         foreach (var target in document.Entries.Where(e => e.ReferenceTransferParent != null))
         {
             var p = target.ReferenceTransferParent!; var decision = target.Options.Calibration.ReferenceFactorTransfer;
             // An empty parent session hash is allowed; a non-empty one must be a 64-digit hex
             // SHA-256, and every entry's decision hash must be listed in the batch lineage.
-            if (!Guid.TryParseExact(p.EntryId, "N", out _) || p.EntryId == target.Id || (p.SessionSha256.Length != 0 && !Sha(p.SessionSha256)) || decision == null ||
+            if (!Guid.TryParseExact(p.EntryId, "N", out _) || p.EntryId == target.Id || (p.SessionSha256.Length != 0 && !IsHash(p.SessionSha256)) || decision == null ||
                 !lineage.DecisionSha256.Contains(decision.DecisionSha256)) throw new InvalidDataException("A transfer target lost its preceding result identity or explicit decision.");
         }
     }
     /// <summary>
     /// Accepts exactly 64 hex digits in either case; null and other lengths fail.
     /// </summary>
-    internal static bool Sha(string s) => s is { Length: 64 } && s.All(Uri.IsHexDigit);
+    internal static bool IsHash(string s) => s is { Length: 64 } && s.All(Uri.IsHexDigit);
 }
 public sealed record RegionComponentRevisionLineage(string Protocol, Guid ParentResultId, string ParentResultSha256, string UnchangedInversionSha256, DateTimeOffset CreatedUtc);
 

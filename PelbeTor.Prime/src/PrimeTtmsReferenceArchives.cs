@@ -16,7 +16,7 @@ public static class PrimeTtmsReferenceArchives
     /// <summary>
     /// Accepts exactly 64 hex characters, the length of a SHA-256 hex digest; null fails.
     /// </summary>
-    private static bool Hash(string value) => value?.Length == 64 && value.All(Uri.IsHexDigit);
+    private static bool IsHash(string value) => value?.Length == 64 && value.All(Uri.IsHexDigit);
 
     /// <summary>
     /// Relative comparison within 1e-10; zero, negative, NaN or infinite values never count as
@@ -90,7 +90,7 @@ public static class PrimeTtmsReferenceArchives
         // CreatedUtc must carry a zero offset, keeping the serialized timestamp and therefore the
         // content hash stable.
         if (archive.Schema != "pelbetor.prime.local-ttms-reference-archive.v1" || archive.Id == Guid.Empty ||
-            archive.CreatedUtc == default || archive.CreatedUtc.Offset != TimeSpan.Zero || !Hash(archive.StudyFingerprint) ||
+            archive.CreatedUtc == default || archive.CreatedUtc.Offset != TimeSpan.Zero || !IsHash(archive.StudyFingerprint) ||
             !archive.IdentityAndRhAcknowledged || string.IsNullOrWhiteSpace(archive.Actor) || archive.Actor.Length > 256 ||
             archive.Note.Trim().Length < 15 || archive.Note.Length > 4000 || archive.Context is null ||
             archive.OriginalSettings is null || archive.SourceSettings is null || archive.EffectiveSettings is null ||
@@ -238,7 +238,7 @@ public static class PrimeTtmsReferenceArchives
         // A null collection means no links and passes; a null entry inside it fails.
         if (links is null) return;
         foreach (var link in links)
-            if (link is null || !Path.IsPathFullyQualified(link.Path) || !Hash(link.Sha256))
+            if (link is null || !Path.IsPathFullyQualified(link.Path) || !IsHash(link.Sha256))
                 throw new InvalidDataException("Reference-source archive link is incomplete.");
     }
 
