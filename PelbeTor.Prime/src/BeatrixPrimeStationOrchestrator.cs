@@ -66,8 +66,8 @@ public sealed partial class BeatrixPrimeStationOrchestrator
             }
             directory = Path.Combine(Path.GetFullPath(outputRoot), "BeatrixStationPrime", id.ToString("N"));
             ValidateDestination(directory, captured);
-            var sealed0 = await CaptureInputs(captured, ct).ConfigureAwait(false);
-            inputsHash = sealed0.Hash;
+            var originalSeal = await CaptureInputs(captured, ct).ConfigureAwait(false);
+            inputsHash = originalSeal.Hash;
             // Validation runs on the thread pool because it reads originals synchronously and
             // applies calibration, which would otherwise block the caller.
             await Task.Run(() => validate(captured, request, ct), ct).ConfigureAwait(false);

@@ -43,21 +43,21 @@ public static class PrimeReferenceFactorTransfers
             CustomCalibration = study.ProbeLibraryCalibration?.Profile is { } savedLibrary
                 ? PrimeJson.Clone(savedLibrary) : null
         };
-        var ordering = ReferenceFactorTransfer.CaptureContext(
+        var context = ReferenceFactorTransfer.CaptureContext(
             configuration, analysis, SampleIdentity(study), ct);
         // The context is rebuilt from disk and compared with the study row by row: experiment
         // order, b values, temperature, big delta and pulse program. Every recorded input must
         // also match an original by full path, compared without case, and by SHA-256.
-        if (!ordering.ExperimentNumbers.SequenceEqual(study.Rows.Select(r => r.Experiment)) ||
-            !ordering.Acquisitions.Select(a => a.BSi).SequenceEqual(study.BSi) ||
-            ordering.Acquisitions.Where((a, i) => a.TemperatureK != study.Rows[i].TemperatureK ||
+        if (!context.ExperimentNumbers.SequenceEqual(study.Rows.Select(r => r.Experiment)) ||
+            !context.Acquisitions.Select(a => a.BSi).SequenceEqual(study.BSi) ||
+            context.Acquisitions.Where((a, i) => a.TemperatureK != study.Rows[i].TemperatureK ||
                 a.BigDeltaSeconds != study.Rows[i].DeltaSeconds ||
                 a.PulseProgram != study.Rows[i].Sequence).Any() ||
-            ordering.InputHashes.Any(input => !study.Inputs.Any(original =>
+            context.InputHashes.Any(input => !study.Inputs.Any(original =>
                 Path.GetFullPath(original.Path).Equals(input.Path, StringComparison.OrdinalIgnoreCase) &&
                 original.Sha256 == input.Sha256)))
             throw new InvalidDataException("The Prime acquisition does not match the actual shared encoding, timing and raw hashes; no reference factor is transferred.");
-        return ordering;
+        return context;
     }
 
     public static ReferenceFactorTransferSource[] ReadArchivedSources(string path, string actor, CancellationToken ct = default)

@@ -54,13 +54,13 @@ public static class PrimeReferencePreflight {
       exception is ArgumentException or InvalidOperationException or InvalidDataException or IOException) {
       warnings.Add(L("Diagnóstico TTMS no disponible: ", "TTMS diagnostic unavailable: ") + exception.Message);
     }
-    SampleDiffusionSupportProposal? proposal = null; var referenceDs = Array.Empty<double>();
+    SampleDiffusionSupportProposal? proposal = null; var diagnosticPpm = Array.Empty<double>();
     try {
       var region = OwnRegions(study, options, ownRegions);
-      referenceDs = [.. region.Select(r=>r.ppm)];
+      diagnosticPpm = [.. region.Select(r=>r.ppm)];
       if (region.Length > 0)
         proposal = SampleDiffusionLinearDiagnostic.Suggest(study.BSi, region.Select(r => Signals.Extract(study, r.ppm, r.halfWidth)).ToArray(),
-          options.Solver.MinimumD, options.Solver.MaximumD, referenceDs, ct: ct);
+          options.Solver.MinimumD, options.Solver.MaximumD, diagnosticPpm, ct: ct);
     } catch (OperationCanceledException) { throw; } catch (Exception exception) when (
       exception is ArgumentException or InvalidOperationException or InvalidDataException) {
       warnings.Add(L("Diagnóstico multiseñal no disponible: ", "Multi-signal diagnostic unavailable: ") + exception.Message);
@@ -77,7 +77,7 @@ public static class PrimeReferencePreflight {
     // block.
     return new PrimeReferencePreflightItem(id, sample,
       string.Join(',', study.Rows.Select(r => r.Experiment)), study, options, mode, mode is not ("local-requires-review" or "configuration-requires-review"),
-      [.. warnings], extraction, evidence, proposal, referenceDs,
+      [.. warnings], extraction, evidence, proposal, diagnosticPpm,
       basis + (UiText.Language == "es" ? "Cribado de varias regiones de ESTA rampa, con sus b y señales firmadas sin normalizar. No representa todo el mapa, no modifica soporte y no confirma especies, patrón, convección ni masa molecular." :
       "Screening of multiple regions from THIS ramp, using its own b values and unnormalised signed signals. Not evidence for the whole map; support is unchanged. It confirms no species, standard, convection or molecular mass."));
   }

@@ -258,7 +258,7 @@ public static class PrimeReportDocument
             var body = match.Groups["body"].Value;
             var headers = Regex.Matches(body, "<th\\b[^>]*>(?<text>.*?)</th>", RegexOptions.Singleline, TimeSpan.FromSeconds(2)).Select(h => WebUtility.HtmlDecode(Regex.Replace(h.Groups["text"].Value, "<[^>]+>", ""))).ToArray();
             // Only this table's body is rewritten. The column counter restarts on every row.
-            var body2 = Regex.Replace(body, "<tr(?<attrs>\\s[^>]*)?>(?<cells>.*?)</tr>", row =>
+            var classedBody = Regex.Replace(body, "<tr(?<attrs>\\s[^>]*)?>(?<cells>.*?)</tr>", row =>
             {
                 var column = 0;
                 return "<tr" + row.Groups["attrs"].Value + ">" + Regex.Replace(row.Groups["cells"].Value, "<td>(?<text>.*?)</td>", cell =>
@@ -273,7 +273,7 @@ public static class PrimeReportDocument
             // matches the link.
             number++;
             return "<p class='table-reference' data-original='true'>" + (language == "es" ? "Véase la " : "See ") + "<a href='#table-" + number + "'>" + $"{(language == "es" ? "Tabla " : "Table ")}{number}" + "</a>" + (language == "es" ? " para los valores calculados y sus condiciones." : " for the calculated values and their conditions.") + "</p>" +
-                $"<table id='table-{number}'><caption data-original='true'>{WebUtility.HtmlEncode($"{(language == "es" ? "Tabla " : "Table ")}{number}. {title}")}</caption>{body2}</table>";
+                $"<table id='table-{number}'><caption data-original='true'>{WebUtility.HtmlEncode($"{(language == "es" ? "Tabla " : "Table ")}{number}. {title}")}</caption>{classedBody}</table>";
         }, RegexOptions.Singleline, TimeSpan.FromSeconds(2));
     }
 

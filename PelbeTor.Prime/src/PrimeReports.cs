@@ -559,7 +559,7 @@ public static class PrimeReports
                 // gives 100 rows, labelled C1 and C2.
                 for (var c = 0; c < cm.Separation.Components.Length; c++)
                     for (var i = 0; i < d.Weights.Length; i++)
-                    { ct.ThrowIfCancellationRequested(); var comp3 = cm.Separation.Components[c]; await comp.WriteLineAsync($"C{c+1}," + string.Join(',', new[] { d.CalibratedD[i], comp3.Assigned[i], comp3.Gaussian[i] }.Select(v => v.ToString("R", System.Globalization.CultureInfo.InvariantCulture)))); }
+                    { ct.ThrowIfCancellationRequested(); var component = cm.Separation.Components[c]; await comp.WriteLineAsync($"C{c+1}," + string.Join(',', new[] { d.CalibratedD[i], component.Assigned[i], component.Gaussian[i] }.Select(v => v.ToString("R", System.Globalization.CultureInfo.InvariantCulture)))); }
             }
         }
         if (session.Map is { } exportedMap)

@@ -129,25 +129,25 @@ public static class PrimeTtmsReferenceArchives
         // With a viscosity model the acquisition viscosity is recomputed, at the fixed reference
         // temperature when one is set and otherwise at the mean acquisition temperature; without a
         // model the stored value stands.
-        var viscosityAtAcquisitionTemperatureK = b.ViscosityModel is { } resolvedModel
+        var viscosityAtAcquisitionPas = b.ViscosityModel is { } resolvedModel
             ? SolventViscosity.Get(resolvedModel).At(b.ViscosityReferenceTemperatureK ?? archive.Context.MeanTemperatureK)
             : b.ViscosityAtAcquisitionPas;
         // A fixed reference temperature pins the target viscosity to the acquisition one; a model
         // with temperature correction evaluates at the target temperature; a model without
         // correction reuses the acquisition value.
-        var viscosityAtTargetTemperatureK = b.ViscosityReferenceTemperatureK is not null
-            ? viscosityAtAcquisitionTemperatureK
+        var viscosityAtTargetPas = b.ViscosityReferenceTemperatureK is not null
+            ? viscosityAtAcquisitionPas
             : b.ViscosityModel is { } model && b.CorrectTemperature
                 ? SolventViscosity.Get(model).At(b.TargetTemperatureK)
-                : b.ViscosityModel is null ? b.ViscosityAtTargetPas : viscosityAtAcquisitionTemperatureK;
-        if (!Near(viscosityAtAcquisitionTemperatureK, ef.ViscosityAtAcquisitionPas) || !Near(viscosityAtTargetTemperatureK, ef.ViscosityAtTargetPas))
+                : b.ViscosityModel is null ? b.ViscosityAtTargetPas : viscosityAtAcquisitionPas;
+        if (!Near(viscosityAtAcquisitionPas, ef.ViscosityAtAcquisitionPas) || !Near(viscosityAtTargetPas, ef.ViscosityAtTargetPas))
             throw new InvalidDataException("The effective medium does not reproduce the selected viscosity convention.");
         // Example: target 298.15 K over a mean of 296.15 K gives about 1.00675; under
         // Stokes-Einstein, viscosities of 0.9 and 0.89 mPa·s multiply that by about 1.01124.
         var temp = b.CorrectTemperature ? b.TargetTemperatureK / archive.Context.MeanTemperatureK : 1;
         // Stokes-Einstein scales D with T/viscosity, so the viscosity ratio joins the temperature ratio.
         if (b.CorrectTemperature && b.TemperatureLaw == "stokes-einstein-viscosity")
-            temp *= viscosityAtAcquisitionTemperatureK / viscosityAtTargetTemperatureK;
+            temp *= viscosityAtAcquisitionPas / viscosityAtTargetPas;
         if (b.CorrectTemperature && b.TemperatureLaw is not ("empirical-T-ratio" or "stokes-einstein-viscosity") ||
             !Near(temp, r.TemperatureFactor) || !Near(r.OutputTemperatureK, b.CorrectTemperature ? b.TargetTemperatureK : archive.Context.MeanTemperatureK))
             throw new InvalidDataException("The archive temperature correction changed or was applied more than once.");
