@@ -7,7 +7,7 @@ public static class Calibration{
  /// from metres to ångström. The finiteness check sums all three inputs, so a single NaN or
  /// infinity in any of them makes the sum non-finite.
  /// </summary>
- public static double Radius(double diffusion,double temperatureK,double viscosityPas){if(!double.IsFinite(diffusion+temperatureK+viscosityPas)||diffusion<=0||temperatureK<=0||viscosityPas<=0)throw new ArgumentException("D, T y viscosidad deben ser positivas y finitas.");return 1.380649e-23*temperatureK/(6*Math.PI*viscosityPas*diffusion*1e-9)*1e10;}
+ public static double Radius(double diffusion,double temperatureK,double viscosityPas){if(!double.IsFinite(diffusion+temperatureK+viscosityPas)||diffusion<=0||temperatureK<=0||viscosityPas<=0)throw new ArgumentException("D, T y viscosidad deben ser positivas y finitas.");return NmrConstants.Boltzmann*temperatureK/(6*Math.PI*viscosityPas*diffusion*1e-9)*1e10;}
  public static CalibrationResult Apply(PrimeStudy study,CalibrationSettings s)=>Apply(study,s,CancellationToken.None);
  /// <summary>
  /// The order is: reject reference-free mode mixed with any factor, resolve viscosity, check
@@ -51,7 +51,7 @@ public sealed class MassSettings{public string Model{get;set;}="DOSY";public dou
  /// The custom curve is log10(D·η) = slope·log10(M) + intercept. Masses outside [MinimumMass,
  /// MaximumMass] become NaN instead of being extrapolated.
  /// </summary>
- public string Evidence{get;set;}="";public double CustomSlope{get;set;}=-.5682;public double CustomIntercept{get;set;}=-1.775;public double MinimumMass{get;set;}=1;public double MaximumMass{get;set;}=5e6;}
+ public string Evidence{get;set;}="";public double CustomSlope{get;set;}=NmrConstants.PsSlope;public double CustomIntercept{get;set;}=NmrConstants.PsIntercept;public double MinimumMass{get;set;}=1;public double MaximumMass{get;set;}=5e6;}
 public static class MassAxis{
  /// <summary>
  /// D is first scaled by the total calibration factor. The "DOSY" model returns that scaled D
@@ -63,7 +63,7 @@ public static class MassAxis{
   // The built-in PS/PPG/empirical curves are calibrated in CDCl3, ¹H, at 293 K ± 0.5 K. Any other
   // viscosity model, solvent, nucleus or output temperature is refused.
   if(calibration.ViscosityModelId is{}viscosityModel&&viscosityModel!="Chloroform")throw new InvalidOperationException("La curva de viscosidad elegida no corresponde al medio de calibración molecular (CDCl3). Use una curva molecular propia para otro medio.");
-  if(study.Rows.Any(r=>InternalReferenceCatalogue.NormalizeSolvent(r.Solvent)!="CDCl3"||r.Nucleus!="1H")||Math.Abs(calibration.OutputTemperatureK-293)>.5)throw new InvalidOperationException("PS/PPG y modelo de concentración compartido: implementación calibrada para ¹H/CDCl3 a 293 K. Para otros medios use una calibración propia revisada.");
+  if(study.Rows.Any(r=>InternalReferenceCatalogue.NormalizeSolvent(r.Solvent)!="CDCl3"||r.Nucleus!="1H")||Math.Abs(calibration.OutputTemperatureK-NmrConstants.MolecularCurveTemperatureK)>.5)throw new InvalidOperationException("PS/PPG y modelo de concentración compartido: implementación calibrada para ¹H/CDCl3 a 293 K. Para otros medios use una calibración propia revisada.");
   if(s.Model=="empirical"&&(!double.IsFinite(s.ConcentrationMassRatio)||s.ConcentrationMassRatio<=0))throw new ArgumentException("C debe ser m(soluto)/m(disolvente), positiva, en mg/mg.");
   // The concentration correction is applied only for "empirical", with exponent 1. The other
   // models receive concentration 0.
@@ -71,10 +71,10 @@ public static class MassAxis{
   if(s.ViscosityConvention is not null and not"reviewed-medium")throw new ArgumentException("Convención de viscosidad molecular desconocida.");
   // Without the reviewed-medium convention, the constant reference viscosity is used, which makes
   // the rescale below a factor of 1.
-  double mediumEta=s.ViscosityConvention=="reviewed-medium"?calibration.OutputViscosityPas??throw new InvalidOperationException("ZenteTix: revise la viscosidad en Preparar DOSY / ZenteTix."):0.000584794653074285;
+  double mediumEta=s.ViscosityConvention=="reviewed-medium"?calibration.OutputViscosityPas??throw new InvalidOperationException("ZenteTix: revise la viscosidad en Preparar DOSY / ZenteTix."):NmrConstants.ChloroformReferenceViscosity;
   // D is rescaled to the calibration medium: D·η/ηref. With a reviewed η equal to 1.1·ηref, D
   // grows by 10% before mapping.
-  var corrected=atT.Select(v=>v*mediumEta/0.000584794653074285).ToArray();return PelbeTor.Core.NativeScience.Map(corrected,settings,s.Model=="empirical"?s.ConcentrationMassRatio:0).Item1;}
+  var corrected=atT.Select(v=>v*mediumEta/NmrConstants.ChloroformReferenceViscosity).ToArray();return PelbeTor.Core.NativeScience.Map(corrected,settings,s.Model=="empirical"?s.ConcentrationMassRatio:0).Item1;}
  // The custom curve needs a reviewed output viscosity, a negative slope and ordered positive
  // limits. Otherwise execution falls through to the error.
  if(s.Model=="custom"&&calibration.OutputViscosityPas is{} eta&&double.IsFinite(s.CustomSlope+s.CustomIntercept+s.MinimumMass+s.MaximumMass)&&s.CustomSlope<0&&s.MinimumMass>0&&s.MaximumMass>s.MinimumMass)

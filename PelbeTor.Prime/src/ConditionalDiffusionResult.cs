@@ -211,7 +211,7 @@ public sealed record ConditionalDiffusionResult(
         double meanD = weights.Zip(diffusion, (w, x) => w * x).Sum() / total;
         // Rh is averaged per bin, not taken from the mean D, because radius is not linear in D;
         // the two values differ for any distribution with spread.
-        double meanRh = weights.Zip(diffusion, (w, x) => w * Calibration.Radius(x, temperature, 0.000584794653074285)).Sum() / total;
+        double meanRh = weights.Zip(diffusion, (w, x) => w * Calibration.Radius(x, temperature, Core.NmrConstants.ChloroformReferenceViscosity)).Sum() / total;
         if (!Positive(meanD) || !Positive(meanRh)) throw new InvalidDataException("Momentos físicos no finitos.");
         return (meanD, meanRh);
     }
