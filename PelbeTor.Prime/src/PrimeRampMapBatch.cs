@@ -33,7 +33,7 @@ public static class PrimeRampMapBatch
         if(!same&&frozen.ProbeLibraryCalibration is {} library)study=await Task.Run(()=>ProbeLibraryCalibration.Apply(study,library.Profile,library.ReviewEvidence+" Batch application explicitly reviewed for selected ramps; acquired timings checked independently.",ct),ct);
         // Alignment is never transferred; a warning is appended so the shift between ramps gets
         // reviewed.
-        if(!same&&frozen.Alignment!=null){string[] warnings=[.. study.Warnings,"The first ramp's alignment was not transferred. This ramp retains its original spectra; review shifts between ramps."];study.Warnings=warnings;}
+        if(!same&&frozen.Alignment!=null){study.Warnings=[.. study.Warnings,"The first ramp's alignment was not transferred. This ramp retains its original spectra; review shifts between ramps."];}
         options.Calibration=ReviewBatchViscosity(frozen,study,options.Calibration,same);
         // A manual mask is skipped here because a differing selection already throws above when
         // internal references are enabled. A reference without a radius has no Rh/temperature
