@@ -16,7 +16,7 @@ public static class PrimeTtmsReferenceArchives
     /// <summary>
     /// Accepts exactly 64 hex characters, the length of a SHA-256 hex digest; null fails.
     /// </summary>
-    private static bool Hash(string value) => value?.Length == 64 && value.All(Uri.IsHexDigit);
+    private static bool IsHash(string value) => value?.Length == 64 && value.All(Uri.IsHexDigit);
 
     /// <summary>
     /// Relative comparison within 1e-10; zero, negative, NaN or infinite values never count as
@@ -90,7 +90,7 @@ public static class PrimeTtmsReferenceArchives
         // CreatedUtc must carry a zero offset, keeping the serialized timestamp and therefore the
         // content hash stable.
         if (archive.Schema != "pelbetor.prime.local-ttms-reference-archive.v1" || archive.Id == Guid.Empty ||
-            archive.CreatedUtc == default || archive.CreatedUtc.Offset != TimeSpan.Zero || !Hash(archive.StudyFingerprint) ||
+            archive.CreatedUtc == default || archive.CreatedUtc.Offset != TimeSpan.Zero || !IsHash(archive.StudyFingerprint) ||
             !archive.IdentityAndRhAcknowledged || string.IsNullOrWhiteSpace(archive.Actor) || archive.Actor.Length > 256 ||
             archive.Note.Trim().Length < 15 || archive.Note.Length > 4000 || archive.Context is null ||
             archive.OriginalSettings is null || archive.SourceSettings is null || archive.EffectiveSettings is null ||
@@ -129,25 +129,25 @@ public static class PrimeTtmsReferenceArchives
         // With a viscosity model the acquisition viscosity is recomputed, at the fixed reference
         // temperature when one is set and otherwise at the mean acquisition temperature; without a
         // model the stored value stands.
-        var viscosityAtAcquisitionTemperatureK = b.ViscosityModel is { } resolvedModel
+        var viscosityAtAcquisitionPas = b.ViscosityModel is { } resolvedModel
             ? SolventViscosity.Get(resolvedModel).At(b.ViscosityReferenceTemperatureK ?? archive.Context.MeanTemperatureK)
             : b.ViscosityAtAcquisitionPas;
         // A fixed reference temperature pins the target viscosity to the acquisition one; a model
         // with temperature correction evaluates at the target temperature; a model without
         // correction reuses the acquisition value.
-        var viscosityAtTargetTemperatureK = b.ViscosityReferenceTemperatureK is not null
-            ? viscosityAtAcquisitionTemperatureK
+        var viscosityAtTargetPas = b.ViscosityReferenceTemperatureK is not null
+            ? viscosityAtAcquisitionPas
             : b.ViscosityModel is { } model && b.CorrectTemperature
                 ? SolventViscosity.Get(model).At(b.TargetTemperatureK)
-                : b.ViscosityModel is null ? b.ViscosityAtTargetPas : viscosityAtAcquisitionTemperatureK;
-        if (!Near(viscosityAtAcquisitionTemperatureK, ef.ViscosityAtAcquisitionPas) || !Near(viscosityAtTargetTemperatureK, ef.ViscosityAtTargetPas))
+                : b.ViscosityModel is null ? b.ViscosityAtTargetPas : viscosityAtAcquisitionPas;
+        if (!Near(viscosityAtAcquisitionPas, ef.ViscosityAtAcquisitionPas) || !Near(viscosityAtTargetPas, ef.ViscosityAtTargetPas))
             throw new InvalidDataException("The effective medium does not reproduce the selected viscosity convention.");
         // Example: target 298.15 K over a mean of 296.15 K gives about 1.00675; under
         // Stokes-Einstein, viscosities of 0.9 and 0.89 mPa·s multiply that by about 1.01124.
         var temp = b.CorrectTemperature ? b.TargetTemperatureK / archive.Context.MeanTemperatureK : 1;
         // Stokes-Einstein scales D with T/viscosity, so the viscosity ratio joins the temperature ratio.
         if (b.CorrectTemperature && b.TemperatureLaw == "stokes-einstein-viscosity")
-            temp *= viscosityAtAcquisitionTemperatureK / viscosityAtTargetTemperatureK;
+            temp *= viscosityAtAcquisitionPas / viscosityAtTargetPas;
         if (b.CorrectTemperature && b.TemperatureLaw is not ("empirical-T-ratio" or "stokes-einstein-viscosity") ||
             !Near(temp, r.TemperatureFactor) || !Near(r.OutputTemperatureK, b.CorrectTemperature ? b.TargetTemperatureK : archive.Context.MeanTemperatureK))
             throw new InvalidDataException("The archive temperature correction changed or was applied more than once.");
@@ -238,7 +238,7 @@ public static class PrimeTtmsReferenceArchives
         // A null collection means no links and passes; a null entry inside it fails.
         if (links is null) return;
         foreach (var link in links)
-            if (link is null || !Path.IsPathFullyQualified(link.Path) || !Hash(link.Sha256))
+            if (link is null || !Path.IsPathFullyQualified(link.Path) || !IsHash(link.Sha256))
                 throw new InvalidDataException("Reference-source archive link is incomplete.");
     }
 
