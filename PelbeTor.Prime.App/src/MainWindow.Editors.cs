@@ -26,7 +26,7 @@ public partial class MainWindow
     }
 
     // ---- Method list, grid recipe and assistant review (J10) ----
-    DiffusionAlgorithmDescriptor? SelectedAlgorithm => DiffusionAlgorithmCatalogue.All.FirstOrDefault(atm);
+    DiffusionAlgorithmDescriptor? SelectedAlgorithm => DiffusionAlgorithmCatalogue.All.FirstOrDefault(IsSelectedMethod);
 
     /// <summary>Every catalogue method is offered; the grid button edits the explicit grid's 1-D recipe; the review button asks the assistant about the chosen method.</summary>
     void InitializeDiffusionAlgorithms()

@@ -234,5 +234,5 @@ public partial class MainWindow
         CalibrationInfo.ToolTip = found.Length == 0 ? null : BatchL("Candidatas del catálogo (confirmar identidad):\n", "Catalogue candidates (confirm identity):\n") + string.Join("\n", found.Select(c => c.Candidate + " · " + UiText.TranslateDisplay(c.State)));
     }
 
-    void Station_Click(object sender, RoutedEventArgs e) => Safe(auk);
+    void Station_Click(object sender, RoutedEventArgs e) => Safe(OpenBeatrixStation);
 }

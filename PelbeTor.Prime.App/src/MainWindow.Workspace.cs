@@ -295,7 +295,7 @@ public partial class MainWindow
             OpenPreparation = OpenPreventiveReferencePreparationAsync
         };
         if (batchDocument is { } document) window.Load(document, batchDocumentPath);
-        window.DocumentChanged += (_, args) => aue(this, args);
+        window.DocumentChanged += (_, args) => BatchDocument_Changed(this, args);
         window.Closed += (_, _) => { batchManagerWindow = null; RefreshBatchWorkspace(); };
         batchManagerWindow = window;
         window.Show();

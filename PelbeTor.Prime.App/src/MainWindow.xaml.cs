@@ -13,7 +13,7 @@ namespace PelbeTor.Prime.App;
 
 public partial class MainWindow : Window
 {
-    private static void atj(bool value, string text, ref mc state)
+    private static void RecordCheck(bool value, string text, ref SelfCheckState state)
     {
         // A failed check throws at once, so state.checks lists only the checks passed before it.
         if (!value)
@@ -21,7 +21,7 @@ public partial class MainWindow : Window
         state.checks.Add(text);
     }
 
-    private static void atk(Window window, ref mc state)
+    private static void ShowOffScreen(Window window, ref SelfCheckState state)
     {
         window.ShowInTaskbar = false;
         window.ShowActivated = false;
@@ -41,7 +41,7 @@ public partial class MainWindow : Window
     /// Fingerprint of every setting that feeds calibration, peak extraction and output location; a
     /// setting left out of this object would not change the hash when edited.
     /// </summary>
-    internal static string atl(AnalysisSettings s) =>
+    internal static string AnalysisSettingsFingerprint(AnalysisSettings s) =>
         PrimeJson.Hash(new {
             s.CustomCalibration,
             s.ProbeType,
@@ -68,10 +68,10 @@ public partial class MainWindow : Window
             s.MatlabExecutable
         });
 
-    private bool atm(DiffusionAlgorithmDescriptor x) =>
+    private bool IsSelectedMethod(DiffusionAlgorithmDescriptor x) =>
         x.Id == (Method.SelectedItem as ComboBoxItem)?.Tag as string;
 
-    private void aue(object sender, EventArgs args)
+    private void BatchDocument_Changed(object sender, EventArgs args)
     {
         // Batch events may arrive off the UI thread; the refresh is queued on the dispatcher then,
         // and runs directly when already on it.
@@ -81,15 +81,15 @@ public partial class MainWindow : Window
             Dispatcher.BeginInvoke(new Action(RefreshBatchWorkspace));
     }
 
-    private void auk()
+    private void OpenBeatrixStation()
     {
         BeatrixPrimeStationOrchestrator orchestrator = new(() => (Study, ReadOptions(true)));
         var host = new BeatrixStationUiHost
         {
-            IsBusy = aul,
-            ScientificContext = aum,
-            ContextSha256 = aun,
-            Spectrum = auo,
+            IsBusy = StationIsBusy,
+            ScientificContext = StationScientificContext,
+            ContextSha256 = StationContextSha256,
+            Spectrum = StationSpectrum,
             PrepareAsync = async (request, cancellation) =>
             {
                 // Planning runs on the thread pool to keep the dialog responsive; the token is
@@ -129,9 +129,9 @@ public partial class MainWindow : Window
         new BeatrixStationWindow(this, host, PelbeTor.Core.UiText.Language).ShowDialog();
     }
 
-    private bool aul() => busy;
+    private bool StationIsBusy() => busy;
 
-    private BeatrixStationScientificContext aum()
+    private BeatrixStationScientificContext StationScientificContext()
     {
         PrimeStudy study = session.Study;
         if (study is null)
