@@ -6,7 +6,7 @@ using PelbeTor.DesktopUi;
 
 namespace PelbeTor.Prime.App;
 
-/// <summary>The method list and solver editors (J10) and the guard that confirms configuration changes before computing (J32).</summary>
+/// <summary>The method list and solver editors and the guard that confirms configuration changes before computing.</summary>
 public partial class MainWindow
 {
     string SelectedMethodId => (Method.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? currentMethodId;
@@ -114,7 +114,7 @@ public partial class MainWindow
         RefreshScientificConfigurationNotice();
     }
 
-    // ---- Scientific-configuration guard (J32) ----
+    // ---- Scientific-configuration guard ----
     void InitializeScientificConfigurationGuard()
     {
         DesktopUiLocalization.SetSkip(scientificConfigurationPanel, true);

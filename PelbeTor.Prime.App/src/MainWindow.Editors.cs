@@ -8,7 +8,7 @@ using PelbeTor.DesktopUi;
 
 namespace PelbeTor.Prime.App;
 
-/// <summary>Solver editors (J10), visual threshold, result scope and Bruker folder review (J34), all-ramps average (J27) and family calibration (J28).</summary>
+/// <summary>Solver editors, visual threshold, result scope and Bruker folder review, all-ramps average and family calibration.</summary>
 public partial class MainWindow
 {
     readonly Button familyMapButton = new() { Name = "FamilyMapCalibration" }, bruker2rrButton = new() { Name = "ReviewBrukerFolder" }, probeLibraryButton = new() { Name = "ApplyProbeLibrary" };
@@ -16,7 +16,7 @@ public partial class MainWindow
 
     static void Tool(Button button) { button.Margin = new Thickness(0, 4, 4, 0); button.Padding = new Thickness(6, 2, 6, 2); }
 
-    // ---- Visual threshold (J34) ----
+    // ---- Visual threshold ----
     /// <summary>The plot starts at the slider's value, so the label, the slider and the drawn cut agree before the first move.</summary>
     void InitializeVisualThreshold()
     {
@@ -25,7 +25,7 @@ public partial class MainWindow
         ThresholdLabel.Text = BatchL("Umbral visual", "Visual threshold") + " · " + slider.Value.ToString("P1", UiText.Culture);
     }
 
-    // ---- Method list, grid recipe and assistant review (J10) ----
+    // ---- Method list, grid recipe and assistant review ----
     DiffusionAlgorithmDescriptor? SelectedAlgorithm => DiffusionAlgorithmCatalogue.All.FirstOrDefault(IsSelectedMethod);
 
     /// <summary>Every catalogue method is offered; the grid button edits the explicit grid's 1-D recipe; the review button asks the assistant about the chosen method.</summary>
@@ -121,7 +121,7 @@ public partial class MainWindow
         UpdateEditableOptions(options, BatchL("Propuesta de soporte ligada a la revisión previa del próximo cálculo.", "Support proposal bound to the review of the next calculation."));
     }
 
-    // ---- All-ramps average (J27) ----
+    // ---- All-ramps average ----
     void InitializeRampMapAverage()
     {
         allRampsAverage.Content = "Promedio de todas las rampas…";
@@ -179,7 +179,7 @@ public partial class MainWindow
             BatchL("Media explícita de mapas compatibles; no remuestrea ni reescala, y no valida especies.", "Explicit mean of compatible maps; nothing is resampled or rescaled, and no species is validated.")]));
     }
 
-    // ---- Family map calibration (J28) ----
+    // ---- Family map calibration ----
     void InitializeFamilyMapCalibration()
     {
         familyMapButton.Content = "Calibración del mapa por familia…";
@@ -217,7 +217,7 @@ public partial class MainWindow
         Status.Text = BatchL("Revisión por familia añadida; el mapa aceptado no cambia.", "Family revision added; the accepted map is not changed.");
     }
 
-    // ---- Result scope and Bruker folder review (J34) ----
+    // ---- Result scope and Bruker folder review ----
     void InitializeResultScope()
     {
         DesktopUiLocalization.SetSkip(resultScope, true);

@@ -183,7 +183,7 @@ public partial class MainWindow
             ResultText.Text=$"δ {r.CenterPpm:F4} ± {r.HalfWidthPpm:F4} ppm\nD medida {r.MeasuredD:G6}; D final {r.FinalD:G6} ± {r.FinalStandardError:G3} ×10⁻⁹ m²/s (error de ajuste); R²={r.R2:F6}\n{r.Calibration.ReferenceStatus}\n{r.Note}\n\n{r.ConvectionAssessment?.Text(UiText.Language)}";
         }, true);
     }
-    /// <summary>Convection diagnosis (J35) of the selected signal over the ramps of the acquisition with at least three Δ; the audit is kept in the session.</summary>
+    /// <summary>Convection diagnosis of the selected signal over the ramps of the acquisition with at least three Δ; the audit is kept in the session.</summary>
     private async void Convection_Click(object sender, RoutedEventArgs e)
     {
         if (busy) return;

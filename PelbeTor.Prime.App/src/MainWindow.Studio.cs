@@ -17,7 +17,7 @@ public partial class MainWindow
     string BatchL(string es, string en) => UiText.Language == "es" ? es : en;
     string RL(string es, string en) => UiText.Language == "es" ? es : en;
 
-    // ---- Language (J31) ----
+    // ---- Language ----
     void InitializeLanguage()
     {
         DesktopUiLocalization.SetSkip(LanguageChoice, true);
@@ -61,7 +61,7 @@ public partial class MainWindow
         UpdateAlgorithmRecipeInfo();
     }
 
-    // ---- Map display (J13, J15) ----
+    // ---- Map display ----
     string CurrentMapAlgorithmLabel => session.Map is not { } map ? "" :
         (map.Options.UseDiffusionInversionLibrary ? "api" : DiffusionAlgorithmCatalogue.SelectionId(map.Options.Solver)) is var id
         && DiffusionAlgorithmCatalogue.Find(id) is { } entry ? entry.Label(UiText.Language) : id;
@@ -143,7 +143,7 @@ public partial class MainWindow
             session.Options.Solver = solver with { MinimumD = review.RequestedMinimumD, MaximumD = review.RequestedMaximumD, Bins = review.RequestedBins };
     }
 
-    // ---- Lateral-projection components (J16) ----
+    // ---- Lateral-projection components ----
     void InitializeProjectionComponents()
     {
         if (FindName("ProjectionRebuildButton") is Button rebuild) DesktopUiLocalization.SetSkip(rebuild, true);

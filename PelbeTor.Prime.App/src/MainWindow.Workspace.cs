@@ -31,13 +31,13 @@ internal sealed class BatchRecoveryReference
 internal sealed record PreparedRecovery(PrimeSession Session, Dictionary<string, string> Editor, double? SelectedPpm, PrimeBatchDocument? Batch,
     string BatchPath, string BatchSha256, string? BatchUnavailableReason);
 
-/// <summary>Recovery (J25), the batch workspace (J26), same-revision report export (J6) and the preparation wizard (J17).</summary>
+/// <summary>Recovery, the batch workspace, same-revision report export and the preparation wizard.</summary>
 public partial class MainWindow
 {
     /// <summary>An item of the history picker: a revision of this session or a snapshot left by an earlier one.</summary>
     sealed record RecoveryChoice(string Label, RecoveryJournalEntry? Entry, RecoveryCandidate<PrimeWorkingSnapshot>? Candidate);
 
-    // ---- Recovery (J25) ----
+    // ---- Recovery ----
     string RecoveryRoot => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PelbeTor", "Recovery");
 
     /// <summary>Opens this session's journal, captures every 30 s while idle and guards closing.</summary>
@@ -132,7 +132,7 @@ public partial class MainWindow
 
     void RememberBatchRecoveryBinding(PrimeBatchDocument? document) => batchDocumentRecoveryBinding = document is null ? "" : BatchRecoveryBinding(document);
 
-    // ---- Batch workspace (J26) ----
+    // ---- Batch workspace ----
     sealed record BatchRow(string Id, string Label);
     bool batchNavigating;
 
@@ -308,7 +308,7 @@ public partial class MainWindow
         await Work(BatchL("Abriendo el lote en el estudio…", "Opening the batch in the studio…"), (ct, _) => ApplyBatchDocumentAsync(document, path, ct), false);
     }
 
-    // ---- Same-revision report export (J6) ----
+    // ---- Same-revision report export ----
     /// <summary>
     /// Exports the session once (native/, the archived-results report of PrimeReports.ExportBatchAsync, whose headings
     /// the summary is cut at, with the map figure drawn by this studio: the captured all-ramps average of the sample
@@ -350,7 +350,7 @@ public partial class MainWindow
             Status.Text = BatchL("Informe completo y resumen de la misma revisión en ", "Full report and summary of the same revision in ") + output;
     }
 
-    // ---- «Preparar DOSY / ZenteTix» (J17) ----
+    // ---- «Preparar DOSY / ZenteTix» ----
     /// <summary>
     /// Opens the wizard at a step. Its conditions apply to the next calculation; when results exist they may be
     /// recalculated under them at once (Preparation.Recalculate). A gradient calibration makes a derived study.

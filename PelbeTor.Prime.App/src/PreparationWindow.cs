@@ -6,7 +6,7 @@ using PelbeTor.Core;
 namespace PelbeTor.Prime.App;
 
 /// <summary>
-/// «Preparar DOSY / ZenteTix» (J17): 1 · medium, temperature and gradient encoding, 2 · reference point review,
+/// «Preparar DOSY / ZenteTix»: 1 · medium, temperature and gradient encoding, 2 · reference point review,
 /// 3 · DOSY / ZenteTix mass model. OK returns the options for the next calculation; a gradient calibration instead
 /// returns a derived study (CalibratedStudy). The rules are 002's: SolventViscosity, RawReferenceExtraction,
 /// ReferenceManualPointSelection, ReferenceEditing, ConcentrationPreparation and InstrumentConfiguration.

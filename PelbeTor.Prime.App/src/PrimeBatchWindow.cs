@@ -6,7 +6,7 @@ using PelbeTor.Core;
 namespace PelbeTor.Prime.App;
 
 /// <summary>
-/// Batch manager (J26): plan ramps from a folder, review their references, calculate them and write the batch report,
+/// Batch manager: plan ramps from a folder, review their references, calculate them and write the batch report,
 /// through PrimeBatch, PrimeBatchDocuments, PrimeReferencePreflight.ReviewBatch and PrimeReports.ExportBatchAsync. A run
 /// changes the document in place and raises DocumentChanged, so the studio's batch workspace follows it.
 /// </summary>
