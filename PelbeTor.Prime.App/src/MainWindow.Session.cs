@@ -57,8 +57,7 @@ public partial class MainWindow : System.Windows.Window
         peaks = Array.Empty<DetectedPeak>();
         projectPath = "";
         currentMethodId = "train-per-bin";
-        var client = new System.Net.Http.HttpClient(new System.Net.Http.HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromMinutes(5) };
-        http = client;
+        http = new System.Net.Http.HttpClient(new System.Net.Http.HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromMinutes(5) };
         resultsRoot = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments), "PelbeTor Prime Results");
         assistantPreferencesOverride = assistantPreferencesPath;
         // Everything above assigns fields before the control tree exists, because the initializers

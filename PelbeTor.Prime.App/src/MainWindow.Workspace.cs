@@ -109,7 +109,7 @@ public partial class MainWindow
     /// <summary>Every editor value ApplyWorkingEditor restores, keyed as it reads them.</summary>
     Dictionary<string, string> CaptureWorkingEditor()
     {
-        var editor = new Dictionary<string, string>
+        return new Dictionary<string, string>
         {
             ["DMin"] = DMin.Text, ["DMax"] = DMax.Text, ["PpmMin"] = PpmMin.Text, ["PpmMax"] = PpmMax.Text, ["Iterations"] = Iterations.Text,
             ["Rank"] = Rank.Text, ["Lambda"] = Lambda.Text, ["HalfWidth"] = HalfWidth.Text, ["Method"] = SelectedMethodId,
@@ -120,7 +120,6 @@ public partial class MainWindow
             ["MfProtocol"] = (MfProtocol.SelectedItem as ComboBoxItem)?.Tag as string ?? "",
             ["MfV22Draft"] = JsonSerializer.Serialize(mfV22Editor.CaptureDraft())
         };
-        return editor;
     }
 
     /// <summary>Scope of a batch: its identity and every entry's acquisition, selection, state and archived result; not the entry shown.</summary>
