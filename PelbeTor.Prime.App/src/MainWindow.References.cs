@@ -132,7 +132,7 @@ public partial class MainWindow : Window
             // A busy state set by another operation ends the review quietly instead of running two
             // operations at once.
             if (busy) return null;
-            busy = true; cancellation = new(); BusyBar.Visibility = Visibility.Visible; CancelButton.IsEnabled = true; bool enabled = ExplorerPanel.IsEnabled=Plot.IsEnabled=InspectorPanel.IsEnabled=false; RefreshBatchWorkspace();
+            busy = true; cancellation = new(); BusyBar.Visibility = Visibility.Visible; CancelButton.IsEnabled = true; ExplorerPanel.IsEnabled=Plot.IsEnabled=InspectorPanel.IsEnabled=false; RefreshBatchWorkspace();
             try
             {
                 var ct = cancellation.Token; var snapshot = PrimeJson.Clone(Study); string archivedPath = batchDocumentPath;
@@ -143,7 +143,7 @@ public partial class MainWindow : Window
                 report = await Task.Run(() => PrimeReferencePreflight.Generate(options, snapshot, ownRegions, hasOriginalPoint, archivedPath, ct), ct);
             }
             catch (OperationCanceledException) { return null; }
-            finally { cancellation.Dispose(); cancellation=null; busy=false; BusyBar.Visibility=Visibility.Collapsed; CancelButton.IsEnabled=false; bool e=ExplorerPanel.IsEnabled=Plot.IsEnabled=InspectorPanel.IsEnabled=true; RefreshBatchWorkspace(); }
+            finally { cancellation.Dispose(); cancellation=null; busy=false; BusyBar.Visibility=Visibility.Collapsed; CancelButton.IsEnabled=false; ExplorerPanel.IsEnabled=Plot.IsEnabled=InspectorPanel.IsEnabled=true; RefreshBatchWorkspace(); }
             // Checked again after the await, since the editor could change while the preflight
             // ran.
             if (report == null) return null; FailIfFutureSettingsChanged(options, owner, studyHash, editorHash); var dialog = new ReferencePreflightWindow(this, report);
@@ -154,7 +154,7 @@ public partial class MainWindow : Window
                 case PrimeReferencePreflightAction.ReviewPoints:
                     // Cancelling the point review, or a null result, leaves options unchanged for
                     // the next round.
-                    var preview = new PreparationWindow(this, Study, options, session.Instrument, 1); if (preview.ShowDialog() == true) { var adjusted = preview.Result; if (adjusted != null) options = PrimeJson.Clone(adjusted); }
+                    var preview = new PreparationWindow(this, Study, options, session.Instrument, PrimeWizardStep.PointReview); if (preview.ShowDialog() == true) { var adjusted = preview.Result; if (adjusted != null) options = PrimeJson.Clone(adjusted); }
                     break;
                 case PrimeReferencePreflightAction.WithoutReference:
                     options=PrimeReferenceResolutionBatch.WithoutReference(options,Study,dialog.Reason,Environment.UserName,dialog.Acknowledged);
@@ -178,6 +178,6 @@ public partial class MainWindow : Window
         // path and workspace are cleared so the new session is not saved over the previous
         // project.
         if (busy||!await ConfirmRecoveryReplacementAsync()) return; var ramp=PrimeJson.Clone(item.Study); ramp.VerifyOriginals(); session=new(){Study=ramp,Options=PrimeJson.Clone(item.Options)}; projectPath=""; physicalInput=null; selected=null; DetachBatchWorkspace(); RefreshSession(); MarkRecoveryDirty();
-        Status.Text=BatchL("Paso individual abierto para esta rampa exacta. Revise/guarde su sesión y después añádala al lote; no se transfiere la máscara a otra importación.","Individual preparation opened for this exact ramp. Review/save its session, then add it to the batch; its mask is not transferred to another import."); await PrepareAsync(1);
+        Status.Text=BatchL("Paso individual abierto para esta rampa exacta. Revise/guarde su sesión y después añádala al lote; no se transfiere la máscara a otra importación.","Individual preparation opened for this exact ramp. Review/save its session, then add it to the batch; its mask is not transferred to another import."); await PrepareAsync(PrimeWizardStep.PointReview);
     }
 }

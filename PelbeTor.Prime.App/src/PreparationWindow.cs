@@ -8,7 +8,7 @@ namespace PelbeTor.Prime.App;
 /// <summary>
 /// «Preparar DOSY / ZenteTix»: 1 · medium, temperature and gradient encoding, 2 · reference point review,
 /// 3 · DOSY / ZenteTix mass model. OK returns the options for the next calculation; a gradient calibration instead
-/// returns a derived study (CalibratedStudy). The rules are 002's: SolventViscosity, RawReferenceExtraction,
+/// returns a derived study (CalibratedStudy). The rules are PelbeTor.Prime's: SolventViscosity, RawReferenceExtraction,
 /// ReferenceManualPointSelection, ReferenceEditing, ConcentrationPreparation and InstrumentConfiguration.
 /// </summary>
 internal sealed class PreparationWindow : Window
@@ -53,7 +53,7 @@ internal sealed class PreparationWindow : Window
         tabs.Items.Add(new TabItem { Header = Forms.L("1 · Medio y temperatura", "1 · Medium and temperature"), Content = CommonConditions(c) });
         tabs.Items.Add(new TabItem { Header = Forms.L("2 · Revisión de puntos", "2 · Point review"), Content = PointReview() });
         tabs.Items.Add(new TabItem { Header = "3 · DOSY / ZenteTix", Content = MassModel(m) });
-        tabs.SelectedIndex = Math.Clamp(step, 0, 2);
+        tabs.SelectedIndex = Math.Clamp(step, PrimeWizardStep.CommonConditions, PrimeWizardStep.MassModel);
         Forms.Page(this, owner, Forms.L("Preparar DOSY / ZenteTix", "Prepare DOSY / ZenteTix"), tabs, Accept, 720);
     }
 
