@@ -196,19 +196,19 @@ public sealed class ScientificPlot : FrameworkElement
     internal Rect ProjectionSelectionBounds(int band)
     {
         if (map?.Projection is not { } model || band < 0 || band >= model.Bands.Length) return Rect.Empty;
-        Rect rect = MapRect; DosyProjectionBand crystal = model.Bands[band];
+        Rect rect = MapRect; DosyProjectionBand projectionBand = model.Bands[band];
         // The vertical extent is ±2 sigma in log10 for plain bands; censored and mixture bands use
         // their own bounds.
-        var log = crystal.IsCensoredContinuous
-            ? SideProjectionVisual.CensoredSelectionLogBounds(crystal)
-            : crystal.IsMixture ? SideProjectionVisual.MixtureSelectionLogBounds(crystal)
-            : (crystal.LogCenter - 2 * crystal.SigmaLog, crystal.LogCenter + 2 * crystal.SigmaLog);
+        var log = projectionBand.IsCensoredContinuous
+            ? SideProjectionVisual.CensoredSelectionLogBounds(projectionBand)
+            : projectionBand.IsMixture ? SideProjectionVisual.MixtureSelectionLogBounds(projectionBand)
+            : (projectionBand.LogCenter - 2 * projectionBand.SigmaLog, projectionBand.LogCenter + 2 * projectionBand.SigmaLog);
         double top = Y(Math.Pow(10, log.Item2), rect), bottom = Y(Math.Pow(10, log.Item1), rect);
         double left = rect.Left, right = rect.Right;
         // For 2D dictionary atoms the rectangle is also limited in ppm to ±2 sigma within the
         // component's allowed ppm range and the visible window; an empty overlap yields no
         // rectangle.
-        if (model.IsDictionaryMarginal && crystal.Kind == "gaussian" && map.Field is { } field
+        if (model.IsDictionaryMarginal && projectionBand.Kind == "gaussian" && map.Field is { } field
             && band < field.Components.Length)
         {
             DosyFieldComponent component = field.Components[band];
@@ -483,18 +483,18 @@ public sealed class ScientificPlot : FrameworkElement
         // The selected band is outlined over its selection bounds and its cross peaks are circled.
         if (selectedBand >= 0 && map.Projection is { } selectedModel && selectedBand < selectedModel.Bands.Length)
         {
-            DosyProjectionBand crystal = selectedModel.Bands[selectedBand];
+            DosyProjectionBand projectionBand = selectedModel.Bands[selectedBand];
             Brush selectedBrush = PlotSeries(BandColors[selectedBand % BandColors.Length]);
             if (ProjectionSelectionBounds(selectedBand) is { IsEmpty: false } selectionRect)
                 dc.DrawRectangle(null, new Pen(selectedBrush, 1) { DashStyle = DashStyles.Dash }, selectionRect);
-            foreach (DosyCrossPeak peak in crystal.Peaks.Where(p => p.Ppm >= xLow && p.Ppm <= xHigh))
+            foreach (DosyCrossPeak peak in projectionBand.Peaks.Where(p => p.Ppm >= xLow && p.Ppm <= xHigh))
                 dc.DrawEllipse(null, new Pen(selectedBrush, 1.4), new Point(X(peak.Ppm, rect), Y(peak.Q, rect)), 4, 4);
         }
         dc.Pop();
         DrawReferenceMarkers(dc, rect);
         dc.DrawRectangle(null, new Pen(PlotBrush("FieldBorderBrush"), .7), rect);
-        bool rho = map.Options.Mass.Model == "DOSY";
-        Text(dc, rho ? "02   DOSY  ·  D / 10⁻⁹ m²/s  ·  log"
+        bool dosy = map.Options.Mass.Model == "DOSY";
+        Text(dc, dosy ? "02   DOSY  ·  D / 10⁻⁹ m²/s  ·  log"
             : (PlotLanguage == "es" ? "02   ZenteTix  ·  M aparente / Da  ·  log" : "02   ZenteTix  ·  Apparent M / Da  ·  log"), rect.Left, rect.Top - 21, 12, PlotBrush("InkBrush"));
         SideProjectionVisual side = ProjectionVisual;
         side.DrawGrid(dc, PlotBrush("GridBrush"), PlotBrush("MutedBrush"));
@@ -613,7 +613,7 @@ public sealed class ScientificPlot : FrameworkElement
             if (ProjectionVisual.Bounds.Contains(at))
             {
                 if (ProjectionLabels.FirstOrDefault(x => x.Bounds.Contains(at)) is { } labelled) { BandPicked?.Invoke(labelled.Band); return; }
-                double requestedQ = ProjectionMaximum;
+                double maximum = ProjectionMaximum;
                 // Squared pixel distance, so only hits within 10 px can win; found stays -1 when
                 // no curve is close, which clears the band selection.
                 double best = 100; int found = -1;
@@ -624,15 +624,15 @@ public sealed class ScientificPlot : FrameworkElement
                         double value = SideProjectionVisual.BandDensity(projection, k, q);
                         // Curve points under 0.35 px from the origin are invisible and are never
                         // chosen.
-                        if (ProjectionVisual.CurveWidth * value / requestedQ < .35) continue;
-                        double d = (ProjectionVisual.Point(value, requestedQ, Y(q, MapRect)) - at).LengthSquared;
+                        if (ProjectionVisual.CurveWidth * value / maximum < .35) continue;
+                        double d = (ProjectionVisual.Point(value, maximum, Y(q, MapRect)) - at).LengthSquared;
                         if (d < best) { best = d; found = k; }
                     }
                 if (projection.Unassigned.Length == map.Axis.Length)
                     for (int i = 0; i < map.Axis.Length; i++)
                     {
-                        if (!double.IsFinite(map.Axis[i]) || map.Axis[i] <= 0 || ProjectionVisual.CurveWidth * projection.Unassigned[i] / requestedQ < .35) continue;
-                        double d = (ProjectionVisual.Point(projection.Unassigned[i], requestedQ, Y(map.Axis[i], MapRect)) - at).LengthSquared;
+                        if (!double.IsFinite(map.Axis[i]) || map.Axis[i] <= 0 || ProjectionVisual.CurveWidth * projection.Unassigned[i] / maximum < .35) continue;
+                        double d = (ProjectionVisual.Point(projection.Unassigned[i], maximum, Y(map.Axis[i], MapRect)) - at).LengthSquared;
                         // A closer point on the unassigned curve wins with -1, so clicking it
                         // deselects every band.
                         if (d < best) { best = d; found = -1; }
@@ -745,9 +745,8 @@ public sealed class ScientificPlot : FrameworkElement
         else HoverTarget?.Invoke(SpectralRect.Contains(p) ? new(ppm, -1, null) : null);
         if (map is not null && MapRect.Contains(p))
         {
-            var rho = 10.0;
             var log = logHigh - (p.Y - MapRect.Top) / MapRect.Height * (logHigh - logLow);
-            var q = Math.Pow(rho, log);
+            var q = Math.Pow(10, log);
             text += $" · {(map.Options.Mass.Model == "DOSY" ? "D" : "M aparente")} {q:G5} {(map.Options.Mass.Model == "DOSY" ? "×10⁻⁹ m²/s" : "Da")}";
             // Picks the raw ppm sample nearest the pointer to report its attenuation decision.
             int column = Enumerable.Range(0, map.Raw.Ppm.Length).MinBy(i => Math.Abs(map.Raw.Ppm[i] - ppm));
@@ -904,12 +903,12 @@ public sealed class ScientificPlot : FrameworkElement
 
     private Rect ReferenceCell(int index)
     {
-        Rect ann = SpectralRect;
+        Rect spectral = SpectralRect;
         // One or two columns; with no references one column avoids dividing by zero.
         int columns = Math.Min(ReferenceColumns, Math.Max(1, map?.Calibration.References.Length ?? 0));
         // E.g. with 2 columns, index 3 goes in the right column of row 2, 26 px below the
         // spectrum.
-        return new(ann.Left + index % columns * ann.Width / columns, ann.Bottom + 6 + index / columns * 20, ann.Width / columns, 18);
+        return new(spectral.Left + index % columns * spectral.Width / columns, spectral.Bottom + 6 + index / columns * 20, spectral.Width / columns, 18);
     }
 
     private string ReferenceValues(int index)
